@@ -266,6 +266,10 @@ namespace StandIn
             {
                 if (p.Trigger || !p.Exact || p.Contact.Depth <= 0f) continue;
                 Rigidbody x = Dynamic(p.BodyA), y = Dynamic(p.BodyB);
+                // A sleeping body stays put unless something has really pushed into it.
+                bool shallow = p.Contact.Depth < 2f * Slop;
+                if (x != null && x.Sleeping && shallow) x = null;
+                if (y != null && y.Sleeping && shallow) y = null;
                 if (x == null && y == null) continue;
                 float wx = x != null ? 1f / x.mass : 0f, wy = y != null ? 1f / y.mass : 0f, sum = wx + wy;
                 Vector3 n = p.Contact.Normal;

@@ -144,14 +144,15 @@ namespace UnityEngine
                 best = new Contact { Point = new Vector3(x, ground, z), Normal = d.SurfaceNormal(x - _corner.x, z - _corner.z), Depth = depth };
                 any = true;
             }
-            Vector3 lowest = s.Lowest;
+            // The lowest point, nudged inwards so the upward probe does not graze an edge; then cell centres.
+            Vector3 lowest = Vector3.Lerp(s.Lowest, s.Center, 1e-3f);
             Sample(lowest.x, lowest.z);
             float cell = Mathf.Min(size.x, size.z) / (d.heightmapResolution - 1);
             float spacing = Mathf.Max(cell * 0.5f, Mathf.Max(x1 - x0, z1 - z0) / 48f, 1e-3f);
-            int nx = Mathf.CeilToInt((x1 - x0) / spacing), nz = Mathf.CeilToInt((z1 - z0) / spacing);
-            for (int i = 0; i <= nx && (deepest || !any); i++)
-                for (int j = 0; j <= nz && (deepest || !any); j++)
-                    Sample(nx > 0 ? Mathf.Lerp(x0, x1, (float)i / nx) : x0, nz > 0 ? Mathf.Lerp(z0, z1, (float)j / nz) : z0);
+            int nx = Mathf.Max(1, Mathf.CeilToInt((x1 - x0) / spacing)), nz = Mathf.Max(1, Mathf.CeilToInt((z1 - z0) / spacing));
+            for (int i = 0; i < nx && (deepest || !any); i++)
+                for (int j = 0; j < nz && (deepest || !any); j++)
+                    Sample(Mathf.Lerp(x0, x1, (i + 0.5f) / nx), Mathf.Lerp(z0, z1, (j + 0.5f) / nz));
             contact = best;
             return any;
         }
