@@ -181,6 +181,13 @@ namespace Tests.SoundBarrier
             Assert.True(voice.isPlaying);
             game.Do("run 0.5");
             Assert.Empty(Playing());
+
+            // A boom waiting for its travel time (0.9 s, see above) waits out a pause too.
+            game.Do("craft Jet at 0 1000 0 heading 0 speed 300", "camera flyby", "run 3", "craft Jet speed 400", "run 0.3",
+                    "key Escape", "run 2");
+            Assert.Empty(Playing());
+            game.Do("key Escape", "run 0.8");
+            Assert.Single(Playing());
         }
 
         [Fact]
