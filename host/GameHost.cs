@@ -206,7 +206,20 @@ namespace Host
                 case Camera cam:
                     string controller = Assets.Scripts.Flight.Cameras.CameraManagerScript.Instance?.MainCamera == cam
                         ? " " + Assets.Scripts.Flight.Cameras.CameraManagerScript.Instance.Controller.Name : "";
-                    return "Camera" + controller + (Camera.main == cam ? " (main)" : "");
+                    return "Camera" + controller + (Camera.main == cam ? " (main)" : "") + string.Format(ic, " near {0:0.###}", cam.nearClipPlane);
+                case UnityEngine.Rendering.Universal.UniversalAdditionalCameraData d:
+                    return string.Format("URP camera {0} {1}{2}{3}, overlays {4}", d.renderType, d.antialiasing, d.antialiasing ==
+                        UnityEngine.Rendering.Universal.AntialiasingMode.TemporalAntiAliasing ? " " + d.taaSettings.quality : " " + d.antialiasingQuality,
+                        d.renderPostProcessing ? ", post-processing" : "", d.cameraStack.Count);
+                case UnityEngine.Rendering.Volume v when v.profile != null:
+                    // Each effect with the parameters its profile overrides.
+                    return "Volume " + string.Join("; ", v.profile.components.Select(e => e.GetType().Name + (e.active ? "" : " (inactive)") + " " +
+                        string.Join(" ", e.GetType().GetFields().Where(f => f.GetValue(e) is UnityEngine.Rendering.VolumeParameter p && p.overrideState)
+                            .Select(f => f.Name + "=" + Convert.ToString(f.FieldType.GetProperty("value").GetValue(f.GetValue(e)), ic)))));
+                case Light l:
+                    return string.Format(ic, "Light {0} intensity {1:0.###}", l.type, l.intensity);
+                case MeshRenderer r:
+                    return "MeshRenderer motion vectors " + r.motionVectorGenerationMode;
                 case MonoBehaviour mb:
                     return mb.GetType().FullName + (mb.enabled ? "" : " (disabled)");
                 default:

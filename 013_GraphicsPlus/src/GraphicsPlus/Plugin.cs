@@ -19,9 +19,9 @@ namespace GraphicsPlus
         /// <summary>
         /// The same id is also used as the Harmony instance id when patching.
         /// </summary>
-        public const string Guid = "sample.sp2.graphicsplus";
+        public const string Guid = "jalteria.sp2.graphicsplus";
         public const string BrasaTorTab = "Graphics";
-        internal const string PerformanceGuid = "sample.sp2.performance";
+        internal const string PerformanceGuid = "jalteria.sp2.performance";
         internal static ManualLogSource Log;
         internal static ConfigEntry<GraphicsPreset> Preset;
         internal static ConfigEntry<AntiAliasingChoice> AntiAliasing;
@@ -83,7 +83,7 @@ namespace GraphicsPlus
                 null, "valdaren:label=Motion Blur"));
             MotionBlurIntensity = Config.Bind("Motion Blur", "Intensity", 0.35f, new ConfigDescription(
                 "Strength of the blur (like a camera's shutter angle).", new AcceptableValueRange<float>(0.05f, 1f), "valdaren:label=Intensity", "valdaren:percent", "valdaren:step=0.05"));
-            MotionBlurQuality = Config.Bind("Motion Blur", "Quality", MotionBlurQuality.High, new ConfigDescription(
+            MotionBlurQuality = Config.Bind("Motion Blur", "Quality", UnityEngine.Rendering.Universal.MotionBlurQuality.High, new ConfigDescription(
                 "More samples = smoother streaks, slightly more GPU.", null, "valdaren:label=Quality"));
             CameraTurnBlur = Config.Bind("Motion Blur", "CameraTurnBlur", 0f, new ConfigDescription(
                 "CameraAndObjects/CameraOnly: how much turning or orbiting the camera blurs the picture. 0 = none. Ignored while TAA is on (TAA needs the true camera motion).",
@@ -225,7 +225,7 @@ namespace GraphicsPlus
                 TaaSharpening.Value = 0.2f;
                 MotionBlur.Value = cine ? MotionBlurChoice.ObjectsOnly : MotionBlurChoice.Off;
                 MotionBlurIntensity.Value = 0.35f;
-                MotionBlurQuality.Value = MotionBlurQuality.High;
+                MotionBlurQuality.Value = UnityEngine.Rendering.Universal.MotionBlurQuality.High;
                 CameraTurnBlur.Value = 0f;
                 MotionBlurClamp.Value = 0.05f;
                 Sharpen.Value = crisp ? 0.8f : cine ? 0.5f : 0f;

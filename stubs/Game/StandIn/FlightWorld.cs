@@ -11,7 +11,7 @@ using UnityEngine;
 
 namespace StandIn
 {
-    public static class FlightWorld
+    public static partial class FlightWorld
     {
         public const string MenuScene = "Menu", FlightScene = "Flight";
 
@@ -25,6 +25,7 @@ namespace StandIn
         {
             Engine.SceneBuilders[MenuScene] = () => { };
             Engine.SceneBuilders[FlightScene] = BuildFlight;
+            BootGraphics();
             new GameObject("Game").AddComponent<Game>();
         }
 
@@ -41,6 +42,7 @@ namespace StandIn
             var player = new GameObject("LocalPlayer").AddComponent<FlightScenePlayer>();
             scene.LocalPlayer = player;
             SeatPlayer("Plane", new Vector3(0f, 2f, 0f), 0f, 0f);
+            BuildGraphics();
         }
 
         static FlightScenePlayer Player
@@ -75,6 +77,7 @@ namespace StandIn
             var craft = go.AddComponent<AircraftScript>();
             craft.MainCockpit = cockpit.AddComponent<PartScript>();
             craft.IsInitialized = true;
+            AddPartGroup(go);
             return craft;
         }
 

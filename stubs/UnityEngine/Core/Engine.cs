@@ -85,6 +85,7 @@ namespace StandIn
             Send("Update");
             StepCoroutines(Coroutine.Phase.Update);
             Send("LateUpdate");
+            UnityEngine.Rendering.Universal.UniversalRenderPipeline.RenderFrame();
             AudioWorld.Tick(dt);
             ParticleWorld.Tick(Time.deltaTime);
             StepCoroutines(Coroutine.Phase.EndOfFrame);

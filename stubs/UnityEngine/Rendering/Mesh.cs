@@ -32,7 +32,7 @@ namespace UnityEngine
         public Mesh mesh { get { return sharedMesh; } set { sharedMesh = value; } }
     }
 
-    public class Renderer : Component
+    public partial class Renderer : Component
     {
         Material[] _materials = new Material[0];
         bool _enabled = true;

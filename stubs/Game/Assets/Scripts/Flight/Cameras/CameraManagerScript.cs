@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace Assets.Scripts.Flight.Cameras
 {
-    public class CameraManagerScript : MonoBehaviour
+    public partial class CameraManagerScript : MonoBehaviour
     {
         public static CameraManagerScript Instance { get; private set; }
 

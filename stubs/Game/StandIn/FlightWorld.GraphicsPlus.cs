@@ -1,0 +1,70 @@
+// The stand-in game's graphics (continued from FlightWorld.cs): the render pipeline and quality values the game sets
+// at start (Medium shadows: a 4096 shadow map; LOD bias 2), and in the flight scene the world root, the main camera's
+// URP settings (SMAA, an overlay camera, volumes updated when a script asks), the sky (Enviro's sun and moon with the
+// one directional light Beautify flares), the post-processing volume with the game's settings script, the sea, and
+// each craft's combined part mesh.
+using Assets.Scripts;
+using Assets.Scripts.Craft;
+using Assets.Scripts.Flight.Cameras;
+using Assets.Scripts.Rendering;
+using Beautify.Universal;
+using Enviro;
+using HorizonBasedAmbientOcclusion.Universal;
+using UnityEngine;
+using UnityEngine.Rendering;
+using UnityEngine.Rendering.Universal;
+using WaveHarmonic.Crest;
+
+namespace StandIn
+{
+    public static partial class FlightWorld
+    {
+        static void BootGraphics()
+        {
+            var asset = ScriptableObject.CreateInstance<UniversalRenderPipelineAsset>();
+            asset.mainLightShadowmapResolution = 4096;
+            UniversalRenderPipeline.asset = asset;
+            QualitySettings.lodBias = 2f;
+            QualitySettings.anisotropicFiltering = AnisotropicFiltering.Enable;
+        }
+
+        static void BuildGraphics()
+        {
+            new GameObject("GameWorld").AddComponent<GameWorld>();
+
+            Camera main = CameraManagerScript.Instance.MainCamera;
+            main.nearClipPlane = 0.1f;
+            UniversalAdditionalCameraData data = main.GetUniversalAdditionalCameraData();
+            data.antialiasing = AntialiasingMode.SubpixelMorphologicalAntiAliasing;
+            data.antialiasingQuality = AntialiasingQuality.Medium;
+            data.renderPostProcessing = true;
+            data.requiresVolumeFrameworkUpdate = false;
+            var overlay = new GameObject("Overlay Camera");
+            overlay.transform.SetParent(main.transform, false);
+            var overlayCamera = overlay.AddComponent<Camera>();
+            overlayCamera.GetUniversalAdditionalCameraData().renderType = CameraRenderType.Overlay;
+            data.cameraStack.Add(overlayCamera);
+
+            var light = new GameObject("Directional Light").AddComponent<Light>();
+            light.type = LightType.Directional;
+            new GameObject("Enviro").AddComponent<EnviroManager>().DirectionalLight = light;
+            new GameObject("Beautify Settings").AddComponent<BeautifySettings>().sun = light.transform;
+
+            var post = new GameObject("PostProcessing");
+            var profile = ScriptableObject.CreateInstance<VolumeProfile>();
+            profile.Add<Beautify.Universal.Beautify>();
+            profile.Add<HBAO>();
+            post.AddComponent<Volume>().profile = profile;
+            post.AddComponent<PostProcessingSettingsScript>();
+
+            new GameObject("Water").AddComponent<WaterRenderer>();
+        }
+
+        static void AddPartGroup(GameObject craft)
+        {
+            var group = new GameObject("PartGroup");
+            group.transform.SetParent(craft.transform, false);
+            group.AddComponent<PartGroupScript>();
+        }
+    }
+}

@@ -1,0 +1,5 @@
+// Stand-in for URP's MotionBlurQuality.
+namespace UnityEngine.Rendering.Universal
+{
+    public enum MotionBlurQuality { Low, Medium, High }
+}
