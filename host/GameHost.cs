@@ -207,6 +207,10 @@ namespace Host
                     string controller = Assets.Scripts.Flight.Cameras.CameraManagerScript.Instance?.MainCamera == cam
                         ? " " + Assets.Scripts.Flight.Cameras.CameraManagerScript.Instance.Controller.Name : "";
                     return "Camera" + controller + (Camera.main == cam ? " (main)" : "");
+                case Enviro.EnviroManager e:
+                    return string.Format(ic, "Enviro sky {0:F3} stars {1:0.00}", e.Sky.skyColor, e.Sky.starsIntensity);
+                case Assets.Scripts.Flight.UI.FlightUIScript ui:
+                    return "FlightUI message " + (ui.Message != null ? "\"" + ui.Message + "\"" : "-");
                 case MonoBehaviour mb:
                     return mb.GetType().FullName + (mb.enabled ? "" : " (disabled)");
                 default:

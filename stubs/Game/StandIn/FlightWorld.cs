@@ -11,7 +11,7 @@ using UnityEngine;
 
 namespace StandIn
 {
-    public static class FlightWorld
+    public static partial class FlightWorld
     {
         public const string MenuScene = "Menu", FlightScene = "Flight";
 
@@ -40,6 +40,7 @@ namespace StandIn
             new GameObject("Cameras").AddComponent<CameraManagerScript>();
             var player = new GameObject("LocalPlayer").AddComponent<FlightScenePlayer>();
             scene.LocalPlayer = player;
+            BuildSkyUiAndNetwork(scene);
             SeatPlayer("Plane", new Vector3(0f, 2f, 0f), 0f, 0f);
         }
 
@@ -75,6 +76,7 @@ namespace StandIn
             var craft = go.AddComponent<AircraftScript>();
             craft.MainCockpit = cockpit.AddComponent<PartScript>();
             craft.IsInitialized = true;
+            FitOut(craft);
             return craft;
         }
 

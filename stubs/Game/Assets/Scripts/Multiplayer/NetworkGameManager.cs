@@ -1,0 +1,32 @@
+// Stand-in for the game's network game: a flight scene hosts one (single player is a host that nobody has joined),
+// with its FishNet network manager and the players that joined from other machines.
+using System.Collections.Generic;
+using FishNet.Managing;
+using UnityEngine;
+
+namespace Assets.Scripts.Multiplayer
+{
+    public class NetworkGameManager : MonoBehaviour
+    {
+        readonly List<NetworkPlayerScript> _remote = new List<NetworkPlayerScript>();
+
+        public NetworkManager NetworkManager { get; private set; }
+        public IReadOnlyList<NetworkPlayerScript> RemotePlayers => _remote;
+
+        private void Awake() { NetworkManager = gameObject.AddComponent<NetworkManager>(); }
+
+        // Starts the server with this machine's own client on it.
+        internal void Host()
+        {
+            NetworkManager.ServerManager.Started = true;
+            NetworkManager.ServerManager.Connect(true);
+        }
+
+        // A player on another machine connects and loads in.
+        internal void Join(NetworkPlayerScript player)
+        {
+            NetworkManager.ServerManager.Connect(false);
+            _remote.Add(player);
+        }
+    }
+}

@@ -1,0 +1,10 @@
+// Stand-in for the game's network player: one per player in the network game.
+using FishNet.Object;
+
+namespace Assets.Scripts.Multiplayer
+{
+    public class NetworkPlayerScript : NetworkBehaviour
+    {
+        public bool IsNPC { get; internal set; }
+    }
+}

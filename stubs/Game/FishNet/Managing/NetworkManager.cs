@@ -1,0 +1,12 @@
+// Stand-in for FishNet's NetworkManager: whether this machine runs the server, and the server's state.
+using FishNet.Managing.Server;
+using UnityEngine;
+
+namespace FishNet.Managing
+{
+    public class NetworkManager : MonoBehaviour
+    {
+        public ServerManager ServerManager { get; } = new ServerManager();
+        public bool IsServerStarted => ServerManager.Started;
+    }
+}
