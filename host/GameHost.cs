@@ -220,6 +220,10 @@ namespace Host
                     return string.Format(ic, "Light {0} intensity {1:0.###}", l.type, l.intensity);
                 case MeshRenderer r:
                     return "MeshRenderer motion vectors " + r.motionVectorGenerationMode;
+                case Enviro.EnviroManager e:
+                    return string.Format(ic, "Enviro sky {0:F3} stars {1:0.00}", e.Sky.skyColor, e.Sky.starsIntensity);
+                case Assets.Scripts.Flight.UI.FlightUIScript ui:
+                    return "FlightUI message " + (ui.Message != null ? "\"" + ui.Message + "\"" : "-");
                 case MonoBehaviour mb:
                     return mb.GetType().FullName + (mb.enabled ? "" : " (disabled)");
                 default:

@@ -30,8 +30,6 @@ namespace StandIn
 
         static void BuildGraphics()
         {
-            new GameObject("GameWorld").AddComponent<GameWorld>();
-
             Camera main = CameraManagerScript.Instance.MainCamera;
             main.nearClipPlane = 0.1f;
             UniversalAdditionalCameraData data = main.GetUniversalAdditionalCameraData();
@@ -47,7 +45,7 @@ namespace StandIn
 
             var light = new GameObject("Directional Light").AddComponent<Light>();
             light.type = LightType.Directional;
-            new GameObject("Enviro").AddComponent<EnviroManager>().DirectionalLight = light;
+            EnviroManager.instance.DirectionalLight = light;
             new GameObject("Beautify Settings").AddComponent<BeautifySettings>().sun = light.transform;
 
             var post = new GameObject("PostProcessing");

@@ -41,6 +41,7 @@ namespace StandIn
             new GameObject("Cameras").AddComponent<CameraManagerScript>();
             var player = new GameObject("LocalPlayer").AddComponent<FlightScenePlayer>();
             scene.LocalPlayer = player;
+            BuildSkyUiAndNetwork(scene);
             SeatPlayer("Plane", new Vector3(0f, 2f, 0f), 0f, 0f);
             BuildGraphics();
         }
@@ -78,6 +79,7 @@ namespace StandIn
             craft.MainCockpit = cockpit.AddComponent<PartScript>();
             craft.IsInitialized = true;
             AddPartGroup(go);
+            FitOut(craft);
             return craft;
         }
 

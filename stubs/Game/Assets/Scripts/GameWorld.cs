@@ -9,6 +9,7 @@ namespace Assets.Scripts
         public static GameWorld Instance { get; private set; }
 
         public Vector3 FloatingOriginOffset { get; private set; }
+        public float? SeaLevel { get; } = 0f;
 
         private void Awake() { Instance = this; }
 

@@ -1,6 +1,7 @@
 // Stand-in for the Enviro sky asset's manager: the sun and the moon placed by the time of day (the sun rises in the
-// east at 06:00, stands overhead at noon, the moon opposite), night while the sun is down, and the one directional
-// light that follows the sun by day and the moon by night, bright as the body stands high.
+// east at 06:00, stands overhead at noon, the moon opposite), night while the sun is down, the one directional
+// light that follows the sun by day and the moon by night, bright as the body stands high, and the sky module, which
+// follows the time of day once everything has moved each frame.
 using StandIn;
 using UnityEngine;
 
@@ -14,6 +15,7 @@ namespace Enviro
         public EnviroObjects Objects = new EnviroObjects();
         public bool isNight;
         internal Light DirectionalLight;
+        public EnviroSkyModule Sky { get; } = new EnviroSkyModule();
 
         private void Awake()
         {
@@ -36,6 +38,8 @@ namespace Enviro
             DirectionalLight.transform.rotation = (isNight ? Objects.moon : Objects.sun).transform.rotation;
             DirectionalLight.intensity = isNight ? 0.05f * -toSun.y : 1.2f * toSun.y;
         }
+
+        private void LateUpdate() { Sky.UpdateModule(FlightWorld.TimeOfDay); }
 
         private void OnDestroy()
         {
