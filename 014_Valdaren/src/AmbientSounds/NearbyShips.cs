@@ -216,7 +216,7 @@ internal class NearbyShips
         _stNextTry = Time.unscaledTime + SeaTrafficRetry;
         try
         {
-            if (!BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey("example.sp2.seatraffic"))
+            if (!BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey("jalteria.sp2.seatraffic"))
             {
                 // When the plugin isn't loaded at all, the next look waits 120 s instead of 15.
                 _stNextTry = Time.unscaledTime + 120f;

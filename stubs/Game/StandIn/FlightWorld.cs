@@ -23,6 +23,7 @@ namespace StandIn
         // Starts the game: its root object and its scenes.
         public static void Boot()
         {
+            Map = "DefaultMap"; TimeOfDay = 12f; Weather = "Clear";
             Engine.SceneBuilders[MenuScene] = () => { };
             Engine.SceneBuilders[FlightScene] = BuildFlight;
             new GameObject("Game").AddComponent<Game>();
@@ -41,6 +42,7 @@ namespace StandIn
             var player = new GameObject("LocalPlayer").AddComponent<FlightScenePlayer>();
             scene.LocalPlayer = player;
             SeatPlayer("Plane", new Vector3(0f, 2f, 0f), 0f, 0f);
+            MapContent.Build(Map);
         }
 
         static FlightScenePlayer Player

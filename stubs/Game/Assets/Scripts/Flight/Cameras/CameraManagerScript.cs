@@ -43,7 +43,7 @@ namespace Assets.Scripts.Flight.Cameras
         }
     }
 
-    public abstract class CameraController
+    public abstract partial class CameraController
     {
         public abstract string Name { get; }
         public CameraManagerScript CameraManager { get; internal set; }

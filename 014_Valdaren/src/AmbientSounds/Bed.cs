@@ -1,0 +1,14 @@
+namespace AmbientSounds
+{
+    // The looping ambience layers, in the order of Plugin's BedGain, BedFiles and BedNames.
+    internal enum Bed
+    {
+        Ocean,
+        NatureDay,
+        Crickets,
+        City,
+        Airport,
+        Storm,
+        Wind
+    }
+}

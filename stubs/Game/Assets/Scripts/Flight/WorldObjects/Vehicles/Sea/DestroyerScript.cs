@@ -1,0 +1,7 @@
+// Stand-in for the game's destroyer (DestroyerScript): marks a hull as a destroyer.
+using UnityEngine;
+
+namespace Assets.Scripts.Flight.WorldObjects.Vehicles.Sea
+{
+    public class DestroyerScript : MonoBehaviour { }
+}
