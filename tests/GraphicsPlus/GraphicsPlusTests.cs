@@ -69,7 +69,7 @@ namespace Tests.GraphicsPlus
 
         static MotionBlur Blur() { Profile.TryGet(out MotionBlur mb); return mb; }
 
-        static MeshRenderer Mesh(string craft) => TestGame.All<MeshRenderer>().Single(r => r.transform.parent.parent.name == craft);
+        static MeshRenderer Mesh(string craft) => TestGame.All<MeshRenderer>().Single(r => r.transform.parent?.parent?.name == craft);
 
         static Matrix4x4 Matrix(string field)
         {
@@ -279,7 +279,7 @@ namespace Tests.GraphicsPlus
             game.Do(Set("Motion Blur", "MotionBlur", "CameraAndObjects"), "craft Balloon at 200 1000 0 speed 0", "run 0.1");
             Assert.Equal(MotionVectorGenerationMode.Object, Mesh("Balloon").motionVectorGenerationMode);
             game.Do(Set("Motion Blur", "MotionBlur", "Off"), "run 0.1");
-            Assert.All(TestGame.All<MeshRenderer>(), r => Assert.Equal(MotionVectorGenerationMode.ForceNoMotion, r.motionVectorGenerationMode));
+            Assert.All(TestGame.All<MeshRenderer>().Where(r => r.GetComponentInParent<Assets.Scripts.Craft.PartGroupScript>() != null), r => Assert.Equal(MotionVectorGenerationMode.ForceNoMotion, r.motionVectorGenerationMode));
         }
 
         [Fact]

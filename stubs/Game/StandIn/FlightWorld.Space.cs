@@ -17,7 +17,6 @@ namespace StandIn
     {
         static void BuildSkyUiAndNetwork(FlightSceneScript scene)
         {
-            new GameObject("GameWorld").AddComponent<GameWorld>();
             new GameObject("Enviro").AddComponent<EnviroManager>();
             scene.FlightUI = new GameObject("FlightUI").AddComponent<FlightUIScript>();
             var network = new GameObject("Network").AddComponent<NetworkGameManager>();

@@ -23,6 +23,7 @@ namespace StandIn
         // Starts the game: its root object and its scenes.
         public static void Boot()
         {
+            Map = "DefaultMap"; TimeOfDay = 12f; Weather = "Clear";
             Engine.SceneBuilders[MenuScene] = () => { };
             Engine.SceneBuilders[FlightScene] = BuildFlight;
             BootGraphics();
@@ -37,6 +38,7 @@ namespace StandIn
 
         static void BuildFlight()
         {
+            MapContent.Build(Map);
             var scene = new GameObject("FlightScene").AddComponent<FlightSceneScript>();
             new GameObject("Cameras").AddComponent<CameraManagerScript>();
             var player = new GameObject("LocalPlayer").AddComponent<FlightScenePlayer>();
