@@ -85,7 +85,10 @@ namespace Host
                     else throw new ArgumentException("unknown scene " + args[0]);
                     break;
                 case "craft":
-                    FlightWorld.SeatPlayer(args[0], Vector(args, "at"), Number(args, "heading"), Number(args, "speed"));
+                    var craft = args.Contains("remote")
+                        ? FlightWorld.RemoteCraft(args[0], Vector(args, "at"), Number(args, "heading"), Number(args, "speed"))
+                        : FlightWorld.SeatPlayer(args[0], Vector(args, "at"), Number(args, "heading"), Number(args, "speed"));
+                    if (Number(args, "turn") is float turn) FlightWorld.SetTurnRate(craft, turn);
                     break;
                 case "onfoot": FlightWorld.PlayerOnFoot(Vector(args, "at")); break;
                 case "camera": FlightWorld.SelectCamera(args[0]); break;
@@ -94,6 +97,7 @@ namespace Host
                     FlightWorld.SetTime((float)t.TotalHours);
                     break;
                 case "weather": FlightWorld.SetWeather(string.Join(" ", args)); break;
+                case "explode": FlightWorld.Explode(Vector(args, "at") ?? Vector3.zero); break;
                 case "key": StandIn.Input.Press((Key)Enum.Parse(typeof(Key), args[0], true)); Engine.Frame(); break;
                 case "click": Click(string.Join(" ", args)); break;
                 case "run": Engine.Run(float.Parse(args[0], CultureInfo.InvariantCulture)); break;
@@ -207,6 +211,15 @@ namespace Host
                     string controller = Assets.Scripts.Flight.Cameras.CameraManagerScript.Instance?.MainCamera == cam
                         ? " " + Assets.Scripts.Flight.Cameras.CameraManagerScript.Instance.Controller.Name : "";
                     return "Camera" + controller + (Camera.main == cam ? " (main)" : "");
+                case Lightbug.CharacterControllerPro.Core.CharacterActor actor:
+                    return string.Format(ic, "CharacterActor grounded={0} stable={1} ground={2} velocity {3:F1} canPush={4} applyWeight={5}",
+                        actor.IsGrounded, actor.IsStable, actor.GroundObject != null ? actor.GroundObject.name : "none", actor.Velocity,
+                        actor.canPushDynamicRigidbodies, actor.applyWeightToGround);
+                case Assets.Scripts.Craft.BodyScript body:
+                    return string.Format(ic, "BodyScript collisions={0} damage={1:0.0}{2}", body.Collisions, body.CollisionDamage,
+                        body.SyncData != null ? string.Format(ic, " sync velocity {0:F1}", body.SyncData.Velocity) : "");
+                case Assets.Scripts.Character.CharacterRagdoll ragdoll:
+                    return "CharacterRagdoll " + (ragdoll.IsKnockedDown ? "knocked down" : "standing");
                 case MonoBehaviour mb:
                     return mb.GetType().FullName + (mb.enabled ? "" : " (disabled)");
                 default:

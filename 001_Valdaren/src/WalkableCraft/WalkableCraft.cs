@@ -227,7 +227,7 @@ namespace WalkableCraft
             // counts as at most 0.1 s, which closes no more than 1 - e^-0.3 ≈ 26% of the gap in
             // one frame.
             float dt = Mathf.Clamp(Time.unscaledDeltaTime, 0f, 0.1f);
-            if (body != null && mode == CameraFollowMode.Always)
+            if (body != null && mode == CameraFollowMode.Full)
             {
                 // Always: keep the whole rotation, pitch and roll together,
                 // so the horizon rolls as the craft rolls.

@@ -11,7 +11,7 @@ using UnityEngine;
 
 namespace StandIn
 {
-    public static class FlightWorld
+    public static partial class FlightWorld
     {
         public const string MenuScene = "Menu", FlightScene = "Flight";
 
@@ -25,6 +25,7 @@ namespace StandIn
         {
             Engine.SceneBuilders[MenuScene] = () => { };
             Engine.SceneBuilders[FlightScene] = BuildFlight;
+            NameCraftLayers();
             new GameObject("Game").AddComponent<Game>();
         }
 
@@ -63,8 +64,9 @@ namespace StandIn
 
         public static AircraftScript SpawnCraft(string name)
         {
-            var go = new GameObject(name);
+            var go = new GameObject(name) { layer = AircraftLayer };
             var body = go.AddComponent<Rigidbody>();
+            go.AddComponent<BodyScript>();
             body.useGravity = false;
             body.mass = 10000f;
             var box = go.AddComponent<BoxCollider>();
@@ -81,9 +83,14 @@ namespace StandIn
         public static void PlayerOnFoot(Vector3? at)
         {
             FlightScenePlayer player = Player;
-            Vector3 from = player.transform.position;
+            // Without a spot, the player stands up from the seat; with one, the player is on foot there.
+            if (player.Aircraft != null && !at.HasValue)
+            {
+                player.ExitAircraft();
+                return;
+            }
             player.Aircraft = null;
-            player.transform.SetPositionAndRotation(at ?? from, Quaternion.identity);
+            player.PutCharacter(at ?? player.transform.position, Quaternion.identity, Vector3.zero);
         }
 
         public static void SelectCamera(string mode)
@@ -95,7 +102,9 @@ namespace StandIn
                 case "chase":
                 case "orbit": cameras.Select(new OrbitCameraController()); break;
                 case "flyby": cameras.Select(new FlyByCameraController()); break;
-                case "firstperson": cameras.Select(new FirstPersonCameraController()); break;
+                case "firstperson":
+                    cameras.Select(Player.Aircraft == null ? new FirstPersonCharacterCameraController() : (CameraController)new FirstPersonCameraController());
+                    break;
                 default: throw new ArgumentException("unknown camera " + mode);
             }
         }

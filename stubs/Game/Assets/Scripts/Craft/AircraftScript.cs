@@ -31,7 +31,7 @@ namespace Assets.Scripts.Craft
 
 namespace Assets.Scripts.Craft.Parts
 {
-    public class PartScript : MonoBehaviour
+    public partial class PartScript : MonoBehaviour
     {
         public AircraftScript Aircraft => GetComponentInParent<AircraftScript>();
     }

@@ -26,7 +26,7 @@ namespace Assets.Scripts.Flight
         }
     }
 
-    public class FlightScenePlayer : MonoBehaviour
+    public partial class FlightScenePlayer : MonoBehaviour
     {
         public AircraftScript Aircraft { get; internal set; }
 
@@ -37,6 +37,7 @@ namespace Assets.Scripts.Flight
         {
             if (Aircraft != null && Aircraft.MainCockpit != null)
                 transform.SetPositionAndRotation(Aircraft.MainCockpit.transform.position, Aircraft.MainCockpit.transform.rotation);
+            FollowCharacter();
         }
     }
 

@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace Assets.Scripts.Flight.Cameras
 {
-    public class CameraManagerScript : MonoBehaviour
+    public partial class CameraManagerScript : MonoBehaviour
     {
         public static CameraManagerScript Instance { get; private set; }
 
@@ -43,7 +43,7 @@ namespace Assets.Scripts.Flight.Cameras
         }
     }
 
-    public abstract class CameraController
+    public abstract partial class CameraController
     {
         public abstract string Name { get; }
         public CameraManagerScript CameraManager { get; internal set; }
@@ -51,12 +51,12 @@ namespace Assets.Scripts.Flight.Cameras
         internal abstract void Place(Transform camera, Transform target);
     }
 
-    public abstract class InteractiveCameraController : CameraController { }
+    public abstract partial class InteractiveCameraController : CameraController { }
 
-    public class OrbitCameraController : InteractiveCameraController
+    public partial class OrbitCameraController : InteractiveCameraController
     {
         public override string Name => "Chase";
-        internal override void Place(Transform camera, Transform target)
+        void PlaceBehind(Transform camera, Transform target)
         {
             camera.position = target.position - target.forward * 25f + Vector3.up * 6f;
             camera.rotation = Quaternion.LookRotation(target.position - camera.position);
