@@ -41,6 +41,7 @@ namespace StandIn
             ParticleWorld.Systems.Clear();
             Time.FrameTime = Time.FrameDelta = Time.FixedTimeValue = Time.Unscaled = Time.UnscaledDelta = 0f;
             Time.frameCount = 0;
+            UnityEngine.Random.InitState(UnityEngine.Random.DefaultSeed);
             Time.timeScale = 1f;
             Time.fixedDeltaTime = 0.02f;
             SceneManager.Reset();

@@ -6,7 +6,7 @@ namespace UnityEngine
 {
     public static class Random
     {
-        private const int DefaultSeed = 0x5EED;
+        internal const int DefaultSeed = 0x5EED;
         private static uint s0, s1, s2, s3;
 
         static Random()

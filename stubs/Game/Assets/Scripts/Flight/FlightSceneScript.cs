@@ -37,6 +37,7 @@ namespace Assets.Scripts.Flight
         {
             if (Aircraft != null && Aircraft.MainCockpit != null)
                 transform.SetPositionAndRotation(Aircraft.MainCockpit.transform.position, Aircraft.MainCockpit.transform.rotation);
+            FollowCharacter();
         }
     }
 

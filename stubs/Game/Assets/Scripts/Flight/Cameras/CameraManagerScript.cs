@@ -51,12 +51,12 @@ namespace Assets.Scripts.Flight.Cameras
         internal abstract void Place(Transform camera, Transform target);
     }
 
-    public abstract class InteractiveCameraController : CameraController { }
+    public abstract partial class InteractiveCameraController : CameraController { }
 
-    public class OrbitCameraController : InteractiveCameraController
+    public partial class OrbitCameraController : InteractiveCameraController
     {
         public override string Name => "Chase";
-        internal override void Place(Transform camera, Transform target)
+        void PlaceBehind(Transform camera, Transform target)
         {
             camera.position = target.position - target.forward * 25f + Vector3.up * 6f;
             camera.rotation = Quaternion.LookRotation(target.position - camera.position);
