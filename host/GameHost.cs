@@ -11,6 +11,7 @@ using System.Text;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
+using Jundroo.Juicy.Widgets;
 using StandIn;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -45,7 +46,8 @@ namespace Host
                 foreach (string file in Directory.GetFiles(part, "*", SearchOption.AllDirectories))
                 {
                     string rel = Path.GetRelativePath(part, file);
-                    if (!rel.StartsWith("data") && Path.GetFileNameWithoutExtension(file) != Path.GetFileName(part)) continue;
+                    // The part's DLL, the libraries it ships beside it, and its data.
+                    if (!rel.StartsWith("data") && Path.GetExtension(file) != ".dll") continue;
                     string to = Path.Combine(plugins, Path.GetFileName(part), rel);
                     Directory.CreateDirectory(Path.GetDirectoryName(to));
                     File.Copy(file, to);
@@ -60,6 +62,7 @@ namespace Host
             Engine.Reset();
             Chainloader.Reset();
             Paths.SetGameRoot(GameRoot);
+            Application.persistentDataPath = Path.Combine(GameRoot, "UserData");
             FlightWorld.Boot();
             Chainloader.Start();
             Engine.LoadScene(FlightWorld.MenuScene);
@@ -89,6 +92,8 @@ namespace Host
                     break;
                 case "onfoot": FlightWorld.PlayerOnFoot(Vector(args, "at")); break;
                 case "camera": FlightWorld.SelectCamera(args[0]); break;
+                case "join": FlightWorld.AddRemotePlayer(string.Join(" ", args)); break;
+                case "leave": FlightWorld.RemoveRemotePlayer(string.Join(" ", args)); break;
                 case "time":
                     TimeSpan t = TimeSpan.ParseExact(args[0], "h\\:mm", CultureInfo.InvariantCulture);
                     FlightWorld.SetTime((float)t.TotalHours);
@@ -96,6 +101,7 @@ namespace Host
                 case "weather": FlightWorld.SetWeather(string.Join(" ", args)); break;
                 case "key": StandIn.Input.Press((Key)Enum.Parse(typeof(Key), args[0], true)); Engine.Frame(); break;
                 case "click": Click(string.Join(" ", args)); break;
+                case "type": Type(args[0], string.Join(" ", args.Skip(1))); break;
                 case "run": Engine.Run(float.Parse(args[0], CultureInfo.InvariantCulture)); break;
                 case "dump": Console.Write(Dump(args.Length > 0 ? string.Join(" ", args) : null)); break;
                 default: throw new ArgumentException("unknown command " + words[0]);
@@ -113,13 +119,20 @@ namespace Host
             config[def].SetSerializedValue(value);
         }
 
-        // A click in the game's UI. The stand-in game has no widgets of its own yet, so a click reaches the actions that
-        // the parts publish for the mod menu (their BrasaTorActions), by their text.
+        // A click in the game's UI: a shown widget by its id or text; failing that, an action that a part publishes for
+        // the mod menu (its BrasaTorActions), by its text.
         public static void Click(string text)
         {
+            if (UiInput.Click(text)) return;
             foreach (var (_, name, action) in Actions())
                 if (string.Equals(name, text, StringComparison.OrdinalIgnoreCase)) { action(); return; }
             throw new ArgumentException("nothing to click called " + text);
+        }
+
+        // Typing into a shown text box, slider or spinner of the game's UI, found by its id or its row's label.
+        public static void Type(string target, string text)
+        {
+            if (!UiInput.Type(target, text)) throw new ArgumentException("nothing to type into called " + target);
         }
 
         static IEnumerable<(PluginInfo, string, Action)> Actions()
@@ -156,8 +169,14 @@ namespace Host
                 scene.name, Time.time, Time.frameCount, FlightWorld.Map, Math.Floor(FlightWorld.TimeOfDay),
                 FlightWorld.TimeOfDay % 1f * 60f, FlightWorld.Weather, Assets.Scripts.Flight.PauseManager.Paused ? "yes" : "no");
             foreach (GameObject root in Object.FindObjectsByType<GameObject>(FindObjectsInactive.Include, FindObjectsSortMode.None)
-                         .Where(g => g.transform.parent == null))
+                         .Where(g => g.transform.parent == null && g.GetComponent<Widget>() == null))
                 DumpObject(sb, root.transform, "", filter);
+            foreach (Widget window in Object.FindObjectsByType<Widget>(FindObjectsInactive.Include, FindObjectsSortMode.None).Where(w => w.Parent == null))
+            {
+                var lines = new StringBuilder();
+                DumpWidget(lines, window, "");
+                if (filter == null || Matches("ui", filter) || Matches(lines.ToString(), filter)) sb.Append("ui ").Append(lines);
+            }
             foreach (PluginInfo info in Chainloader.PluginInfos.Values)
             {
                 if (filter != null && !Matches(info.Metadata.Name, filter) && !Matches(info.Metadata.GUID, filter)) continue;
@@ -187,6 +206,13 @@ namespace Host
             foreach (Transform child in t) DumpObject(sb, child, path, filter);
         }
 
+        // A window of the game's UI as an indented tree; hidden widgets are marked.
+        static void DumpWidget(StringBuilder sb, Widget w, string indent)
+        {
+            sb.Append(indent).Append(w.Describe()).Append(w.gameObject.activeSelf ? "" : " (hidden)").Append('\n');
+            foreach (Widget child in w.Widgets) DumpWidget(sb, child, indent + "    ");
+        }
+
         static string Describe(Component c)
         {
             var ic = CultureInfo.InvariantCulture;
@@ -207,6 +233,8 @@ namespace Host
                     string controller = Assets.Scripts.Flight.Cameras.CameraManagerScript.Instance?.MainCamera == cam
                         ? " " + Assets.Scripts.Flight.Cameras.CameraManagerScript.Instance.Controller.Name : "";
                     return "Camera" + controller + (Camera.main == cam ? " (main)" : "");
+                case Jundroo.Juicy.Widgets.Widget w:
+                    return w.Describe();
                 case MonoBehaviour mb:
                     return mb.GetType().FullName + (mb.enabled ? "" : " (disabled)");
                 default:

@@ -19,9 +19,10 @@ namespace Tests
         public readonly List<string> Log = new List<string>();
 
         // before: a chance to write files into the game folder (a .cfg, a data file) before the game starts.
-        public TestGame(Action<string> before = null)
+        // folder: a fixed game folder name, for parts that keep a path across runs (laid out fresh each time).
+        public TestGame(Action<string> before = null, string folder = null)
         {
-            Host = new GameHost(Path.Combine(Path.GetTempPath(), "valdaren-tests", Guid.NewGuid().ToString("N")));
+            Host = new GameHost(Path.Combine(Path.GetTempPath(), "valdaren-tests", folder ?? Guid.NewGuid().ToString("N")));
             Host.Layout();
             before?.Invoke(Host.GameRoot);
             Logger.LogWritten += OnLog;

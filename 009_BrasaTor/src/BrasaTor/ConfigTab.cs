@@ -170,7 +170,7 @@ internal class ConfigTab : MenuTab
         => ((object[])entry.Description?.Tags ?? Array.Empty<object>()).OfType<string>().ToList();
 
     private static string Tag(List<string> tags, string key)
-        => tags.Where(t => t.StartsWith("valdaren:" + key + "=")).Select(t => t.Substring(key.Length + 7)).FirstOrDefault();
+        => tags.Where(t => t.StartsWith("valdaren:" + key + "=")).Select(t => t.Substring(key.Length + 10)).FirstOrDefault();
 
     /// <summary>Splits a PascalCase key into "Pascal Case" for display (keeps runs of caps whole).</summary>
     private static string Words(string key)

@@ -165,7 +165,7 @@ namespace BrasaTor
             UnityEngine.Diagnostics.Utils.ForceCrash(ForcedCrashCategory.AccessViolation);
         }
 
-        internal static void OpenReportDialog(bool crash = false)
+        internal static void OpenReportDialog(bool fromCrash = false)
         {
             // Only one report dialog at a time. A second call while it is open does nothing.
             if (_reportDialog != null && !_reportDialog.IsClosed)
@@ -174,7 +174,7 @@ namespace BrasaTor
             {
                 // A static flag rather than an argument, so it is set on every open, and a normal
                 // open resets it to false.
-                BrasaTor.Reports.ReportDialogScript.OpenAsCrash = crash;
+                BrasaTor.Reports.ReportDialogScript.OpenAsCrash = fromCrash;
                 _reportDialog = Game.Instance.UserInterface
                     .CreateDialog<BrasaTor.Reports.ReportDialogScript>("Mods/BrasaTor/Report");
                 // Cleared on close, so the next call opens a fresh dialog.

@@ -11,7 +11,7 @@ using UnityEngine;
 
 namespace StandIn
 {
-    public static class FlightWorld
+    public static partial class FlightWorld
     {
         public const string MenuScene = "Menu", FlightScene = "Flight";
 
@@ -37,6 +37,7 @@ namespace StandIn
         static void BuildFlight()
         {
             var scene = new GameObject("FlightScene").AddComponent<FlightSceneScript>();
+            BuildFlightUi(scene);
             new GameObject("Cameras").AddComponent<CameraManagerScript>();
             var player = new GameObject("LocalPlayer").AddComponent<FlightScenePlayer>();
             scene.LocalPlayer = player;

@@ -5,7 +5,7 @@ using System;
 namespace UnityEngine
 {
     public enum LogType { Error, Assert, Warning, Log, Exception }
-    public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13 }
+    public enum RuntimePlatform { WindowsEditor = 7, WindowsPlayer = 2, LinuxPlayer = 13 }
 
     public static class Debug
     {

@@ -40,6 +40,7 @@ namespace UnityEngine.SceneManagement
         public static event Action<Scene, Scene> activeSceneChanged;
 
         public static Scene GetActiveScene() => _active;
+        internal static bool LoadPending => _pending != null;
 
         public static void LoadScene(string sceneName) { _pending = sceneName; }
         public static AsyncOperation LoadSceneAsync(string sceneName)

@@ -17,7 +17,7 @@ namespace UnityEngine.InputSystem
         Numpad9, F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12
     }
 
-    public class KeyControl
+    public partial class KeyControl
     {
         internal KeyControl(Key key) { keyCode = key; }
         public Key keyCode { get; }
@@ -26,7 +26,7 @@ namespace UnityEngine.InputSystem
         public bool wasReleasedThisFrame => StandIn.Input.Up.Contains(keyCode);
     }
 
-    public class Keyboard
+    public partial class Keyboard
     {
         readonly Dictionary<Key, KeyControl> _keys = new Dictionary<Key, KeyControl>();
         public static Keyboard current { get; } = new Keyboard();
@@ -51,7 +51,7 @@ namespace StandIn
             foreach (var key in Held) if (!Queued.Contains(key)) Up.Add(key);
             foreach (var key in Up) Held.Remove(key);
             Down.Clear();
-            foreach (var key in Queued) { Down.Add(key); Held.Add(key); }
+            foreach (var key in UnityEngine.InputSystem.InputSystem.Dispatch(Queued)) { Down.Add(key); Held.Add(key); }
             Queued.Clear();
         }
     }

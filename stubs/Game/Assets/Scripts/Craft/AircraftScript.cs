@@ -8,7 +8,7 @@ namespace Assets.Scripts.Craft
 {
     public enum CraftLoadContext { Designer, FlightScene }
 
-    public class AircraftScript : MonoBehaviour
+    public partial class AircraftScript : MonoBehaviour
     {
         public bool IsInitialized { get; internal set; }
         public CraftLoadContext LoadContext { get; internal set; } = CraftLoadContext.FlightScene;
