@@ -32,7 +32,7 @@ namespace Tests.Space
 
         static float Speed(string craft) => TestGame.Find<Rigidbody>(craft).linearVelocity.magnitude;
 
-        static string Message => TestGame.Find<Assets.Scripts.Flight.UI.FlightUIScript>("FlightUI").Message;
+        static string Message => Assets.Scripts.Flight.FlightSceneScript.Instance.FlightUI.Message;
 
         static void AssertColor(Color expected, Color actual)
         {

@@ -18,7 +18,6 @@ namespace StandIn
         static void BuildSkyUiAndNetwork(FlightSceneScript scene)
         {
             new GameObject("Enviro").AddComponent<EnviroManager>();
-            scene.FlightUI = new GameObject("FlightUI").AddComponent<FlightUIScript>();
             var network = new GameObject("Network").AddComponent<NetworkGameManager>();
             network.Host();
             Game.Instance.NetworkGameManager = network;

@@ -41,6 +41,7 @@ namespace StandIn
         {
             MapContent.Build(Map);
             var scene = new GameObject("FlightScene").AddComponent<FlightSceneScript>();
+            BuildFlightUi(scene);
             new GameObject("Cameras").AddComponent<CameraManagerScript>();
             var player = new GameObject("LocalPlayer").AddComponent<FlightScenePlayer>();
             scene.LocalPlayer = player;

@@ -1,5 +1,7 @@
-// Stand-in for UnityEngine.SystemInfo: the graphics device's facts the parts read; the stand-in device is a modern
-// one (reversed depth, a 32-bit float depth buffer with stencil).
+// Stand-in for UnityEngine.SystemInfo and UnityEngine.Diagnostics.Utils: the machine and graphics device facts the parts
+// read (the stand-in device is a modern one: reversed depth, a 32-bit float depth buffer with stencil), and the forced
+// crash, which the stand-in records instead of ending the process.
+using System;
 using UnityEngine.Experimental.Rendering;
 
 namespace UnityEngine
@@ -7,6 +9,7 @@ namespace UnityEngine
     public static class SystemInfo
     {
         public static bool usesReversedZBuffer => true;
+        public static string operatingSystem => Environment.OSVersion.VersionString;
 
         public static GraphicsFormat GetGraphicsFormat(DefaultFormat format)
         {
@@ -17,6 +20,23 @@ namespace UnityEngine
                 case DefaultFormat.DepthStencil: return GraphicsFormat.D32_SFloat_S8_UInt;
                 default: return GraphicsFormat.None;
             }
+        }
+    }
+}
+
+namespace UnityEngine.Diagnostics
+{
+    public enum ForcedCrashCategory { AccessViolation, FatalError, Abort, PureVirtualFunction, MonoAbort }
+
+    public static class Utils
+    {
+        // The crash a caller asked for last; null while none was.
+        public static ForcedCrashCategory? LastForcedCrash { get; private set; }
+
+        public static void ForceCrash(ForcedCrashCategory crashCategory)
+        {
+            LastForcedCrash = crashCategory;
+            Debug.LogError("ForceCrash(" + crashCategory + ") called: the stand-in records it and carries on.");
         }
     }
 }

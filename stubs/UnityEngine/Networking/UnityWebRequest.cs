@@ -1,66 +1,127 @@
-// Stand-in for UnityEngine.Networking's UnityWebRequest, UnityWebRequestMultimedia and their download handlers, written
-// from the parts' calls: a request for a file:// URI reads the file when sent and hands the bytes to its handler; an
-// audio clip handler decodes Ogg Vorbis through NVorbis, so a clip's length, channels and frequency are the file's.
+// Stand-in for UnityEngine.Networking's UnityWebRequest (GET and POST with upload and download handlers),
+// UnityWebRequestMultimedia and the download handlers, written from the parts' calls. A file:// request reads the file
+// when sent and is done at once; any other request really goes out over HTTP on a worker thread, and its yieldable
+// operation is done when the answer or the failure is in. An audio clip handler decodes Ogg Vorbis through NVorbis, so
+// a clip's length, channels and frequency are the file's.
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
 using NVorbis;
 
 namespace UnityEngine.Networking
 {
+    public class UploadHandler { internal byte[] Data; }
+
+    public sealed class UploadHandlerRaw : UploadHandler
+    {
+        public UploadHandlerRaw(byte[] data) { Data = data; }
+    }
+
+    public class DownloadHandler
+    {
+        public byte[] data { get; internal set; }
+        public string text => data == null ? null : System.Text.Encoding.UTF8.GetString(data);
+
+        internal virtual void Receive(byte[] bytes) { data = bytes; }
+    }
+
+    public sealed class DownloadHandlerBuffer : DownloadHandler { }
+
+    public sealed class UnityWebRequestAsyncOperation : AsyncOperation
+    {
+        public UnityWebRequest webRequest { get; internal set; }
+    }
+
     public class UnityWebRequest : IDisposable
     {
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
 
-        public UnityWebRequest(string url, DownloadHandler downloadHandler)
-        {
-            this.url = url;
-            this.downloadHandler = downloadHandler;
-        }
+        public const string kHttpVerbGET = "GET", kHttpVerbPOST = "POST";
 
-        public string url { get; }
-        public DownloadHandler downloadHandler { get; private set; }
-        public Result result { get; private set; } = Result.InProgress;
+        readonly Dictionary<string, string> _headers = new Dictionary<string, string>();
+
+        public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
+
+        public static UnityWebRequest Get(string uri)
+            => new UnityWebRequest(uri, kHttpVerbGET) { downloadHandler = new DownloadHandlerBuffer() };
+
+        public string url { get; set; }
+        public string method { get; set; }
+        public int timeout { get; set; }
+        public int redirectLimit { get; set; } = 32;
+        public UploadHandler uploadHandler { get; set; }
+        public DownloadHandler downloadHandler { get; set; }
+        public Result result { get; private set; }
+        public long responseCode { get; private set; }
         public string error { get; private set; }
+        public bool isDone => result != Result.InProgress;
 
-        // The file is read and handed to the handler at once; the operation is done when this returns.
+        public void SetRequestHeader(string name, string value) { _headers[name] = value; }
+
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
-            var op = new UnityWebRequestAsyncOperation(this);
+            var op = new UnityWebRequestAsyncOperation { webRequest = this };
+            if (Uri.TryCreate(url, UriKind.Absolute, out Uri uri) && uri.IsFile)
+            {
+                ReadFile(uri.LocalPath);
+                op.isDone = true;
+            }
+            else Task.Run(Send).ContinueWith(_ => op.isDone = true);
+            return op;
+        }
+
+        void ReadFile(string path)
+        {
+            byte[] bytes;
+            try { bytes = File.ReadAllBytes(path); }
+            catch (Exception e) { Fail(Result.ConnectionError, e.Message); return; }
             try
             {
-                var uri = new Uri(url);
-                if (!uri.IsFile) throw new NotSupportedException("only file:// requests are served here");
-                byte[] bytes = File.ReadAllBytes(uri.LocalPath);
-                try
-                {
-                    downloadHandler?.Receive(bytes);
-                    result = Result.Success;
-                }
-                catch (Exception e) { Fail(Result.DataProcessingError, e.Message); }
+                downloadHandler?.Receive(bytes);
+                result = Result.Success;
             }
-            catch (Exception e) { Fail(Result.ConnectionError, e.Message); }
-            op.Complete();
-            return op;
+            catch (Exception e) { Fail(Result.DataProcessingError, e.Message); }
+        }
+
+        async Task Send()
+        {
+            try
+            {
+                var handler = new HttpClientHandler { AllowAutoRedirect = redirectLimit > 0 };
+                if (redirectLimit > 0) handler.MaxAutomaticRedirections = redirectLimit;
+                using (var client = new HttpClient(handler) { Timeout = timeout > 0 ? TimeSpan.FromSeconds(timeout) : Timeout.InfiniteTimeSpan })
+                using (var message = new HttpRequestMessage(new HttpMethod(method), url))
+                {
+                    if (uploadHandler?.Data != null) message.Content = new ByteArrayContent(uploadHandler.Data);
+                    foreach (var header in _headers)
+                        if (!message.Headers.TryAddWithoutValidation(header.Key, header.Value) && message.Content != null)
+                            message.Content.Headers.TryAddWithoutValidation(header.Key, header.Value);
+                    using (HttpResponseMessage response = await client.SendAsync(message))
+                    {
+                        responseCode = (long)response.StatusCode;
+                        downloadHandler?.Receive(await response.Content.ReadAsByteArrayAsync());
+                        bool ok = responseCode >= 200 && responseCode < 300;
+                        error = ok ? null : "HTTP/1.1 " + responseCode + " " + response.ReasonPhrase;
+                        result = ok ? Result.Success : Result.ProtocolError;
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                Fail(Result.ConnectionError, e is TaskCanceledException ? "Request timeout" : e.GetBaseException().Message);
+            }
         }
 
         void Fail(Result failure, string message)
         {
-            result = failure;
             error = message;
+            result = failure;
         }
 
-        public void Dispose() { downloadHandler = null; }
-    }
-
-    public class UnityWebRequestAsyncOperation : AsyncOperation
-    {
-        internal UnityWebRequestAsyncOperation(UnityWebRequest request) { webRequest = request; }
-        public UnityWebRequest webRequest { get; }
-    }
-
-    public abstract class DownloadHandler
-    {
-        internal abstract void Receive(byte[] bytes);
+        public void Dispose() { }
     }
 
     public sealed class DownloadHandlerAudioClip : DownloadHandler
@@ -84,6 +145,7 @@ namespace UnityEngine.Networking
 
         internal override void Receive(byte[] bytes)
         {
+            data = bytes;
             if (_type != AudioType.VORBIS) throw new NotSupportedException("audio type " + _type + " isn't decoded here");
             using (var reader = new VorbisReader(new MemoryStream(bytes), true))
             {
@@ -100,6 +162,6 @@ namespace UnityEngine.Networking
     public static class UnityWebRequestMultimedia
     {
         public static UnityWebRequest GetAudioClip(string uri, AudioType audioType)
-            => new UnityWebRequest(uri, new DownloadHandlerAudioClip(uri, audioType));
+            => new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET) { downloadHandler = new DownloadHandlerAudioClip(uri, audioType) };
     }
 }

@@ -9,7 +9,6 @@ namespace Assets.Scripts
     {
         public SceneManager SceneManager { get; } = new SceneManager();
         public ResourceLoader ResourceLoader { get; } = new ResourceLoader();
-        public GameSettings Settings { get; } = new GameSettings();
         public GameMap CurrentMap { get; } = new GameMap();
     }
 }

@@ -8,5 +8,7 @@ namespace FishNet.Managing
     {
         public ServerManager ServerManager { get; } = new ServerManager();
         public bool IsServerStarted => ServerManager.Started;
+        // The host is a client of its own server.
+        public bool IsClientStarted => ServerManager.Started;
     }
 }

@@ -10,8 +10,6 @@ namespace Assets.Scripts.Flight
     public partial class FlightSceneScript
     {
         public CameraManagerScript CameraScript => CameraManagerScript.Instance;
-        public FlightUIScript FlightUI { get; internal set; }
-        public IReadOnlyList<FlightScenePlayer> AllPlayers => FindObjectsByType<FlightScenePlayer>(FindObjectsSortMode.None);
     }
 
     public partial class FlightScenePlayer

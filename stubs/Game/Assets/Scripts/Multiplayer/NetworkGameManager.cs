@@ -28,5 +28,11 @@ namespace Assets.Scripts.Multiplayer
             NetworkManager.ServerManager.Connect(false);
             _remote.Add(player);
         }
+
+        // A player on another machine leaves.
+        internal void Leave(NetworkPlayerScript player)
+        {
+            if (_remote.Remove(player)) NetworkManager.ServerManager.Disconnect();
+        }
     }
 }

@@ -6,5 +6,7 @@ namespace Assets.Scripts.Multiplayer
     public class NetworkPlayerScript : NetworkBehaviour
     {
         public bool IsNPC { get; internal set; }
+        // The player's name, as their flight scene player shows it.
+        public string Name => GetComponent<Flight.FlightScenePlayer>()?.Name;
     }
 }

@@ -10,6 +10,15 @@ namespace FishNet.Managing.Server
 
         public Dictionary<int, NetworkConnection> Clients { get; } = new Dictionary<int, NetworkConnection>();
 
-        internal void Connect(bool localClient) { Clients.Add(Clients.Count, new NetworkConnection(localClient)); }
+        int _nextId;
+
+        internal void Connect(bool localClient) { Clients.Add(_nextId++, new NetworkConnection(localClient)); }
+
+        // One client that isn't this machine's own goes.
+        internal void Disconnect()
+        {
+            foreach (int id in new List<int>(Clients.Keys))
+                if (!Clients[id].IsLocalClient) { Clients.Remove(id); return; }
+        }
     }
 }
