@@ -312,7 +312,7 @@ namespace Birds
             }
             else
             {
-                sp = Species.Get(Random.value < 0.5f ? SpeciesId.Sparrow : SpeciesId.Starling);
+                sp = Species.Get(SpeciesId.Starling);
             }
 
             var flock = new Flock
@@ -452,11 +452,11 @@ namespace Birds
             }
             Vector3 dir = cameraForward.sqrMagnitude > 0.01f ? cameraForward.normalized : Vector3.forward;
             Vector3 p = f.CameraAbs + dir * 110f;
-            float ground = Habitat.Ground(p, 400f, 5000f, out bool land, out _);
+            float ground = Habitat.Ground(p, 400f, 5000f, out bool water, out _);
             // The flock is kept at least 15 m above the ground under the spot.
             p.y = Mathf.Max(p.y, ground + 15f);
             Species sp = Species.Get(SpeciesId.Gull);
-            var info = new HabitatInfo { Kind = land ? HabitatKind.Inland : HabitatKind.Water, Ground = ground, Score = 1f };
+            var info = new HabitatInfo { Kind = water ? HabitatKind.OpenWater : HabitatKind.Inland, Ground = ground, Score = 1f };
             var flock = new Flock
             {
                 Species = sp, Habitat = info, Mode = FlockMode.Orbit,

@@ -11,7 +11,7 @@ using UnityEngine;
 
 namespace StandIn
 {
-    public static class FlightWorld
+    public static partial class FlightWorld
     {
         public const string MenuScene = "Menu", FlightScene = "Flight";
 
@@ -40,6 +40,7 @@ namespace StandIn
             new GameObject("Cameras").AddComponent<CameraManagerScript>();
             var player = new GameObject("LocalPlayer").AddComponent<FlightScenePlayer>();
             scene.LocalPlayer = player;
+            BuildBirdsWorld();
             SeatPlayer("Plane", new Vector3(0f, 2f, 0f), 0f, 0f);
         }
 
@@ -63,7 +64,7 @@ namespace StandIn
 
         public static AircraftScript SpawnCraft(string name)
         {
-            var go = new GameObject(name);
+            var go = new GameObject(name) { layer = CraftLayer };
             var body = go.AddComponent<Rigidbody>();
             body.useGravity = false;
             body.mass = 10000f;

@@ -4,7 +4,7 @@ using System.Globalization;
 
 namespace UnityEngine
 {
-    public struct Matrix4x4 : IEquatable<Matrix4x4>, IFormattable
+    public partial struct Matrix4x4 : IEquatable<Matrix4x4>, IFormattable
     {
         // mRC: row R, column C.
         public float m00, m10, m20, m30;

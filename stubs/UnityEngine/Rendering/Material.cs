@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public sealed class Shader : Object
+    public sealed partial class Shader : Object
     {
         static readonly Dictionary<string, Shader> Known = new Dictionary<string, Shader>();
 
@@ -17,7 +17,7 @@ namespace UnityEngine
         public static int PropertyToID(string name) => name.GetHashCode();
     }
 
-    public class Material : Object
+    public partial class Material : Object
     {
         Dictionary<string, object> _values = new Dictionary<string, object>();
         HashSet<string> _keywords = new HashSet<string>();

@@ -6,7 +6,7 @@ using UnityEngine.InputSystem;
 
 namespace Assets.Scripts.Flight
 {
-    public class FlightSceneScript : MonoBehaviour
+    public partial class FlightSceneScript : MonoBehaviour
     {
         public static FlightSceneScript Instance { get; private set; }
 
