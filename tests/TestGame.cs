@@ -33,6 +33,14 @@ namespace Tests
 
         public void Do(params string[] commands) { foreach (string c in commands) Host.Execute(c); }
 
+        // Runs the game a second at a time until done holds, for at most the seconds given: for what the parts leave
+        // to chance, whose draws depend on every part running.
+        public bool RunUntil(Func<bool> done, float seconds)
+        {
+            for (float t = 0f; t < seconds && !done(); t += 1f) Host.Execute("run 1");
+            return done();
+        }
+
         public string Status(string guid, string row)
             => GameHost.Status(Chainloader.PluginInfos[guid]).FirstOrDefault(r => r.Name == row).Value;
 

@@ -203,7 +203,8 @@ namespace Tests.AmbientSounds
         public void Seagulls_by_the_water_and_distant_horns_by_the_harbour()
         {
             using var game = new TestGame();
-            game.Do("scene flight", Shore, "run 15");
+            game.Do("scene flight", Shore);
+            Assert.True(game.RunUntil(() => Voices("seagull").Length > 0, 60));
             AudioSource gulls = Assert.Single(Voices("seagull"));
             // Out over the water, south of the camera.
             Assert.True(gulls.transform.position.z < Camera.main.transform.position.z);

@@ -46,6 +46,7 @@ namespace StandIn
             var player = new GameObject("LocalPlayer").AddComponent<FlightScenePlayer>();
             scene.LocalPlayer = player;
             BuildSkyUiAndNetwork(scene);
+            BuildBirdsWorld();
             SeatPlayer("Plane", new Vector3(0f, 2f, 0f), 0f, 0f);
             BuildGraphics();
         }

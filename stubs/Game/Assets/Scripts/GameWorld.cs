@@ -1,5 +1,6 @@
-// Stand-in for the game's GameWorld: the flight scene's world root and its floating origin. The stand-in world keeps
-// its origin where it is (the offset stays zero); the game calls OnFloatingOriginChanged after moving it.
+// Stand-in for the game's GameWorld: the flight scene's world root, its sea level, its floating origin (the stand-in
+// world keeps its origin where it is: the offset stays zero; the game calls OnFloatingOriginChanged after moving it) and
+// the status message shown on screen.
 using UnityEngine;
 
 namespace Assets.Scripts
@@ -10,6 +11,15 @@ namespace Assets.Scripts
 
         public Vector3 FloatingOriginOffset { get; private set; }
         public float? SeaLevel { get; internal set; } = 0f;
+
+        public string StatusMessage { get; private set; }
+        public float StatusMessageUntil { get; private set; }
+
+        public void ShowStatusMessage(string message, float duration)
+        {
+            StatusMessage = message;
+            StatusMessageUntil = Time.time + duration;
+        }
 
         private void Awake() { Instance = this; }
 

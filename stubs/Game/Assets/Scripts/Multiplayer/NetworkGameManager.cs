@@ -12,6 +12,7 @@ namespace Assets.Scripts.Multiplayer
 
         public NetworkManager NetworkManager { get; private set; }
         public IReadOnlyList<NetworkPlayerScript> RemotePlayers => _remote;
+        public NetworkPlayerScript LocalPlayer => Flight.FlightSceneScript.Instance?.LocalPlayer?.NetworkPlayer;
 
         private void Awake() { NetworkManager = gameObject.AddComponent<NetworkManager>(); }
 

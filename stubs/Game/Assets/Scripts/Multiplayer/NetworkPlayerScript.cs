@@ -7,6 +7,7 @@ namespace Assets.Scripts.Multiplayer
     {
         public bool IsNPC { get; internal set; }
         // The player's name, as their flight scene player shows it.
-        public string Name => GetComponent<Flight.FlightScenePlayer>()?.Name;
+        public string Name => FlightScenePlayer?.Name;
+        public Flight.FlightScenePlayer FlightScenePlayer => GetComponent<Flight.FlightScenePlayer>();
     }
 }
