@@ -203,6 +203,10 @@ namespace Host
                         p.isEmitting ? "emitting" : "not emitting", p.emission.rateOverTime.constantMax);
                 case Rigidbody r:
                     return string.Format(ic, "Rigidbody velocity {0:F1} ({1:0} m/s)", r.linearVelocity, r.linearVelocity.magnitude);
+                case Terrain t when t.terrainData != null:
+                    TerrainData td = t.terrainData;
+                    return string.Format(ic, "Terrain '{0}' layers {1}; blend map {2}; trees {3} of {4} types", td.name,
+                        string.Join(",", td.terrainLayers.Select(l => l.name)), td.alphamapResolution, td.treeInstanceCount, td.treePrototypes.Length);
                 case Camera cam:
                     string controller = Assets.Scripts.Flight.Cameras.CameraManagerScript.Instance?.MainCamera == cam
                         ? " " + Assets.Scripts.Flight.Cameras.CameraManagerScript.Instance.Controller.Name : "";

@@ -379,7 +379,7 @@ public abstract class IslandPlugin : BaseUnityPlugin
             _loadedByGame.RemoveAt(i);
         }
 
-        if (frame > ContentCell && Time.unscaledTime < _busyUntil &&
+        if (frame > SlowFrameMs && Time.unscaledTime < _busyUntil &&
             _hitchReports < 40 && Time.frameCount > 10)
         {
             _hitchReports++;
@@ -388,6 +388,7 @@ public abstract class IslandPlugin : BaseUnityPlugin
         }
     }
 
+    private const float SlowFrameMs = 50f;
     private int _workFrame, _hitchReports;
     private double _workMs;
     private float _busyUntil;

@@ -12,7 +12,7 @@ namespace Maywar
     /// BepInEx names this plugin's config file after the GUID, so changing it starts from a fresh
     /// config.
     /// </summary>
-    [BepInPlugin("modder.sp2.island.maywar", "Maywar Island", "0.6.6")]
+    [BepInPlugin("jalteria.sp2.island.maywar", "Maywar Island", "0.6.6")]
     public class Plugin : IslandPlugin
     {
         public const string BrasaTorTab = "Modded Islands";

@@ -11,7 +11,7 @@ using UnityEngine;
 
 namespace StandIn
 {
-    public static class FlightWorld
+    public static partial class FlightWorld
     {
         public const string MenuScene = "Menu", FlightScene = "Flight";
 
@@ -38,6 +38,8 @@ namespace StandIn
         {
             var scene = new GameObject("FlightScene").AddComponent<FlightSceneScript>();
             new GameObject("Cameras").AddComponent<CameraManagerScript>();
+            new GameObject("GameWorld").AddComponent<GameWorld>();
+            BuildIslands();
             var player = new GameObject("LocalPlayer").AddComponent<FlightScenePlayer>();
             scene.LocalPlayer = player;
             SeatPlayer("Plane", new Vector3(0f, 2f, 0f), 0f, 0f);

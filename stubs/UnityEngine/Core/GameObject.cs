@@ -28,7 +28,7 @@ namespace UnityEngine
         public string tag { get; set; } = "Untagged";
         public bool CompareTag(string t) => tag == t;
         public bool activeSelf => _activeSelf;
-        public bool activeInHierarchy => !Destroyed && _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+        public bool activeInHierarchy => !Destroyed && !IsAsset && _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public Scene scene => transform.parent != null ? transform.root.gameObject.SceneRef : SceneRef;
 
         internal void MoveToScene(Scene s) { SceneRef = s; }

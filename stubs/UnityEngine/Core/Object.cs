@@ -19,6 +19,7 @@ namespace UnityEngine
         readonly int _id = ++_nextId;
         internal bool Destroyed;
         internal bool DestroyQueued;
+        internal bool IsAsset;   // loaded through Resources: outside every scene
         string _name = "";
 
         public Object() { Live.Add(this); }
@@ -68,7 +69,7 @@ namespace UnityEngine
         {
             foreach (Object o in Live.ToArray())
             {
-                if (o.Destroyed || !(o is T t)) continue;
+                if (o.Destroyed || o.IsAsset || !(o is T t)) continue;
                 if (!includeInactive)
                 {
                     if (o is GameObject g && !g.activeInHierarchy) continue;
@@ -134,6 +135,7 @@ namespace UnityEngine
                 .SetValue(copy, ++_nextId);
             copy.Destroyed = false;
             copy.DestroyQueued = false;
+            copy.IsAsset = false;
             Live.Add(copy);
             return copy;
         }

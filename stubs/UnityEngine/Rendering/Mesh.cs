@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public sealed class Mesh : Object
+    public sealed partial class Mesh : Object
     {
         Vector3[] _vertices = new Vector3[0];
         int[] _triangles = new int[0];
@@ -32,7 +32,7 @@ namespace UnityEngine
         public Mesh mesh { get { return sharedMesh; } set { sharedMesh = value; } }
     }
 
-    public class Renderer : Component
+    public partial class Renderer : Component
     {
         Material[] _materials = new Material[0];
         bool _enabled = true;

@@ -1,0 +1,5 @@
+// Stand-in for the game's multiplayer interface IRandomSpawnHandler (the parts only test types against it).
+namespace Assets.Scripts.Multiplayer.FlightObjects
+{
+    public interface IRandomSpawnHandler { }
+}

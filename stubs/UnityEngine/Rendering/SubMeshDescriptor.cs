@@ -1,0 +1,19 @@
+// Stand-in for UnityEngine.Rendering.SubMeshDescriptor: where a sub-mesh's indices sit in the mesh's index buffer.
+namespace UnityEngine.Rendering
+{
+    public struct SubMeshDescriptor
+    {
+        public SubMeshDescriptor(int indexStart, int indexCount, MeshTopology topology = MeshTopology.Triangles)
+        {
+            this.indexStart = indexStart;
+            this.indexCount = indexCount;
+            this.topology = topology;
+            baseVertex = 0;
+        }
+
+        public int indexStart { get; set; }
+        public int indexCount { get; set; }
+        public MeshTopology topology { get; set; }
+        public int baseVertex { get; set; }
+    }
+}
