@@ -93,7 +93,8 @@ namespace Tests.AmbientSounds
             Assert.InRange(float.Parse(game.Status(Guid, "Town").Split('x')[0]), 0f, 1.6f);
             game.Do(Harbour, "run 1");
             Assert.Equal("Daland, 106 m", game.Status(Guid, "Harbour"));
-            Assert.Contains("[Info:Ambient Sounds] 1 runways on DefaultMap: Daland Airport", game.Log);
+            // The map's own runway, and those other parts register (Maywar's) when they are in the build.
+            Assert.Contains(game.Log, l => l.StartsWith("[Info:Ambient Sounds] ") && l.Contains(" runways on DefaultMap: Daland Airport"));
         }
 
         [Fact]

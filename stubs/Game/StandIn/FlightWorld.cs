@@ -43,6 +43,8 @@ namespace StandIn
             var scene = new GameObject("FlightScene").AddComponent<FlightSceneScript>();
             BuildFlightUi(scene);
             new GameObject("Cameras").AddComponent<CameraManagerScript>();
+            new GameObject("GameWorld").AddComponent<GameWorld>();
+            BuildIslands();
             var player = new GameObject("LocalPlayer").AddComponent<FlightScenePlayer>();
             scene.LocalPlayer = player;
             BuildSkyUiAndNetwork(scene);

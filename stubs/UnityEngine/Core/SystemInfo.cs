@@ -9,6 +9,8 @@ namespace UnityEngine
     public static class SystemInfo
     {
         public static bool usesReversedZBuffer => true;
+        // The stand-in engine draws nothing, so it runs without a graphics device.
+        public static Rendering.GraphicsDeviceType graphicsDeviceType => Rendering.GraphicsDeviceType.Null;
         public static string operatingSystem => Environment.OSVersion.VersionString;
 
         public static GraphicsFormat GetGraphicsFormat(DefaultFormat format)
@@ -39,4 +41,9 @@ namespace UnityEngine.Diagnostics
             Debug.LogError("ForceCrash(" + crashCategory + ") called: the stand-in records it and carries on.");
         }
     }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, Direct3D12 = 18, Vulkan = 21 }
 }

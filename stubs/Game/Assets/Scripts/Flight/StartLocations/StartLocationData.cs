@@ -32,6 +32,8 @@ namespace Assets.Scripts.Flight.StartLocations
         public Vector3 Rotation { get; }
         // A location placed where the player last was, not one of the map's own.
         public bool IsDynamicLocation { get; internal set; }
+        public float InitialSpeed { get; set; }
+        public float InitialThrottle { get; set; }
     }
 
     // <Map id="…"><Location id="…" name="…" area="…" position="x,y,z" rotation="x,y,z" [dynamic="true"]/>…</Map>
