@@ -93,7 +93,11 @@ namespace Host
                         : FlightWorld.SeatPlayer(args[0], Vector(args, "at"), Number(args, "heading"), Number(args, "speed"));
                     if (Number(args, "turn") is float turn) FlightWorld.SetTurnRate(craft, turn);
                     break;
-                case "onfoot": FlightWorld.PlayerOnFoot(Vector(args, "at")); break;
+                case "onfoot":
+                    if (args.Contains("remote")) FlightWorld.MoveRemoteCharacter(args[Array.IndexOf(args, "remote") + 1], Vector(args, "at") ?? Vector3.zero);
+                    else FlightWorld.PlayerOnFoot(Vector(args, "at"));
+                    break;
+                case "rpc": FlightWorld.ReceiveRpc(args[0], byte.Parse(args[1], CultureInfo.InvariantCulture), Hex(string.Concat(args.Skip(2)))); break;
                 case "camera": FlightWorld.SelectCamera(args[0]); break;
                 case "join": FlightWorld.AddRemotePlayer(string.Join(" ", args)); break;
                 case "leave": FlightWorld.RemoveRemotePlayer(string.Join(" ", args)); break;
@@ -265,6 +269,15 @@ namespace Host
                     return "CharacterRagdoll " + (ragdoll.IsKnockedDown ? "knocked down" : "standing");
                 case Jundroo.Juicy.Widgets.Widget w:
                     return w.Describe();
+                case Animator animator:
+                    return "Animator " + (animator.runtimeAnimatorController != null ? animator.runtimeAnimatorController.name : "-") + " update " + animator.updateMode;
+                case Assets.Scripts.Multiplayer.FlightSceneNetworkScript net:
+                    return "FlightSceneNetworkScript " + net.Delivered.Count + " message(s) to other players" + (net.Delivered.Count == 0 ? "" :
+                        ", the last of type " + (byte)net.Delivered.Last().Type + " to player " + net.Delivered.Last().PlayerId + ": " + BitConverter.ToString(net.Delivered.Last().Data));
+                case Assets.Scripts.Craft.Parts.Modifiers.SeatScript seat:
+                    return "SeatScript part " + seat.PartScript.Part.Id + (seat.PartScript == seat.PartScript.Aircraft?.MainSeat ? " (pilot)" : "") + (seat.enabled ? "" : " (off)");
+                case Assets.Scripts.Craft.Parts.Modifiers.Character.IKSeatScript ik:
+                    return "IKSeatScript " + (ik.Posed != null ? "posing " + ik.Posed.name : "idle");
                 case MonoBehaviour mb:
                     return mb.GetType().FullName + (mb.enabled ? "" : " (disabled)");
                 default:
@@ -284,6 +297,8 @@ namespace Host
             int i = Array.IndexOf(args, word);
             return i < 0 ? (float?)null : Parse(args[i + 1]);
         }
+
+        static byte[] Hex(string hex) => Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(i * 2, 2), 16)).ToArray();
 
         static float Parse(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 

@@ -27,7 +27,7 @@ namespace Lightbug.CharacterControllerPro.Core
         public float Mass => _body.mass;
     }
 
-    public class CharacterActor : MonoBehaviour
+    public partial class CharacterActor : MonoBehaviour
     {
         const float ProbeHeight = 0.5f, GroundDistance = 0.01f, SlopeLimit = 60f;
         // The mass a character that may not push counts with in contacts: what it touches isn't moved.

@@ -32,6 +32,9 @@ namespace StandIn
             craft.gameObject.AddComponent<NetworkAircraftScript>().IsOwner = true;
             switch (craft.name)
             {
+                case "Airliner":
+                    FitSeats(craft);
+                    break;
                 case "Turbojet":
                     Part<Assets.Scripts.Craft.Parts.Modifiers.Propulsion.Jet.JetEngineScript>(craft, "Jet").MaxThrust = 50000f;
                     break;

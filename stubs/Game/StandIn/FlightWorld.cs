@@ -57,7 +57,7 @@ namespace StandIn
         public static AircraftScript SeatPlayer(string name, Vector3? at, float? heading, float? speed)
         {
             FlightScenePlayer player = Player;
-            AircraftScript craft = player.Aircraft != null && player.Aircraft.name == name ? player.Aircraft : SpawnCraft(name);
+            AircraftScript craft = player.Aircraft != null && player.Aircraft.name == name ? player.Aircraft : FlightSceneScript.Instance.SpawnAircraft(name);
             if (at.HasValue) craft.transform.position = at.Value;
             if (heading.HasValue) craft.transform.rotation = Quaternion.Euler(0f, heading.Value, 0f);
             var body = craft.GetComponent<Rigidbody>();

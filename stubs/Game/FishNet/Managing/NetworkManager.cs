@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace FishNet.Managing
 {
-    public class NetworkManager : MonoBehaviour
+    public partial class NetworkManager : MonoBehaviour
     {
         public ServerManager ServerManager { get; } = new ServerManager();
         public bool IsServerStarted => ServerManager.Started;

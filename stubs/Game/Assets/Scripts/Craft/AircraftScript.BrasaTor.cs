@@ -7,13 +7,13 @@ namespace Assets.Scripts.Craft
 {
     public partial class AircraftScript
     {
-        public List<PartData> Parts => GetComponentsInChildren<PartScript>().Select(p => new PartData(p.name)).ToList();
+        public List<PartData> Parts => GetComponentsInChildren<PartScript>().Select(p => p.Part).ToList();
     }
 }
 
 namespace Assets.Scripts.Craft.Parts
 {
-    public class PartData
+    public partial class PartData
     {
         public PartData(string name) { Name = name; }
         public string Name { get; }

@@ -51,6 +51,7 @@ namespace Assets.Scripts.Flight
             state.transform.SetParent(go.transform, false);
             state.AddComponent<CharacterStateController>().ExternalReference =
                 CameraManagerScript.Instance != null ? CameraManagerScript.Instance.CameraTransform : null;
+            BuildFigure(go);
         }
 
         // Stands up from the seat: out through the hatch, moving as the seat did.

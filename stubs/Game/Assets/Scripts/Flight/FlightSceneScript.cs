@@ -21,6 +21,7 @@ namespace Assets.Scripts.Flight
 
         private void OnDestroy()
         {
+            FlightSceneUnloading?.Invoke(this, System.EventArgs.Empty);
             if (Instance == this) Instance = null;
             PauseManager.SetPaused(false);
         }
@@ -31,7 +32,11 @@ namespace Assets.Scripts.Flight
         public AircraftScript Aircraft { get; internal set; }
 
         // The player rides in the craft's cockpit; the craft has moved in the physics step before this.
-        private void Update() { FollowCraft(); }
+        private void Update()
+        {
+            EnterOrExitOnKey();
+            FollowCraft();
+        }
 
         internal void FollowCraft()
         {

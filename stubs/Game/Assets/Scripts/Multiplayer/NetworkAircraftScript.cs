@@ -3,5 +3,5 @@ using FishNet.Object;
 
 namespace Assets.Scripts.Multiplayer
 {
-    public class NetworkAircraftScript : NetworkBehaviour { }
+    public partial class NetworkAircraftScript : NetworkBehaviour { }
 }

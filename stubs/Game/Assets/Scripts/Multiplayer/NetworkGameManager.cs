@@ -1,6 +1,7 @@
 // Stand-in for the game's network game: a flight scene hosts one (single player is a host that nobody has joined),
 // with its FishNet network manager and the players that joined from other machines.
 using System.Collections.Generic;
+using System.Linq;
 using FishNet.Managing;
 using UnityEngine;
 
@@ -26,6 +27,7 @@ namespace Assets.Scripts.Multiplayer
         internal void Join(NetworkPlayerScript player)
         {
             NetworkManager.ServerManager.Connect(false);
+            player.PlayerId = NetworkManager.ServerManager.Clients.Keys.Max();
             _remote.Add(player);
         }
 

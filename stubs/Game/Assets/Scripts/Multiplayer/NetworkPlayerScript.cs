@@ -3,7 +3,7 @@ using FishNet.Object;
 
 namespace Assets.Scripts.Multiplayer
 {
-    public class NetworkPlayerScript : NetworkBehaviour
+    public partial class NetworkPlayerScript : NetworkBehaviour
     {
         public bool IsNPC { get; internal set; }
         // The player's name, as their flight scene player shows it.

@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace Assets.Scripts.Craft.Parts.Modifiers
 {
-    public class SeatScript : MonoBehaviour
+    public partial class SeatScript : MonoBehaviour
     {
         public PartScript PartScript => GetComponent<PartScript>();
     }
