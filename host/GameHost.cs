@@ -162,6 +162,12 @@ namespace Host
             foreach (GameObject root in Object.FindObjectsByType<GameObject>(FindObjectsInactive.Include, FindObjectsSortMode.None)
                          .Where(g => g.transform.parent == null))
                 DumpObject(sb, root.transform, "", filter);
+            // The meshes drawn directly (Graphics.RenderMesh) in the last frame, by mesh name.
+            foreach (var drawn in StandIn.RenderWorld.Draws.GroupBy(d => d.Mesh != null ? d.Mesh.name : "-"))
+                if (filter == null || Matches(drawn.Key, filter))
+                    sb.AppendFormat("drawn {0}: {1} ({2} casting shadows, {3} only shadows)\n", drawn.Key, drawn.Count(),
+                        drawn.Count(d => d.Shadows != UnityEngine.Rendering.ShadowCastingMode.Off),
+                        drawn.Count(d => d.Shadows == UnityEngine.Rendering.ShadowCastingMode.ShadowsOnly));
             foreach (PluginInfo info in Chainloader.PluginInfos.Values)
             {
                 if (filter != null && !Matches(info.Metadata.Name, filter) && !Matches(info.Metadata.GUID, filter)) continue;
@@ -221,7 +227,12 @@ namespace Host
                         string.Join(" ", e.GetType().GetFields().Where(f => f.GetValue(e) is UnityEngine.Rendering.VolumeParameter p && p.overrideState)
                             .Select(f => f.Name + "=" + Convert.ToString(f.FieldType.GetProperty("value").GetValue(f.GetValue(e)), ic)))));
                 case Light l:
-                    return string.Format(ic, "Light {0} intensity {1:0.###}", l.type, l.intensity);
+                    return string.Format(ic, "Light {0} intensity {1:0.###}", l.type, l.intensity)
+                        + (l.type == LightType.Directional ? "" : string.Format(ic, " range {0:0.#} colour {1:F2}", l.range, l.color))
+                        + (l.enabled ? "" : " (off)");
+                case ParticleSystemRenderer pr:
+                    return string.Format(ic, "ParticleSystemRenderer {0} {1} tint {2:F2}", pr.enabled ? "on" : "off", pr.renderMode,
+                        pr.sharedMaterial != null ? pr.sharedMaterial.GetColor("_BaseColor") : Color.clear);
                 case MeshRenderer r:
                     return "MeshRenderer motion vectors " + r.motionVectorGenerationMode;
                 case Enviro.EnviroManager e:

@@ -62,13 +62,13 @@ namespace Tests.SoundBarrier
             using var game = new TestGame();
             game.Do("config " + Guid + " \"Other Crafts\" ApplyToOtherCrafts false",
                     "scene flight", "craft Jet at 0 1000 0 speed 336", "craft Glider at 100 1000 0 speed 0", "run 2");
-            Assert.Empty(TestGame.All<ParticleSystem>());
+            Assert.DoesNotContain(TestGame.All<ParticleSystem>(), p => p.name == "VaporCone");
             // Out of range: the camera follows the glider a frame late, so a cone may start, but it fades out.
             game.Do("config " + Guid + " \"Other Crafts\" ApplyToOtherCrafts true",
                     "craft Glider at 9000 1000 0", "run 2");
-            Assert.DoesNotContain(TestGame.All<ParticleSystem>(), p => p.isEmitting);
+            Assert.DoesNotContain(TestGame.All<ParticleSystem>(), p => p.name == "VaporCone" && p.isEmitting);
             game.Do("craft Glider at 100 1000 0", "run 1");
-            Assert.Contains(TestGame.All<ParticleSystem>(), p => p.isEmitting);
+            Assert.Contains(TestGame.All<ParticleSystem>(), p => p.name == "VaporCone" && p.isEmitting);
         }
 
         [Fact]

@@ -14,7 +14,7 @@ using UnityEngine;
 
 namespace StandIn
 {
-    internal static class MapContent
+    internal static partial class MapContent
     {
         const string DefaultMap = "DefaultMap";
         const float Seabed = -20f, Plateau = 40f, IslandRadius = 1500f, CoastWidth = 200f, TileSize = 4000f;
@@ -101,6 +101,7 @@ namespace StandIn
             int around = Mathf.RoundToInt(2f * Mathf.PI * RingRoadRadius / WaypointSpacing);
             network.Add(rural, Enumerable.Range(0, around + 1).Select(i => IslandCentre + Quaternion.Euler(0f, 360f * i / around, 0f)
                 * new Vector3(0f, Plateau, RingRoadRadius)));
+            AddStreetFurniture(network);
         }
 
         // A hull on the water: a kinematic body with the ship's sink handling, its model a box of the ship's size.

@@ -6,7 +6,7 @@ using Assets.Scripts.Environment;
 
 namespace StandIn
 {
-    public class Sky : IEnvironment
+    public partial class Sky : IEnvironment
     {
         public float TimeOfDay => FlightWorld.TimeOfDay;
 

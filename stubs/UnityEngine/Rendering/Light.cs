@@ -3,7 +3,7 @@ namespace UnityEngine
 {
     public enum LightType { Spot, Directional, Point }
 
-    public sealed class Light : Behaviour
+    public sealed partial class Light : Behaviour
     {
         public LightType type { get; set; } = LightType.Point;
         public float intensity { get; set; } = 1f;

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public sealed class Shader : Object
+    public sealed partial class Shader : Object
     {
         static readonly Dictionary<string, Shader> Known = new Dictionary<string, Shader>();
 
@@ -17,7 +17,7 @@ namespace UnityEngine
         public static int PropertyToID(string name) => name.GetHashCode();
     }
 
-    public class Material : Object
+    public partial class Material : Object
     {
         Dictionary<string, object> _values = new Dictionary<string, object>();
         HashSet<string> _keywords = new HashSet<string>();
@@ -36,7 +36,7 @@ namespace UnityEngine
         public int renderQueue { get; set; } = -1;
         public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); SetColor("_BaseColor", value); } }
 
-        public bool HasProperty(string name) => _values.ContainsKey(name);
+        public bool HasProperty(string name) => _values.ContainsKey(name) || (shader != null && shader.Declares(name));
         public void SetColor(string name, Color value) { _values[name] = value; }
         public Color GetColor(string name) => _values.TryGetValue(name, out object v) && v is Color c ? c : Color.white;
         public void SetFloat(string name, float value) { _values[name] = value; }

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public sealed class Mesh : Object
+    public sealed partial class Mesh : Object
     {
         Vector3[] _vertices = new Vector3[0];
         int[] _triangles = new int[0];

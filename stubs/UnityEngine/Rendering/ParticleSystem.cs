@@ -26,7 +26,7 @@ namespace UnityEngine
         public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
     }
 
-    public sealed class ParticleSystem : Component
+    public sealed partial class ParticleSystem : Component
     {
         readonly List<float> _deaths = new List<float>();
         float _owed;
@@ -35,7 +35,7 @@ namespace UnityEngine
         internal EmissionData Emission = new EmissionData();
         internal ShapeData Shape = new ShapeData();
 
-        internal sealed class MainData
+        internal sealed partial class MainData
         {
             public MinMaxCurve startLifetime = 5f, startSpeed = 5f, startSize = 1f;
             public MinMaxGradient startColor = Color.white;
@@ -51,7 +51,7 @@ namespace UnityEngine
             public float angle = 25f, radius = 1f;
         }
 
-        public struct MainModule
+        public partial struct MainModule
         {
             internal MainData D;
             public MinMaxCurve startLifetime { get { return D.startLifetime; } set { D.startLifetime = value; } }
@@ -117,7 +117,7 @@ namespace UnityEngine
         internal override void OnDestroyed() { StandIn.ParticleWorld.Systems.Remove(this); }
     }
 
-    public sealed class ParticleSystemRenderer : Renderer
+    public sealed partial class ParticleSystemRenderer : Renderer
     {
         public ParticleSystemRenderMode renderMode { get; set; }
         public float lengthScale { get; set; } = 2f;

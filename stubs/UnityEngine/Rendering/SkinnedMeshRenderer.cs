@@ -2,5 +2,5 @@
 // from particles and lines when a part measures what is drawn.
 namespace UnityEngine
 {
-    public sealed class SkinnedMeshRenderer : Renderer { }
+    public sealed partial class SkinnedMeshRenderer : Renderer { }
 }

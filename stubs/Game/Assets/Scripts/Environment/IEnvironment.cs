@@ -2,7 +2,7 @@
 // the weather value (0 clear, below 0 rain, 1 to 2 storm) and the cloud layer's heights above sea level.
 namespace Assets.Scripts.Environment
 {
-    public interface IEnvironment
+    public partial interface IEnvironment
     {
         float TimeOfDay { get; }
         float WeatherValue { get; }
