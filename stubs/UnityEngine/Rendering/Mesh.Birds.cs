@@ -14,7 +14,6 @@ namespace UnityEngine
 
         public void SetVertices(List<Vector3> inVertices) { vertices = inVertices.ToArray(); }
         public void SetColors(List<Color32> inColors) { _colors = inColors.ToArray(); }
-        public void SetTriangles(List<int> inTriangles, int submesh) { triangles = inTriangles.ToArray(); }
 
         public void RecalculateNormals()
         {

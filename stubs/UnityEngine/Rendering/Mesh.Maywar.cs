@@ -35,6 +35,7 @@ namespace UnityEngine
         }
 
         public int[] GetTriangles(int submesh) => (int[])SubMeshes[submesh].Clone();
+        public void SetTriangles(List<int> triangles, int submesh) { SetTriangles(triangles.ToArray(), submesh, true); }
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds) { SetTriangles(triangles.ToArray(), submesh, calculateBounds); }
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds)
         {

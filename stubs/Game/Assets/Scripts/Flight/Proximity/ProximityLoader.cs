@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace Assets.Scripts.Flight.Proximity
 {
-    public class ProximityLoader : MonoBehaviour
+    public partial class ProximityLoader : MonoBehaviour
     {
         public static ProximityLoader Instance { get; private set; }
 
