@@ -19,7 +19,7 @@ using Object = UnityEngine.Object;
 
 namespace Host
 {
-    public class GameHost
+    public partial class GameHost
     {
         public string GameRoot { get; }
 
@@ -61,8 +61,9 @@ namespace Host
         {
             Engine.Reset();
             Chainloader.Reset();
-            Paths.SetGameRoot(GameRoot);
             Application.persistentDataPath = Path.Combine(GameRoot, "UserData");
+            Application.consoleLogPath = PlayerLog.Start(Application.persistentDataPath);
+            Paths.SetGameRoot(GameRoot);
             FlightWorld.Boot();
             Chainloader.Start();
             Engine.LoadScene(FlightWorld.MenuScene);
@@ -106,6 +107,8 @@ namespace Host
                 case "key": StandIn.Input.Press((Key)Enum.Parse(typeof(Key), args[0], true)); Engine.Frame(); break;
                 case "click": Click(string.Join(" ", args)); break;
                 case "type": Type(args[0], string.Join(" ", args.Skip(1))); break;
+                case "restart": new HarmonyLib.Harmony("host").UnpatchAll(); Start(); break;
+                case "server": ServerCommand(args); break;
                 case "run": Engine.Run(float.Parse(args[0], CultureInfo.InvariantCulture)); break;
                 case "dump": Console.Write(Dump(args.Length > 0 ? string.Join(" ", args) : null)); break;
                 default: throw new ArgumentException("unknown command " + words[0]);

@@ -78,6 +78,7 @@ namespace StandIn
     <VerticalLayout id=""flight-menu"" class=""menu-panel"" script=""Assets.Scripts.Flight.UI.Panels.MenuPanelScript"">
       <Text id=""menu-title"" class=""label-text"" text=""Menu"" />
       <Button id=""menu-resume"" class=""btn btn-primary""><Text text=""Resume"" /></Button>
+      <Button id=""menu-bug-report"" class=""btn btn-default""><Text text=""Submit Bug Report"" /></Button>
     </VerticalLayout>
   </Widgets>
 </Xml>",

@@ -15,7 +15,7 @@ using Object = UnityEngine.Object;
 
 namespace StandIn
 {
-    public static class Engine
+    public static partial class Engine
     {
         public const int FramesPerSecond = 60;
 
@@ -62,6 +62,7 @@ namespace StandIn
 
         public static void Frame()
         {
+            AwaitWorkers();
             float dt = 1f / FramesPerSecond;
             Time.frameCount++;
             Time.UnscaledDelta = dt;

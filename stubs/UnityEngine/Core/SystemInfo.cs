@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine.SystemInfo and UnityEngine.Diagnostics.Utils: the machine and graphics device facts the parts
 // read (the stand-in device is a modern one: reversed depth, a 32-bit float depth buffer with stencil), and the forced
-// crash, which the stand-in records instead of ending the process.
+// crash, which the stand-in records (and, as Unity's crash handler does, writes with the calling stack into the player
+// log) instead of ending the process.
 using System;
 using UnityEngine.Experimental.Rendering;
 
@@ -36,6 +37,9 @@ namespace UnityEngine.Diagnostics
         public static void ForceCrash(ForcedCrashCategory crashCategory)
         {
             LastForcedCrash = crashCategory;
+            if (!string.IsNullOrEmpty(Application.consoleLogPath))
+                System.IO.File.AppendAllText(Application.consoleLogPath, "Crash!!!\nForceCrash(" + crashCategory + ") from:\n"
+                    + Environment.StackTrace + "\n========== END OF STACKTRACE ===========\n");
             Debug.LogError("ForceCrash(" + crashCategory + ") called: the stand-in records it and carries on.");
         }
     }

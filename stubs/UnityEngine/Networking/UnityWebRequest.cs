@@ -1,8 +1,9 @@
 // Stand-in for UnityEngine.Networking's UnityWebRequest (GET and POST with upload and download handlers),
 // UnityWebRequestMultimedia and the download handlers, written from the parts' calls. A file:// request reads the file
-// when sent and is done at once; any other request really goes out over HTTP on a worker thread, and its yieldable
-// operation is done when the answer or the failure is in. An audio clip handler decodes Ogg Vorbis through NVorbis, so
-// a clip's length, channels and frequency are the file's.
+// when sent and is done at once; any other request really goes out over HTTP, and the frame that sends it waits for the
+// answer or the failure (within its timeout), so a run is repeatable. Only this machine (127.0.0.1) is reached: any
+// other host fails as unreachable. An audio clip handler decodes Ogg Vorbis through
+// NVorbis, so a clip's length, channels and frequency are the file's.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -64,12 +65,10 @@ namespace UnityEngine.Networking
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
             var op = new UnityWebRequestAsyncOperation { webRequest = this };
-            if (Uri.TryCreate(url, UriKind.Absolute, out Uri uri) && uri.IsFile)
-            {
-                ReadFile(uri.LocalPath);
-                op.isDone = true;
-            }
-            else Task.Run(Send).ContinueWith(_ => op.isDone = true);
+            if (Uri.TryCreate(url, UriKind.Absolute, out Uri uri) && uri.IsFile) ReadFile(uri.LocalPath);
+            else if (uri == null || !uri.IsLoopback) Fail(Result.ConnectionError, "Cannot resolve destination host");
+            else Task.Run(Send).Wait();
+            op.isDone = true;
             return op;
         }
 

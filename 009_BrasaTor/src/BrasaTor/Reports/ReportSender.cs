@@ -30,6 +30,28 @@ namespace BrasaTor.Reports
             }
         }
 
+        // The dialog's send: a report that must be retried is queued for the next start, and a crash that is
+        // sent (or queued, so on its way) is marked, so it isn't offered again.
+        public static IEnumerator Submit(byte[] gzippedBody, CrashInfo crash, Action<ReportBuilder.Outcome, string> done)
+        {
+            ReportBuilder.Outcome outcome = ReportBuilder.Outcome.Retry;
+            string detail = null;
+            yield return Send(gzippedBody, (o, d) => { outcome = o; detail = d; });
+            if (outcome == ReportBuilder.Outcome.Retry)
+            {
+                try { Queue.Add(gzippedBody); }
+                catch (Exception e) { Plugin.Log.LogWarning($"Couldn't keep the report to send later: {e.Message}"); }
+                Plugin.Log.LogInfo($"Report not sent ({detail ?? "no answer"}); it's kept and sent at the next start.");
+            }
+            else if (outcome == ReportBuilder.Outcome.Sent)
+                Plugin.Log.LogInfo($"Report sent (id {detail}).");
+            else
+                Plugin.Log.LogInfo($"Report not sent: {detail}.");
+            if (crash != null && (outcome == ReportBuilder.Outcome.Sent || outcome == ReportBuilder.Outcome.Retry))
+                CrashOffer.MarkSent(crash.Id);
+            done(outcome, detail);
+        }
+
         // Oldest first; stops at the first that must wait, so the rest keep their order.
         public static IEnumerator RetryQueued()
         {

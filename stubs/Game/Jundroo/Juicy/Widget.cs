@@ -65,7 +65,9 @@ namespace Jundroo.Juicy.Widgets
         // One line for the host's dump.
         public virtual string Describe()
         {
-            string text = this is TextWidget t ? " \"" + t.Text + "\"" : "";
+            // A text of several lines shows its first, and how many more it has.
+            string[] lines = this is TextWidget t ? t.Text.TrimEnd('\n').Split('\n') : null;
+            string text = lines == null ? "" : " \"" + lines[0] + "\"" + (lines.Length > 1 ? " (+" + (lines.Length - 1) + " lines)" : "");
             return GetType().Name + (Id != null ? " #" + Id : "") + (Classes.Count > 0 ? " ." + string.Join(".", Classes) : "") + text
                 + string.Concat(Styles.Select(s => " " + s.Key + "=" + s.Value));
         }

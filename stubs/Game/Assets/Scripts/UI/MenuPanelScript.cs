@@ -1,5 +1,6 @@
 // Stand-in for the game's in-flight menu (Assets.Scripts.Flight.UI.Panels.MenuPanelScript, shown while the flight is
-// paused) and its play-test panel's bug button (Assets.Scripts.UI.PlaytestPanelScript).
+// paused; its Submit Bug Report button opens the game's own report) and its play-test panel's bug button
+// (Assets.Scripts.UI.PlaytestPanelScript).
 using System.Runtime.CompilerServices;
 using Assets.Scripts.UI;
 using Jundroo.Juicy.Widgets;
@@ -16,6 +17,7 @@ namespace Assets.Scripts.Flight.UI.Panels
         {
             base.OnWidgetInitialized(widget);
             widget.FindWidget("menu-resume").Clicked += _ => PauseManager.SetPaused(false);
+            widget.FindWidget("menu-bug-report").Clicked += _ => PlaytestPanelScript.OnSubmitBugButtonClicked();
         }
     }
 }
