@@ -15,7 +15,7 @@ namespace SeaTraffic;
 
 // Small traffic: outboard tenders and sail boats. Each boat acts as the ship's
 // pilot and hands steering to SmallBoats.
-internal enum BoatKind { Tender, Sail }
+internal enum BoatKind { Sailboat, Speedboat, JetSki, FishingBoat, Yacht, Tug, Ferry }
 
 /// <summary>
 /// Carries no steering logic of its own. Every kind of boat is steered through SmallBoats.Steer

@@ -462,7 +462,7 @@ namespace SeaTraffic
         private void Arrive(Ship ship)
         {
             // Only merchants anchor; other fleets just drop the route.
-            if (Kind != FleetKind.MerchantShuttle) { Route = null; return; }
+            if (Kind != FleetKind.Cargo) { Route = null; return; }
             LastPort = Destination; Destination = null;             // forget the destination
             Route = null;
             // AnchorMinutes × 45..75 seconds, i.e. 0.75 to 1.25 of that many minutes. A value of 4
@@ -505,10 +505,10 @@ namespace SeaTraffic
             if (Spawning) mood = "arriving";
             else if (Planning) mood = "plotting a course";
             else if (Anchored) mood = "anchored off " + (LastPort?.Name ?? "port");
-            else if (Kind == FleetKind.MerchantShuttle) mood = "bound for " + (Destination?.Name ?? "port");
+            else if (Kind == FleetKind.Cargo) mood = "bound for " + (Destination?.Name ?? "port");
             else mood = "patrolling";
 
-            string n = Kind == FleetKind.MerchantShuttle ? "" : strength + " ships, ";
+            string n = Kind == FleetKind.Cargo ? "" : strength + " ships, ";
 
             // 1.944 converts m/s to knots.
             return n + mood + ", " + (leader.Speed * 1.944f).ToString("F0") + " kn, " + km.ToString("F1") + " km";

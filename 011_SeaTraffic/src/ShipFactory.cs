@@ -254,7 +254,7 @@ static class ShipFactory
         var ship = root.AddComponent<Ship>();
         ship.Model = model;
         ship.LightPlan = lights;
-        ship.Setup(displayName, shape, built: 0f, wake: wake);
+        ship.Setup(displayName, shape, baseY: 0f, wake: wake);
         return ship;
     }
 

@@ -237,14 +237,17 @@ namespace Tests.AmbientSounds
             // From the carrier's funnels: 12% of its 330 m length above the hull.
             Assert.Equal(new Vector3(7000f, 39.6f, -1500f), horn.transform.position);
             Assert.StartsWith("Aircraft Carrier, 504 m away, at ", game.Status(Guid, "Last Ship Horn"));
-            Assert.Equal("1 in horn range, nearest Aircraft Carrier 504 m; Sea Traffic not found", game.Status(Guid, "Ships"));
+            // Sea Traffic is in the build, so its mod is found.
+            Assert.Equal("1 in horn range, nearest Aircraft Carrier 504 m", game.Status(Guid, "Ships"));
         }
 
         [Fact]
         public void A_ship_rests_after_its_horn_and_a_sinking_one_stays_silent()
         {
             using var game = new TestGame();
-            game.Do(Config("Ambient Sounds", "NearbyShipHornChance", 1), "scene flight", NearCarrier, "run 10");
+            // Only the game's own ships: Sea Traffic's would sound their horns in the long runs too.
+            game.Do(Config("Ambient Sounds", "NearbyShipHornChance", 1), "config jalteria.sp2.seatraffic Traffic Enabled false",
+                "scene flight", NearCarrier, "run 10");
             Assert.Single(Voices("boat_horn"));
             // Out of range and back within its rest: no second horn.
             game.Do(FarFromCarrier, "run 2", NearCarrier, "run 10");

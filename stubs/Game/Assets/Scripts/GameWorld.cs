@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace Assets.Scripts
 {
-    public class GameWorld : MonoBehaviour
+    public partial class GameWorld : MonoBehaviour
     {
         public static GameWorld Instance { get; private set; }
 

@@ -4,9 +4,9 @@ using FishNet.Connection;
 
 namespace FishNet.Managing.Server
 {
-    public class ServerManager
+    public partial class ServerManager
     {
-        internal bool Started;
+        public bool Started { get; internal set; }
 
         public Dictionary<int, NetworkConnection> Clients { get; } = new Dictionary<int, NetworkConnection>();
 

@@ -3,5 +3,5 @@ using UnityEngine;
 
 namespace Assets.Scripts.Flight.WorldObjects.Vehicles.Sea
 {
-    public class AircraftCarrierScript : MonoBehaviour { }
+    public partial class AircraftCarrierScript : MonoBehaviour { }
 }
