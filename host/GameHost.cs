@@ -88,6 +88,8 @@ namespace Host
                     FlightWorld.SeatPlayer(args[0], Vector(args, "at"), Number(args, "heading"), Number(args, "speed"));
                     break;
                 case "onfoot": FlightWorld.PlayerOnFoot(Vector(args, "at")); break;
+                case "join": FlightWorld.JoinPlayer(args[0], Vector(args, "at")); break;
+                case "leave": FlightWorld.LeavePlayer(args[0]); break;
                 case "camera": FlightWorld.SelectCamera(args[0]); break;
                 case "time":
                     TimeSpan t = TimeSpan.ParseExact(args[0], "h\\:mm", CultureInfo.InvariantCulture);
@@ -155,6 +157,12 @@ namespace Host
             sb.AppendFormat(CultureInfo.InvariantCulture, "== scene {0} at {1:0.00} s (frame {2}); map {3}, time of day {4:00}:{5:00}, weather {6}, paused {7}\n",
                 scene.name, Time.time, Time.frameCount, FlightWorld.Map, Math.Floor(FlightWorld.TimeOfDay),
                 FlightWorld.TimeOfDay % 1f * 60f, FlightWorld.Weather, Assets.Scripts.Flight.PauseManager.Paused ? "yes" : "no");
+            var urp = UnityEngine.Rendering.Universal.UniversalRenderPipeline.asset;
+            if (urp != null)
+                sb.AppendFormat(CultureInfo.InvariantCulture, "render: shadows {0:0} m, {1} cascade(s), sun map {2}; scale {3:0.00} ({4}); mip limit {5}, LOD bias {6:0.0#}, " +
+                    "aniso {7}; physics {8:0} Hz, catch-up max {9:0.00} s\n", urp.shadowDistance, urp.shadowCascadeCount, urp.mainLightShadowmapResolution,
+                    urp.renderScale, urp.upscalingFilter, QualitySettings.globalTextureMipmapLimit, QualitySettings.lodBias, QualitySettings.anisotropicFiltering,
+                    1f / Time.fixedDeltaTime, Time.maximumDeltaTime);
             foreach (GameObject root in Object.FindObjectsByType<GameObject>(FindObjectsInactive.Include, FindObjectsSortMode.None)
                          .Where(g => g.transform.parent == null))
                 DumpObject(sb, root.transform, "", filter);
@@ -202,7 +210,34 @@ namespace Host
                     return string.Format(ic, "ParticleSystem particles={0} {1} rate={2:0}", p.particleCount,
                         p.isEmitting ? "emitting" : "not emitting", p.emission.rateOverTime.constantMax);
                 case Rigidbody r:
-                    return string.Format(ic, "Rigidbody velocity {0:F1} ({1:0} m/s)", r.linearVelocity, r.linearVelocity.magnitude);
+                    return string.Format(ic, "Rigidbody velocity {0:F1} ({1:0} m/s), solver {2}", r.linearVelocity, r.linearVelocity.magnitude, r.solverIterations);
+                case Renderer r:
+                    return r.GetType().Name + (r.enabled ? "" : " (hidden)");
+                case Terrain t:
+                    return string.Format(ic, "Terrain pixel error {0:0.#}", t.heightmapPixelError);
+                case Enviro.EnviroManager e:
+                    var sky = e.Quality.Settings.defaultQuality;
+                    var clouds = sky.volumetricCloudsOverride;
+                    return string.Format(ic, "Enviro sky '{0}': volumetric {1} steps {2}/{3} lod {4:0.##} downsampling {5} dual {6}, flat {7}, aurora {8}, " +
+                        "volumetric fog {9}; cloud shadows {10}; reflections on move {11}", sky.name, clouds.volumetricClouds, clouds.stepsLayer1,
+                        clouds.stepsLayer2, clouds.lodDistance, clouds.downsampling, clouds.dualLayer, sky.flatCloudsOverride.flatClouds,
+                        sky.auroraOverride.aurora, sky.fogOverride.volumetrics, e.VolumetricClouds.settingsGlobal.cloudShadows,
+                        e.Reflections.Settings.globalReflectionsUpdateOnPosition);
+                case Assets.Scripts.Rendering.PostProcessingSettingsScript p when p.Beautify != null && p.AmbientOcclusion != null:
+                    var b = p.Beautify;
+                    var ao = p.AmbientOcclusion;
+                    return string.Format(ic, "Beautify disabled {0} turbo {1} quick bloom {2}, sun flares {3:0.##}, lens dirt {4:0.##}, anamorphic {5:0.##}, " +
+                        "chromatic {6:0.###}, DoF {7}; HBAO intensity {8:0.##} {9} {10} normals {11} blur {12}", b.disabled.value, b.turboMode.value,
+                        b.bloomQuickerBlur.value, b.sunFlaresIntensity.value, b.lensDirtIntensity.value, b.anamorphicFlaresIntensity.value,
+                        b.chromaticAberrationIntensity.value, b.depthOfField.value, ao.intensity.value, ao.quality.value, ao.resolution.value,
+                        ao.perPixelNormals.value, ao.blurType.value);
+                case WaveHarmonic.Crest.WaterRenderer w:
+                    return string.Format(ic, "Water resolution {0}, LOD levels {1}, shadows {2}, dynamic waves {3} Hz, foam {4} Hz", w.LodResolution,
+                        w.LodLevels, w.ShadowLod.Enabled, w.DynamicWavesLod.SimulationFrequency, w.FoamLod.SimulationFrequency);
+                case Assets.Scripts.Environment.Roads.CarSpawnerScript spawner:
+                    return string.Format(ic, "CarSpawner max cars {0}, {1} car(s)", Assets.Scripts.Environment.Roads.CarSpawnerScript.MaxCars, spawner.transform.childCount);
+                case Assets.Scripts.Flight.ParticleHandler h:
+                    return "ParticleHandler rain/snow amount " + h.Amount;
                 case Camera cam:
                     string controller = Assets.Scripts.Flight.Cameras.CameraManagerScript.Instance?.MainCamera == cam
                         ? " " + Assets.Scripts.Flight.Cameras.CameraManagerScript.Instance.Controller.Name : "";

@@ -22,8 +22,8 @@ namespace Performance
             try
             {
                 _bodyRigidbody = AccessTools.FieldRefAccess<Assets.Scripts.Craft.BodyScript, Rigidbody>("_rigidBodyComponent");
-                Plugin.TryPatch(h, "Physics.Solver (patch)", typeof(Assets.Scripts.Craft.BodyScript), "ApplyPhysxActorSettings", postfix: "BodyPostfix", owner: me);
-                Plugin.TryPatch(h, "Physics.Solver (joint patch)", typeof(Assets.Scripts.Craft.BodyJoint), "ApplyPhysxActorSettings", postfix: "JointPostfix", owner: me);
+                Plugin.TryPatch(h, "Physics.Solver (patch)", typeof(Assets.Scripts.Craft.BodyScript), "ApplyPhysxActorSettings", postfix: "BodyPostfix", patchClass: me);
+                Plugin.TryPatch(h, "Physics.Solver (joint patch)", typeof(Assets.Scripts.Craft.BodyJoint), "ApplyPhysxActorSettings", postfix: "JointPostfix", patchClass: me);
             }
             catch (Exception e) { Plugin.Fail("Physics.Solver (patch)", e); }
 
@@ -31,7 +31,7 @@ namespace Performance
             // patch.
             Plugin.TryPatch(h, "Physics.Rate (patch)",
                 AccessTools.Inner(typeof(Assets.Scripts.Settings.PhysicsQualitySettings), "PhysicsSettingsApplicator"),
-                "GetDesktopFixedDeltaTime", postfix: "FixedDeltaTimePostfix", owner: me);
+                "GetDesktopFixedDeltaTime", postfix: "FixedDeltaTimePostfix", patchClass: me);
         }
 
         // Re-push the physx settings once after a change. A no-op when nothing changed; a first

@@ -297,10 +297,10 @@ namespace Performance
                     k.RenderScaleCap < 0.999f ? $"max {k.RenderScaleCap:P0}" : null,
                     k.Fsr ? "FSR" : null) + $" (now {Tweaks.CurrentRenderScale():P0})"));
                 yield return ("Sky", Mark("Clouds",
-                    Describe(k.Clouds != CloudDetail.Off ? $"clouds {k.Clouds}" : null,
+                    Describe(k.Clouds != CloudDetail.Auto ? $"clouds {k.Clouds}" : null,
                         k.CheapFog ? "no volumetric fog" : null)));
                 yield return ("Post / Water", Mark("PostFx",
-                    Describe(k.PostFx != PostFxDetail.Off ? $"post {k.PostFx}" : null,
+                    Describe(k.PostFx != PostFxDetail.Auto ? $"post {k.PostFx}" : null,
                         k.CheapAo ? "cheap AO" : null,
                         k.Water != WaterDetail.Off ? $"water {k.Water}" : null)));
                 yield return ("World", Mark("World",

@@ -261,10 +261,10 @@ internal static class Tweaks
         if (_originalMipLimit < 0) _originalMipLimit = QualitySettings.globalTextureMipmapLimit;
         // A mip limit of 1 skips the top mip level, halving each texture dimension, so 2048 is
         // sampled as 1024.
-        var limit = k.TextureMipDrop > 0 ? k.TextureMipDrop : _originalMipLimit;
+        var limit = Mathf.Max(k.TextureMipDrop, _originalMipLimit);
         if (QualitySettings.globalTextureMipmapLimit != limit)
             QualitySettings.globalTextureMipmapLimit = limit;
-        if (k.LodBias > 0f)
+        if (k.LodBias > 0f && QualitySettings.lodBias > k.LodBias)
             QualitySettings.lodBias = k.LodBias;
         if (k.NoAnisotropic)
             QualitySettings.anisotropicFiltering = AnisotropicFiltering.Disable;
@@ -718,16 +718,16 @@ internal static class Tweaks
                 $"dynamic waves {_waterDynamicHz} Hz, foam {_waterFoamHz} Hz");
         }
         var q = K.Water;
-        // Example: a resolution of 384 becomes 256 above Reduced, while 128 stays at 128.
-        var wantedResolution = q > WaterDetail.Reduced ? Mathf.Min(_waterResolution, 256) : _waterResolution;
+        // Example: a resolution of 384 becomes 256 from Reduced on, while 128 stays at 128.
+        var wantedResolution = q >= WaterDetail.Reduced ? Mathf.Min(_waterResolution, 256) : _waterResolution;
         if (water.LodResolution != wantedResolution) water.LodResolution = wantedResolution;
         if (q >= WaterDetail.Minimal && water.LodLevels > 6) water.LodLevels = 6;
-        var shadows = q < WaterDetail.Reduced && _waterShadows;
+        var shadows = q < WaterDetail.Light && _waterShadows;
         if (water.ShadowLod.Enabled != shadows) water.ShadowLod.Enabled = shadows;
         // Example: dynamic waves at 60 Hz run at 30 Hz for Reduced and 20 Hz for Minimal. Integer
         // division rounds down, so 40 Hz divided by 3 gives 13. Dynamic waves never drop below 15
         // Hz and foam never below 10 Hz.
-        var divisor = q >= WaterDetail.Minimal ? 3 : q >= WaterDetail.Reduced ? 2 : 1;
+        var divisor = q >= WaterDetail.Minimal ? 3 : q >= WaterDetail.Light ? 2 : 1;
         var dynamicWanted = divisor == 1 ? _waterDynamicHz : Mathf.Max(15, _waterDynamicHz / divisor);
         var foamWanted = divisor == 1 ? _waterFoamHz : Mathf.Max(10, _waterFoamHz / divisor);
         if (water.DynamicWavesLod.SimulationFrequency != dynamicWanted) water.DynamicWavesLod.SimulationFrequency = dynamicWanted;

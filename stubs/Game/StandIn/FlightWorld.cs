@@ -11,7 +11,7 @@ using UnityEngine;
 
 namespace StandIn
 {
-    public static class FlightWorld
+    public static partial class FlightWorld
     {
         public const string MenuScene = "Menu", FlightScene = "Flight";
 
@@ -26,6 +26,7 @@ namespace StandIn
             Engine.SceneBuilders[MenuScene] = () => { };
             Engine.SceneBuilders[FlightScene] = BuildFlight;
             new GameObject("Game").AddComponent<Game>();
+            BootSettings();
         }
 
         public static void LoadFlight(string map)
@@ -41,6 +42,7 @@ namespace StandIn
             var player = new GameObject("LocalPlayer").AddComponent<FlightScenePlayer>();
             scene.LocalPlayer = player;
             SeatPlayer("Plane", new Vector3(0f, 2f, 0f), 0f, 0f);
+            BuildSurroundings(scene, player);
         }
 
         static FlightScenePlayer Player
@@ -67,6 +69,7 @@ namespace StandIn
             var body = go.AddComponent<Rigidbody>();
             body.useGravity = false;
             body.mass = 10000f;
+            go.AddComponent<BodyScript>();
             var box = go.AddComponent<BoxCollider>();
             box.size = new Vector3(10f, 3f, 15f);
             var cockpit = new GameObject("Cockpit");

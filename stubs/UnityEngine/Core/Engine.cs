@@ -5,6 +5,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
+using UnityEngine.LowLevel;
+using UnityEngine.PlayerLoop;
+using UnityEngine.Rendering;
 using UnityEngine.SceneManagement;
 using Object = UnityEngine.Object;
 
@@ -43,6 +46,9 @@ namespace StandIn
             Time.frameCount = 0;
             Time.timeScale = 1f;
             Time.fixedDeltaTime = 0.02f;
+            Time.maximumDeltaTime = 0.3333333f;
+            PlayerLoop.Reset();
+            RenderPipelineManager.Reset();
             SceneManager.Reset();
             Application.LogHandlers = null;
         }
@@ -59,7 +65,57 @@ namespace StandIn
             for (int i = 0; i < frames; i++) Frame();
         }
 
+        // One frame: the current player loop's systems in order, the FixedUpdate phase once per due fixed step.
         public static void Frame()
+        {
+            foreach (PlayerLoopSystem phase in PlayerLoop.GetCurrentPlayerLoop().subSystemList ?? new PlayerLoopSystem[0])
+            {
+                if (phase.type != typeof(UnityEngine.PlayerLoop.FixedUpdate)) { RunSystem(phase); continue; }
+                while (Time.timeScale > 0f && Time.FixedTimeValue + Time.fixedDeltaTime <= Time.FrameTime + 1e-5f)
+                {
+                    Time.FixedTimeValue += Time.fixedDeltaTime;
+                    Time.InFixedStep = true;
+                    try { RunSystem(phase); }
+                    finally { Time.InFixedStep = false; }
+                }
+            }
+        }
+
+        static void RunSystem(PlayerLoopSystem system)
+        {
+            system.updateDelegate?.Invoke();
+            foreach (PlayerLoopSystem sub in system.subSystemList ?? new PlayerLoopSystem[0]) RunSystem(sub);
+        }
+
+        static PlayerLoopSystem Step<T>(PlayerLoopSystem.UpdateFunction run) => new PlayerLoopSystem { type = typeof(T), updateDelegate = run };
+        static PlayerLoopSystem Phase<T>(params PlayerLoopSystem[] steps) => new PlayerLoopSystem { type = typeof(T), subSystemList = steps };
+
+        // The engine's own frame as a player loop.
+        internal static PlayerLoopSystem DefaultPlayerLoop() => new PlayerLoopSystem
+        {
+            subSystemList = new[]
+            {
+                Phase<Initialization>(Step<Initialization.TimeUpdate>(AdvanceTime)),
+                Phase<EarlyUpdate>(Step<EarlyUpdate.ScriptRunDelayedStartupFrame>(RunStarts)),
+                Phase<UnityEngine.PlayerLoop.FixedUpdate>(
+                    Step<UnityEngine.PlayerLoop.FixedUpdate.ScriptRunBehaviourFixedUpdate>(() => Send("FixedUpdate")),
+                    Step<UnityEngine.PlayerLoop.FixedUpdate.PhysicsFixedUpdate>(() => PhysicsWorld.Step(Time.fixedDeltaTime)),
+                    Step<UnityEngine.PlayerLoop.FixedUpdate.ScriptRunDelayedFixedFrameRate>(() => StepCoroutines(Coroutine.Phase.FixedUpdate))),
+                Phase<PreUpdate>(Step<PreUpdate.NewInputUpdate>(StandIn.Input.BeginFrame)),
+                Phase<UnityEngine.PlayerLoop.Update>(
+                    Step<UnityEngine.PlayerLoop.Update.ScriptRunBehaviourUpdate>(() => Send("Update")),
+                    Step<UnityEngine.PlayerLoop.Update.ScriptRunDelayedDynamicFrameRate>(() => StepCoroutines(Coroutine.Phase.Update))),
+                Phase<PreLateUpdate>(Step<PreLateUpdate.ScriptRunBehaviourLateUpdate>(() => Send("LateUpdate"))),
+                Phase<PostLateUpdate>(
+                    Step<PostLateUpdate.UpdateAudio>(() => AudioWorld.Tick(1f / FramesPerSecond)),
+                    Step<PostLateUpdate.ParticleSystemEndUpdateAll>(() => ParticleWorld.Tick(Time.deltaTime)),
+                    Step<PostLateUpdate.FinishFrameRendering>(RenderPipelineManager.RenderFrame),
+                    Step<PostLateUpdate.ScriptRunDelayedEndOfFrame>(() => StepCoroutines(Coroutine.Phase.EndOfFrame)),
+                    Step<PostLateUpdate.ProcessDestroysAndLoads>(() => { ApplyDestroys(); SceneManager.ApplyPending(); })),
+            }
+        };
+
+        static void AdvanceTime()
         {
             float dt = 1f / FramesPerSecond;
             Time.frameCount++;
@@ -67,29 +123,6 @@ namespace StandIn
             Time.Unscaled += dt;
             Time.FrameDelta = Mathf.Min(dt, Time.maximumDeltaTime) * Time.timeScale;
             Time.FrameTime += Time.FrameDelta;
-
-            RunStarts();
-            while (Time.timeScale > 0f && Time.FixedTimeValue + Time.fixedDeltaTime <= Time.FrameTime + 1e-5f)
-            {
-                Time.FixedTimeValue += Time.fixedDeltaTime;
-                Time.InFixedStep = true;
-                try
-                {
-                    Send("FixedUpdate");
-                    PhysicsWorld.Step(Time.fixedDeltaTime);
-                    StepCoroutines(Coroutine.Phase.FixedUpdate);
-                }
-                finally { Time.InFixedStep = false; }
-            }
-            StandIn.Input.BeginFrame();
-            Send("Update");
-            StepCoroutines(Coroutine.Phase.Update);
-            Send("LateUpdate");
-            AudioWorld.Tick(dt);
-            ParticleWorld.Tick(Time.deltaTime);
-            StepCoroutines(Coroutine.Phase.EndOfFrame);
-            ApplyDestroys();
-            SceneManager.ApplyPending();
         }
 
         static IEnumerable<MonoBehaviour> Running()

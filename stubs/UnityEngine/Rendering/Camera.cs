@@ -3,7 +3,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public sealed class Camera : Behaviour
+    public sealed partial class Camera : Behaviour
     {
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;

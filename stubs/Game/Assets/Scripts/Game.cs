@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace Assets.Scripts
 {
-    public class Game : MonoBehaviour
+    public partial class Game : MonoBehaviour
     {
         public static Game Instance { get; private set; }
 

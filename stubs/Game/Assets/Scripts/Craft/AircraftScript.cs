@@ -8,7 +8,7 @@ namespace Assets.Scripts.Craft
 {
     public enum CraftLoadContext { Designer, FlightScene }
 
-    public class AircraftScript : MonoBehaviour
+    public partial class AircraftScript : MonoBehaviour
     {
         public bool IsInitialized { get; internal set; }
         public CraftLoadContext LoadContext { get; internal set; } = CraftLoadContext.FlightScene;
@@ -31,7 +31,7 @@ namespace Assets.Scripts.Craft
 
 namespace Assets.Scripts.Craft.Parts
 {
-    public class PartScript : MonoBehaviour
+    public partial class PartScript : MonoBehaviour
     {
         public AircraftScript Aircraft => GetComponentInParent<AircraftScript>();
     }

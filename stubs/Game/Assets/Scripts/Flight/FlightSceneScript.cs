@@ -6,7 +6,7 @@ using UnityEngine.InputSystem;
 
 namespace Assets.Scripts.Flight
 {
-    public class FlightSceneScript : MonoBehaviour
+    public partial class FlightSceneScript : MonoBehaviour
     {
         public static FlightSceneScript Instance { get; private set; }
 
@@ -26,7 +26,7 @@ namespace Assets.Scripts.Flight
         }
     }
 
-    public class FlightScenePlayer : MonoBehaviour
+    public partial class FlightScenePlayer : MonoBehaviour
     {
         public AircraftScript Aircraft { get; internal set; }
 

@@ -1,0 +1,5 @@
+// Stand-in for UnityEngine.Animator: kept as a component; nothing is animated.
+namespace UnityEngine
+{
+    public class Animator : Behaviour { }
+}

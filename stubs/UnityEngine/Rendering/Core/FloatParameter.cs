@@ -1,0 +1,8 @@
+// Stand-in for UnityEngine.Rendering.FloatParameter.
+namespace UnityEngine.Rendering
+{
+    public class FloatParameter : VolumeParameter<float>
+    {
+        public FloatParameter(float value, bool overrideState = false) : base(value, overrideState) { }
+    }
+}

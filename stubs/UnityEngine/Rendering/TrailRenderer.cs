@@ -1,0 +1,5 @@
+// Stand-in for UnityEngine.TrailRenderer: a renderer; nothing is drawn.
+namespace UnityEngine
+{
+    public class TrailRenderer : Renderer { }
+}
