@@ -29,6 +29,7 @@ namespace StandIn
             BootGraphics();
             NameCraftLayers();
             new GameObject("Game").AddComponent<Game>();
+            BootSettings();
         }
 
         public static void LoadFlight(string map)
@@ -51,6 +52,7 @@ namespace StandIn
             BuildBirdsWorld();
             SeatPlayer("Plane", new Vector3(0f, 2f, 0f), 0f, 0f);
             BuildGraphics();
+            BuildSurroundings();
         }
 
         static FlightScenePlayer Player

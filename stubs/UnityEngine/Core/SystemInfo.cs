@@ -12,6 +12,9 @@ namespace UnityEngine
         // The stand-in engine draws nothing, so it runs without a graphics device.
         public static Rendering.GraphicsDeviceType graphicsDeviceType => Rendering.GraphicsDeviceType.Null;
         public static string operatingSystem => Environment.OSVersion.VersionString;
+        public static string graphicsDeviceVersion => "Null Device";
+        public static Rendering.RenderingThreadingMode renderingThreadingMode => Rendering.RenderingThreadingMode.Direct;
+        public static int processorCount => Environment.ProcessorCount;
 
         public static GraphicsFormat GetGraphicsFormat(DefaultFormat format)
         {

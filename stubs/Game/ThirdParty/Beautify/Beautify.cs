@@ -10,6 +10,8 @@ namespace Beautify.Universal
         public enum SunFlaresDepthOcclusionMode { None, Simple, Smooth }
 
         public VolumeParameter<bool> disabled = new VolumeParameter<bool>(false);
+        public VolumeParameter<bool> turboMode = new VolumeParameter<bool>(false);
+        public VolumeParameter<bool> downsampling = new VolumeParameter<bool>(false);
         public VolumeParameter<float> sharpenIntensity = new VolumeParameter<float>(0f);
         public VolumeParameter<bool> bloomQuickerBlur = new VolumeParameter<bool>(false);
         public VolumeParameter<bool> bloomAntiflicker = new VolumeParameter<bool>(false);
@@ -17,6 +19,8 @@ namespace Beautify.Universal
         public VolumeParameter<float> anamorphicFlaresIntensity = new VolumeParameter<float>(0f);
         public VolumeParameter<bool> anamorphicFlaresAntiflicker = new VolumeParameter<bool>(false);
         public ClampedFloatParameter sunFlaresIntensity = new ClampedFloatParameter(0f, 0f, 1f);
+        public ClampedFloatParameter lensDirtIntensity = new ClampedFloatParameter(0f, 0f, 1f);
+        public ClampedFloatParameter chromaticAberrationIntensity = new ClampedFloatParameter(0f, 0f, 0.1f);
         public VolumeParameter<SunFlaresDepthOcclusionMode> sunFlaresDepthOcclusionMode = new VolumeParameter<SunFlaresDepthOcclusionMode>(SunFlaresDepthOcclusionMode.None);
         public VolumeParameter<TonemapOperator> tonemap = new VolumeParameter<TonemapOperator>(TonemapOperator.Linear);
         public VolumeParameter<float> colorTemp = new VolumeParameter<float>(6550f);

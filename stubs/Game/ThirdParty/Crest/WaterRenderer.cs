@@ -1,5 +1,5 @@
 // Stand-in for the Crest water asset's WaterRenderer: the sea, flat at the object's height; the viewer is the main
-// camera.
+// camera; its detail resolution, LOD count and the simulations it runs (nothing is drawn).
 using UnityEngine;
 using WaveHarmonic.Crest.Internal;
 
@@ -9,5 +9,11 @@ namespace WaveHarmonic.Crest
     {
         public float ViewerHeightAboveWater
             => Camera.main != null ? Camera.main.transform.position.y - transform.position.y : 0f;
+
+        public int LodResolution { get; set; } = 384;
+        public int LodLevels { get; set; } = 8;
+        public ShadowLod ShadowLod { get; } = new ShadowLod();
+        public DynamicWavesLod DynamicWavesLod { get; } = new DynamicWavesLod();
+        public FoamLod FoamLod { get; } = new FoamLod();
     }
 }
