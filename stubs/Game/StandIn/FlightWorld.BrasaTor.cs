@@ -31,6 +31,7 @@ namespace StandIn
             FlightScenePlayer player = FlightSceneScript.Instance?.AllPlayers.FirstOrDefault(p => p.NetworkPlayer != null && p.Name == name)
                 ?? throw new System.ArgumentException("no remote player " + name);
             Game.Instance.NetworkGameManager.Leave(player.NetworkPlayer);
+            if (player.Aircraft != null) Object.DestroyImmediate(player.Aircraft.gameObject);
             Object.DestroyImmediate(player.gameObject);
         }
 

@@ -1,8 +1,8 @@
-// The stand-in game's graphics (continued from FlightWorld.cs): the render pipeline and quality values the game sets
-// at start (Medium shadows: a 4096 shadow map; LOD bias 2), and in the flight scene the world root, the main camera's
-// URP settings (SMAA, an overlay camera, volumes updated when a script asks), the sky (Enviro's sun and moon with the
-// one directional light Beautify flares), the post-processing volume with the game's settings script, the sea, and
-// each craft's combined part mesh.
+// The stand-in game's graphics (continued from FlightWorld.cs): the render pipeline the game sets at start (its quality
+// values come from the game's settings, see FlightWorld.Performance.cs), and in the flight scene the world root, the
+// main camera's URP settings (SMAA, an overlay camera, volumes updated when a script asks), the sky (Enviro's sun and
+// moon with the one directional light Beautify flares, casting soft shadows), the post-processing volume with the
+// game's settings script, the sea, and each craft's combined part mesh.
 using Assets.Scripts;
 using Assets.Scripts.Craft;
 using Assets.Scripts.Flight.Cameras;
@@ -21,11 +21,14 @@ namespace StandIn
     {
         static void BootGraphics()
         {
-            var asset = ScriptableObject.CreateInstance<UniversalRenderPipelineAsset>();
-            asset.mainLightShadowmapResolution = 4096;
-            UniversalRenderPipeline.asset = asset;
-            QualitySettings.lodBias = 2f;
-            QualitySettings.anisotropicFiltering = AnisotropicFiltering.Enable;
+            var renderer = ScriptableObject.CreateInstance<UniversalRendererData>();
+            renderer.name = "Forward+ Renderer";
+            var ao = ScriptableObject.CreateInstance<HBAORendererFeature>();
+            ao.name = "HBAO";
+            renderer.rendererFeatures.Add(ao);
+            var asset = UniversalRenderPipelineAsset.Create(renderer);
+            asset.name = "URP High";
+            GraphicsSettings.defaultRenderPipeline = asset;
         }
 
         static void BuildGraphics()
@@ -45,6 +48,7 @@ namespace StandIn
 
             var light = new GameObject("Directional Light").AddComponent<Light>();
             light.type = LightType.Directional;
+            light.shadows = LightShadows.Soft;
             EnviroManager.instance.DirectionalLight = light;
             new GameObject("Beautify Settings").AddComponent<BeautifySettings>().sun = light.transform;
 

@@ -29,6 +29,7 @@ namespace StandIn
             BootGraphics();
             NameCraftLayers();
             new GameObject("Game").AddComponent<Game>();
+            BootSettings();
         }
 
         public static void LoadFlight(string map)
@@ -43,7 +44,6 @@ namespace StandIn
             var scene = new GameObject("FlightScene").AddComponent<FlightSceneScript>();
             BuildFlightUi(scene);
             new GameObject("Cameras").AddComponent<CameraManagerScript>();
-            new GameObject("GameWorld").AddComponent<GameWorld>();
             BuildIslands();
             BuildSea();
             var player = new GameObject("LocalPlayer").AddComponent<FlightScenePlayer>();
@@ -52,6 +52,7 @@ namespace StandIn
             BuildBirdsWorld();
             SeatPlayer("Plane", new Vector3(0f, 2f, 0f), 0f, 0f);
             BuildGraphics();
+            BuildSurroundings();
         }
 
         static FlightScenePlayer Player

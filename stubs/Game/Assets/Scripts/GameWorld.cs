@@ -1,4 +1,4 @@
-// Stand-in for the game's GameWorld: the flight scene's world root, its sea level, its floating origin (the stand-in
+// Stand-in for the game's GameWorld: the flight scene's world root, its sea level (also in scene coordinates), its floating origin (the stand-in
 // world keeps its origin where it is: the offset stays zero; the game calls OnFloatingOriginChanged after moving it) and
 // the status message shown on screen.
 using UnityEngine;
@@ -11,6 +11,8 @@ namespace Assets.Scripts
 
         public Vector3 FloatingOriginOffset { get; private set; }
         public float? SeaLevel { get; internal set; } = 0f;
+        // The sea level in scene coordinates: the world's, less the floating origin's shift.
+        public float FloatingOriginSeaLevel => SeaLevel.GetValueOrDefault() - FloatingOriginOffset.y;
 
         public string StatusMessage { get; private set; }
         public float StatusMessageUntil { get; private set; }

@@ -71,10 +71,18 @@ namespace Jundroo.Common.Settings
             AppliedText = Text;
         }
 
+        // Raised when the value changes.
+        public event Action Changed;
+
         public T Value
         {
             get { return _value; }
-            set { _value = Limit(value); }
+            set
+            {
+                T old = _value;
+                _value = Limit(value);
+                if (!Equals(old, _value)) Changed?.Invoke();
+            }
         }
 
         protected virtual T Limit(T value) => value;

@@ -1,13 +1,15 @@
 // Stand-in for the Enviro sky asset's manager: the sun and the moon placed by the time of day (the sun rises in the
 // east at 06:00, stands overhead at noon, the moon opposite), night while the sun is down, the one directional
 // light that follows the sun by day and the moon by night, bright as the body stands high, and the sky module, which
-// follows the time of day once everything has moved each frame.
+// follows the time of day once everything has moved each frame; the quality presets (the one in use and all of them)
+// and the volumetric cloud settings.
+using System.Collections.Generic;
 using StandIn;
 using UnityEngine;
 
 namespace Enviro
 {
-    public class EnviroManager : MonoBehaviour
+    public class EnviroManager : EnviroManagerBase
     {
         private static EnviroManager _instance;
         public static EnviroManager instance => _instance;
@@ -16,6 +18,8 @@ namespace Enviro
         public bool isNight;
         internal Light DirectionalLight;
         public EnviroSkyModule Sky { get; } = new EnviroSkyModule();
+        public EnviroQualityModule Quality = new EnviroQualityModule();
+        public EnviroVolumetricCloudsModule VolumetricClouds = new EnviroVolumetricCloudsModule();
 
         private void Awake()
         {
@@ -51,5 +55,26 @@ namespace Enviro
     {
         public GameObject sun;
         public GameObject moon;
+    }
+
+    public class EnviroQualityModule
+    {
+        public EnviroQualityModuleSettings Settings = new EnviroQualityModuleSettings();
+    }
+
+    public class EnviroQualityModuleSettings
+    {
+        public EnviroQuality defaultQuality;
+        public List<EnviroQuality> Qualities = new List<EnviroQuality>();
+    }
+
+    public class EnviroVolumetricCloudsModule
+    {
+        public EnviroVolumetricCloudsGlobalSettings settingsGlobal = new EnviroVolumetricCloudsGlobalSettings();
+    }
+
+    public class EnviroVolumetricCloudsGlobalSettings
+    {
+        public bool cloudShadows = true;
     }
 }

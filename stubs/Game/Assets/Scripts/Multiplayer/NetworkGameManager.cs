@@ -24,10 +24,10 @@ namespace Assets.Scripts.Multiplayer
             NetworkManager.ServerManager.Connect(true);
         }
 
-        // A player on another machine connects and loads in.
+        // A player on another machine connects and loads in; an NPC is run by the server and has no connection.
         internal void Join(NetworkPlayerScript player)
         {
-            NetworkManager.ServerManager.Connect(false);
+            if (!player.IsNPC) NetworkManager.ServerManager.Connect(false);
             player.PlayerId = NetworkManager.ServerManager.Clients.Keys.Max();
             _remote.Add(player);
         }
@@ -35,7 +35,7 @@ namespace Assets.Scripts.Multiplayer
         // A player on another machine leaves.
         internal void Leave(NetworkPlayerScript player)
         {
-            if (_remote.Remove(player)) NetworkManager.ServerManager.Disconnect();
+            if (_remote.Remove(player) && !player.IsNPC) NetworkManager.ServerManager.Disconnect();
         }
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for the game's road network (Assets.Scripts.Environment.Roads.RoadNetworkWaypoints): road segments of a
 // road type, each a line of waypoints placed relative to the network's transform.
 using System.Collections.Generic;
+using System.Linq;
 using Assets.Scripts.Environment.Roads.Data;
 using UnityEngine;
 
@@ -16,6 +17,9 @@ namespace Assets.Scripts.Environment.Roads
             foreach (Vector3 p in points) segment.Waypoints.Add(new RoadWaypoint { Position = p });
             _roads.Add(segment);
         }
+
+        // Every waypoint of every road, in world positions.
+        internal Vector3[] WaypointPositions() => _roads.SelectMany(r => r.Waypoints).Select(w => transform.TransformPoint(w.Position)).ToArray();
 
         public class RoadSegment
         {
