@@ -12,6 +12,7 @@ namespace Maywar
     internal static class Roads
     {
         private const string RegistryKey = "Valdaren.RoadNetworks";
+        private const float JunctionReach = 2f;
 
         public static int Contract => 1;
         public static Transform Origin { get; private set; }
@@ -43,12 +44,38 @@ namespace Maywar
             Widths = lines.Select(l => l.Spec.Width).ToArray();
             Lanes = lines.Select(l => 2).ToArray();
             SpeedsMph = lines.Select(l => l.Spec.SpeedMph).ToArray();
-            Points = lines.Select(l => l.Decimated(10f)).ToArray();
+            Points = lines.Select(l => PointsOf(l, lines)).ToArray();
             Lit = lines.Select(l => lit.Contains(l.Id)).ToArray();
             Towns = towns;
             TrafficScale = trafficScale;
             Origin = origin;
             Revision++;
+        }
+
+        /// <summary>
+        /// The line thinned to about one point per 10 m, with the points where other lines' ends meet it part way
+        /// (junctions) put in, so a consumer finds the branch's end on its trunk.
+        /// </summary>
+        private static Vector3[] PointsOf(RoadLine line, List<RoadLine> lines)
+        {
+            var points = new List<Vector3>(line.Decimated(10f));
+            foreach (RoadLine other in lines)
+            {
+                if (other == line || other.P == null || other.P.Length == 0) continue;
+                foreach (Vector3 end in new[] { other.P[0], other.P[other.P.Length - 1] })
+                {
+                    var e = new Vector2(end.x, end.z);
+                    int best = -1;
+                    float bestSq = JunctionReach * JunctionReach;
+                    for (int i = 0; i + 1 < points.Count; i++)
+                    {
+                        float d = Geometry.DistanceSq(e, new Vector2(points[i].x, points[i].z), new Vector2(points[i + 1].x, points[i + 1].z), out float t);
+                        if (d < bestSq && t > 0f && t < 1f) { bestSq = d; best = i; }
+                    }
+                    if (best >= 0) points.Insert(best + 1, end);
+                }
+            }
+            return points.ToArray();
         }
 
         /// <summary>Withdraws the roads: no origin, no lines.</summary>

@@ -15,22 +15,25 @@ namespace Tests.Maywar
 {
     public class MaywarTests
     {
-        const string Guid = "jalteria.sp2.island.maywar";
-        const string Fast = "config " + Guid + " \"SP2 Look\" PaintResolution 256";
+        internal const string Guid = "jalteria.sp2.island.maywar";
+        internal const string Fast = "config " + Guid + " \"SP2 Look\" PaintResolution 256";
         // Over the island's north, 2 km from the town and 6 km from the pyramid.
         const string OverIsland = "craft Jet at 77000 800 -40000 heading 180 speed 0";
 
         static readonly string[] Sp2Layers =
             { "Rock_16", "Cliff_8", "Cliff_16", "Sand", "Grass_Dry", "Rocky_Dirt", "Dirt", "Grass", "Mossy_Dirt" };
 
-        static Transform Clone() => GameObject.Find("ProximityLoader")?.transform.Find("SP1_MaywarIsland");
+        internal static Transform Clone() => GameObject.Find("ProximityLoader")?.transform.Find("SP1_MaywarIsland");
 
         static Terrain[] Tiles() => TestGame.All<Terrain>().Where(t => t.terrainData.name.StartsWith("Maywar_Terrain")).ToArray();
+
+        // The tiles' restyle cache files (the airport's ground grid is cached beside them).
+        const string TileFiles = "Maywar_Terrain_*.bin";
 
         static string CacheDir(TestGame game) => Path.Combine(game.Host.GameRoot, "BepInEx", "cache", "ClassicIslands", "MaywarIsland");
 
         // Runs the game a second at a time until the log says so again (the restyle's pace follows the wall clock).
-        static void RunUntil(TestGame game, string logged, int seconds = 90)
+        internal static void RunUntil(TestGame game, string logged, int seconds = 90)
         {
             int Count() => game.Log.Count(l => l.Contains(logged));
             int before = Count();
@@ -46,9 +49,9 @@ namespace Tests.Maywar
 
         static void WaitForCache(TestGame game, int files)
         {
-            for (int i = 0; i < 100 && (!Directory.Exists(CacheDir(game)) || Directory.GetFiles(CacheDir(game), "*.bin").Length < files); i++)
+            for (int i = 0; i < 100 && (!Directory.Exists(CacheDir(game)) || Directory.GetFiles(CacheDir(game), TileFiles).Length < files); i++)
                 System.Threading.Thread.Sleep(50);
-            Assert.Equal(files, Directory.GetFiles(CacheDir(game), "*.bin").Length);
+            Assert.Equal(files, Directory.GetFiles(CacheDir(game), TileFiles).Length);
         }
 
         [Fact]
@@ -231,12 +234,12 @@ namespace Tests.Maywar
             using var game = new TestGame();
             Loaded(game);
             WaitForCache(game, 4);
-            foreach (string file in Directory.GetFiles(CacheDir(game), "*.bin")) File.WriteAllBytes(file, new byte[] { 1, 2, 3 });
+            foreach (string file in Directory.GetFiles(CacheDir(game), TileFiles)) File.WriteAllBytes(file, new byte[] { 1, 2, 3 });
             game.Do("config " + Guid + " Loading DiskCache false", "scene flight", OverIsland);
             RunUntil(game, "Maywar Island: all loading work done.");
             // DiskCache is read per tile: off, the damaged files are neither read nor replaced.
             Assert.Equal(8, game.Log.Count(l => l.Contains("(256x256, computed")));
-            Assert.All(Directory.GetFiles(CacheDir(game), "*.bin"), f => Assert.Equal(3, new FileInfo(f).Length));
+            Assert.All(Directory.GetFiles(CacheDir(game), TileFiles), f => Assert.Equal(3, new FileInfo(f).Length));
             game.Do("config " + Guid + " Loading DiskCache true", "scene flight", OverIsland);
             RunUntil(game, "Ignoring unreadable cache file");
             RunUntil(game, "Maywar Island: all loading work done.");

@@ -14,7 +14,7 @@ namespace StandIn
         public const string MaywarContent = "SP1/Maywar Island", Sp2IslandAsset = "Flight/Locations/SPN/SPNIsland";
 
         // Maywar in SP1's frame: its centre, the 2 x 2 tiles that cover it, and the sites built on it.
-        static readonly Vector2 MaywarCentre = new Vector2(70000f, -40000f);
+        static readonly Vector2 MaywarCentre = new Vector2(70000f, -40000f), AirportSite = new Vector2(70375f, -32875f);
         const float TileSize = 15000f, TileBase = -40f, TileHeight = 1000f;
         const int HeightRes = 513, PaintRes = 512;
         static readonly string[] Sp1Layers = { "SoilBeach", "Dirt", "Gravel", "RockArid", "Cliff" };
@@ -30,6 +30,7 @@ namespace StandIn
             Loader(sp1.transform, "KrakabloaProximityLoader", new Vector3(0f, 0f, 30000f), "SP1/Krakabloa");
             Resources.Provide(MaywarContent, MaywarIsland);
             Resources.Provide(Sp2IslandAsset, Sp2Island);
+            ProvideCochranAndRoads();
         }
 
         // SP1's own streaming distances.
@@ -41,12 +42,15 @@ namespace StandIn
             go.AddComponent<ProximityLoadedObject>().Setup(content, 5000f, 42500f, 45000f);
         }
 
-        // Ground height above the sea in SP1's frame: a domed island about 13 km across with rolling hills.
+        // Ground height above the sea in SP1's frame: a domed island about 13 km across with rolling hills, and the
+        // north-west peninsula's plateau round the airport site, a few metres either side of 165 m.
         internal static float MaywarHeight(float x, float z)
         {
             float d = Vector2.Distance(new Vector2(x, z), MaywarCentre) / 14000f;
             float land = Mathf.SmoothStep(0f, 1f, (1f - d) / 0.35f);
-            return TileBase + 230f * land + 150f * land * (Mathf.PerlinNoise(x / 3000f + 5.1f, z / 3000f + 2.3f) - 0.5f);
+            float hills = TileBase + 230f * land + 150f * land * (Mathf.PerlinNoise(x / 3000f + 5.1f, z / 3000f + 2.3f) - 0.5f);
+            float plateau = Mathf.SmoothStep(0f, 1f, (3300f - Vector2.Distance(new Vector2(x, z), AirportSite)) / 1000f);
+            return Mathf.Lerp(hills, 165f + 12f * (Mathf.PerlinNoise(x / 700f, z / 700f) - 0.5f), plateau);
         }
 
         static GameObject Asset(string name, Transform parent = null)
