@@ -45,6 +45,7 @@ namespace StandIn
             new GameObject("Cameras").AddComponent<CameraManagerScript>();
             new GameObject("GameWorld").AddComponent<GameWorld>();
             BuildIslands();
+            BuildIndustry();
             var player = new GameObject("LocalPlayer").AddComponent<FlightScenePlayer>();
             scene.LocalPlayer = player;
             BuildSkyUiAndNetwork(scene);

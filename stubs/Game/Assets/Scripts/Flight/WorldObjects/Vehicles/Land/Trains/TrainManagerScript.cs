@@ -1,5 +1,5 @@
-// Stand-in for the game's train manager (TrainManagerScript): the trains running and the tracks loaded in the scene,
-// written from the parts' calls. The stand-in world runs no trains yet, so both lists start empty.
+// Stand-in for the game's train manager (TrainManagerScript): the trains loaded near the viewer and the tracks loaded
+// in the scene, written from the parts' calls; the spawners and the map fill both lists.
 using System.Collections.Generic;
 using UnityEngine;
 
