@@ -46,6 +46,7 @@ namespace StandIn
             new GameObject("Cameras").AddComponent<CameraManagerScript>();
             BuildIslands();
             BuildSea();
+            BuildIndustry();
             var player = new GameObject("LocalPlayer").AddComponent<FlightScenePlayer>();
             scene.LocalPlayer = player;
             BuildSkyUiAndNetwork(scene);
