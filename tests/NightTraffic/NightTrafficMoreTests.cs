@@ -257,7 +257,9 @@ namespace Tests.NightTraffic
             try
             {
                 using var game = new TestGame();
-                game.Do("scene flight", "time 22:00", "craft Plane at 12000 300 3000 heading 0 speed 0");
+                // Maywar, in the build too, publishes its own island roads; this test's provider is the only one.
+                game.Do("config jalteria.sp2.island.maywar Island Enabled false",
+                        "scene flight", "time 22:00", "craft Plane at 12000 300 3000 heading 0 speed 0");
                 var origin = new GameObject("Island Origin");
                 origin.transform.position = new Vector3(12000f, 40f, 4000f);
                 IslandRoads.Origin = origin.transform;
