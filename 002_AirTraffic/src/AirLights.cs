@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Assets.Scripts.Flight;
-using Assets.Scripts.Flight.Actors.Aircraft;
 using Valdaren.Shared;
 using UnityEngine;
 using UnityEngine.Rendering;

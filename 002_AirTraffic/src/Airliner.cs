@@ -245,7 +245,7 @@ internal class Airliner : MonoBehaviour, IDamageableObject
     private static bool Sane(Quaternion q) => q.x is >= -2f and <= 2f && q.y is >= -2f and <= 2f
         && q.z is >= -2f and <= 2f && q.w is >= -2f and <= 2f && q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w > 1e-6f;
 
-    public void Despawn(float delay)
+    public void Despawn(float delay = 0f)
     {
         // Targeting ends at once, so the airliner cannot be picked during the delay.
         Untarget();
@@ -281,7 +281,7 @@ internal class Airliner : MonoBehaviour, IDamageableObject
     private void MeasureStartGround()
     {
         var p = PathFlyer;
-        if (_startGroundKnown || p == null || p.Phase != PuppetPhase.Stable || Time.time < _nextGroundCheck) return;
+        if (_startGroundKnown || p == null || p.Phase != PuppetPhase.TakeoffRoll || Time.time < _nextGroundCheck) return;
         // The next check time is set before measuring, so a miss retries a second later.
         _nextGroundCheck = Time.time + 1f;
         var ground = Plugin.GroundHeight(p.Absolute, _isOwn, 300f, 1500f);

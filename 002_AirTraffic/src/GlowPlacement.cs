@@ -28,6 +28,7 @@ internal enum GlowKind
     Cabin,       // cabin window row
     Cockpit,     // cockpit windows
     BalloonGlow, // a hot air balloon's glow
+    Envelope,    // a lit blimp envelope
 }
 
 internal static class GlowMask

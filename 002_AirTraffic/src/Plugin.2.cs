@@ -73,7 +73,7 @@ namespace AirTraffic
         }
 
         /// <summary>Wraps an aircraft's flyer in a ground flyer, or returns it unchanged.</summary>
-        private IFlyer WithGround(Flight flight, IFlyer flyer, AirlinerTemplate template, out System.Func<int> lights, int baseMask)
+        private IFlyer WithGround(Flight flight, IFlyer flyer, AirlinerTemplate template, out System.Func<int> lights, int baseMask = -1)
         {
             // Stays null when baseMask is -1 and the flyer is returned unwrapped.
             lights = baseMask == -1 ? (System.Func<int>)null : () => baseMask;

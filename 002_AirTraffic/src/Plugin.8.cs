@@ -6,6 +6,13 @@ namespace AirTraffic
     {
         private sealed partial class bt
         {
+            internal int laps;
+            internal RunwayEnd origin;
+            internal System.Func<Vector3, float, float, float, bool, FlightPath> pf;
+            internal Plugin pa;
+            internal AircraftProfile profile;
+            internal Flight flight;
+
             // plans the next touch-and-go lap, or null once the laps are flown
             internal PathFlyer NextLap(PathFlyer prev, int legs)
             {

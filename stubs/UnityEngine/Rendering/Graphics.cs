@@ -20,7 +20,7 @@ namespace UnityEngine
         public MotionVectorGenerationMode motionVectorMode { get; set; }
     }
 
-    public static class Graphics
+    public static partial class Graphics
     {
         public static void RenderMesh(in RenderParams rparams, Mesh mesh, int submeshIndex, Matrix4x4 objectToWorld)
         {

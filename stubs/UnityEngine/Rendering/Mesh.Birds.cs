@@ -9,7 +9,7 @@ namespace UnityEngine
         Color32[] _colors = new Color32[0];
         Vector3[] _normals = new Vector3[0];
 
-        public Color32[] colors32 => (Color32[])_colors.Clone();
+        public Color32[] colors32 { get { return (Color32[])_colors.Clone(); } set { _colors = (Color32[])value.Clone(); } }
         public Vector3[] normals => (Vector3[])_normals.Clone();
 
         public void SetVertices(List<Vector3> inVertices) { vertices = inVertices.ToArray(); }

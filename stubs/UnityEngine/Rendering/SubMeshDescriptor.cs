@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine.Rendering.SubMeshDescriptor: where a sub-mesh's indices sit in the mesh's index buffer.
 namespace UnityEngine.Rendering
 {
-    public struct SubMeshDescriptor
+    public partial struct SubMeshDescriptor
     {
         public SubMeshDescriptor(int indexStart, int indexCount, MeshTopology topology = MeshTopology.Triangles)
         {

@@ -19,7 +19,7 @@ namespace UnityEngine
         public virtual bool isReadable => true;
     }
 
-    public class Texture2D : Texture
+    public partial class Texture2D : Texture
     {
         byte[] _data;
         readonly bool _mips;
@@ -116,7 +116,7 @@ namespace Unity.Collections
     public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
 
     // Stand-in for Unity.Collections.NativeArray<T>: a typed view over a byte buffer (a texture's pixels, or its own).
-    public struct NativeArray<T> : System.IDisposable where T : struct
+    public partial struct NativeArray<T> : System.IDisposable where T : struct
     {
         readonly byte[] _bytes;
 

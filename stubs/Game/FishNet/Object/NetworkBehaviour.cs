@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace FishNet.Object
 {
-    public abstract class NetworkBehaviour : MonoBehaviour
+    public abstract partial class NetworkBehaviour : MonoBehaviour
     {
         public bool IsOwner { get; internal set; }
     }

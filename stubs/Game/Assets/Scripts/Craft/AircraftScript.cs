@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace Assets.Scripts.Craft
 {
-    public enum CraftLoadContext { Designer, FlightScene }
+    public enum CraftLoadContext { Designer, FlightScene, Flight }
 
     public partial class AircraftScript : MonoBehaviour
     {

@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace Assets.Scripts.Craft
 {
-    public class BodyScript : MonoBehaviour
+    public partial class BodyScript : MonoBehaviour
     {
         BodyRigidBody _rigidBody;
 

@@ -3,7 +3,7 @@
 // thrusts by the air's density.
 namespace Assets.Scripts.Craft.Parts.Modifiers
 {
-    public abstract class EngineScript : PartModifierScript
+    public abstract partial class EngineScript : PartModifierScript
     {
         public EngineData Engine { get; internal set; }
 
