@@ -51,6 +51,7 @@ namespace StandIn
             BuildBirdsWorld();
             SeatPlayer("Plane", new Vector3(0f, 2f, 0f), 0f, 0f);
             BuildGraphics();
+            BuildAirTraffic();
         }
 
         static FlightScenePlayer Player
