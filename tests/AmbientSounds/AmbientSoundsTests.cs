@@ -246,7 +246,9 @@ namespace Tests.AmbientSounds
             using var game = new TestGame();
             game.Do(Config("Ambient Sounds", "NearbyShipHornChance", 1), "scene flight", NearCarrier, "run 10");
             Assert.Single(Voices("boat_horn"));
-            // Out of range and back within its rest: no second horn.
+            // Out of range and back within its rest: no second horn. The first may still be sounding
+            // (its length and pitch are drawn at random, up to 17 s), so the check waits for it to end.
+            Assert.True(game.RunUntil(() => Voices("boat_horn").Length == 0, 20));
             game.Do(FarFromCarrier, "run 2", NearCarrier, "run 10");
             Assert.Empty(Voices("boat_horn"));
             // Once it has rested it sounds again on the next visit, unless it is sinking.
