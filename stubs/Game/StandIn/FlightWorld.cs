@@ -54,6 +54,7 @@ namespace StandIn
             SeatPlayer("Plane", new Vector3(0f, 2f, 0f), 0f, 0f);
             BuildGraphics();
             BuildSurroundings();
+            BuildAirTraffic();
         }
 
         static FlightScenePlayer Player

@@ -26,10 +26,10 @@ namespace Assets.Scripts
 
     public class FloatingOriginUpdatedEventArgs : EventArgs
     {
-        public FloatingOriginUpdatedEventArgs(Vector3 shift) { Shift = shift; }
+        public FloatingOriginUpdatedEventArgs(Vector3 delta) { Delta = delta; }
 
         // How far the origin moved: every scene position went back by this much.
-        public Vector3 Shift { get; }
+        public Vector3 Delta { get; }
     }
 
     public class FloatingOriginScript : MonoBehaviour

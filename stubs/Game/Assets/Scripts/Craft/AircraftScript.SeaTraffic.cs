@@ -11,7 +11,7 @@ namespace Assets.Scripts.Craft
 
         sealed class CraftTarget : Target
         {
-            public CraftTarget(AircraftScript craft) { Anchor = craft.transform; }
+            public CraftTarget(AircraftScript craft) : base(craft.name) { Anchor = craft.transform; }
         }
     }
 }

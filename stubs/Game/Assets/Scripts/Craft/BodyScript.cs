@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace Assets.Scripts.Craft
 {
-    public class BodyScript : MonoBehaviour
+    public partial class BodyScript : MonoBehaviour
     {
         internal const int SolverIterations = 50;
 

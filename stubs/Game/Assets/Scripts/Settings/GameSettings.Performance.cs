@@ -6,7 +6,7 @@ namespace Assets.Scripts.Settings
         public GameQualitySettings Quality { get; } = new GameQualitySettings();
     }
 
-    public class GameQualitySettings
+    public partial class GameQualitySettings
     {
         public ShadowQualitySettings Shadow { get; } = new ShadowQualitySettings();
         public GeneralQualitySettings General { get; } = new GeneralQualitySettings();

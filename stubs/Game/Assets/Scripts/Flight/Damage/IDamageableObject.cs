@@ -1,9 +1,10 @@
-// Stand-in for the game's damage interface (IDamageableObject, DamageType): what weapons call on an object they hit.
+// Stand-in for the game's damage interface (IDamageableObject, DamageType): what weapons and collisions call on an
+// object they damage.
 using UnityEngine;
 
 namespace Assets.Scripts.Flight.Damage
 {
-    public enum DamageType { Base, BaseWithShield, Fire, Collision }
+    public enum DamageType { Base, BaseWithShield, Fire, Collision, Physical, Explosive, Bullet }
 
     public interface IDamageableObject
     {
