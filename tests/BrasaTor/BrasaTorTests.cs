@@ -109,7 +109,7 @@ namespace Tests.BrasaTor
             using var game = Start();
             OpenMenu(game);
             // A tab for each part that declares one (more as parts join the build), Extra Settings last.
-            string[] tabs = TestGame.All<ButtonWidget>().Where(b => b.Id != null && b.Id.StartsWith("valdaren-tab-")).OrderBy(b => b.Id)
+            string[] tabs = TestGame.All<ButtonWidget>().Where(b => b.Id != null && b.Id.StartsWith("valdaren-tab-")).OrderBy(b => int.Parse(b.Id.Substring("valdaren-tab-".Length)))
                 .Select(b => b.GetComponentInChildren<TextWidget>().Text).ToArray();
             Assert.Contains("Sound Barrier", tabs);
             Assert.Equal("Extra Settings", tabs.Last());
