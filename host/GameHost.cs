@@ -36,13 +36,15 @@ namespace Host
             }
         }
 
-        // A fresh game folder with every built part in BepInEx/plugins/<part>/ (the DLL and its data/).
-        public void Layout()
+        // A fresh game folder with every built part in BepInEx/plugins/<part>/ (the DLL and its data/), or only the
+        // parts named, as a player who installed only those.
+        public void Layout(params string[] only)
         {
             if (Directory.Exists(GameRoot)) Directory.Delete(GameRoot, true);
             string built = Path.Combine(RepoRoot, "artifacts", "plugins");
             string plugins = Path.Combine(GameRoot, "BepInEx", "plugins");
             foreach (string part in Directory.GetDirectories(built))
+                if (only.Length == 0 || Array.IndexOf(only, Path.GetFileName(part)) >= 0)
                 foreach (string file in Directory.GetFiles(part, "*", SearchOption.AllDirectories))
                 {
                     string rel = Path.GetRelativePath(part, file);

@@ -20,10 +20,11 @@ namespace Tests
 
         // before: a chance to write files into the game folder (a .cfg, a data file) before the game starts.
         // folder: a fixed game folder name, for parts that keep a path across runs (laid out fresh each time).
-        public TestGame(Action<string> before = null, string folder = null)
+        // parts: only these assemblies' folders are installed (e.g. "SeaTraffic"); none named: every part.
+        public TestGame(Action<string> before = null, string folder = null, params string[] parts)
         {
             Host = new GameHost(Path.Combine(Path.GetTempPath(), "valdaren-tests", folder ?? Guid.NewGuid().ToString("N")));
-            Host.Layout();
+            Host.Layout(parts);
             before?.Invoke(Host.GameRoot);
             Logger.LogWritten += OnLog;
             Host.Start();
