@@ -10,6 +10,9 @@ namespace Tests.AmbientSounds
 {
     public class AmbientSoundsTests
     {
+        // The parts these tests install (with the ones they read).
+        static readonly string[] Parts = { "AmbientSounds", "SeaTraffic" };
+
         const string Guid = "jalteria.sp2.ambientsounds";
         const string OpenSea = "craft Plane at 3000 60 12000 heading 0 speed 0";
         const string Shore = "craft Plane at 10166 14 -925 heading 0 speed 0";         // 75 m off the south shore
@@ -62,7 +65,7 @@ namespace Tests.AmbientSounds
         [Fact]
         public void Beds_follow_the_surroundings()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do("scene flight", OpenSea, "run 12");
             Assert.Equal("Ocean", Loudest());
             Assert.Equal("low over the open sea", game.Status(Guid, "Ocean Waves").Split('(', ')')[1]);
@@ -81,7 +84,7 @@ namespace Tests.AmbientSounds
         [Fact]
         public void Surroundings_measure_shore_town_runway_and_harbour()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do("scene flight", Shore, "run 1");
             Assert.InRange(float.Parse(game.Status(Guid, "Shore").Split(' ')[0]), 60f, 100f);
             Assert.StartsWith("21 m above water", game.Status(Guid, "Ground"));
@@ -100,7 +103,7 @@ namespace Tests.AmbientSounds
         [Fact]
         public void A_map_without_runways_roads_or_harbours_leaves_only_the_sea()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do("scene flight Nowhere", "craft Plane at 0 60 0 speed 0", "run 12");
             Assert.Equal("None known (0 runways)", Row(game, "Airport"));
             Assert.Equal("None known on this map", game.Status(Guid, "Harbour"));
@@ -112,7 +115,7 @@ namespace Tests.AmbientSounds
         [Fact]
         public void Cockpit_view_muffles_unless_turned_off()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do("scene flight", Town, "run 12");
             float outside = Bed("City").volume;
             Assert.Equal(22000f, Bed("City").GetComponent<AudioLowPassFilter>().cutoffFrequency);
@@ -128,7 +131,7 @@ namespace Tests.AmbientSounds
         [Fact]
         public void Pause_fades_out_and_holds_the_beds_then_resumes_them()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do("scene flight", Town, "run 12", "key Escape", "run 1");
             AudioSource city = Bed("City");
             Assert.Equal("Paused", game.Status(Guid, "Status"));
@@ -144,7 +147,7 @@ namespace Tests.AmbientSounds
         [Fact]
         public void Underwater_or_switched_off_is_silent()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do("scene flight", OpenSea, "run 12", "craft Plane at 3000 -30 12000", "run 1");
             Assert.Equal("Underwater (silent)", game.Status(Guid, "Status"));
             Assert.Equal(0f, Bed("Ocean").volume);
@@ -158,7 +161,7 @@ namespace Tests.AmbientSounds
         [Fact]
         public void A_storm_brings_thunder_and_wind_below_the_clouds_only()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do("scene flight", Countryside, "weather storm", "run 12");
             Assert.StartsWith("Day (0% night), storm 50%", game.Status(Guid, "Sky"));
             Assert.StartsWith("21 m/s", Row(game, "Wind"));
@@ -173,7 +176,7 @@ namespace Tests.AmbientSounds
         [Fact]
         public void Riding_a_fast_craft_adds_rushing_air_and_lowers_the_other_beds()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do("scene flight", OpenSea, "run 12");
             float calm = Bed("Ocean").volume;
             game.Do("craft Plane speed 100", "run 1");
@@ -187,7 +190,7 @@ namespace Tests.AmbientSounds
         [Fact]
         public void A_new_flight_starts_over()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do("scene flight", Town, "run 12", "scene menu", "run 15");
             Assert.Equal("Not in a flight", game.Status(Guid, "Status"));
             Assert.False(Bed("City").isPlaying);
@@ -203,7 +206,7 @@ namespace Tests.AmbientSounds
         [Fact]
         public void Seagulls_by_the_water_and_distant_horns_by_the_harbour()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do("scene flight", Shore);
             Assert.True(game.RunUntil(() => Voices("seagull").Length > 0, 60));
             AudioSource gulls = Assert.Single(Voices("seagull"));
@@ -218,7 +221,7 @@ namespace Tests.AmbientSounds
         [Fact]
         public void Seagulls_need_daylight_and_water()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do("scene flight", Countryside, "run 1");
             Assert.StartsWith("0% / ", game.Status(Guid, "Seagull / Horn Chance"));
             game.Do("time 23:00", Shore, "run 20");
@@ -231,7 +234,7 @@ namespace Tests.AmbientSounds
         [Fact]
         public void A_ship_sounds_its_horn_from_itself_when_the_camera_comes_in_range()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do(Config("Ambient Sounds", "NearbyShipHornChance", 1), "scene flight", NearCarrier, "run 10");
             AudioSource horn = Assert.Single(Voices("boat_horn"));
             // From the carrier's funnels: 12% of its 330 m length above the hull.
@@ -244,7 +247,7 @@ namespace Tests.AmbientSounds
         [Fact]
         public void A_ship_rests_after_its_horn_and_a_sinking_one_stays_silent()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             // Only the game's own ships: Sea Traffic's would sound their horns in the long runs too.
             game.Do(Config("Ambient Sounds", "NearbyShipHornChance", 1), "config jalteria.sp2.seatraffic Traffic Enabled false",
                 "scene flight", NearCarrier, "run 10");
@@ -264,7 +267,7 @@ namespace Tests.AmbientSounds
         [Fact]
         public void Horns_from_nearby_ships_can_be_turned_off()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do(Config("Ambient Sounds", "NearbyShipHornChance", 1), Config("Ambient Sounds", "NearbyShipHorns", "false"),
                 "scene flight", NearCarrier, "run 10");
             Assert.Empty(Voices("boat_horn"));
@@ -276,7 +279,7 @@ namespace Tests.AmbientSounds
         [Fact]
         public void Test_actions_play_toward_the_camera_even_while_paused()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do("scene flight", Countryside, "run 2", "key Escape", "run 1", "click Test Seagulls", "click Test Ship Horn", "run 1");
             Vector3 camera = Camera.main.transform.position;
             AudioSource gulls = Assert.Single(Voices("seagull"));

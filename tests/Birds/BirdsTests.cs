@@ -18,6 +18,9 @@ namespace Tests.Birds
 {
     public class BirdsTests
     {
+        // The parts these tests install (with the ones they read).
+        static readonly string[] Parts = { "Birds" };
+
         const string Guid = "jalteria.sp2.birds";
         const string Set = "config " + Guid + " ";
 
@@ -39,7 +42,7 @@ namespace Tests.Birds
         [Fact]
         public void Flocks_by_habitat_are_drawn_with_the_game_gull_and_confirmed_on_screen()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do("scene flight", "time 12:00", "craft Plane at 900 80 -300 heading 0 speed 40", "run 8");
             Assert.Contains(game.Log, l => l.Contains("Birds confirmed on screen"));
             Assert.StartsWith("cliffs", game.Status(Guid, "Around You"));
@@ -59,7 +62,7 @@ namespace Tests.Birds
         [Fact]
         public void Activity_follows_the_time_of_day_and_the_weather()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do("scene flight", "time 12:00", "craft Plane at 900 80 -300 heading 0 speed 0", "run 3");
             float noon = float.Parse(game.Status(Guid, "Spawning").Split(' ')[1]);
             game.Do("time 6:30", "run 3");
@@ -79,7 +82,7 @@ namespace Tests.Birds
         [Fact]
         public void Simple_model_setting_draws_the_simple_bird()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do(Set + "Advanced BirdModel SimpleModel", "scene flight", "craft Plane at 900 80 -300 heading 0 speed 40", "run 5");
             Assert.Equal("simple model, on screen", game.Status(Guid, "Model"));
             Assert.Null(TestGame.Find<Transform>("Birds (game gull)"));
@@ -89,7 +92,7 @@ namespace Tests.Birds
         [Fact]
         public void Game_birds_are_hidden_while_ours_are_confirmed_and_shown_again()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do(Set + "Advanced BirdModel SimpleModel", "scene flight", "craft Plane at 900 80 -300 heading 0 speed 0", "run 3");
             Assert.False(Container("Coast Gulls birds").activeSelf);
             Assert.EndsWith("hidden (replaced by ours)", game.Status(Guid, "Game Birds"));
@@ -102,7 +105,7 @@ namespace Tests.Birds
         [Fact]
         public void Birds_no_camera_draws_fall_back_to_the_simple_model_then_give_the_sky_back()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do("scene flight", "craft Plane at 900 80 -300 heading 0 speed 0");
             foreach (Camera camera in TestGame.All<Camera>()) camera.cullingMask = 0;
             game.Do("run 14");
@@ -117,7 +120,7 @@ namespace Tests.Birds
         [Fact]
         public void Thermal_flocks_circle_at_the_game_thermals_only_while_replacing()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do("scene flight", "craft Plane at 3300 200 800 heading 45 speed 0", "run 8");
             object thermal = Assert.Single(Flocks().Cast<object>(), f => Field(f, "Mode").ToString() == "Thermal");
             Assert.Equal("Buzzards", Field(Field(thermal, "Species"), "Name"));
@@ -151,14 +154,14 @@ namespace Tests.Birds
         [Fact]
         public void Birds_scatter_from_aircraft_and_settle_away()
         {
-            using (var game = new TestGame())
+            using (var game = new TestGame(parts: Parts))
             {
                 object flock = TestFlockAhead(game);
                 game.Do("craft Plane speed 60", "run 4", "craft Plane speed 0", "run 10");
                 // Alarmed birds flee; when the alarm runs out the flock settles 220 m away from the plane.
                 Assert.InRange(FromStart(flock), 215f, 225f);
             }
-            using (var game = new TestGame())
+            using (var game = new TestGame(parts: Parts))
             {
                 object flock = TestFlockAhead(game, Set + "Birds ScatterFromAircraft false");
                 game.Do("craft Plane speed 60", "run 4", "craft Plane speed 0", "run 10");
@@ -186,7 +189,7 @@ namespace Tests.Birds
         [Fact]
         public void Bird_strikes_take_feathers_only_or_damage_the_part_hit_engines_more()
         {
-            using (var game = new TestGame())
+            using (var game = new TestGame(parts: Parts))
             {
                 TestFlockAhead(game, Set + "Birds ScatterFromAircraft false", Set + "Birds BirdStrikes FeathersOnly");
                 StrikeABird(game);
@@ -194,7 +197,7 @@ namespace Tests.Birds
                 Assert.Equal(100f, TestGame.Find<PartScript>("Cockpit").Health);
                 Assert.True(TestGame.Find<ParticleSystem>("Birds (feathers)").particleCount > 0);
             }
-            using (var game = new TestGame())
+            using (var game = new TestGame(parts: Parts))
             {
                 TestFlockAhead(game, Set + "Birds ScatterFromAircraft false", Set + "Birds BirdStrikes Damage");
                 // An engine across the nose, where most strikes land.
@@ -218,7 +221,7 @@ namespace Tests.Birds
         [Fact]
         public void Spawn_flock_here_and_respawn_birds()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do("scene flight", "craft Plane at 2000 150 -2800 heading 0 speed 0", "camera cockpit", "run 3", "click \"Spawn Flock Here\"", "run 0.1");
             Assert.Contains(game.Log, l => l.Contains("Birds: a test flock of 12 gulls is circling about 110 m in front of the camera."));
             Assert.StartsWith("Birds: a test flock of 12 gulls", GameWorld.Instance.StatusMessage);
@@ -248,7 +251,7 @@ namespace Tests.Birds
                 Assert.Contains("MinPixels = 2", File.ReadAllText(Config(game.Host.GameRoot)));
                 Assert.Contains("SettingsVersion = 2", File.ReadAllText(Config(game.Host.GameRoot)));
             }
-            using (var game = new TestGame())
+            using (var game = new TestGame(parts: Parts))
             {
                 Assert.DoesNotContain(game.Log, l => l.Contains("updated settings"));
                 Assert.Contains("SettingsVersion = 2", File.ReadAllText(Config(game.Host.GameRoot)));

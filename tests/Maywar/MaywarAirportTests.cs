@@ -16,6 +16,9 @@ namespace Tests.Maywar
 {
     public class MaywarAirportTests
     {
+        // The parts these tests install (with the ones they read).
+        static readonly string[] Parts = { "Maywar", "ClassicIslands.Core" };
+
         // Over runway 21L's start point, 200 m up.
         const string OverAirport = "craft Jet at 73988 365 -38765 heading 205 speed 0";
 
@@ -54,7 +57,7 @@ namespace Tests.Maywar
         [Fact]
         public void Cochran_copy_is_placed_on_the_plateau_stripped_flattened_and_renumbered()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do(Fast, "scene flight");
             var cochran = Resources.Load<GameObject>(StandIn.FlightWorld.CochranVisual).transform;
             int cochranLines = Named<MeshFilter>(cochran, "RunwayCochranLines").sharedMesh.triangles.Length;
@@ -83,7 +86,7 @@ namespace Tests.Maywar
         [Fact]
         public void Ground_is_levelled_under_the_copy_and_kept_clear_of_trees()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             Worked(game);
             Transform copy = Copy();
             // Under runway 4L-22R's centre line: 0.3 m below the pavement; on the grass beside the runways: the pad.
@@ -105,7 +108,7 @@ namespace Tests.Maywar
         [Fact]
         public void Airport_spawns_are_checked_on_their_runway_centre_lines_with_the_runway_ahead()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do(Fast, "scene flight", OverAirport, "run 6");
             string[] checks = game.Log.Where(l => l.Contains("Maywar airport: runway start points")).ToArray();
             Assert.Equal(2, checks.Length);
@@ -117,7 +120,7 @@ namespace Tests.Maywar
         [Fact]
         public void Without_pavement_or_without_cochran_the_checks_warn_and_the_roads_ignore_the_airport()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do(Fast, "scene flight");
             foreach (Collider c in Resources.Load<GameObject>(StandIn.FlightWorld.CochranVisual).GetComponentsInChildren<Collider>(true))
                 c.gameObject.layer = 0;
@@ -140,7 +143,7 @@ namespace Tests.Maywar
         [Fact]
         public void Roads_are_read_built_with_colliders_and_materials_and_laid_into_the_cleared_ground()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             Assert.Contains(game.Log, l => l.Contains("Maywar roads: 4 roads (25.4 km) in the road table."));
             Worked(game);
             Transform roads = Clone().Find("Maywar_Roads");
@@ -184,7 +187,7 @@ namespace Tests.Maywar
         [Fact]
         public void Without_sp2s_road_materials_the_roads_take_the_grey_stand_in()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do(Fast, "scene flight");
             foreach (string path in new[] { "materials/roads/primary road", "materials/roads/secondary road", StandIn.FlightWorld.RoadJunction })
                 Resources.Provide(path, () => null);
@@ -199,7 +202,7 @@ namespace Tests.Maywar
         [Fact]
         public void Roads_are_published_to_other_parts_and_withdrawn_on_a_new_scene()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             Worked(game);
             Assert.Equal(1, Published("Contract"));
             Assert.Same(Clone(), Published("Origin"));

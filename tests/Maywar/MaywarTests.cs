@@ -15,6 +15,9 @@ namespace Tests.Maywar
 {
     public class MaywarTests
     {
+        // The parts these tests install (with the ones they read).
+        static readonly string[] Parts = { "Maywar", "ClassicIslands.Core" };
+
         internal const string Guid = "jalteria.sp2.island.maywar";
         internal const string Fast = "config " + Guid + " \"SP2 Look\" PaintResolution 256";
         // Over the island's north, 2 km from the town and 6 km from the pyramid.
@@ -57,7 +60,7 @@ namespace Tests.Maywar
         [Fact]
         public void Island_is_placed_at_its_configured_centre_and_streams_in_from_the_raised_distance()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do("config " + Guid + " Island CenterX 80000", "config " + Guid + " Island CenterZ -50000",
                     "scene flight", "craft Jet at 80000 3000 55000 heading 180 speed 0", "run 1");
             Transform clone = Clone();
@@ -79,7 +82,7 @@ namespace Tests.Maywar
         [Fact]
         public void Fourteen_spawn_points_are_registered_once_at_their_world_places()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             var locations = Game.Instance.Settings.Cloud.Locations;
             // A location with one of the island's ids is already there: it is kept and not added again.
             locations.RegisterDefaultLocation("DefaultMap", new Assets.Scripts.Flight.StartLocations.StartLocationData(
@@ -108,7 +111,7 @@ namespace Tests.Maywar
         [Fact]
         public void Tiles_are_restyled_with_the_desert_look_once_then_from_the_disk_cache()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             Loaded(game);
             foreach (Terrain tile in Tiles())
             {
@@ -133,7 +136,7 @@ namespace Tests.Maywar
         [Fact]
         public void Trees_are_rescattered_as_desert_plants_and_kept_off_content_and_zones()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             Loaded(game);
             game.Do("run 5");
             Vector3 city = TestGame.Find<BoxCollider>("Egyptian City").transform.position;
@@ -167,7 +170,7 @@ namespace Tests.Maywar
         [Fact]
         public void Loads_are_reported_and_the_tiles_are_worked_nearest_first()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             // Over the south-east tile.
             game.Do(Fast, "scene flight", "craft Jet at 80000 800 -55000 heading 0 speed 0");
             RunUntil(game, "Maywar Island: all loading work done.");
@@ -182,7 +185,7 @@ namespace Tests.Maywar
         [Fact]
         public void Island_entry_is_in_the_mod_menus_islands_tab_and_the_rest_hidden()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             var plugin = Chainloader.PluginInfos[Guid].Instance;
             Assert.Equal("Modded Islands", plugin.GetType().GetField("BrasaTorTab").GetValue(null));
             var enabled = plugin.Config[new ConfigDefinition("Island", "Enabled")].Description.Tags;
@@ -194,7 +197,7 @@ namespace Tests.Maywar
         [Fact]
         public void Island_stays_away_when_switched_off_or_on_another_map()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do("config " + Guid + " Island Enabled false", "scene flight", OverIsland, "run 2");
             Assert.Null(Clone());
             Assert.Null(Game.Instance.Settings.Cloud.Locations.GetAvailableLocations("DefaultMap"));
@@ -207,7 +210,7 @@ namespace Tests.Maywar
         [Fact]
         public void Missing_sp1_group_gives_up_with_a_warning()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do("scene flight");
             Object.DestroyImmediate(GameObject.Find("ProximityLoader").transform.Find("SP1").gameObject);
             game.Do("run 29");
@@ -219,7 +222,7 @@ namespace Tests.Maywar
         [Fact]
         public void Without_sp2s_terrain_setup_the_tiles_keep_sp1s_look()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do(Fast, "scene flight");
             Resources.Provide(StandIn.FlightWorld.Sp2IslandAsset, () => null);
             game.Do(OverIsland);
@@ -231,7 +234,7 @@ namespace Tests.Maywar
         [Fact]
         public void Unreadable_cache_is_ignored_and_no_cache_is_kept_when_switched_off()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             Loaded(game);
             WaitForCache(game, 4);
             foreach (string file in Directory.GetFiles(CacheDir(game), TileFiles)) File.WriteAllBytes(file, new byte[] { 1, 2, 3 });

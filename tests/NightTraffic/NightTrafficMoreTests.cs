@@ -20,6 +20,9 @@ namespace Tests.NightTraffic
 {
     public class NightTrafficMoreTests
     {
+        // The parts these tests install (with the ones they read).
+        static readonly string[] Parts = { "NightTraffic", "Maywar", "ClassicIslands.Core" };
+
         const string Guid = "jalteria.sp2.nighttraffic";
         const string SouthOfPlant = "craft Plane at 10400 300 -1200 heading 0 speed 0";   // 1 km south, looking north
         const string InTheYard = "craft Plane at 10400 30 -420 heading 0 speed 0";
@@ -78,7 +81,7 @@ namespace Tests.NightTraffic
         [Fact]
         public void Landmark_lights_survey_the_power_plant_light_it_at_night_and_go_when_it_unloads()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             PlantLit(game);
             Assert.Contains("[Info:Night Traffic] Landmark Lights: 'Bannock Power Plant' loaded (in 'Bannock Industrial') around (10400, -150), "
                             + "543 m across, ground at 40.5 m: 7 parts (2 ground slabs, 1 without lights).", game.Log);
@@ -107,7 +110,7 @@ namespace Tests.NightTraffic
         [Fact]
         public void Obstruction_lights_flash_on_the_stack_and_follow_the_Night_Always_Off_setting()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             PlantLit(game);
             // Night: the 160 m stack's four lights flash, the cooling tower's and the boiler house's stay lit.
             List<int> night = RedOverACycle(game);
@@ -129,7 +132,7 @@ namespace Tests.NightTraffic
         [Fact]
         public void Rebuild_Landmark_Lights_surveys_the_plant_again()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             PlantLit(game);
             game.Do("click Rebuild Landmark Lights");
             game.RunUntil(() => Count(game, Done) == 2, 10f);
@@ -140,7 +143,7 @@ namespace Tests.NightTraffic
         [Fact]
         public void Train_lights_on_the_passing_train_and_a_phantom_from_the_spawner_far_away()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do("scene flight", "time 22:00", FarSouth, "run 34");
             Assert.Contains("[Info:Night Traffic] Train lights: train line 'bannockloop' read from the game's train spawner: 3.1 km, a loop, "
                             + "starting at (10500, 40, 1000).", game.Log);
@@ -168,7 +171,7 @@ namespace Tests.NightTraffic
         public void Rail_lines_are_written_to_the_cache_and_read_back_and_stand_in_trains_run_where_the_game_has_none()
         {
             string rails;
-            using (var game = new TestGame())
+            using (var game = new TestGame(parts: Parts))
             {
                 game.Do("scene flight", "time 22:00", FarSouth, "run 4");
                 string path = Path.Combine(game.Host.GameRoot, "BepInEx", "cache", "NightTraffic.rails.txt");
@@ -196,7 +199,7 @@ namespace Tests.NightTraffic
         [Fact]
         public void True_Night_darkens_the_moonlight_and_its_patch_goes_with_the_part()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do("scene flight", "time 22:00", "run 1");
             string cfg = File.ReadAllText(Path.Combine(game.Host.GameRoot, "BepInEx", "config", Guid + ".cfg"));
             Assert.Contains("[True Night]", cfg);
@@ -256,7 +259,7 @@ namespace Tests.NightTraffic
         {
             try
             {
-                using var game = new TestGame();
+                using var game = new TestGame(parts: Parts);
                 // Maywar, in the build too, publishes its own island roads; this test's provider is the only one.
                 game.Do("config jalteria.sp2.island.maywar Island Enabled false",
                         "scene flight", "time 22:00", "craft Plane at 12000 300 3000 heading 0 speed 0");

@@ -17,6 +17,9 @@ namespace Tests.NightTraffic
 {
     public class NightTrafficTests
     {
+        // The parts these tests install (with the ones they read).
+        static readonly string[] Parts = { "NightTraffic" };
+
         const string Guid = "jalteria.sp2.nighttraffic";
         const string TownFromAfar = "craft Plane at 9700 600 -1500 heading 0 speed 0";   // 2 km south of town, 600 m up
         const string OverMainStreet = "craft Plane at 9700 80 100 heading 0 speed 0";
@@ -64,7 +67,7 @@ namespace Tests.NightTraffic
         [Fact]
         public void At_night_reads_the_roads_puts_cars_on_them_and_draws_their_lights()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do("scene flight", "time 22:00", TownFromAfar, "run 5");
             Ready(game);
             Assert.Contains("[Info:Night Traffic] Road network: 15 roads (15 with traffic), 321 waypoints, 15.3 km (15.3 km with traffic), "
@@ -83,7 +86,7 @@ namespace Tests.NightTraffic
         [Fact]
         public void By_day_draws_car_bodies_in_the_suns_tint_and_the_nearest_cast_shadows()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do("scene flight", OverTownByDay, "run 5");
             Ready(game);
             Assert.False(Shown("NightTraffic Lights"));
@@ -108,7 +111,7 @@ namespace Tests.NightTraffic
         [Fact]
         public void Street_lights_keep_clear_of_the_games_lamp_posts_and_light_the_streets()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do("scene flight", "time 22:00", OverMainStreet, "run 3");
             Ready(game);
             Assert.Contains(game.Log, l => l.StartsWith("[Info:Night Traffic] Found 32 lamp posts placed by the game in the road network (e.g. LampPost 0"));
@@ -134,7 +137,7 @@ namespace Tests.NightTraffic
         [Fact]
         public void Settings_respawn_the_cars_reread_the_roads_or_replace_the_street_lights()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do("scene flight", "time 22:00", TownFromAfar, "run 3");
             Ready(game);
             game.Do(Config("Night Traffic", "Density", 12));
@@ -155,7 +158,7 @@ namespace Tests.NightTraffic
         [Fact]
         public void Clouds_dim_the_lights_seen_from_above_them()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do("scene flight", "time 22:00", "weather storm", "craft Plane at 9700 1400 -2500 heading 0 speed 0", "run 4");
             Ready(game);
             Assert.Equal(2f, Tint("NightTraffic Lights").r, 3);
@@ -169,7 +172,7 @@ namespace Tests.NightTraffic
         [Fact]
         public void Status_rows_and_the_menus_actions()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do("scene flight", "time 22:00", TownFromAfar, "run 3");
             Ready(game);
             Assert.Equal("Running (night).", game.Status(Guid, "Status"));
@@ -193,7 +196,7 @@ namespace Tests.NightTraffic
         [Fact]
         public void Light_sprites_fade_toward_the_far_limit_and_stop_there()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do(Config("Night Traffic", "MaxDistanceKm", 3), "scene flight", "time 22:00", TownFromAfar, "run 4");
             Ready(game);
             Vector3 camera = Camera.main.transform.position;
@@ -207,7 +210,7 @@ namespace Tests.NightTraffic
         [Fact]
         public void Without_the_city_weighting_a_road_gets_Density_cars_a_km_each_way()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do(Config("Advanced", "BusierCities", false), "scene flight", "time 22:00", TownFromAfar, "run 3");
             Ready(game);
             // 15.3 km, both ways, 6 a km.
@@ -220,7 +223,7 @@ namespace Tests.NightTraffic
         [Fact]
         public void Clear_weather_cloud_dims_half_as_much_and_within_the_layer_by_depth()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do("scene flight", "time 22:00", "craft Plane at 9700 3500 -3000 heading 0 speed 0", "run 4");
             Ready(game);
             Assert.Equal(2f * 0.55f, Tint("NightTraffic Lights").r, 3);
@@ -232,7 +235,7 @@ namespace Tests.NightTraffic
         [Fact]
         public void Lights_stay_off_by_day_unless_shown_in_daytime_and_fade_in_at_dusk()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do("scene flight", TownFromAfar, "run 3");
             Ready(game);
             Assert.False(Shown("NightTraffic Lights"));
@@ -246,7 +249,7 @@ namespace Tests.NightTraffic
         [Fact]
         public void A_map_without_roads_or_with_no_traffic_roads_draws_nothing()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do("scene flight Elsewhere", "time 22:00", "run 4");
             Assert.Equal("No road network here (only the main SP2 island has one).", game.Status(Guid, "Status"));
             Assert.Null(game.Status(Guid, "Cars"));

@@ -8,6 +8,9 @@ namespace Tests.SoundBarrier
 {
     public class SoundBarrierTests
     {
+        // The parts these tests install (with the ones they read).
+        static readonly string[] Parts = { "SoundBarrier" };
+
         const string Guid = "jalteria.sp2.soundbarrier";
 
         static AudioSource[] Playing() => TestGame.All<AudioSource>().Where(a => a.name.StartsWith("SonicBoomVoice") && a.isPlaying).ToArray();
@@ -17,7 +20,7 @@ namespace Tests.SoundBarrier
         [Fact]
         public void Tracks_own_craft_mach_and_other_crafts()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do("scene flight", "craft Jet at 0 1000 0 heading 0 speed 302", "run 1.5");
             Assert.Equal("0.90", game.Status(Guid, "Mach"));
             Assert.Equal("336 m/s (1211 km/h) at 1000 m", game.Status(Guid, "Speed of Sound"));
@@ -30,7 +33,7 @@ namespace Tests.SoundBarrier
         [Fact]
         public void Vapor_cone_eases_toward_its_target_and_back()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do("scene flight", "craft Jet at 0 1000 0 speed 336", "run 0.2");
             Assert.InRange(VaporPercent(game), 1f, 80f);
             game.Do("run 2");
@@ -43,7 +46,7 @@ namespace Tests.SoundBarrier
         [Fact]
         public void Vapor_target_rules_altitude_intensity_and_adjusting()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             // Mach 1 at 7000 m: drier air gives 72.5%; twice the intensity gives 145%.
             game.Do("scene flight", "craft Jet at 0 7000 0 speed 312.3", "run 3");
             Assert.InRange(VaporPercent(game), 71f, 74f);
@@ -59,7 +62,7 @@ namespace Tests.SoundBarrier
         [Fact]
         public void Other_crafts_need_the_option_and_the_range()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do("config " + Guid + " \"Other Crafts\" ApplyToOtherCrafts false",
                     "scene flight", "craft Jet at 0 1000 0 speed 336", "craft Glider at 100 1000 0 speed 0", "run 2");
             Assert.DoesNotContain(TestGame.All<ParticleSystem>(), p => p.name == "VaporCone");
@@ -74,7 +77,7 @@ namespace Tests.SoundBarrier
         [Fact]
         public void Supersonic_craft_passing_the_camera_booms_with_distance_volume_and_low_pass()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             // The player waits in a glider 500 m beside the path of a jet at Mach 1.13.
             game.Do("scene flight", "craft Jet at 0 1000 -2000 heading 0 speed 380",
                     "craft Glider at 500 1000 0 heading 90 speed 0", "camera cockpit", "run 6.1");
@@ -95,7 +98,7 @@ namespace Tests.SoundBarrier
         [Fact]
         public void Boom_is_delayed_by_travel_time_when_the_craft_has_just_gone_supersonic()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             // The jet has passed the fly-by camera by 300 m when it breaks Mach 1: the camera is inside its cone at once.
             game.Do("scene flight", "craft Jet at 0 1000 0 heading 0 speed 300", "camera flyby", "run 3", "craft Jet speed 400", "run 0.3");
             // No voice yet: the boom waits for the sound's travel time, about 300 m / 336 m/s = 0.9 s.
@@ -107,7 +110,7 @@ namespace Tests.SoundBarrier
         [Fact]
         public void Own_craft_breaking_mach_1_booms_by_view()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do("config " + Guid + " Debug MachLog true",
                     "scene flight", "craft Jet at 0 1000 0 speed 300", "camera chase", "run 0.5", "craft Jet speed 345", "run 0.1");
             AudioSource boom = Assert.Single(Playing());
@@ -129,7 +132,7 @@ namespace Tests.SoundBarrier
         [Fact]
         public void Own_craft_boom_fires_once_per_crossing()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             // Hovering about Mach 1 (above 0.97) doesn't re-arm; a spawn above Mach 1 plays nothing.
             game.Do("scene flight", "craft Jet at 0 1000 0 speed 345", "camera chase", "run 0.5");
             Assert.Empty(Playing());
@@ -140,7 +143,7 @@ namespace Tests.SoundBarrier
         [Fact]
         public void Boom_sound_is_loaded_from_the_data_folder_or_reported_missing()
         {
-            using (var game = new TestGame())
+            using (var game = new TestGame(parts: Parts))
             {
                 Assert.Contains(game.Log, l => l.Contains("sonicboom.wav (0.5 s, 1 ch, 22050 Hz, peak -120.0 dBFS, normalised)."));
                 Assert.Equal("Loaded", game.Status(Guid, "Boom Sound"));
@@ -158,7 +161,7 @@ namespace Tests.SoundBarrier
         [Fact]
         public void Volumes_up_to_1_play_the_clip_itself_and_louder_ones_the_boosted_clip()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do("config " + Guid + " \"Sonic Boom\" Volume 0.8", "click Test Boom");
             AudioSource plain = Assert.Single(Playing());
             Assert.Equal("SonicBoom", plain.clip.name);
@@ -172,7 +175,7 @@ namespace Tests.SoundBarrier
         [Fact]
         public void Pause_holds_playing_voices_and_delayed_booms()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             game.Do("scene flight", "craft Jet at 0 1000 0 speed 0", "run 0.1", "click Test Boom", "run 0.1", "key Escape", "run 1");
             AudioSource voice = TestGame.Find<AudioSource>("SonicBoomVoice0");
             Assert.False(voice.isPlaying);
@@ -193,7 +196,7 @@ namespace Tests.SoundBarrier
         [Fact]
         public void Menu_shows_status_rows_and_test_boom_plays()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(parts: Parts);
             Assert.Equal("—", game.Status(Guid, "Mach"));
             game.Do("click Test Boom");
             AudioSource voice = Assert.Single(Playing());
