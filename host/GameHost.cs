@@ -114,6 +114,8 @@ namespace Host
                     break;
                 case "weather": FlightWorld.SetWeather(string.Join(" ", args)); break;
                 case "explode": FlightWorld.Explode(Vector(args, "at") ?? Vector3.zero); break;
+                case "shoot": Console.WriteLine("  hit " + FlightWorld.Shoot(string.Join(" ", args.Skip(1)), int.Parse(args[0], CultureInfo.InvariantCulture)) + " rounds"); break;
+                case "origin": FlightWorld.ShiftOrigin(Vector(args, "by").Value); break;
                 case "key": StandIn.Input.Press((Key)Enum.Parse(typeof(Key), args[0], true)); Engine.Frame(); break;
                 case "click": Click(string.Join(" ", args)); break;
                 case "type": Type(args[0], string.Join(" ", args.Skip(1))); break;

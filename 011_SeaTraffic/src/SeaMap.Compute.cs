@@ -34,9 +34,10 @@ namespace SeaTraffic
                 warning = "The world heightmap isn't readable; the sea lanes use the loaded terrain and the main island's outline.";
             }
 
-            foreach (var o in input.Obstacles) Mark(land, origin, cell, w, h, o, null);
-            // Sampled terrain is the truth where it was read, so it goes last.
+            // Sampled terrain is the truth where it was read; the obstacles go after it, as places to keep off even where
+            // the terrain read sea.
             foreach (var t in input.Tiles) ApplyTile(t, land, origin, cell, w, h);
+            foreach (var o in input.Obstacles) Mark(land, origin, cell, w, h, o, null);
 
             var grid = new NavGrid(origin, cell, w, h, land);
             int anchored = 0;

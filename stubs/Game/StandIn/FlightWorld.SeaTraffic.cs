@@ -1,9 +1,14 @@
 // The stand-in flight scene's pieces for 011 Sea Traffic: the wind heightmap over the map, the floating origin, and
 // the game's sea assets in Resources: the navy's ship prefabs (a carrier with its wake: particle trails and a Crest
 // wave; destroyers with a water trail; a patrol boat, a yacht, a submarine, the old destroyer at New Yoke) and the
-// anti-aircraft missile, each the plainest hull that works: a box of the ship's size with a collider.
+// anti-aircraft missile, each the plainest hull that works: a box of the ship's size with a collider; the player's
+// guns against a combat target.
 using Assets.Scripts;
+using System.Linq;
 using Assets.Scripts.Environment.Wind;
+using Assets.Scripts.Flight;
+using Assets.Scripts.Flight.Combat;
+using Assets.Scripts.Flight.Damage;
 using Assets.Scripts.Flight.WorldObjects.Combat;
 using Assets.Scripts.Flight.WorldObjects.Vehicles.Sea;
 using FishNet.Object;
@@ -39,6 +44,25 @@ namespace StandIn
 
         // Moves the floating origin (host-facing, as the game does when the player flies far from it).
         public static void ShiftOrigin(Vector3 by) { FloatingOriginScript.Instance?.Move(by); }
+
+        // The player's guns, locked on the nearest live combat target of that name: each round hits, as a standard
+        // bullet of RoundDamage, the damageable object that the target follows. Returns the rounds fired.
+        public static int Shoot(string targetName, int rounds)
+        {
+            var scene = FlightSceneScript.Instance ?? throw new System.InvalidOperationException("no flight scene loaded");
+            Vector3 from = scene.LocalPlayer != null ? (Vector3)scene.LocalPlayer.GlobalPosition : Vector3.zero;
+            Target target = scene.TargetRegistry.Targets.Where(t => t.Name == targetName && !t.IsDead)
+                .OrderBy(t => (t.Position - from).sqrMagnitude).FirstOrDefault();
+            if (target == null) return 0;
+            var hit = Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None).OfType<IDamageableObject>()
+                .OrderBy(d => (((MonoBehaviour)d).transform.position - target.Position).sqrMagnitude).First();
+            int fired = 0;
+            for (; fired < rounds && !target.IsDead; fired++)
+                hit.OnStandardBulletHit(RoundDamage, null, target.Position, (from - target.Position).normalized);
+            return fired;
+        }
+
+        const float RoundDamage = 100f;
 
         static GameObject Hull(string name, float length, float beam)
         {
