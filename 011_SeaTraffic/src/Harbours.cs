@@ -132,6 +132,7 @@ namespace SeaTraffic
         private static void Finish(HarbourArea area)
         {
             area.Scanned = true;
+            Status = "";
             FindQuays(area);
             FindTowers(area);
             LayBerths(area);
@@ -307,6 +308,8 @@ namespace SeaTraffic
                 if (ship == null) continue;
                 ship.Docked = true;
                 ship.Place(berth.Centre, berth.Heading, 0f);
+                // Out of the inactive staging parent, keeping her world pose.
+                ship.transform.SetParent(null, true);
                 berth.Ship = ship;
             }
         }

@@ -55,10 +55,7 @@ namespace StandIn
             if (map != DefaultMap) return;
             BuildIsland();
             BuildRoads();
-            var quay = new GameObject("Daland Harbour");
-            quay.transform.position = new Vector3(8640f, 1f, 686f);
-            quay.AddComponent<BoxCollider>().size = new Vector3(20f, 2f, 200f);
-            Ship("Ferry", new Vector3(8610f, 0f, 686f), 80f, 16f);
+            BuildHarbour();
             GameObject carrier = Ship("Aircraft Carrier", new Vector3(7000f, 0f, -1500f), 330f, 40f);
             carrier.AddComponent<AircraftCarrierScript>();
             GameObject destroyer = Ship("Destroyer", new Vector3(12600f, 0f, -2600f), 150f, 18f);
