@@ -131,6 +131,30 @@ namespace Tests.SeaTraffic
             Assert.Contains(game.Log, l => l.StartsWith("[Info:Sea Traffic] Small boats: removing a stuck "));
         }
 
+        // A boat steers clear of traffic: a ship ahead inside her margin sends her straight away from it, one she
+        // would pass too close turns her or slows her, one astern leaves her be.
+        [Fact]
+        public void Small_boats_keep_clear_of_other_ships()
+        {
+            using var game = Start();
+            game.Do(Quiet);
+            game.Do(Config("Small Boats", "Ferries", "false"), "scene flight", "craft Plane at 8420 400 300 heading 0 speed 0");
+            Assert.True(game.RunUntil(() => Boats().Length > 0 && Ships().Any(s => (bool)Get(s, "Docked")), 120));
+            object boat = Pilot(Boats()[0]);
+            Vector2 moored = Pos(Ships().First(s => (bool)Get(s, "Docked")));
+            (float Heading, float Speed) Avoid(float south, float heading)
+            {
+                var args = new object[] { boat, moored - new Vector2(0f, south), heading, 8f };
+                Call("SmallBoats", "AvoidTraffic", args);
+                return ((float)args[2], (float)args[3]);
+            }
+
+            Assert.Equal(180f, Avoid(100f, 0f).Heading, 1);
+            var closing = Avoid(300f, 0f);
+            Assert.True(Mathf.Abs(Mathf.DeltaAngle(closing.Heading, 0f)) >= 60f || closing.Speed < 3f, $"{closing}");
+            Assert.Equal((180f, 8f), Avoid(300f, 180f));
+        }
+
         // Sailboats beat upwind 48° off the wind and come about; off the wind they sail the bearing.
         [Fact]
         public void Sailboats_tack_upwind_and_sail_straight_off_the_wind()
@@ -187,6 +211,11 @@ namespace Tests.SeaTraffic
             game.Do("run 30");
             Assert.True(Speed(ferry) > 2f);
             Assert.StartsWith("to ", game.Status(Guid, (string)Get(boat, "Label")));
+
+            // The menu button sends one more, beyond the count.
+            game.Do("click Spawn Ferry", "run 1");
+            Assert.Equal(2, Ferries().Length);
+            Assert.Contains(Host.GameHost.Status(Chainloader.PluginInfos[Guid]), r => r.Name.StartsWith("A ferry is on its way between "));
         }
 
         static float ToSegment(Vector2 p, Vector2 a, Vector2 b)
@@ -262,6 +291,13 @@ namespace Tests.SeaTraffic
             float Bearing(float deg) { int i = Mathf.FloorToInt(deg / 2f); Assert.True(when[i] > -1000f); return reach[i]; }
             Assert.InRange(Bearing(90f), 40f, 500f);
             Assert.True(Bearing(270f) > 2000f);
+
+            // Seen from above the rain cloud (1500 to 3000 m), the lights below are dimmed through it.
+            game.Do("craft Plane at 8480 500 -19000 heading 0 speed 0", "run 3");
+            float under = ((Color)Get(Static("SeaLights", "_batch"), "_tint")).r;
+            game.Do("craft Plane at 8480 3500 -19000 heading 0 speed 0", "run 3");
+            Assert.True((int)Static("SeaLights", "Drawn") > 0);
+            Assert.InRange(((Color)Get(Static("SeaLights", "_batch"), "_tint")).r, under * 0.1f, under * 0.5f);
 
             // Clear again at dusk: halfway dark.
             game.Do("weather 0", "time 18:10", "run 6");
