@@ -21,7 +21,7 @@ namespace Tests.AmbientSounds
         const string Countryside = "craft Plane at 10900 54 225 heading 0 speed 0";
         const string NearCarrier = "craft Plane at 7000 24 -975 heading 0 speed 0";   // 500 m from the carrier
         const string FarFromCarrier = "craft Plane at 7000 24 3000 heading 0 speed 0";
-        const string Harbour = "craft Plane at 8560 14 711 heading 0 speed 0";        // 45 m off Daland's quay
+        const string Harbour = "craft Plane at 8560 14 711 heading 0 speed 0";        // 70 m off Daland's quay
 
         static readonly string[] BedNames = { "Ocean", "NatureDay", "Crickets", "City", "Airport", "Storm", "Wind" };
 
