@@ -24,7 +24,7 @@ namespace Tests.SeaTraffic
         static TestGame Start(int cargo = 0, int carriers = 0, int squadrons = 0, params string[] more)
         {
             var game = new TestGame(parts: new[] { "SeaTraffic" });
-            game.Do(Config("Performance", "DetailedLog", true), Config("Small Boats", "SmallBoats", false),
+            game.Do(Config("Performance", "DetailedLog", true), Config("Small Boats", "SmallBoats", false), Config("Harbours", "DockedShips", false),
                 Config("Traffic", "CargoShips", cargo), Config("Traffic", "CarrierGroups", carriers),
                 Config("Traffic", "AttackSquadrons", squadrons), Config("Traffic", "SpawnRadiusKm", 10));
             game.Do(more);
@@ -150,11 +150,12 @@ namespace Tests.SeaTraffic
                     Assert.True((Pos(ship) - Slot(leader, ship)).magnitude < 400f, $"{ship.name} {(Pos(ship) - Slot(leader, ship)).magnitude:F0} m off its slot");
             }
 
-            // The cargo ship sails to its port, anchors, then sails for another.
+            // A cargo ship sails to its port, anchors, then sails for another. One bound for a far port is removed out of
+            // range on the way and another comes: the one that arrives is the one in the scene then.
+            Assert.True(game.RunUntil(() => Count(game, " arrived at ") > 0, 2400));
             var cargo = FleetOf(Ships("Cargo Ship")[0]);
-            string port = (string)Get(Get(cargo, "Destination"), "Name");
-            Assert.True(game.RunUntil(() => Count(game, " arrived at ") > 0, 1200));
-            Assert.Contains($"[Info:Sea Traffic] {Get(cargo, "Label")} arrived at {port}.", game.Log);
+            string arrived = game.Log.First(l => l.StartsWith($"[Info:Sea Traffic] {Get(cargo, "Label")} arrived at "));
+            string port = arrived.Substring(arrived.LastIndexOf(" at ") + 4).TrimEnd('.');
             game.Do("run 15");
             Assert.StartsWith("anchored off " + port + ", ", game.Status(Guid, (string)Get(cargo, "Label")));
             Assert.True(game.RunUntil(() => Get(cargo, "Destination") != null, 60));
