@@ -15,6 +15,7 @@ namespace StandIn
             if (Map != "DefaultMap") return;
             for (int i = 0; i + 1 < MapContent.Runways.Length; i += 2)
                 Runway(MapContent.Runways[i].Name, MapContent.Runways[i].At, MapContent.Runways[i + 1].At);
+            BuildAirRoutes();
         }
 
         static void Runway(string name, Vector3 a, Vector3 b)

@@ -35,7 +35,7 @@ namespace StandIn
 
         internal static readonly Dictionary<string, string> Texts = new Dictionary<string, string>
         {
-            ["Data/StartingLocations_Runway"] = StartingLocations(RunwayEnds),
+            ["Data/StartingLocations_Runway"] = StartingLocations(RunwayEnds.Concat(RouteEnds).ToArray()),
             ["Data/StartingLocations_Airport"] = StartingLocations(AirportSpots),
         };
 
