@@ -239,6 +239,29 @@ namespace Tests.AirTraffic
         }
 
         [Fact]
+        public void A_departure_holds_at_the_runway_start_while_the_player_is_ahead_and_gives_up_after_a_while()
+        {
+            using var game = WithAirliner(WithMaywar);
+            game.Do(OnlyMenuAirliners);
+            game.Do("scene flight", OverTarvik, "run 8");
+            // An overflight first, so that the model is built and the departure is on the runway at once.
+            Spawn(game, "Spawn Overflight", "Spawning Boeing737.xml: overflight -> FL");
+            game.Do("run 2", "click Spawn Departure");
+            string spawned = game.Log.Last(l => l.Contains("Spawning Boeing737.xml: departure Tarvik Airport "));
+            string origin = TarvikRunway(spawned), label = origin + " -> " + spawned.Substring(spawned.IndexOf("-> ") + 3);
+            // Before it rolls: the player sits on the runway 1200 m ahead, facing it.
+            Vector3 down = TarvikThresholds.Values.Select(t => t - TarvikThresholds[origin]).First(v => v != Vector3.zero).normalized;
+            Vector3 ahead = TarvikThresholds[origin] + down * 1200f;
+            float facing = Mathf.Atan2(-down.x, -down.z) * Mathf.Rad2Deg;
+            game.Do(System.FormattableString.Invariant($"craft Plane at {ahead.x} {ahead.y + 1.5f} {ahead.z} heading {facing} speed 0"));
+            Assert.True(game.RunUntil(() => game.Log.Any(l => l.Contains($"Holding on the runway at {origin}: you ahead.")), 10),
+                string.Join("\n", game.Log.Where(l => l.Contains("Air Traffic]")).TakeLast(6)));
+            Assert.True(Vector3.Distance(Airliner(label).transform.position, TarvikThresholds[origin]) < 60f);
+            // The longest hold is 90 s.
+            Assert.True(game.RunUntil(() => game.Log.Any(l => l.Contains("A flight was called off: waited too long for the runway (you).")), 100));
+        }
+
+        [Fact]
         public void An_arrival_on_final_goes_around_when_the_player_takes_the_runway()
         {
             using var game = WithAirliner(AirTrafficOnly);
