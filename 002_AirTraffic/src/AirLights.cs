@@ -240,8 +240,8 @@ internal static class AirLights
             // The on-screen size of one window decides how strongly the panes show.
             var paneK = 0f;
             var panes = car.Layout.Panes;
-            // Bit 8 gates the window panes.
-            if (inside && panes != null && (mask & (1 << 8)) != 0)
+            // The cabin bit gates the window panes.
+            if (inside && panes != null && (mask & (1 << (int)GlowKind.Cabin)) != 0)
             {
                 var toWin = Vector3.Distance(t.position, camPos);
                 var pxWin = panes.WindowSize / Mathf.Max(1e-5f, toWin * pixelsPerUnit);

@@ -681,7 +681,7 @@ namespace AirTraffic
             {
                 if (c < 0 || c >= n || blocked[c]) return false;
                 // Paved, but not the outermost pavement unless grass is allowed too.
-                if (_type[c] == Paved ? _dPave[c] < 3 && !q.Grass : !(q.Grass && _type[c] == Grass)) return false;
+                if (_type[c] == Paved ? _dPave[c] < 6 && !q.Grass : !(q.Grass && _type[c] == Grass)) return false;
                 return ObstacleMetres(c) >= clearance;
             }
 

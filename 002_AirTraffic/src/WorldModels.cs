@@ -377,7 +377,7 @@ namespace AirTraffic
                     var engines = renderers
                         .Where(r => EngineName.IsMatch(r.name) || r.transform.parent != null && EngineName.IsMatch(r.transform.parent.name))
                         .Select(r => TemplateCache.TransformBounds(r.GetComponent<MeshFilter>().sharedMesh.bounds,
-                            root.transform.worldToLocalMatrix * r.transform.localToWorldMatrix).center)
+                            root.transform.worldToLocalMatrix * r.transform.localToWorldMatrix).center + pivot)
                         .ToList();
                     t.Engines = EngineLayout.Build(shape, pivot, pivot, engines, new List<Vector3>());
                 }

@@ -55,11 +55,12 @@ namespace StandIn
             craft.GetComponent<BodyScript>().SyncData = new BodySyncData { Velocity = body.linearVelocity, AngularVelocity = body.angularVelocity };
         }
 
-        // An explosion at a point: it pushes the characters within its radius.
+        // An explosion at a point: it pushes the characters within its radius and damages what can be damaged.
         public static void Explode(Vector3 at)
         {
             foreach (CharacterRagdoll ragdoll in Object.FindObjectsByType<CharacterRagdoll>(FindObjectsSortMode.None))
                 ragdoll.Blast(at, BlastImpulse, BlastRadius);
+            DamageNear(at);
         }
     }
 }
