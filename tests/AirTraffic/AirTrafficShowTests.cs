@@ -119,6 +119,33 @@ namespace Tests.AirTraffic
             Assert.True(PanesWhilePassing(game, aircraft, 10f) > 0);
         }
 
+        // Whether the flight's landing lights burn, as the lights read it from its flyer.
+        static bool LandingLights(Transform airliner)
+        {
+            var part = airliner.GetComponents<MonoBehaviour>().Single(m => m.GetType().FullName == "AirTraffic.Airliner");
+            object flyer = part.GetType().GetProperty("Flyer").GetValue(part);
+            return (bool)flyer.GetType().GetInterface("AirTraffic.IFlyer").GetProperty("LandingLights").GetValue(flyer);
+        }
+
+        [Fact]
+        public void Landing_lights_burn_on_the_approach_and_never_on_an_overflight()
+        {
+            using var game = Start(parts: new[] { "AirTraffic", "Maywar", "ClassicIslands.Core" });
+            game.Do(OnlyMenuAirliners);
+            game.Do(Config + "Traffic ExcludedRunways \"Daland|03R|21R|03L|34|16\"");
+            game.Do("scene flight", "time 23:00", "craft Plane at 75000 900 -40000 heading 90 speed 0", "run 8");
+            var overflight = Overflight(game);
+            Assert.False(LandingLights(overflight));
+            game.Do("click Despawn All", "run 1");
+            Spawn(game, "Spawn Arrival", "arrival -> Maywar Airport 21L");
+            game.Do("run 1");
+            var arrival = Airliners().Single();
+            // Below 915 m over the runway on its final, then on the runway.
+            Assert.True(game.RunUntil(() => LandingLights(arrival), 30));
+            Assert.True(game.RunUntil(() => game.Status(Guid, "Arriving Maywar Airport 21L")?.StartsWith("Rollout") == true, 400));
+            Assert.True(LandingLights(arrival));
+        }
+
         [Fact]
         public void By_day_only_the_day_strobes_option_leaves_lights_on()
         {
