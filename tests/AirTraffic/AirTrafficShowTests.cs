@@ -279,7 +279,7 @@ namespace Tests.AirTraffic
             game.Do("click \"Despawn All\"", "run 1");
             Assert.Empty(Airliners());
             game.Do("click \"Reload Runways\"", "run 0.1");
-            Assert.Equal("", game.Status(Guid, "2 runway ends loaded."));
+            Assert.Equal("", game.Status(Guid, "5 runway ends loaded."));
         }
 
         // The shown value of the menu's status row with that label (a section header may carry the same words).
