@@ -12,6 +12,7 @@ namespace StandIn
         static void BuildAirTraffic()
         {
             new GameObject("AiManager").AddComponent<AiManagerScript>();
+            BuildAirGround();
             if (Map != "DefaultMap") return;
             for (int i = 0; i + 1 < MapContent.Runways.Length; i += 2)
                 Runway(MapContent.Runways[i].Name, MapContent.Runways[i].At, MapContent.Runways[i + 1].At);

@@ -31,6 +31,7 @@ namespace StandIn
         static readonly (string Name, Vector3 At, float Heading)[] AirportSpots =
         {
             ("Daland Airport Apron", new Vector3(10700f, Plateau, 1450f), 0f),
+            ("Daland Oil Platform", new Vector3(13800f, 22f, -1200f), 0f),
         };
 
         internal static readonly Dictionary<string, string> Texts = new Dictionary<string, string>

@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace Assets.Scripts.Multiplayer.FlightObjects
 {
-    public class RandomSpawnerScript : MonoBehaviour
+    public partial class RandomSpawnerScript : MonoBehaviour
     {
         private GameObject[] _prefabs = new GameObject[0];
         private Transform[] _spawnTargets = new Transform[0];

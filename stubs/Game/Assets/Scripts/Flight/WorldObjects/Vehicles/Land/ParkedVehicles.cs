@@ -14,12 +14,12 @@ namespace Assets.Scripts.Flight.WorldObjects.Vehicles.Land
         }
     }
 
-    public class ParkedCarScript : MonoBehaviour
+    public partial class ParkedCarScript : MonoBehaviour
     {
         private VehicleListData _vehicleListData;
     }
 
-    public class VehicleInfoScript : MonoBehaviour
+    public partial class VehicleInfoScript : MonoBehaviour
     {
         private VariableMaterial[] _variableMaterials = new VariableMaterial[0];
 
