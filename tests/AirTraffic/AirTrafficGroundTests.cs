@@ -83,7 +83,13 @@ namespace Tests.AirTraffic
             Assert.Empty(template.GetComponentsInChildren<MonoBehaviour>(true));
             Assert.Empty(template.GetComponentsInChildren<Collider>(true).Where(c => !c.transform.IsChildOf(template.Find("Colliders"))));
             Assert.Empty(template.GetComponentsInChildren<Rigidbody>(true));
-            // The craft file's parts merged by material into the airliner's body.
+            // The craft file's parts merged by material into the airliner's body, its gear apart, its light parts lit and its
+            // window labels made into cabin windows, one a glyph.
+            string airliner = game.Log.First(l => l.Contains("Built lightweight airliner 'Boeing737.xml'"));
+            Assert.Contains("(3 gear, ", airliner);
+            Assert.Contains("2 light bulbs in 2 groups", airliner);
+            Assert.Contains("52 cabin windows (52 lit quads)", airliner);
+            Assert.Contains("2 contrail lines from intakes at -5.0/+5.0 m", airliner);
             Assert.NotEmpty(Named("AirTraffic Template Boeing737.xml", true).Single().Find("Visual/Body").GetComponentsInChildren<MeshRenderer>(true));
         }
 
@@ -103,6 +109,9 @@ namespace Tests.AirTraffic
             game.Do(overflights);
             game.Do("scene flight", OverDaland);
             Assert.True(game.RunUntil(() => Logged(game, "Loaded lightweight airliner 'Boeing737.xml' from the model cache"), 60));
+            // As it was baked: gear, lights and windows.
+            Assert.Contains("2 light bulbs in 2 groups, 12 external lights (2 on the craft's own light parts), 52 cabin windows",
+                game.Log.First(l => l.Contains("Loaded lightweight airliner 'Boeing737.xml' from the model cache")));
             Assert.Single(game.Log, l => l.Contains("saved the model of 'Boeing737.xml'"));
 
             game.Do("click Clear Model Cache");

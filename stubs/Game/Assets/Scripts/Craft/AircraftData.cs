@@ -13,7 +13,7 @@ using UnityEngine;
 
 namespace Assets.Scripts.Craft
 {
-    public class AircraftData
+    public partial class AircraftData
     {
         public AircraftData(XElement xml, CraftLoadContext context)
         {
@@ -34,6 +34,7 @@ namespace Assets.Scripts.Craft
                     MaterialIds = ((string)p.Attribute("materials") ?? "0").Split(',').Select(s => int.Parse(s, CultureInfo.InvariantCulture)).ToArray(),
                 };
                 part.IsCockpit = part.PartType.Name.IndexOf("Cockpit", StringComparison.OrdinalIgnoreCase) >= 0;
+                AddModifiers(part, p);
                 byId[part.Id] = part;
                 Assembly.Parts.Add(part);
             }
@@ -86,6 +87,7 @@ namespace Assets.Scripts.Craft
                 go.AddComponent<MeshFilter>().sharedMesh = box;
                 go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Universal Render Pipeline/Lit")) { color = data.Theme.GetMaterial(part.MaterialIds[0]).PrimaryColor };
                 if (part.IsCockpit && craft.MainCockpit == null) craft.MainCockpit = script;
+                Equip(go, part);
             }
             craft.IsInitialized = true;
             onComplete?.Invoke();
