@@ -116,7 +116,7 @@ namespace AirTraffic
             ? (Inner is PathFlyer p ? p.Velocity : Inner.Rotation * Vector3.forward * Inner.Speed)
             : Quaternion.Euler(0f, _heading, 0f) * Vector3.forward * (_leg != null && _leg.Reverse && _stage == Stage.Pushback ? -_speed : _speed);
         public PuppetPhase Phase =>
-            _stage == Stage.Inner ? Inner.Phase :
+            _stage == Stage.Inner ? (Inner.Phase == PuppetPhase.Done && Landed != null ? PuppetPhase.Rollout : Inner.Phase) :
             _stage == Stage.Parked || _stage == Stage.Starting ? PuppetPhase.Parked :
             _stage == Stage.Done ? PuppetPhase.Done : PuppetPhase.Taxi;
         // On the ground the gear is always down.

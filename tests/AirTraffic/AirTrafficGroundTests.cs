@@ -33,12 +33,14 @@ namespace Tests.AirTraffic
 
         // The default airliner from the player's Crafts folder (the bundled one is looked for beside the part's assembly,
         // which stays loaded from the first test's game folder).
-        static TestGame Daland(string folder = null) => new TestGame(root =>
+        static TestGame Daland(string folder = null) => new TestGame(WithAirliner, folder, "AirTraffic");
+
+        static void WithAirliner(string root)
         {
             string crafts = Path.Combine(root, "UserData", "UserData", "Crafts");
             Directory.CreateDirectory(crafts);
             File.Copy(Path.Combine(root, "BepInEx", "plugins", "AirTraffic", "data", "crafts", "Boeing737.xml"), Path.Combine(crafts, "Boeing737.xml"));
-        }, folder, "AirTraffic");
+        }
 
         // The part keeps its clocks and unfinished builds in static fields, as the game runs once a process; a test
         // process starts the game again and again with the engine's clock back at 0 and the last game's builds cut off,
@@ -181,6 +183,36 @@ namespace Tests.AirTraffic
             var seen = new Dictionary<string, List<string>>();
             Assert.True(game.RunUntil(() => Track(seen) && seen.Values.Any(l => l.Contains("Taxi (holding short of Daland Airport 09 (queued for a player))")), 120));
             Assert.DoesNotContain(seen.Values, l => l.Contains("TakeoffRoll"));
+        }
+
+        // Maywar Airport (the Cochran copy): its stands, from the taxi grid; the bundled airliner lands and leaves there.
+        static TestGame Maywar() => new TestGame(WithAirliner, null, "AirTraffic", "Maywar", "ClassicIslands.Core");
+
+        // Over the airport, looking at its stands: no departure appears on them, so they are free for arrivals.
+        const string OverMaywar = "craft Plane at 73300 600 -40300 heading 90 speed 0";
+
+        static void Click(TestGame game, string action, string logged)
+        {
+            int before = game.Log.Count;
+            bool Done() => game.Log.Skip(before).Any(l => l.Contains(logged));
+            Assert.True(game.RunUntil(() => { if (!Done()) game.Do("click " + action); return Done(); }, 30));
+        }
+
+        [Fact]
+        public void An_arriving_airliner_is_taken_on_by_the_ground_and_taxis_towards_a_stand()
+        {
+            using var game = Maywar();
+            game.Do(Nothing);
+            game.Do($"config {Guid} \"Ground Traffic\" Enabled true", $"config {Guid} Traffic BizjetShare 0", $"config {Guid} Traffic TurbopropShare 0",
+                "scene flight", OverMaywar, "run 20");
+            Assert.True(game.RunUntil(() => Logged(game, "Ground traffic at Maywar Airport: "), 60));
+            Click(game, "Spawn Arrival", "Spawning Boeing737.xml: arrival -> Maywar Airport");
+            Assert.True(game.RunUntil(() => Logged(game, ": landed, taxiing to Maywar Airport stand"), 600));
+            // Its roll wasn't over until the ground took it on: it isn't removed as landed.
+            Assert.DoesNotContain(game.Log, l => l.Contains("Despawning Boeing737.xml (Arriving Maywar Airport"));
+            var seen = new Dictionary<string, List<string>>();
+            // It taxis in (to its stand across Maywar's crossing runway 34, where it is still held short in this world).
+            Assert.True(game.RunUntil(() => Track(seen) && seen.Values.Any(l => l.Any(p => p.StartsWith("Taxi"))), 60));
         }
 
         [Fact]
