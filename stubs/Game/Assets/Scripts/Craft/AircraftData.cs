@@ -35,6 +35,7 @@ namespace Assets.Scripts.Craft
                     MaterialIds = ((string)p.Attribute("materials") ?? "0").Split(',').Select(s => int.Parse(s, CultureInfo.InvariantCulture)).ToArray(),
                 };
                 part.IsCockpit = part.PartType.Name.IndexOf("Cockpit", StringComparison.OrdinalIgnoreCase) >= 0;
+                AddModifiers(part, p);
                 byId[part.Id] = part;
                 Assembly.Parts.Add(part);
             }
@@ -87,6 +88,7 @@ namespace Assets.Scripts.Craft
                 go.AddComponent<MeshFilter>().sharedMesh = part.Text != null ? LabelMesh(go, part.Text) : box;
                 go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Universal Render Pipeline/Lit")) { color = data.Theme.GetMaterial(part.MaterialIds[0]).PrimaryColor };
                 if (part.IsCockpit && craft.MainCockpit == null) craft.MainCockpit = script;
+                Equip(go, part);
             }
             craft.IsInitialized = true;
             onComplete?.Invoke();
