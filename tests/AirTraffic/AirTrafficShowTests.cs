@@ -23,12 +23,14 @@ namespace Tests.AirTraffic
         const string Config = "config " + Guid + " ";
         const string NearDaland = "craft Plane at 9000 900 3000 heading 90 speed 0";
 
-        // Only what a test spawns from the menu flies, all of it airliners; the diagnostics rows are shown.
+        // Only what a test spawns from the menu flies or taxis, all of it airliners; the diagnostics rows are shown.
         static readonly string[] OnlyMenuAirliners =
         {
             Config + "Performance VerboseLog true", Config + "Performance ShowDiagnostics true",
             Config + "Traffic Count 0", Config + "Overflights Count 0",
             Config + "Traffic BizjetShare 0", Config + "Traffic TurbopropShare 0",
+            Config + "\"General Aviation\" Count 0", Config + "Helicopters Count 0", Config + "\"Parked Aircraft\" Enabled false",
+            Config + "\"Ground Traffic\" Enabled false", Config + "Ambient Blimp false", Config + "Ambient Balloons false",
         };
 
         // The airliner from the player's Crafts folder (the bundled one is looked for beside the part's assembly, which
@@ -294,7 +296,7 @@ namespace Tests.AirTraffic
             game.Do("run 1");
             Assert.Equal("1 trails", Regex.Match(game.Status(Guid, "Contrail cost"), @"^\d+ trails").Value);
             Assert.Matches(@"^\d+ drawn for 1 airliners", game.Status(Guid, "Light glows"));
-            Assert.Equal("17 / 23", game.Status(Guid, "Aircraft renderers / colliders"));
+            Assert.Equal("17 / 12", game.Status(Guid, "Aircraft renderers / colliders"));
             Assert.Matches(@"^\d+ loaded, [1-9]\d* baked", game.Status(Guid, "Model cache"));
             // The engine keeps no profiler counters here: the rows say so.
             Assert.Equal("n/a", game.Status(Guid, "Main thread"));

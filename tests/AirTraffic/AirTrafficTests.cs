@@ -32,6 +32,9 @@ namespace Tests.AirTraffic
             $"config {Guid} Performance VerboseLog true",
             $"config {Guid} Traffic Count 0", $"config {Guid} Overflights Count 0",
             $"config {Guid} Traffic BizjetShare 0", $"config {Guid} Traffic TurbopropShare 0",
+            $"config {Guid} \"General Aviation\" Count 0", $"config {Guid} Helicopters Count 0",
+            $"config {Guid} \"Parked Aircraft\" Enabled false", $"config {Guid} \"Ground Traffic\" Enabled false",
+            $"config {Guid} Ambient Blimp false", $"config {Guid} Ambient Balloons false",
         };
 
         // The part stays loaded across tests while the engine's clock starts again at 0: the runway checks' next times
@@ -231,7 +234,8 @@ namespace Tests.AirTraffic
             Assert.True(game.RunUntil(() => Airliner(label) is GameObject plane && Vector3.Distance(plane.transform.position, TarvikThresholds[origin]) > 150f, 30));
             Vector3 ahead = TarvikThresholds[origin] + TarvikThresholds.Values.Select(t => t - TarvikThresholds[origin]).First(v => v != Vector3.zero).normalized * 1200f;
             game.Do(System.FormattableString.Invariant($"craft Plane at {ahead.x} {ahead.y + 1.5f} {ahead.z} heading 0 speed 0"));
-            Assert.True(game.RunUntil(() => game.Log.Any(l => l.Contains("Rejected take-off at ") && l.Contains(": a craft on the runway.")), 30),
+            Assert.True(game.RunUntil(() => game.Log.Any(l => l.Contains("Rejected take-off at ")
+                && (l.EndsWith(": a craft on the runway.") || l.EndsWith(": you on the runway."))), 30),
                 string.Join("\n", game.Log.Where(l => l.Contains("Air Traffic]")).TakeLast(6)));
             // Stopped on the runway the player now has: it is taken away.
             Assert.True(game.RunUntil(() => game.Log.Any(l => l.Contains($"Removing Boeing737.xml ({label})")

@@ -87,7 +87,7 @@ namespace StandIn
             lines.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Game/Lit With Offset")) { name = "Runway Lines" };
 
             // East of 4L: a taxiway to the apron, the apron and the terminal; under it all, the airfield's grass.
-            Collider(root.transform, "Taxiway A", PavementLayer, new Vector2(-38.9f, -200f), new Vector2(-240f, -200f), 23f);
+            Collider(root.transform, "Taxiway A", PavementLayer, new Vector2(-38.9f, -200f), new Vector2(-240f, -200f), 40f);
             Collider(root.transform, "Apron", PavementLayer, new Vector2(-330f, -450f), new Vector2(-330f, 50f), 200f);
             var grass = Collider(root.transform, "Cochran Grass", 0, new Vector2(-150f, -1850f), new Vector2(-150f, 1650f), 1900f, -0.05f);
             grass.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Game/Lit With Offset")) { name = "Grass" };

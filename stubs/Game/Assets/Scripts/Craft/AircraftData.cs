@@ -31,7 +31,6 @@ namespace Assets.Scripts.Craft
                     Position = Vec((string)p.Attribute("position"), Vector3.zero),
                     Rotation = Vec((string)p.Attribute("rotation"), Vector3.zero),
                     Scale = Vec((string)p.Attribute("scale"), Vector3.one),
-                    Text = (string)p.Attribute("text"),
                     MaterialIds = ((string)p.Attribute("materials") ?? "0").Split(',').Select(s => int.Parse(s, CultureInfo.InvariantCulture)).ToArray(),
                 };
                 part.IsCockpit = part.PartType.Name.IndexOf("Cockpit", StringComparison.OrdinalIgnoreCase) >= 0;
@@ -85,7 +84,7 @@ namespace Assets.Scripts.Craft
                 go.transform.localScale = part.Scale;
                 var script = go.AddComponent<PartScript>();
                 script.SetPart(part);
-                go.AddComponent<MeshFilter>().sharedMesh = part.Text != null ? LabelMesh(go, part.Text) : box;
+                go.AddComponent<MeshFilter>().sharedMesh = box;
                 go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Universal Render Pipeline/Lit")) { color = data.Theme.GetMaterial(part.MaterialIds[0]).PrimaryColor };
                 if (part.IsCockpit && craft.MainCockpit == null) craft.MainCockpit = script;
                 Equip(go, part);
