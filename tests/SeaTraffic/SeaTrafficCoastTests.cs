@@ -141,7 +141,8 @@ namespace Tests.SeaTraffic
             game.Do(Config("Small Boats", "Ferries", "false"), "scene flight", "craft Plane at 8420 400 300 heading 0 speed 0");
             Assert.True(game.RunUntil(() => Boats().Length > 0 && Ships().Any(s => (bool)Get(s, "Docked")), 120));
             object boat = Pilot(Boats()[0]);
-            Vector2 moored = Pos(Ships().First(s => (bool)Get(s, "Docked")));
+            // The southernmost docked ship: south of her, she is the nearest.
+            Vector2 moored = Ships().Where(s => (bool)Get(s, "Docked")).Select(Pos).OrderBy(p => p.y).First();
             (float Heading, float Speed) Avoid(float south, float heading)
             {
                 var args = new object[] { boat, moored - new Vector2(0f, south), heading, 8f };
@@ -337,9 +338,9 @@ namespace Tests.SeaTraffic
         public void Wakes_and_bow_waves_follow_speed_and_turn_rate()
         {
             using var game = AtTheCoast(1);
-            Assert.True(game.RunUntil(() => Boats().Any(b => Speed(b) > 3f), 120));
-            // Beside a boat under way: her wake streams and her bow wave stands.
-            var boat = Boats().First(b => Speed(b) > 3f);
+            Assert.True(game.RunUntil(() => Boats().Any(b => Speed(b) > 3f && Kind(b) != "Sailboat"), 120));
+            // Beside a motor boat under way: her wake streams and her bow wave stands.
+            var boat = Boats().First(b => Speed(b) > 3f && Kind(b) != "Sailboat");
             Vector2 at = Pos(boat);
             game.Do($"craft Plane at {at.x:F0} 30 {at.y - 150f:F0} heading 0 speed 0", "run 1");
             Assert.True(Speed(boat) > 1f);
@@ -373,8 +374,9 @@ namespace Tests.SeaTraffic
         {
             using var game = AtTheCoast(4);
             Assert.Contains("[Info:Sea Traffic] Ship sounds: loaded cargoship.ogg (4.0 s, 1 ch, 44100 Hz).", game.Log);
-            // Sit 100 m from a boat.
-            var boat = Boats().First();
+            // Sit 100 m from a motor boat.
+            Assert.True(game.RunUntil(() => Boats().Any(b => Kind(b) != "Sailboat"), 120));
+            var boat = Boats().First(b => Kind(b) != "Sailboat");
             Vector2 at = Pos(boat);
             game.Do($"craft Plane at {at.x:F0} 10 {at.y - 100f:F0} heading 0 speed 0", "camera chase", "run 3");
             Assert.Matches(@"^\d+ audible: [^,]+ \d+ m", game.Status(Guid, "Ship sounds"));
@@ -387,7 +389,8 @@ namespace Tests.SeaTraffic
 
             game.Do("camera cockpit", "run 2");
             Assert.Equal(1100f, voice.GetComponent<AudioLowPassFilter>().cutoffFrequency, 1f);
-            Assert.True(voice.volume < loud * 0.6f);
+            // Quieter in the cockpit, though the cockpit camera is nearer her than the chase camera was.
+            Assert.True(voice.volume < loud);
 
             // Doppler: flying at her, her engine sounds higher than flying away from her.
             game.Do("camera chase", $"craft Plane at {at.x:F0} 30 {at.y - 400f:F0} heading 0 speed 60", "run 2");

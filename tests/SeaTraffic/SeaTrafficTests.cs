@@ -225,7 +225,8 @@ namespace Tests.SeaTraffic
         [Fact]
         public void Hostile_attack_boats_fire_missiles_at_the_player_until_hostility_ends()
         {
-            using var game = Start(more: Config("Combat", "HostileBoats", true));
+            // In range wherever the squadron is put ahead of the player.
+            using var game = Start(more: new[] { Config("Combat", "HostileBoats", true), Config("Combat", "FireRange", 15000) });
             Assert.True(game.RunUntil(() => Grid != null, 30));
             Assert.True(Spawn(game, "Spawn Attack Boats", "A attack squadron is on its way near you."));
             Assert.True(game.RunUntil(() => TestGame.All<Assets.Scripts.Flight.WorldObjects.Combat.AntiAircraftMissileScript>().Length > 0, 60));

@@ -28,7 +28,7 @@ namespace UnityEngine
 
     public sealed partial class ParticleSystem : Component
     {
-        readonly List<float> _deaths = new List<float>();
+        List<float> _deaths = new List<float>();
         float _owed;
         bool _playing, _emitting;
         internal MainData Main = new MainData();
@@ -42,13 +42,20 @@ namespace UnityEngine
             public int maxParticles = 1000;
             public bool loop = true, playOnAwake = true;
             public ParticleSystemSimulationSpace simulationSpace;
+            internal MainData Copy() => (MainData)MemberwiseClone();
         }
-        internal sealed class EmissionData { public bool enabled = true; public MinMaxCurve rateOverTime = 10f; }
+        internal sealed class EmissionData
+        {
+            public bool enabled = true;
+            public MinMaxCurve rateOverTime = 10f;
+            internal EmissionData Copy() => (EmissionData)MemberwiseClone();
+        }
         internal sealed class ShapeData
         {
             public bool enabled = true;
             public ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone;
             public float angle = 25f, radius = 1f;
+            internal ShapeData Copy() => (ShapeData)MemberwiseClone();
         }
 
         public partial struct MainModule
@@ -112,6 +119,18 @@ namespace UnityEngine
             int n = (int)_owed;
             _owed -= n;
             Emit(n);
+        }
+
+        // An instantiated copy has its own settings and particles, and runs as every system does.
+        internal override Object CloneObject()
+        {
+            var copy = (ParticleSystem)base.CloneObject();
+            copy._deaths = new List<float>(_deaths);
+            copy.Main = Main.Copy();
+            copy.Emission = Emission.Copy();
+            copy.Shape = Shape.Copy();
+            StandIn.ParticleWorld.Systems.Add(copy);
+            return copy;
         }
 
         internal override void OnDestroyed() { StandIn.ParticleWorld.Systems.Remove(this); }
