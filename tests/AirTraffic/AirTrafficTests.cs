@@ -191,6 +191,19 @@ namespace Tests.AirTraffic
         }
 
         [Fact]
+        public void Business_jets_and_turboprops_fly_in_the_mix_on_the_games_models()
+        {
+            using var game = WithAirliner(WithMaywar);
+            game.Do(OnlyMenuAirliners);
+            game.Do($"config {Guid} Traffic BizjetShare 1", "scene flight", OverTarvik, "run 8");
+            Spawn(game, "Spawn Departure", "Spawning Citation X as a Bizjet: departure Tarvik Airport ");
+            Assert.True(game.RunUntil(() => game.Log.Any(l => l.Contains("Built lightweight model 'Citation X' (private)")), 10));
+            game.Do($"config {Guid} Traffic BizjetShare 0", $"config {Guid} Traffic TurbopropShare 1");
+            Spawn(game, "Spawn Arrival", "Spawning C-130 Hercules as a Turboprop: arrival -> ");
+            Assert.True(game.RunUntil(() => game.Log.Any(l => l.Contains("Built lightweight model 'C-130 Hercules' (hercules)")), 10));
+        }
+
+        [Fact]
         public void A_departure_rolls_rotates_and_climbs_away_to_another_airport()
         {
             using var game = WithAirliner(WithMaywar);
