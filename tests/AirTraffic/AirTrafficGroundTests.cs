@@ -12,6 +12,7 @@ using Host;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
+using static Tests.AirTraffic.AirTrafficGame;
 
 namespace Tests.AirTraffic
 {
@@ -21,26 +22,7 @@ namespace Tests.AirTraffic
         // Over Daland Airport, still, 300 m up: the apron, the HeliSAR base and the oil platform within reach.
         const string OverDaland = "craft Plane at 10700 300 1000 heading 0 speed 0";
 
-        // Nothing spawns but what a test turns on; what spawns is logged.
-        static readonly string[] Nothing =
-        {
-            $"config {Guid} Performance VerboseLog true",
-            $"config {Guid} Traffic Count 0", $"config {Guid} Overflights Count 0",
-            $"config {Guid} \"General Aviation\" Count 0", $"config {Guid} Helicopters Count 0",
-            $"config {Guid} \"Parked Aircraft\" Enabled false", $"config {Guid} \"Ground Traffic\" Enabled false",
-            $"config {Guid} Ambient Blimp false", $"config {Guid} Ambient Balloons false",
-        };
-
-        // The default airliner from the player's Crafts folder (the bundled one is looked for beside the part's assembly,
-        // which stays loaded from the first test's game folder).
         static TestGame Daland(string folder = null) => new TestGame(WithAirliner, folder, "AirTraffic");
-
-        static void WithAirliner(string root)
-        {
-            string crafts = Path.Combine(root, "UserData", "UserData", "Crafts");
-            Directory.CreateDirectory(crafts);
-            File.Copy(Path.Combine(root, "BepInEx", "plugins", "AirTraffic", "data", "crafts", "Boeing737.xml"), Path.Combine(crafts, "Boeing737.xml"));
-        }
 
         // The part keeps its clocks and unfinished builds in static fields, as the game runs once a process; a test
         // process starts the game again and again with the engine's clock back at 0 and the last game's builds cut off,

@@ -25,21 +25,13 @@ namespace Tests.AirTraffic
 
         // Only what a test spawns from the menu flies or taxis, all of it airliners; the diagnostics rows are shown.
         static readonly string[] OnlyMenuAirliners =
-        {
-            Config + "Performance VerboseLog true", Config + "Performance ShowDiagnostics true",
-            Config + "Traffic Count 0", Config + "Overflights Count 0",
-            Config + "Traffic BizjetShare 0", Config + "Traffic TurbopropShare 0",
-            Config + "\"General Aviation\" Count 0", Config + "Helicopters Count 0", Config + "\"Parked Aircraft\" Enabled false",
-            Config + "\"Ground Traffic\" Enabled false", Config + "Ambient Blimp false", Config + "Ambient Balloons false",
-        };
+            AirTrafficGame.Nothing.Concat(AirTrafficGame.OnlyAirliners).Append(Config + "Performance ShowDiagnostics true").ToArray();
 
         // The airliner from the player's Crafts folder (the bundled one is looked for beside the part's assembly, which
         // stays loaded from the first test's game folder, gone by now). parts: only these are installed.
         static TestGame Start(Action<string> before = null, string folder = null, params string[] parts) => new TestGame(root =>
         {
-            string crafts = Path.Combine(root, "UserData", "UserData", "Crafts");
-            Directory.CreateDirectory(crafts);
-            File.Copy(Path.Combine(root, "BepInEx", "plugins", "AirTraffic", "data", "crafts", "Boeing737.xml"), Path.Combine(crafts, "Boeing737.xml"));
+            AirTrafficGame.WithAirliner(root);
             before?.Invoke(root);
         }, folder, parts.Length > 0 ? parts : new[] { "AirTraffic" });
 

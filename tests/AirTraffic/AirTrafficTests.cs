@@ -27,15 +27,7 @@ namespace Tests.AirTraffic
         static readonly string[] AirTrafficOnly = { "AirTraffic" }, WithMaywar = { "AirTraffic", "Maywar", "ClassicIslands.Core" };
 
         // Only what a test spawns from the menu flies, all of it airliners; spawns are logged.
-        static readonly string[] OnlyMenuAirliners =
-        {
-            $"config {Guid} Performance VerboseLog true",
-            $"config {Guid} Traffic Count 0", $"config {Guid} Overflights Count 0",
-            $"config {Guid} Traffic BizjetShare 0", $"config {Guid} Traffic TurbopropShare 0",
-            $"config {Guid} \"General Aviation\" Count 0", $"config {Guid} Helicopters Count 0",
-            $"config {Guid} \"Parked Aircraft\" Enabled false", $"config {Guid} \"Ground Traffic\" Enabled false",
-            $"config {Guid} Ambient Blimp false", $"config {Guid} Ambient Balloons false",
-        };
+        static readonly string[] OnlyMenuAirliners = AirTrafficGame.Nothing.Concat(AirTrafficGame.OnlyAirliners).ToArray();
 
         // The part stays loaded across tests while the engine's clock starts again at 0: the runway checks' next times
         // (kept in statics) would lie far ahead, and earlier measurements would be kept. Each test starts them afresh.
@@ -54,14 +46,7 @@ namespace Tests.AirTraffic
         static GameObject Airliner(string label) => Object.FindObjectsByType<Transform>(FindObjectsSortMode.None)
             .Select(t => t.gameObject).FirstOrDefault(g => g.name == "AirTraffic Airliner Boeing737.xml (" + label + ")");
 
-        // The default airliner (Traffic/Crafts "Boeing737.xml") from the player's Crafts folder: the part looks for its
-        // bundled crafts beside its assembly, which stays loaded from the first test's game folder, gone by now.
-        static TestGame WithAirliner(params string[] parts) => new TestGame(root =>
-        {
-            string crafts = Path.Combine(root, "UserData", "UserData", "Crafts");
-            Directory.CreateDirectory(crafts);
-            File.Copy(Path.Combine(root, "BepInEx", "plugins", "AirTraffic", "data", "crafts", "Boeing737.xml"), Path.Combine(crafts, "Boeing737.xml"));
-        }, parts: parts);
+        static TestGame WithAirliner(params string[] parts) => new TestGame(AirTrafficGame.WithAirliner, parts: parts);
 
         static string Phase(TestGame game, string label) => game.Status(Guid, label)?.Split(',')[0];
 
