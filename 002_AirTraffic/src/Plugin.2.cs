@@ -342,7 +342,7 @@ namespace AirTraffic
             float length = r.FarEndKnown ? r.Length : Mathf.Min(r.Length, 1500f);
             // The checked strip starts 60 m before the threshold and is 120 m longer than the
             // runway, so it reaches 60 m past the far end.
-            if (RunwayGuard.Blocked(null, gf.IsOwn, r.Threshold - r.Forward * 60f, r.Heading, length + 120f,
+            if (RunwayGuard.Blocked(gf, gf.IsOwn, r.Threshold - r.Forward * 60f, r.Heading, length + 120f,
                                     RunwayGuard.HalfWidth(profile), r.Threshold.y, out float _) != null) return false;
             if (!IsSinglePlayer && RunwayGuard.OtherPlayerNear(r, 600f)) return false;
             // Reserves only after every check has passed, so a refusal holds nothing.

@@ -71,7 +71,7 @@ namespace AirTraffic
         }
 
         // Runs along the heading for the given length and half the surface width either side, measuring from the start.
-        public static string Blocked(PathFlyer self, System.Func<Collider, bool> isOwn, Vector3 start, float heading,
+        public static string Blocked(IFlyer self, System.Func<Collider, bool> isOwn, Vector3 start, float heading,
                                      float length, float halfWidth, float surfaceY, out float along)
         {
             along = float.MaxValue;

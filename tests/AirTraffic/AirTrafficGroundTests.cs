@@ -181,7 +181,7 @@ namespace Tests.AirTraffic
         }
 
         [Fact]
-        public void An_arriving_airliner_is_taken_on_by_the_ground_and_taxis_towards_a_stand()
+        public void An_arriving_airliner_is_taken_on_by_the_ground_and_taxis_across_a_runway_to_a_stand()
         {
             using var game = Maywar();
             game.Do(Nothing);
@@ -189,12 +189,42 @@ namespace Tests.AirTraffic
                 "scene flight", OverMaywar, "run 20");
             Assert.True(game.RunUntil(() => Logged(game, "Ground traffic at Maywar Airport: "), 60));
             Click(game, "Spawn Arrival", "Spawning Boeing737.xml: arrival -> Maywar Airport");
+            // One landing on 03L: its way to the stands crosses runways 34 and 21L.
+            Assert.True(game.RunUntil(() =>
+            {
+                if (game.Log.Last(l => l.Contains("Spawning Boeing737.xml: arrival")).EndsWith(" 03L")) return true;
+                game.Do("click Despawn All", "click Spawn Arrival");
+                return false;
+            }, 60));
             Assert.True(game.RunUntil(() => Logged(game, ": landed, taxiing to Maywar Airport stand"), 600));
             // Its roll wasn't over until the ground took it on: it isn't removed as landed.
             Assert.DoesNotContain(game.Log, l => l.Contains("Despawning Boeing737.xml (Arriving Maywar Airport"));
+            Assert.Contains(game.Log, l => l.Contains("Taxi route for Boeing737.xml to Maywar Airport stand") && l.Contains("holding short of Maywar Airport 34"));
+            // It crosses 34 when it is clear (its own body at the hold is no traffic on it) and parks at its stand.
             var seen = new Dictionary<string, List<string>>();
-            // It taxis in (to its stand across Maywar's crossing runway 34, where it is still held short in this world).
-            Assert.True(game.RunUntil(() => Track(seen) && seen.Values.Any(l => l.Any(p => p.StartsWith("Taxi"))), 60));
+            Assert.True(game.RunUntil(() => Track(seen) && seen.Keys.Any(k => k.StartsWith("Parked at Maywar Airport stand")), 400));
+            Assert.Contains(seen, kv => kv.Key.StartsWith("Taxiing to Maywar Airport stand") && kv.Value.Contains("Taxi"));
+            Assert.DoesNotContain(game.Log, l => l.Contains("A taxiing aircraft gave up"));
+        }
+
+        [Fact]
+        public void A_departure_from_a_stand_facing_a_building_pushes_back_taxis_and_takes_off()
+        {
+            using var game = Maywar();
+            game.Do(Nothing);
+            // Four kilometres north of the airport: its stands are out of the player's way and too far to see one appear.
+            game.Do($"config {Guid} \"Ground Traffic\" Enabled true", $"config {Guid} Traffic BizjetShare 0", $"config {Guid} Traffic TurbopropShare 0",
+                "scene flight", "craft Plane at 73300 900 -36000 heading 180 speed 0");
+            Assert.True(game.RunUntil(() => Logged(game, "Ground traffic at Maywar Airport: "), 60));
+            Click(game, "Spawn Taxiing Departure", "Ground departure: Boeing737.xml at Maywar Airport stand");
+            var seen = new Dictionary<string, List<string>>();
+            Assert.True(game.RunUntil(() => Track(seen) && seen.Values.Any(l => l.Contains("Climb")), 600));
+            Assert.Contains(game.Log, l => l.Contains("Taxi route for Boeing737.xml to Maywar Airport") && l.Contains(" m after a pushback"));
+            // Towed back (taxiing, nothing to wait for), the tug let go, then on to the runway.
+            List<string> phases = seen.Values.First(l => l.Contains("Climb"));
+            string[] order = { "Taxi (pushback done, tug off)", "TakeoffRoll", "Climb" };
+            Assert.Equal(order, phases.Where(order.Contains).Distinct());
+            Assert.Equal("Taxi", phases[phases.IndexOf(order[0]) - 1]);
         }
 
         [Fact]
@@ -227,6 +257,25 @@ namespace Tests.AirTraffic
             Assert.True(game.RunUntil(() => Logged(game, "Light aircraft "), 30));
             Assert.Matches(@"\(Tour Daland Airport \d+ -> Daland Airport \d+\)(, joined at [\d.]+ km)?: [\d.]+ km over [23] points", game.Log.First(l => l.Contains("Light aircraft ")));
             Assert.Contains(Named("AirTraffic Airliner "), t => t.name.Contains("(Tour Daland Airport"));
+        }
+
+        [Fact]
+        public void A_light_aircraft_hops_from_daland_to_tarvik()
+        {
+            using var game = Daland();
+            game.Do(Nothing);
+            // Neither circuits nor tours: a hop to the one field 6 to 70 km away, Tarvik (26 km), flown within range of the
+            // player over Daland.
+            game.Do($"config {Guid} \"General Aviation\" Count 1", $"config {Guid} \"General Aviation\" CircuitShare 0",
+                $"config {Guid} \"General Aviation\" TourShare 0", $"config {Guid} \"General Aviation\" RadiusKm 20", "scene flight", OverDaland);
+            Assert.True(game.RunUntil(() => Logged(game, "Light aircraft "), 30));
+            Assert.Matches(@"\(Daland Airport \d+ -> Tarvik Airport \d+\)(, joined at [\d.]+ km)?: [\d.]+ km, cruise \d+ m", game.Log.First(l => l.Contains("Light aircraft ")));
+            Transform hop = Named("AirTraffic Airliner ").Single();
+            float ToTarvik() => Vector2.Distance(new Vector2(hop.position.x, hop.position.z), new Vector2(36000f, -4000f));
+            Assert.True(game.RunUntil(() => Rows().Any(r => r.Name.Contains("> Tarvik Airport") && r.Value.StartsWith("Cruise")), 300));
+            float before = ToTarvik();
+            game.Do("run 60");
+            Assert.InRange(before - ToTarvik(), 2000f, 4000f);
         }
 
         [Fact]
