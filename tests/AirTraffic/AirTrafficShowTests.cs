@@ -113,6 +113,71 @@ namespace Tests.AirTraffic
             Assert.True(PanesWhilePassing(game, aircraft, 10f) > 0);
         }
 
+        // A craft with no window labels: the default airliner without its two labels.
+        static void WithoutLabels(string root)
+        {
+            string crafts = Path.Combine(root, "UserData", "UserData", "Crafts");
+            var craft = System.Xml.Linq.XDocument.Load(Path.Combine(crafts, "Boeing737.xml"));
+            craft.Descendants("Part").Where(p => (string)p.Attribute("partType") == "Label1").ToList().ForEach(p => p.Remove());
+            craft.Save(Path.Combine(crafts, "NoLabels.xml"));
+        }
+
+        [Fact]
+        public void An_airliner_without_window_labels_gets_cabin_windows_made_up_along_its_fuselage()
+        {
+            using var game = Start(WithoutLabels);
+            game.Do(OnlyMenuAirliners);
+            game.Do(Config + "Traffic Crafts NoLabels.xml", "scene flight", "time 23:00", NearDaland, "run 8");
+            var airliner = Overflight(game);
+            string built = game.Log.Single(l => l.Contains("Built lightweight airliner 'NoLabels.xml'"));
+            Assert.Matches(@"cabin windows: none in its labels, \d+ made up along the fuselage \(no labels\)", built);
+            Meet(game, airliner, 3000f, 60f, 0f);
+            Assert.True(PanesWhilePassing(game, airliner, 15f) > 0);
+        }
+
+        // The one flight's row in the mod menu: its phase and distance.
+        static string FlightRow() => Host.GameHost.Status(Chainloader.PluginInfos[Guid]).Select(r => r.Value).Single(v => v.Contains(" km"));
+
+        [Fact]
+        public void At_night_an_airliner_at_its_stand_is_dark_until_it_starts_up_and_taxis_with_its_cabin_windows_lit()
+        {
+            using var game = Start(null, null, "AirTraffic", "Maywar", "ClassicIslands.Core");
+            game.Do(OnlyMenuAirliners);
+            // Four kilometres north of Maywar Airport, where a departure may appear on a stand out of sight.
+            game.Do(Config + "\"Ground Traffic\" Enabled true", "scene flight", "time 23:00", "craft Plane at 73300 900 -36000 heading 180 speed 0");
+            Assert.True(game.RunUntil(() => game.Log.Any(l => l.Contains("Ground traffic at Maywar Airport: ")), 60));
+            Spawn(game, "Spawn Taxiing Departure", "Ground departure: Boeing737.xml at Maywar Airport stand");
+            Transform aircraft = Airliners().Single();
+            // The player 100 m to its west and 25 m up, looking at it.
+            Vector3 at = aircraft.position + new Vector3(-100f, 25f, 0f);
+            game.Do(FormattableString.Invariant($"craft Plane at {at.x} {at.y} {at.z} heading 90 speed 0"), "run 1");
+            Assert.StartsWith("Parked", FlightRow());
+            Assert.Equal(0, Number(game.Status(Guid, "Light glows"), @"^(\d+) drawn"));
+            Assert.True(game.RunUntil(() => FlightRow().StartsWith("Taxi"), 60));
+            game.Do("run 0.5");
+            Assert.True(Number(game.Status(Guid, "Light glows"), @"^(\d+) drawn") > 0);
+            Assert.True(Number(game.Status(Guid, "Light glows"), @"(\d+) lit window meshes") > 0);
+        }
+
+        [Fact]
+        public void With_one_voice_the_engine_sound_goes_to_the_nearer_of_two_airliners()
+        {
+            using var game = InFlight("12:00", Config + "Sounds MaxAudibleAircraft 1");
+            Spawn(game, "Spawn Overflight", "overflight -> FL");
+            Spawn(game, "Spawn Overflight", "overflight -> FL");
+            game.Do("run 1");
+            Transform[] both = Airliners();
+            Assert.Equal(2, both.Length);
+            // On one's track, 1.5 km ahead of it (the other at least 3 km off when it appeared), then on the other's.
+            foreach (Transform nearer in both)
+            {
+                Meet(game, nearer, 1500f, 60f, 0f);
+                game.Do("run 3");
+                AudioSource voice = TestGame.All<AudioSource>().Single(a => a.isPlaying && a.clip != null && a.clip.name == "AirTraffic airliner");
+                Assert.InRange(Vector3.Distance(voice.transform.position, nearer.position), 0f, 100f);
+            }
+        }
+
         // Whether the flight's landing lights burn, as the lights read it from its flyer.
         static bool LandingLights(Transform airliner)
         {

@@ -1,7 +1,8 @@
 // Stand-in for the game's craft data and its building (AircraftData, PartData's part graph, the craft's assembly, theme
 // and centre of mass): a craft file's parts (<Part id partType position rotation scale materials enabled/>), their
 // connections (<Connection partA partB/>) and themes (<Material color/>) are read; the game object is the craft
-// root with one child a part, each a box of its scale.
+// root with one child a part, each a box of its scale whose faces are grids of about a metre, as a modelled part has
+// vertices all over its hull.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -74,7 +75,7 @@ namespace Assets.Scripts.Craft
             if (info.CreateRigidBody) root.AddComponent<Rigidbody>().isKinematic = info.IsRigidBodyKinematic;
             var craft = root.AddComponent<AircraftScript>();
             craft.Data = data;
-            Mesh box = Box();
+            var boxes = new Dictionary<Vector3, Mesh>();
             foreach (var part in data.Assembly.Parts)
             {
                 var go = new GameObject(part.PartType.Name);
@@ -84,6 +85,7 @@ namespace Assets.Scripts.Craft
                 go.transform.localScale = part.Scale;
                 var script = go.AddComponent<PartScript>();
                 script.SetPart(part);
+                if (!boxes.TryGetValue(part.Scale, out Mesh box)) boxes[part.Scale] = box = Box(part.Scale);
                 go.AddComponent<MeshFilter>().sharedMesh = box;
                 go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Universal Render Pipeline/Lit")) { color = data.Theme.GetMaterial(part.MaterialIds[0]).PrimaryColor };
                 if (part.IsCockpit && craft.MainCockpit == null) craft.MainCockpit = script;
@@ -94,14 +96,39 @@ namespace Assets.Scripts.Craft
             return root;
         }
 
-        static Mesh Box()
+        // A unit box (the part's scale stretches it) with each face a grid of cells about a metre across at that scale.
+        static Mesh Box(Vector3 scale)
         {
-            var mesh = new Mesh { name = "Part Box" };
-            mesh.vertices = Enumerable.Range(0, 8).Select(i => new Vector3((i & 1) != 0 ? 0.5f : -0.5f, (i & 2) != 0 ? 0.5f : -0.5f, (i & 4) != 0 ? 0.5f : -0.5f)).ToArray();
-            mesh.triangles = new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };
+            int[] n = { Segments(scale.x), Segments(scale.y), Segments(scale.z) };
+            var vertices = new List<Vector3>();
+            var triangles = new List<int>();
+            for (int axis = 0; axis < 3; axis++)
+                foreach (float side in new[] { -0.5f, 0.5f })
+                {
+                    int u = (axis + 1) % 3, v = (axis + 2) % 3, first = vertices.Count;
+                    for (int i = 0; i <= n[u]; i++)
+                        for (int j = 0; j <= n[v]; j++)
+                        {
+                            var p = new float[3];
+                            p[axis] = side;
+                            p[u] = (float)i / n[u] - 0.5f;
+                            p[v] = (float)j / n[v] - 0.5f;
+                            vertices.Add(new Vector3(p[0], p[1], p[2]));
+                        }
+                    // Wound to face outward: u then v turns towards +axis.
+                    for (int i = 0; i < n[u]; i++)
+                        for (int j = 0; j < n[v]; j++)
+                        {
+                            int a = first + i * (n[v] + 1) + j, b = a + n[v] + 1;
+                            triangles.AddRange(side > 0 ? new[] { a, b, a + 1, a + 1, b, b + 1 } : new[] { a, a + 1, b, a + 1, b + 1, b });
+                        }
+                }
+            var mesh = new Mesh { name = "Part Box", vertices = vertices.ToArray(), triangles = triangles.ToArray() };
             mesh.RecalculateNormals();
             return mesh;
         }
+
+        static int Segments(float size) => Mathf.Max(1, Mathf.CeilToInt(Mathf.Abs(size)));
     }
 
     public class CraftAssembly
