@@ -122,6 +122,26 @@ namespace Tests.AirTraffic
             Assert.All(Named("AirTraffic Lights Frame"), f => Assert.NotNull(f.parent.GetComponent<Assets.Scripts.Flight.WorldObjects.Vehicles.Land.VehicleInfoScript>()));
         }
 
+        // Most parked aircraft stay dark at night, a few have their cabin lit or a beacon going (here a Cessna in one of the
+        // game's parking spots); the lights are picked from the spot, the same on every visit.
+        [Fact]
+        public void At_night_a_parked_aircraft_on_the_apron_flashes_its_beacon()
+        {
+            using var game = Daland();
+            game.Do(Nothing);
+            game.Do($"config {Guid} Performance ShowDiagnostics true", $"config {Guid} \"Parked Aircraft\" Enabled true", "scene flight", "time 23:00", OverDaland);
+            Assert.True(game.RunUntil(() => Named("AirTraffic Parked ").Count() >= 8, 90));
+            // 170 m south of the game's parking spots, looking at them.
+            game.Do("craft Plane at 10700 80 1250 heading 0 speed 0");
+            int most = 0;
+            for (int i = 0; i < 40; i++)
+            {
+                game.Do("run 0.05");
+                most = Math.Max(most, int.Parse(game.Status(Guid, "Light glows").Split(' ')[0]));
+            }
+            Assert.True(most > 0);
+        }
+
         // The phases the status panel shows for each flight, in order, one entry a change; the label of a parked aircraft
         // becomes its route once it has one.
         static bool Track(Dictionary<string, List<string>> seen)
