@@ -220,7 +220,8 @@ namespace Tests.Maywar
                 Assert.Contains(points[trunk], p => (p - points[branch][0]).sqrMagnitude < 1e-6f);
             int revision = (int)Published("Revision");
 
-            game.Do("scene flight", "run 0.1");
+            // One frame: the new scene is seen and the roads withdrawn, before the island's cached tiles bring them back.
+            game.Do("scene flight", "run 0.02");
             Assert.Null(Published("Origin"));
             Assert.Null(Published("Points"));
             Assert.True((int)Published("Revision") > revision);

@@ -244,8 +244,8 @@ namespace Tests.Maywar
             Assert.Equal(8, game.Log.Count(l => l.Contains("(256x256, computed")));
             Assert.All(Directory.GetFiles(CacheDir(game), TileFiles), f => Assert.Equal(3, new FileInfo(f).Length));
             game.Do("config " + Guid + " Loading DiskCache true", "scene flight", OverIsland);
-            RunUntil(game, "Ignoring unreadable cache file");
             RunUntil(game, "Maywar Island: all loading work done.");
+            Assert.Contains(game.Log, l => l.Contains("Ignoring unreadable cache file"));
             Assert.Equal(12, game.Log.Count(l => l.Contains("(256x256, computed")));
         }
     }
