@@ -21,11 +21,14 @@ namespace Tests.AirTraffic
         // Of the airliner kinds, only the default airliner.
         internal static readonly string[] OnlyAirliners = { Config + "Traffic BizjetShare 0", Config + "Traffic TurbopropShare 0" };
 
+        // The player's Crafts folder in a game folder.
+        internal static string Crafts(string root) => Path.Combine(root, "UserData", "UserData", "Crafts");
+
         // The default airliner (Traffic/Crafts "Boeing737.xml") from the player's Crafts folder: the part looks for its
         // bundled crafts beside its assembly, which stays loaded from the first test's game folder, gone by now.
         internal static void WithAirliner(string root)
         {
-            string crafts = Path.Combine(root, "UserData", "UserData", "Crafts");
+            string crafts = Crafts(root);
             Directory.CreateDirectory(crafts);
             File.Copy(Path.Combine(root, "BepInEx", "plugins", "AirTraffic", "data", "crafts", "Boeing737.xml"), Path.Combine(crafts, "Boeing737.xml"));
         }

@@ -116,7 +116,7 @@ namespace Tests.AirTraffic
         // A craft with no window labels: the default airliner without its two labels.
         static void WithoutLabels(string root)
         {
-            string crafts = Path.Combine(root, "UserData", "UserData", "Crafts");
+            string crafts = AirTrafficGame.Crafts(root);
             var craft = System.Xml.Linq.XDocument.Load(Path.Combine(crafts, "Boeing737.xml"));
             craft.Descendants("Part").Where(p => (string)p.Attribute("partType") == "Label1").ToList().ForEach(p => p.Remove());
             craft.Save(Path.Combine(crafts, "NoLabels.xml"));
