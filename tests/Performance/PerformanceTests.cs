@@ -524,12 +524,16 @@ namespace Tests.Performance
         }
 
         [Fact]
-        public void Frame_profiler_times_the_loop_and_cameras_and_takes_a_census()
+        public void Frame_profiler_times_the_loop_cameras_and_game_scripts_and_takes_a_census()
         {
             using var game = Flight();
             Set(game, "Diagnostics", "FrameProfilerInterval", 10);
+            Set(game, "Diagnostics", "FrameProfilerScripts", true);
             Set(game, "Diagnostics", "FrameProfiler", true);
             game.Do("run 10.5");
+            string timed = game.Log.Single(l => l.Contains("Frame profiler: timing "));
+            Assert.True(int.Parse(System.Text.RegularExpressions.Regex.Match(timed, @"timing (\d+) game script").Groups[1].Value) > 0, timed);
+            Assert.Contains(game.Log, l => l.Contains("Frame profile, game scripts") && l.Contains("FlightSceneScript.Update"));
             Assert.True(Logged(game, "Frame profiler on (measurement only): 14 player-loop steps timed, summary every 10 s."));
             Assert.True(Logged(game, "Frame profiler, settings in effect: graphics Null"));
             Assert.True(Logged(game, "Frame profile: 10 s, 600 frames"));

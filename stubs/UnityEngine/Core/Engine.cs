@@ -12,7 +12,7 @@ using UnityEngine.SceneManagement;
 using Object = UnityEngine.Object;
 
 [assembly: InternalsVisibleTo("BepInEx")]
-[assembly: InternalsVisibleTo("Assembly-CSharp")]
+[assembly: InternalsVisibleTo("Game")]
 [assembly: InternalsVisibleTo("host")]
 [assembly: InternalsVisibleTo("Tests")]
 
