@@ -224,7 +224,7 @@ namespace Tests.GraphicsPlus
         {
             using var game = Start();
             game.Do("scene flight", Set("Motion Blur", "MotionBlur", "CameraAndObjects"), "run 0.1");
-            typeof(GameWorld).GetMethod("OnFloatingOriginChanged", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(GameWorld.Instance, null);
+            game.Do("origin by 3000 0 0");
             Assert.Equal(0f, Blur().intensity.value);
             game.Do("key F1");
             Assert.Equal(0f, Blur().intensity.value);
@@ -376,6 +376,18 @@ namespace Tests.GraphicsPlus
             game.Do("scene flight");
             Assert.Equal(8192, UniversalRenderPipeline.asset.mainLightShadowmapResolution);
             Assert.Equal("8192 (game's 2048)", game.Status(Guid, "Shadow Map"));
+        }
+
+        [Fact]
+        public void Floors_hold_after_Performance_has_the_game_apply_its_settings_again()
+        {
+            using var game = new TestGame(_ => PartStatics.Reset(), null, "GraphicsPlus", "Performance");
+            game.Do(Set("Detail", "ShadowResolution", "R8192"), Set("Detail", "LodBias", "4.5"), Set("Detail", "Anisotropic", "true"));
+            // Performance has the game apply its shadow and general settings 4 s after the scene loads.
+            game.Do("scene flight", "run 10");
+            Assert.Equal("8192 (game's 4096)", game.Status(Guid, "Shadow Map"));
+            Assert.Equal(4.5f, QualitySettings.lodBias);
+            Assert.Equal(AnisotropicFiltering.ForceEnable, QualitySettings.anisotropicFiltering);
         }
 
         [Fact]

@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
 using Assets.Scripts.Flight.Cameras;
+using Assets.Scripts.Settings;
+using HarmonyLib;
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
 
@@ -153,7 +155,7 @@ namespace GraphicsPlus
             }
         }
 
-        /// <summary>On a scene load: raises the shadow map again if the game has put its own back.</summary>
+        /// <summary>On a scene load and after the game applies its shadows: raises the shadow map again if the game has put its own back.</summary>
         internal static void CheckShadowFloor()
         {
             if (Plugin.ShadowResolution.Value != ShadowResolutionChoice.GameDefault)
@@ -211,6 +213,31 @@ namespace GraphicsPlus
             }
             _anisotropicWritten = Plugin.Anisotropic.Value ? AnisotropicFiltering.ForceEnable : _gameAnisotropic;
             QualitySettings.anisotropicFiltering = _anisotropicWritten.Value;
+        }
+
+        // The floors are raised again after the game and the Performance mod have applied theirs.
+        [HarmonyPatch(typeof(ShadowQualitySettings), "ApplyShadowSettings")]
+        [HarmonyAfter("jalteria.sp2.performance")]
+        [HarmonyPriority(Priority.Low)]
+        private static class ShadowFloorPatch
+        {
+            private static void Postfix()
+            {
+                try { CheckShadowFloor(); }
+                catch (Exception e) { Plugin.LogOnce("shadows (game apply)", e); }
+            }
+        }
+
+        [HarmonyPatch(typeof(GeneralQualitySettings), "ApplyUnityQualitySettings")]
+        [HarmonyAfter("jalteria.sp2.performance")]
+        [HarmonyPriority(Priority.Low)]
+        private static class GeneralFloorPatch
+        {
+            private static void Postfix()
+            {
+                try { ReapplyGeneral(); }
+                catch (Exception e) { Plugin.LogOnce("detail (game apply)", e); }
+            }
         }
     }
 }

@@ -1,5 +1,5 @@
-// Stand-in for the game's GameWorld: the flight scene's world root, its sea level (also in scene coordinates), its floating origin (the stand-in
-// world keeps its origin where it is: the offset stays zero; the game calls OnFloatingOriginChanged after moving it) and
+// Stand-in for the game's GameWorld: the flight scene's world root, its sea level (also in scene coordinates), its floating origin (its offset
+// grows as the origin moves; the game calls OnFloatingOriginChanged after moving it) and
 // the status message shown on screen.
 using UnityEngine;
 
@@ -25,6 +25,7 @@ namespace Assets.Scripts
 
         private void Awake() { Instance = this; }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private void OnFloatingOriginChanged() { }
 
         private void OnDestroy()
