@@ -235,7 +235,10 @@ namespace SeaTraffic
         // Berths along each quay, as many hulls as fit end to end, each a cargo ship sized to its berth.
         private static void LayBerths(HarbourArea area)
         {
-            var rng = new System.Random(area.Name.GetHashCode());
+            // Seeded from a hash of the name that is the same in every run (string.GetHashCode differs per process).
+            var rng = new System.Random(area.Name.Aggregate(17, (h, c) => unchecked(h * 31 + c)));
+            var moored = UnityEngine.Object.FindObjectsOfType<SinkableShipScript>()
+                .Select(s => s.transform.position + GameWorld.Instance.FloatingOriginOffset).Select(p => new Vector2(p.x, p.z)).ToList();
             foreach (var q in area.Quays)
             {
                 float used = 10f;
@@ -247,19 +250,15 @@ namespace SeaTraffic
                     if (length < MinQuay - 20f) break;
                     float beam = length / 7f;
                     Vector2 centre = q.A + q.Direction * (used + length * 0.5f) + q.Normal * (beam * 0.5f + 2f);
+                    used += length + 15f;
+                    // A berth where one of the game's own ships already lies, off this face and along this stretch, is not used.
+                    if (moored.Any(m => Vector2.Distance(centre, m) < length * 0.5f + 20f && Vector2.Dot(m - q.A, q.Normal) > 0f)) continue;
                     area.Berths.Add(new Berth
                     {
                         Model = ShipFactory.CargoModel, Seed = seed, CargoScale = length / full, Centre = centre, Along = q.Direction,
                         Length = length, Beam = beam, Heading = Mathf.Atan2(q.Direction.x, q.Direction.y) * Mathf.Rad2Deg,
                     });
-                    used += length + 15f;
                 }
-            }
-            // A berth where one of the game's own ships already lies is not used.
-            foreach (var game in UnityEngine.Object.FindObjectsOfType<SinkableShipScript>())
-            {
-                Vector3 abs = game.transform.position + GameWorld.Instance.FloatingOriginOffset;
-                area.Berths.RemoveAll(b => Vector2.Distance(b.Centre, new Vector2(abs.x, abs.z)) < b.Length * 0.5f + 20f);
             }
         }
 

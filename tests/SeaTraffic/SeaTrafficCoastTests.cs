@@ -262,6 +262,18 @@ namespace Tests.SeaTraffic
             Assert.Empty(Ships().Where(s => (bool)Get(s, "Docked")));
         }
 
+        // The cap counts the berths left once those beside the game's ferry are dropped, and only on her face of the quay:
+        // two on the east face, one on the west face clear of her.
+        [Fact]
+        public void Docked_ships_per_port_counts_the_berths_clear_of_the_game_s_own_ships()
+        {
+            using var game = Start();
+            game.Do(Quiet);
+            game.Do(Config("Small Boats", "SmallBoats", "false"), Config("Harbours", "DockedShipsPerPort", 3), "scene flight", Harbour);
+            Assert.True(game.RunUntil(() => Ships().Any(s => (bool)Get(s, "Docked")), 120));
+            Assert.Equal("3", game.Status(Guid, "Docked ships"));
+        }
+
         // --- Lights ---
 
         [Fact]
