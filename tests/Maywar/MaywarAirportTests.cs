@@ -159,7 +159,8 @@ namespace Tests.Maywar
             Assert.Equal("City Street", roads.GetComponentsInChildren<MeshRenderer>().First(r => r.name.StartsWith("R2 ")).sharedMaterial.name);
             Assert.Equal("Secondary Road", roads.GetComponentsInChildren<MeshRenderer>().First(r => r.name.StartsWith("R4 ")).sharedMaterial.name);
 
-            // On the Pyramid Road's table point (72800, -35500): a ray down meets the road, the ground 0.12 m under its deck.
+            // On the Pyramid Road's table point (72550, -36500), over a hollow 4 m deeper than the table's ground: a ray down
+            // meets the road, the ground filled to just under its deck.
             Vector3 above = Clone().TransformPoint(new Vector3(72550f, 400f, -36500f));
             Assert.True(Physics.Raycast(above, Vector3.down, out RaycastHit hit, 500f));
             Assert.StartsWith("R3 ", hit.collider.name);

@@ -168,7 +168,7 @@ namespace Tests.Maywar
         }
 
         [Fact]
-        public void Loads_are_reported_and_the_tiles_are_worked_nearest_first()
+        public void Loads_are_reported_cleared_of_networked_scripts_and_the_tiles_worked_nearest_first()
         {
             using var game = new TestGame(parts: Parts);
             // Over the south-east tile.
@@ -180,6 +180,9 @@ namespace Tests.Maywar
             Assert.Equal(4, styled.Count);
             Assert.Contains("Styled 'Maywar_Terrain_1_0'", styled[0]);
             Assert.Contains("Styled 'Maywar_Terrain_0_1'", styled[3]);
+            // The town's networked area scripts are taken off the island's copy of the content.
+            Assert.Contains("[Info:Maywar Island] Maywar Island: removed 2 networked scripts from 'Maywar Island' (NetworkedAreaScript, NetworkObject).", game.Log);
+            Assert.Empty(Clone().GetComponentsInChildren<MonoBehaviour>(true).Where(m => m is FishNet.Object.NetworkObject || m is FishNet.Object.NetworkBehaviour));
         }
 
         [Fact]

@@ -225,6 +225,22 @@ namespace Tests.NightTraffic
             Assert.Equal(light / 0.4f, Light("Directional Light").intensity, 4);
         }
 
+        // Maywar's roads as it publishes them: 4 roads, the West Coast Road unlit, traffic at half density.
+        [Fact]
+        public void Maywars_roads_from_the_registry_get_cars_and_street_lights_at_night()
+        {
+            using var game = new TestGame(parts: Parts);
+            game.Do(Tests.Maywar.MaywarTests.Fast, "scene flight", "time 22:00", OverMaywar);
+            Assert.True(game.RunUntil(() => game.Log.Any(l => l.StartsWith("[Info:Night Traffic] Island roads (Maywar): 285 street lights in 56 chunks "
+                                                                            + "(primary 95, city 38, secondary 152)")), 60f));
+            Assert.Equal("Maywar: 4 roads, 24.5 km", game.Status(Guid, "Island roads"));
+            Assert.Contains("[Info:Night Traffic] 140 cars on 24.5 km of island road (Maywar; density 6/km x 0.5).", game.Log);
+            // Lit round the viewer: the cars' lights and the street lamps.
+            object extra = Member(Plugin, "_extra");
+            Assert.True((int)Member(Member(extra, "Sim"), "Drawn") > 0);
+            Assert.True((int)Member(Member(extra, "Street"), "LampsDrawn") > 0);
+        }
+
         // An island mod's roads in the registry's contract 1: a 2 km primary road and a 1 km town street, in its
         // origin's space.
         public static class IslandRoads
@@ -255,7 +271,7 @@ namespace Tests.NightTraffic
         }
 
         [Fact]
-        public void Island_roads_from_the_registry_get_a_graph_cars_and_street_lights_and_go_when_withdrawn()
+        public void Island_roads_of_another_contract_are_not_read_and_withdrawn_roads_go()
         {
             try
             {
@@ -273,13 +289,8 @@ namespace Tests.NightTraffic
                 Assert.Null(game.Status(Guid, "Island roads"));
 
                 IslandRoads.Contract = 1;
-                game.RunUntil(() => game.Log.Any(l => l.Contains(" street lights in ") && l.StartsWith("[Info:Night Traffic] Island roads (")), 10f);
-                Assert.Contains(game.Log, l => l.StartsWith("[Info:Night Traffic] ") && l.Contains("Island roads read in "));
-                Assert.Contains(game.Log, l => l.StartsWith("[Info:Night Traffic] ") && l.Contains(" cars on 3.0 km of island road"));
-                Assert.StartsWith("[Info:Night Traffic] Island roads (Tests): ", game.Log.Last(l => l.Contains(" street lights in ")));
-                Assert.NotNull(game.Status(Guid, "Island cars"));
-                Assert.NotNull(game.Status(Guid, "Island street lights"));
-
+                game.RunUntil(() => game.Status(Guid, "Island cars") != null, 10f);
+                Assert.Equal("Tests: 2 roads, 3.0 km", game.Status(Guid, "Island roads"));
                 IslandRoads.Origin = null;
                 game.Do("run 3");
                 Assert.Contains("[Info:Night Traffic] Island roads are gone (island unloaded or roads switched off).", game.Log);

@@ -1,8 +1,11 @@
 // The stand-in game's islands in the flight scene: the proximity loader with SP2's hidden SP1 group (the old islands'
-// loaders, inactive), SP1's Maywar Island content (terrain tiles with SP1's texture layers and trees, a town block and
-// the pyramid) loaded from Resources, and SP2's island asset whose terrain carries the MicroSplat setup and SP2's trees.
+// loaders, inactive), SP1's Maywar Island content (terrain tiles with SP1's texture layers and trees, a town block that
+// is a networked area, and the pyramid) loaded from Resources, and SP2's island asset whose terrain carries the
+// MicroSplat setup and SP2's trees.
 using System;
 using Assets.Scripts.Flight.Proximity;
+using Assets.Scripts.Multiplayer.FlightObjects;
+using FishNet.Object;
 using JBooth.MicroSplat;
 using UnityEngine;
 using Object = UnityEngine.Object;
@@ -14,7 +17,8 @@ namespace StandIn
         public const string MaywarContent = "SP1/Maywar Island", Sp2IslandAsset = "Flight/Locations/SPN/SPNIsland";
 
         // Maywar in SP1's frame: its centre, the 2 x 2 tiles that cover it, and the sites built on it.
-        static readonly Vector2 MaywarCentre = new Vector2(70000f, -40000f), AirportSite = new Vector2(70375f, -32875f);
+        static readonly Vector2 MaywarCentre = new Vector2(70000f, -40000f), AirportSite = new Vector2(70375f, -32875f),
+            PyramidRoadHollow = new Vector2(72550f, -36500f);
         const float TileSize = 15000f, TileBase = -40f, TileHeight = 1000f;
         const int HeightRes = 513, PaintRes = 512;
         static readonly string[] Sp1Layers = { "SoilBeach", "Dirt", "Gravel", "RockArid", "Cliff" };
@@ -43,14 +47,16 @@ namespace StandIn
         }
 
         // Ground height above the sea in SP1's frame: a domed island about 13 km across with rolling hills, and the
-        // north-west peninsula's plateau round the airport site, a few metres either side of 165 m.
+        // north-west peninsula's plateau round the airport site, a few metres either side of 165 m; a hollow 4 m deep
+        // under Pyramid Road at (72550, -36500), which the road table doesn't know of.
         internal static float MaywarHeight(float x, float z)
         {
+            float hollow = 4f * Mathf.SmoothStep(0f, 1f, (250f - Vector2.Distance(new Vector2(x, z), PyramidRoadHollow)) / 150f);
             float d = Vector2.Distance(new Vector2(x, z), MaywarCentre) / 14000f;
             float land = Mathf.SmoothStep(0f, 1f, (1f - d) / 0.35f);
             float hills = TileBase + 230f * land + 150f * land * (Mathf.PerlinNoise(x / 3000f + 5.1f, z / 3000f + 2.3f) - 0.5f);
             float plateau = Mathf.SmoothStep(0f, 1f, (3300f - Vector2.Distance(new Vector2(x, z), AirportSite)) / 1000f);
-            return Mathf.Lerp(hills, 165f + 12f * (Mathf.PerlinNoise(x / 700f, z / 700f) - 0.5f), plateau);
+            return Mathf.Lerp(hills, 165f + 12f * (Mathf.PerlinNoise(x / 700f, z / 700f) - 0.5f), plateau) - hollow;
         }
 
         static GameObject Asset(string name, Transform parent = null)
@@ -76,16 +82,19 @@ namespace StandIn
                     tile.AddComponent<Terrain>().terrainData = data;
                     tile.AddComponent<TerrainCollider>().terrainData = data;
                 }
-            Block(root.transform, "Egyptian City", city, new Vector3(200f, 30f, 200f));
+            var town = Block(root.transform, "Egyptian City", city, new Vector3(200f, 30f, 200f));
+            town.AddComponent<NetworkObject>();
+            town.AddComponent<NetworkedAreaScript>();
             Block(root.transform, "Pyramid of Et", new Vector2(71446f, -41147f), new Vector3(230f, 140f, 230f));
             return root;
         }
 
-        static void Block(Transform root, string name, Vector2 at, Vector3 size)
+        static GameObject Block(Transform root, string name, Vector2 at, Vector3 size)
         {
             var go = Asset(name, root);
             go.transform.localPosition = new Vector3(at.x - MaywarCentre.x, MaywarHeight(at.x, at.y) + size.y / 2f, at.y - MaywarCentre.y);
             go.AddComponent<BoxCollider>().size = size;
+            return go;
         }
 
         static GameObject TreePrefab(string name, string shader)
