@@ -205,17 +205,18 @@ namespace Tests.AirTraffic
         {
             using var game = Maywar();
             game.Do(Nothing);
+            // Of Maywar's ends only 03L and 34 are flown (03L's parallels share its slots, and 16 would be 34's runway too).
             game.Do($"config {Guid} \"Ground Traffic\" Enabled true", $"config {Guid} Traffic BizjetShare 0", $"config {Guid} Traffic TurbopropShare 0",
+                $"config {Guid} Traffic ExcludedRunways \"Maywar Airport 03R|Maywar Airport 21L|Maywar Airport 21R|Maywar Airport 16\"",
                 "scene flight", OverMaywar, "run 20");
             Assert.True(game.RunUntil(() => Logged(game, "Ground traffic at Maywar Airport: "), 60));
             Click(game, "Spawn Arrival", "Spawning Boeing737.xml: arrival -> Maywar Airport");
-            // One landing on 03L: its way to the stands crosses runways 34 and 21L.
-            Assert.True(game.RunUntil(() =>
+            // One landing on 03L, its way to the stands crossing 34: an arrival on 34 books 34, so the next one lands on 03L.
+            if (!game.Log.Last(l => l.Contains("Spawning Boeing737.xml: arrival")).EndsWith(" 03L"))
             {
-                if (game.Log.Last(l => l.Contains("Spawning Boeing737.xml: arrival")).EndsWith(" 03L")) return true;
-                game.Do("click Despawn All", "click Spawn Arrival");
-                return false;
-            }, 60));
+                game.Do("click Despawn All");
+                Click(game, "Spawn Arrival", "Spawning Boeing737.xml: arrival -> Maywar Airport 03L");
+            }
             Assert.True(game.RunUntil(() => Logged(game, ": landed, taxiing to Maywar Airport stand"), 600));
             // Its roll wasn't over until the ground took it on: it isn't removed as landed.
             Assert.DoesNotContain(game.Log, l => l.Contains("Despawning Boeing737.xml (Arriving Maywar Airport"));

@@ -262,10 +262,10 @@ namespace Tests.AirTraffic
             foreach (var (weather, leftAfter15) in new[] { ("clear", 0), ("1", 1) })
             {
                 game.Do("weather " + weather);
-                Overflight(game);
+                // Seen from 3 km ahead on its track, the trail behind it is drawn.
+                Meet(game, Overflight(game), 3000f, 60f, 0f);
                 game.Do("run 2");
-                Assert.StartsWith("1 trails", Trails());
-                Assert.True(Number(Trails(), @"(\d+) verts") >= 0);
+                Assert.Matches(@"^1 trails, 1 drawn, [1-9][\d,]* verts", Trails());
                 game.Do("click Despawn All", "run 15");
                 Assert.StartsWith(leftAfter15 + " trails", Trails());
                 game.Do("run 12");
