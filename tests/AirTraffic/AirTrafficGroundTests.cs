@@ -237,7 +237,9 @@ namespace Tests.AirTraffic
             game.Do($"config {Guid} \"Ground Traffic\" Enabled true", $"config {Guid} Traffic BizjetShare 0", $"config {Guid} Traffic TurbopropShare 0",
                 "scene flight", "craft Plane at 73300 900 -36000 heading 180 speed 0");
             Assert.True(game.RunUntil(() => Logged(game, "Ground traffic at Maywar Airport: "), 60));
-            Click(game, "Spawn Taxiing Departure", "Ground departure: Boeing737.xml at Maywar Airport stand");
+            // One click: the departure is queued at once and shows at its stand once its model is built.
+            game.Do("click Spawn Taxiing Departure");
+            Assert.True(game.RunUntil(() => Logged(game, "Ground departure: Boeing737.xml at Maywar Airport stand"), 30));
             var seen = new Dictionary<string, List<string>>();
             Assert.True(game.RunUntil(() => Track(seen) && seen.Values.Any(l => l.Contains("Climb")), 600));
             Assert.Contains(game.Log, l => l.Contains("Taxi route for Boeing737.xml to Maywar Airport") && l.Contains(" m after a pushback"));

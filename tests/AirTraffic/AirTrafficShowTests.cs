@@ -146,7 +146,9 @@ namespace Tests.AirTraffic
             // Four kilometres north of Maywar Airport, where a departure may appear on a stand out of sight.
             game.Do(Config + "\"Ground Traffic\" Enabled true", "scene flight", "time 23:00", "craft Plane at 73300 900 -36000 heading 180 speed 0");
             Assert.True(game.RunUntil(() => game.Log.Any(l => l.Contains("Ground traffic at Maywar Airport: ")), 60));
-            Spawn(game, "Spawn Taxiing Departure", "Ground departure: Boeing737.xml at Maywar Airport stand");
+            // One click: the departure is queued at once and shows at its stand once its model is built, however long that takes.
+            game.Do("click Spawn Taxiing Departure");
+            Assert.True(game.RunUntil(() => game.Log.Any(l => l.Contains("Ground departure: Boeing737.xml at Maywar Airport stand")), 30));
             Transform aircraft = Airliners().Single();
             // The player 100 m to its west and 25 m up, looking at it.
             Vector3 at = aircraft.position + new Vector3(-100f, 25f, 0f);
