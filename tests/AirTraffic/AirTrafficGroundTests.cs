@@ -234,7 +234,9 @@ namespace Tests.AirTraffic
             using var game = Maywar();
             game.Do(Nothing);
             // Four kilometres north of the airport: its stands are out of the player's way and too far to see one appear.
-            game.Do($"config {Guid} \"Ground Traffic\" Enabled true", $"config {Guid} Traffic BizjetShare 0", $"config {Guid} Traffic TurbopropShare 0",
+            // One aircraft on the ground at a time: the click's, or the part's own if it came first (the click is then refused).
+            game.Do($"config {Guid} \"Ground Traffic\" Enabled true", $"config {Guid} \"Ground Traffic\" MaxTaxiing 1",
+                $"config {Guid} Traffic BizjetShare 0", $"config {Guid} Traffic TurbopropShare 0",
                 "scene flight", "craft Plane at 73300 900 -36000 heading 180 speed 0");
             Assert.True(game.RunUntil(() => Logged(game, "Ground traffic at Maywar Airport: "), 60));
             // One click: the departure is queued at once and shows at its stand once its model is built.
