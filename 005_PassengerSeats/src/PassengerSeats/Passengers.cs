@@ -793,7 +793,13 @@ namespace PassengerSeats
             }
             else if (playerPresent)
             {
+                RestoreGraphics(seated);
                 Step("restore character", () => UnhideActor(seated));
+
+                if (seated.DeactivatedAvatar)
+                {
+                    Step("show avatar", () => player.AvatarActive = true);
+                }
             }
 
             DestroyProxy(seated);
