@@ -129,13 +129,21 @@ namespace SoundBarrier
                 for (int i = 0; i < boosted.Length; i++)
                     boosted[i] = SoftLimit(_samples[i] * gain);
 
-                if (_boosted != null)
+                if (_boosted != null && !InUse(_boosted))
                     UnityEngine.Object.Destroy(_boosted);
                 _boosted = MakeClip("SonicBoomBoosted", boosted);
                 _boostedGain = gain;
             }
             // The gain is already in the samples, so the voice plays at full volume.
             return (_boosted, 1f);
+        }
+
+        /// <summary>True while any voice is playing or holding the clip.</summary>
+        private bool InUse(AudioClip clip)
+        {
+            foreach (Voice v in _voices)
+                if (v.Busy && v.Source.clip == clip) return true;
+            return false;
         }
 
         /// <summary>Keeps a boosted sample from clipping: everything up to 0.6 is left untouched

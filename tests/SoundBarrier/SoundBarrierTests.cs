@@ -170,6 +170,9 @@ namespace Tests.SoundBarrier
             AudioSource boosted = Playing().Single(a => a != plain);
             Assert.Equal("SonicBoomBoosted", boosted.clip.name);
             Assert.Equal(1f, boosted.volume);
+            // A boom at another boosted gain leaves the boosted boom still playing its clip.
+            game.Do("config " + Guid + " \"Sonic Boom\" Volume 2.5", "click Test Boom", "run 0.1");
+            Assert.Equal(2, Playing().Count(a => a.clip != null && a.clip.name == "SonicBoomBoosted"));
         }
 
         [Fact]
