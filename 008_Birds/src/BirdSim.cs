@@ -917,7 +917,7 @@ namespace Birds
                 {
                     // The thermal leans downwind with height.
                     goalAnchor += new Vector3(f.Wind.x, 0f, f.Wind.z) *
-                                  (b.Pos.y * f.ThermalTilt);
+                                  (Mathf.Max(0f, b.Pos.y - (thermal.Anchor.y + thermal.Bottom)) * f.ThermalTilt);
                 }
 
                 Vector3 targetVel;
