@@ -166,6 +166,10 @@ namespace Tests.Performance
             Preset(game, "Low");
             game.Do("run 1");
             Assert.Equal((2, 0.5f), (QualitySettings.globalTextureMipmapLimit, QualitySettings.lodBias));
+            // A texture quality the player picks later is the game's own value too.
+            Quality.General.TextureQuality.Value = 3;
+            Quality.General.ApplyUnityQualitySettings();
+            Assert.Equal(3, QualitySettings.globalTextureMipmapLimit);
         }
 
         [Fact]

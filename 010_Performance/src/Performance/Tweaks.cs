@@ -256,9 +256,9 @@ internal static class Tweaks
     private static void ApplyGeneral()
     {
         var k = K;
-        // -1 means not yet captured. The game's mip limit is read once, before our first change,
-        // and a TextureMipDrop of 0 later returns to it.
-        if (_originalMipLimit < 0) _originalMipLimit = QualitySettings.globalTextureMipmapLimit;
+        // -1 means not yet captured. The game's mip limit is read after each game apply, before
+        // our change, and a TextureMipDrop of 0 returns to it.
+        _originalMipLimit = QualitySettings.globalTextureMipmapLimit;
         // A mip limit of 1 skips the top mip level, halving each texture dimension, so 2048 is
         // sampled as 1024.
         var limit = Mathf.Max(k.TextureMipDrop, _originalMipLimit);
