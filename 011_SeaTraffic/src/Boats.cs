@@ -34,7 +34,7 @@ internal sealed class Boat : IShipPilot
     public float CoarseMin;         // obstacle band for the whisker ring (m)
     public float CoarseMax;
     public float LookTime;          // lookahead controller horizon
-    public float Cruise;            // cruise knots
+    public float Cruise;            // cruise m/s
     public Vector2? Waypoint;
     public float WaypointDeadline;
     public float NextThink;

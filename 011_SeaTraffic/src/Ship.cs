@@ -17,16 +17,16 @@ namespace SeaTraffic
     internal class Ship : UnityEngine.MonoBehaviour, IDamageableObject
     {
         public Vector2 Offset;
-        public float Cruise;            // knots
-        public float MaxSpeed;          // knots
-        public float Accel;             // knots per second
+        public float Cruise;            // m/s
+        public float MaxSpeed;          // m/s
+        public float Accel;             // m/s per second
         public float TurnRadius;        // meters
         public IShipPilot Pilot;        // null when the fleet drives this ship
         public float HideDistance;      // per-class override of Plugin.HideDistanceKm, meters
         public float ShadowRange;       // per-class override of Plugin.ShadowDistance, meters
         public float WakeRange = float.MaxValue; // per-class override of Plugin.WakeRange
         public float PlaneTrim = 3f;    // planing bow-up trim at top speed, degrees
-        public float PlaneSpeed = 20f;  // knots at which a boat is fully on plane
+        public float PlaneSpeed = 20f;  // m/s at which a boat is fully on plane
         public float ExtraRoll;         // per-class roll amplitude, degrees
         public float LightRange = 1f;   // per-class multiplier on the lamps
         public List<LightPoint> LightPlan;
