@@ -306,7 +306,7 @@ namespace Maywar
                         {
                             // Points in the airport's levelling area are pulled towards 165 m by
                             // its weight.
-                            float height = Mathf.Lerp(pt.y, 165f, weight);
+                            float height = Mathf.Lerp(pt.y, CochranAirport.Level, weight);
                             maxLift = Mathf.Max(maxLift, Mathf.Abs(height - pt.y));
                             pts[i] = new Vector3(pt.x, height, pt.z);
                         }
@@ -545,7 +545,7 @@ namespace Maywar
                         // The surface rises from 165 m at the threshold at tan(0.0436 rad), about
                         // 4.4%. With the 3 m margin and a 4 m vehicle, 1000 m out (half width 240
                         // m) a sample counts once its height exceeds about 201.7 m.
-                        if (along > 0f && along < 1200f && across < 120f + along * 0.12f && pt.y + 4f > 165f + approachSlope * along - 3f)
+                        if (along > 0f && along < 1200f && across < 120f + along * 0.12f && pt.y + 4f > CochranAirport.Level + approachSlope * along - 3f)
                         {
                             approachHits++;
                         }
@@ -918,7 +918,7 @@ namespace Maywar
             vertices[0] = new Vector3(0f, PadHeight(pad, centre) + PadLift - centre.y, 0f);
             for (int i = 0; i < 28; i++)
             {
-                float angle = i * 3.1415927f * 2f / 28f;
+                float angle = i * Mathf.PI * 2f / 28f;
                 Vector3 dir = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
                 for (int ring = 0; ring < 3; ring++)
                 {
@@ -1007,11 +1007,11 @@ namespace Maywar
                 // V repeats every 5 m of road. Removing the whole part of the start keeps values
                 // small while the fraction carries across chunks: a chunk starting at 812 m begins
                 // at v 0.4.
-                float vStart = Mathf.Floor(piece.Line.S[piece.From] * 0.2f);
+                float vStart = Mathf.Floor(piece.Line.S[piece.From] * RoadSpec.VPerMetre);
                 float[] columns = new float[] { look.USkirtL, look.UEdgeL, look.UEdgeL, look.UEdgeR, look.UEdgeR, look.USkirtR };
                 for (int i = 0; i <= piece.To - piece.From; i++)
                 {
-                    float v = piece.Line.S[piece.From + i] * 0.2f - vStart;
+                    float v = piece.Line.S[piece.From + i] * RoadSpec.VPerMetre - vStart;
                     for (int c = 0; c < 6; c++)
                     {
                         uv[i * 6 + c] = new Vector2(columns[c], v);
@@ -1026,7 +1026,7 @@ namespace Maywar
                     // Pads map x across the texture's plain strip between UPlain0 and UPlain1, and
                     // z at the same 5 m repeat as the ribbons.
                     float u = look.UPlain0 + Mathf.Clamp01(vertices[i].x / (2f * extent) + 0.5f) * (look.UPlain1 - look.UPlain0);
-                    uv[i] = new Vector2(u, vertices[i].z * 0.2f);
+                    uv[i] = new Vector2(u, vertices[i].z * RoadSpec.VPerMetre);
                 }
             }
             mesh.uv = uv;
