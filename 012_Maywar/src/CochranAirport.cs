@@ -186,15 +186,15 @@ internal class CochranAirport
         {
             var origin = new Vector2(s.Position.x, s.Position.z);
             // "Maywar Airport 21L" becomes "21L" for the report.
-            var nextSane = s.Name.Replace("Maywar Airport ", "");
+            var endName = s.Name.Replace("Maywar Airport ", "");
             var ahead = Dir(s.Euler.y);
             // For heading 0 (+z) this gives +x, the aircraft's right-hand side. leftEdge is
             // measured along its negative, rightEdge along it.
-            var left = new Vector2(ahead.y, -ahead.x);
+            var right = new Vector2(ahead.y, -ahead.x);
             var top = TopHit(group, origin);
             if (top == null)
             {
-                report.Add($"{nextSane}: no airport collider");
+                report.Add($"{endName}: no airport collider");
                 bad++;
                 continue;
             }
@@ -207,8 +207,8 @@ internal class CochranAirport
 
             // The paved strip's width and offset across this heading: out from the start point each way until the pavement runs out.
             float leftEdge = 0f, rightEdge = 0f;
-            while (leftEdge < 100f && Probe(group, origin - left * (leftEdge + 2f)) == 2) leftEdge += 2f;
-            while (rightEdge < 100f && Probe(group, origin + left * (rightEdge + 2f)) == 2) rightEdge += 2f;
+            while (leftEdge < 100f && Probe(group, origin - right * (leftEdge + 2f)) == 2) leftEdge += 2f;
+            while (rightEdge < 100f && Probe(group, origin + right * (rightEdge + 2f)) == 2) rightEdge += 2f;
 
             // How far the pavement runs ahead, bridging gaps shorter than 40 m.
             float gap = dark ? 0f : -1f;
@@ -226,7 +226,7 @@ internal class CochranAirport
             // m from the middle.
             if (!dark || paved < 1500f || Mathf.Abs(mid) > 15f) bad++;
 
-            report.Add($"{nextSane} (hdg {s.Euler.y:F1}): {surface} '{top.Value.collider.name}' at {y:+0.00;-0.00} m"
+            report.Add($"{endName} (hdg {s.Euler.y:F1}): {surface} '{top.Value.collider.name}' at {y:+0.00;-0.00} m"
                 + (dark ? $", {Mathf.Abs(mid):F0} m {(mid >= 0 ? "left" : "right")} of the pavement's middle ({leftEdge + rightEdge:F0} m wide), {paved:F0} m paved ahead" : ""));
         }
         // ok counts starts that hit any collider of the copy. Zero means no verdict, and the near
@@ -383,7 +383,7 @@ internal class CochranAirport
         {
             origin[i] = ToMesh(Ends[i].pos);
             inward[i] = ToMesh(Dir(Ends[i].heading));              // inward along the landing heading
-            // This is the same perpendicular as `left` in CheckRunwayStarts. For inward (0,1) it
+            // This is the same perpendicular as `right` in CheckRunwayStarts. For inward (0,1) it
             // gives (1,0), the aircraft's right-hand side.
             right[i] = new Vector2(inward[i].y, -inward[i].x);
         }
