@@ -202,8 +202,8 @@ internal class CochranAirport
 
             var point = top.Value.point;
             var y = group.InverseTransformPoint(point).y - Level;
-            var dark = top.Value.collider.gameObject.layer == PavementLayer;
-            var surface = dark ? "pavement" : $"layer {top.Value.collider.gameObject.layer}";
+            var onPavement = top.Value.collider.gameObject.layer == PavementLayer;
+            var surface = onPavement ? "pavement" : $"layer {top.Value.collider.gameObject.layer}";
 
             // The paved strip's width and offset across this heading: out from the start point each way until the pavement runs out.
             float leftEdge = 0f, rightEdge = 0f;
@@ -211,23 +211,23 @@ internal class CochranAirport
             while (rightEdge < 100f && Probe(group, origin + right * (rightEdge + 2f)) == 2) rightEdge += 2f;
 
             // How far the pavement runs ahead, bridging gaps shorter than 40 m.
-            float gap = dark ? 0f : -1f;
-            int nothing = 0;
+            float lastPaved = onPavement ? 0f : -1f;
+            int misses = 0;
             // Pavement ahead is sampled every 10 m up to 4 km. Four misses in a row (40 m) end the
-            // run, and gap keeps the last paved distance.
-            for (float t = 10f; t <= 4000f && nothing < 4; t += 10f)
-                if (Probe(group, origin + ahead * t) == 2) { gap = t; nothing = 0; } else nothing++;
-            var paved = Mathf.Max(0f, gap);
+            // run, and lastPaved keeps the last paved distance.
+            for (float t = 10f; t <= 4000f && misses < 4; t += 10f)
+                if (Probe(group, origin + ahead * t) == 2) { lastPaved = t; misses = 0; } else misses++;
+            var paved = Mathf.Max(0f, lastPaved);
 
             // mid > 0 means more pavement to the right, so the start sits left of the middle.
             // Example: leftEdge 20, rightEdge 30 gives 5 m left.
-            var mid = dark ? (rightEdge - leftEdge) / 2f : 0f;
+            var mid = onPavement ? (rightEdge - leftEdge) / 2f : 0f;
             // An end is bad when it's off pavement, has under 1500 m paved ahead, or sits over 15
             // m from the middle.
-            if (!dark || paved < 1500f || Mathf.Abs(mid) > 15f) bad++;
+            if (!onPavement || paved < 1500f || Mathf.Abs(mid) > 15f) bad++;
 
             report.Add($"{endName} (hdg {s.Euler.y:F1}): {surface} '{top.Value.collider.name}' at {y:+0.00;-0.00} m"
-                + (dark ? $", {Mathf.Abs(mid):F0} m {(mid >= 0 ? "left" : "right")} of the pavement's middle ({leftEdge + rightEdge:F0} m wide), {paved:F0} m paved ahead" : ""));
+                + (onPavement ? $", {Mathf.Abs(mid):F0} m {(mid >= 0 ? "left" : "right")} of the pavement's middle ({leftEdge + rightEdge:F0} m wide), {paved:F0} m paved ahead" : ""));
         }
         // ok counts starts that hit any collider of the copy. Zero means no verdict, and the near
         // check repeats.
@@ -294,9 +294,9 @@ internal class CochranAirport
 
         // The list is taken again for each predicate, because the earlier passes destroyed
         // components. Cochran-only scripts go before network objects.
-        foreach (var type in new Func<Type, bool>[] { IsCochranOnlyScript, t => ContentGuard.DerivesFrom(t, "FishNet.Object.NetworkObject") })
+        foreach (var predicate in new Func<Type, bool>[] { IsCochranOnlyScript, t => ContentGuard.DerivesFrom(t, "FishNet.Object.NetworkObject") })
             foreach (var m in container.GetComponentsInChildren<MonoBehaviour>(true).ToList())
-                if (m != null && type(m.GetType()))
+                if (m != null && predicate(m.GetType()))
                 {
                     Count(m.GetType().Name);
                     UnityEngine.Object.DestroyImmediate(m);
@@ -370,7 +370,7 @@ internal class CochranAirport
         var src = container.GetComponentsInChildren<MeshFilter>(true).FirstOrDefault(f => f.name == "RunwayCochranLines");
         // Only the frame yaw is taken off. The lines mesh sits in Cochran's local frame under the
         // container, so the copy's Yaw and Site don't apply here.
-        Vector2 ToMesh(Vector2 tq) { var w = Quaternion.Euler(0f, -CochranFrameYaw, 0f) * new Vector3(tq.x, 0f, tq.y); return new Vector2(w.x, w.z); }   // his world frame onto the lines mesh's local frame
+        Vector2 ToMesh(Vector2 worldOffset) { var w = Quaternion.Euler(0f, -CochranFrameYaw, 0f) * new Vector3(worldOffset.x, 0f, worldOffset.y); return new Vector2(w.x, w.z); }   // his world frame onto the lines mesh's local frame
         if (src == null || src.sharedMesh == null) { IslandPlugin.Log.LogWarning("Maywar airport: Cochran's runway lines mesh wasn't found; the runway numbers stay Cochran's."); return; }
         try
         {
@@ -433,15 +433,15 @@ internal class CochranAirport
         var groups = new List<int>[Ends.Length];
         foreach (var b in Enumerable.Range(0, glyphs.Count).GroupBy(BlockRoot))
         {
-            var sum = b.Aggregate(Vector2.zero, (s, g) => s + glyphs[g].c) / b.Count();
+            var centre = b.Aggregate(Vector2.zero, (s, g) => s + glyphs[g].c) / b.Count();
             int owner = -1; float best = 300f;
             for (int i = 0; i < Ends.Length; i++)
             {
-                float along = Vector2.Dot(sum - origin[i], right[i]);
-                float ramp = Vector2.Dot(sum - origin[i], inward[i]);
+                float across = Vector2.Dot(centre - origin[i], right[i]);
+                float along = Vector2.Dot(centre - origin[i], inward[i]);
                 // A block belongs to the end it lies inward of, within 15 m of its centre line and
                 // nearest along it. Blocks more than 300 m in belong to no end.
-                if (Mathf.Abs(along) < 15f && ramp > 0f && ramp < best) { owner = i; best = ramp; }
+                if (Mathf.Abs(across) < 15f && along > 0f && along < best) { owner = i; best = along; }
             }
             // A second block claiming an end clears that end and stops the scan. The count check
             // below then finds null for it and leaves all numbers as Cochran's.
