@@ -137,8 +137,8 @@ namespace Maywar
                 if (w <= 0f) continue;
                 // A segment's share falls as the inverse cube of its distance beyond
                 // the walk-way, so the nearer line dominates.
-                float along = Mathf.Max(0f, d - _inner[i]) + 1f;
-                float uw = w / (along * along * along);
+                float beyond = Mathf.Max(0f, d - _inner[i]) + 1f;
+                float uw = w / (beyond * beyond * beyond);
                 wSum += uw; tSum += uw * deck;
                 weight = Mathf.Max(weight, w);
                 distance = Mathf.Min(distance, d);
