@@ -57,7 +57,7 @@ namespace Maywar
             {
                 // The walk-way is the half width plus 0.6 plus the flat band: a half width of 4
                 // gives 12.1 m.
-                float walk = ln.Spec.HalfWidth + 0.6f + FlatBeyond;
+                float walk = ln.Spec.HalfWidth + RoadNetwork.SkirtOut + FlatBeyond;
                 for (int i = 0; i + 1 < ln.P.Length; i++)
                 {
                     a.Add(ln.P[i]); b.Add(ln.P[i + 1]);
