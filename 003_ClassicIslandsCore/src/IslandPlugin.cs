@@ -553,10 +553,10 @@ public abstract class IslandPlugin : BaseUnityPlugin
             // Where the tile sits, in the mod's own spatial frame (SP1's local space), for the
             // job's ordering.
             Vector3 size = td.size;
-            Vector3 wt = _clone.InverseTransformPoint(t.transform.position);
+            Vector3 corner = _clone.InverseTransformPoint(t.transform.position);
             // A terrain's transform is its corner, so half the size is added. A 2000 m tile at
             // local (4000, 6000) has its centre at (5000, 7000).
-            Vector2 centre = new(wt.x + size.x / 2f, wt.z + size.z / 2f);
+            Vector2 centre = new(corner.x + size.x / 2f, corner.z + size.z / 2f);
             if (Mathf.Abs(centre.x - LocalCenter.x) > HalfExtent + 100f ||
                 Mathf.Abs(centre.y - LocalCenter.y) > HalfExtent + 100f) continue;
 
@@ -569,7 +569,7 @@ public abstract class IslandPlugin : BaseUnityPlugin
 
             // Reshape first (optional: not every island needs it), so the paint pass then sees
             // the final heights. The tile's origin comes from its position in SP1's local space.
-            Vector2 tileOrigin = new(wt.x, wt.z);
+            Vector2 tileOrigin = new(corner.x, corner.z);
 
             var viewerNow = ViewerLocal();
             float distance = viewerNow.HasValue
