@@ -404,8 +404,8 @@ namespace ClassicIslands.Core
 
             var textures = td.alphamapTextures;
             bool direct = textures != null && textures.Length == texCount
-                && textures.All(y => y != null && y.isReadable
-                    && y.format == TextureFormat.RGBA32 && y.width == w && y.height == h);
+                && textures.All(texture => texture != null && texture.isReadable
+                    && texture.format == TextureFormat.RGBA32 && texture.width == w && texture.height == h);
 
             if (direct)
             {
@@ -741,16 +741,16 @@ namespace ClassicIslands.Core
             var random = new System.Random(4242 + Mathf.RoundToInt(tileOrigin.x * 0.37f + tileOrigin.y * 0.11f));
 
             int counter = 0;
-            for (float worldV = spacing * 0.5f; worldV < 1f; worldV += spacing)
-                for (float worldU = spacing * 0.5f; worldU < 1f; worldU += spacing)
+            for (float gridV = spacing * 0.5f; gridV < 1f; gridV += spacing)
+                for (float gridU = spacing * 0.5f; gridU < 1f; gridU += spacing)
                 {
                     if ((++counter & 0xFF) == 0 && Slice.Over)
                         yield return null;
 
                     // The jitter is up to ±0.45 spacing, so neighbouring points never swap cells.
                     // Points pushed off the tile are dropped.
-                    float u = worldU + ((float)random.NextDouble() - 0.5f) * spacing * 0.9f;
-                    float v = worldV + ((float)random.NextDouble() - 0.5f) * spacing * 0.9f;
+                    float u = gridU + ((float)random.NextDouble() - 0.5f) * spacing * 0.9f;
+                    float v = gridV + ((float)random.NextDouble() - 0.5f) * spacing * 0.9f;
                     float sample = (float)random.NextDouble();
                     if (u <= 0f || v <= 0f || u >= 1f || v >= 1f)
                         continue;
@@ -837,8 +837,8 @@ namespace ClassicIslands.Core
 
                 // Write straight into the blend-map textures when they are readable RGBA32 of the right size.
                 var textures = td.alphamapTextures;
-                bool direct = textures != null && textures.Length == texCount && textures.All(y => y != null
-                    && y.isReadable && y.format == TextureFormat.RGBA32 && y.width == res && y.height == res);
+                bool direct = textures != null && textures.Length == texCount && textures.All(texture => texture != null
+                    && texture.isReadable && texture.format == TextureFormat.RGBA32 && texture.width == res && texture.height == res);
                 if (direct)
                 {
                     int bytes = res * res * 4;
@@ -898,16 +898,16 @@ namespace ClassicIslands.Core
                 {
                     // Bands cover about 16384 cells: with res 1024 that is 16 rows, with res 2048
                     // it is 8.
-                    int ahRows = Mathf.Max(1, 16384 / res);
-                    var block = new float[ahRows, res, slots];
-                    for (int y = 0; y < res; y += ahRows)
+                    int bandRows = Mathf.Max(1, 16384 / res);
+                    var block = new float[bandRows, res, slots];
+                    for (int y = 0; y < res; y += bandRows)
                     {
-                        int ahN = Math.Min(ahRows, res - y);
+                        int rows = Math.Min(bandRows, res - y);
                         // SetAlphamaps writes the block's full extent, so the last, shorter band
                         // gets an array of exactly its row count.
-                        if (ahN != ahRows)
-                            block = new float[ahN, res, slots];
-                        for (int row = 0; row < ahN; row++)
+                        if (rows != bandRows)
+                            block = new float[rows, res, slots];
+                        for (int row = 0; row < rows; row++)
                             for (int x = 0; x < res; x++)
                             {
                                 int o = ((y + row) * res + x) * 4;
