@@ -339,7 +339,7 @@ public abstract class IslandPlugin : BaseUnityPlugin
                 Mathf.Abs(local.z - LocalCenter.y) > HalfExtent + 1000) return;
             if (IsOurs(obj))
             {
-                ClassicIslands.Shared.ContentGuard.Inspect(obj, Log, IslandName);
+                ClassicIslands.Shared.ContentGuard.RemoveNetworked(obj, Log, IslandName);
                 _content.Add(obj);
                 ClearTreesSoon();
             }

@@ -23,7 +23,7 @@ namespace ClassicIslands.Shared
         public static bool IsNetworked(Type type) => DerivesFrom(type, NetworkObject) || DerivesFrom(type, NetworkBehaviour);
 
         /// <summary>Removes networked scripts from an island's loaded content (scripts first, then network objects).</summary>
-        public static void Inspect(GameObject content, ManualLogSource log, string island)
+        public static void RemoveNetworked(GameObject content, ManualLogSource log, string island)
         {
             var networked = content.GetComponentsInChildren<MonoBehaviour>(true).Where(m => m != null && IsNetworked(m.GetType()))
                 .OrderBy(m => DerivesFrom(m.GetType(), NetworkObject)).ToList();
