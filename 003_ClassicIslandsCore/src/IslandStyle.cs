@@ -56,15 +56,15 @@ namespace ClassicIslands.Core
         public Func<string, string> LayerKeywords = layer => "Mossy_Dirt_3|Mossy_Dirt|Grass";
 
         public string RockKeywords = "Rock_16|Rock|Cliff";
-        /// <summary>What <c>Rock_16</c> reads as at the starting gradient.</summary>
+        /// <summary>The steepness (degrees) at which the rock layer starts to blend in.</summary>
         public float RockSlopeFrom = 30;
-        /// <summary>What <c>Rock_16</c> reads as at the ending gradient.</summary>
+        /// <summary>The steepness (degrees) at which the rock layer covers the ground fully.</summary>
         public float RockSlopeTo = 42;
 
         public string BeachKeywords = "Sand";
         public float BeachHeight = 4;
 
-        /// <summary>Where the layer under the beach is <c>Grass</c> or <c>Grass_Dry</c>, patch it with <c>Sand</c>.</summary>
+        /// <summary>The layer laid in a band just above the beach, strongest 4 m above <see cref="BeachHeight"/>.</summary>
         public string FringeKeywords = "Grass_Dry";
 
         public bool Trees = true;
@@ -75,9 +75,9 @@ namespace ClassicIslands.Core
         public float TreeMaxSlope = 30;
         public float GroveThreshold = 0.28f;
 
-        /// <summary>Remove existing terrain trees where the new surface should be bare.</summary>
+        /// <summary>Original layers on which no new trees are scattered.</summary>
         public string NoTreeLayerKeywords = "Dirt|Gravel|Beach";
-        /// <summary>From how far away do original terrain trees disappear?</summary>
+        /// <summary>How far out trees are drawn as meshes before they turn into billboards (the terrain's own distance is only ever raised).</summary>
         public float MeshTreeDistance = 350f;
         public bool KeepOriginalTrees = true;
 
