@@ -320,7 +320,7 @@ internal static class ShipSounds
         // Doppler at half strength along the line from listener to source. A ship closing at 20
         // m/s has shipRadial = -20, so the factor is 343 / (343 - 10) ≈ 1.03. A listener closing
         // on the source raises the numerator instead.
-        float factor = (SpeedOfSound + 0.5f * listenerRadial) / (SpeedOfSound + 0.5f * shipRadial);
+        float factor = (SpeedOfSound + DopplerAmount * listenerRadial) / (SpeedOfSound + DopplerAmount * shipRadial);
         factor = Mathf.Clamp(factor, DopplerMin, DopplerMax);
         s.Doppler = Mathf.Lerp(s.Doppler, factor, 1f - Mathf.Exp(-dt / 0.15f));
 
