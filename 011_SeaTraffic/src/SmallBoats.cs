@@ -617,7 +617,8 @@ namespace SeaTraffic
         {
             float range = Plugin.SmallBoatRangeKm.Value * 1000f;
             // With a 6 km range, small boats go at 9 km from the player. A ferry is kept to at
-            // least 22 km (here 17 km + 8 km = 25 km) so a crossing isn't cut short.
+            // least 22 km, or the limit + 8 km if more (here 9 km + 8 km = 17 km, so 22 km), so a
+            // crossing isn't cut short.
             float limit = range * 1.5f;
             var cam2 = new Vector2(toCamera.x, toCamera.z);
             for (int i = Boats.Count - 1; i >= 0; i--)
