@@ -497,7 +497,7 @@ namespace SeaTraffic
 
                 // up to 512 samples per step
                 var scene = GameWorld.Instance.FloatingOriginOffset;
-                var pos = terrain.transform.position.y;
+                var baseY = terrain.transform.position.y;
                 float seaTest = SeaLevel - 1f;
 
                 var tile = job.Sample;
@@ -514,10 +514,10 @@ namespace SeaTraffic
                                             tile.Area.yMin + (z + 0.5f) * tile.Resolution) - scene;
                     // SampleHeight is relative to the terrain's own position, so the terrain's y
                     // is added back.
-                    float world_h = terrain.SampleHeight(world) + pos;
+                    float height = terrain.SampleHeight(world) + baseY;
                     // Adding scene.y brings the height back into world terms. Points down to one
                     // metre below sea level count as land, so shallows are avoided too.
-                    tile.Land[i] = world_h + scene.y > seaTest;
+                    tile.Land[i] = height + scene.y > seaTest;
                 }
                 job.Next = end;
 
@@ -547,25 +547,25 @@ namespace SeaTraffic
             {
                 try
                 {
-                    var ow = terrain.transform.position + scene;
-                    var ss = terrain.terrainData.size;
+                    var corner = terrain.transform.position + scene;
+                    var size = terrain.terrainData.size;
                     // The key is the world position and size rounded to whole metres, e.g.
                     // "2000,-4000,1000,1000", so the same terrain seen after an origin shift isn't
                     // sampled twice.
-                    var key = $"{ow.x:F0},{ow.z:F0},{ss.x:F0},{ss.z:F0}";
+                    var key = $"{corner.x:F0},{corner.z:F0},{size.x:F0},{size.z:F0}";
                     if (TileCache.ContainsKey(key) || QueuedKeys.Contains(key)) continue;
 
                     // about 160 samples across the terrain, 25 to 100 m apart
-                    float res = Mathf.Clamp(Mathf.Max(ss.x, ss.z) / 160f, 25f, 100f);
+                    float res = Mathf.Clamp(Mathf.Max(size.x, size.z) / 160f, 25f, 100f);
                     // About 160 points across, kept 25 to 100 m apart: 8000 m gives 50 m and 160
                     // points, 1000 m gives 25 m and 40, 32000 m gives 100 m and 320. At least one
                     // point even for a zero size.
-                    int nx = Mathf.Max(1, Mathf.CeilToInt(ss.x / res));
-                    int nz = Mathf.Max(1, Mathf.CeilToInt(ss.z / res));
+                    int nx = Mathf.Max(1, Mathf.CeilToInt(size.x / res));
+                    int nz = Mathf.Max(1, Mathf.CeilToInt(size.z / res));
 
                     var sample = new TileSample
                     {
-                        Area = new Rect(ow.x, ow.z, ss.x, ss.z),
+                        Area = new Rect(corner.x, corner.z, size.x, size.z),
                         Resolution = res, Nx = nx, Nz = nz, Land = new bool[nx * nz],
                     };
                     PendingTiles.Enqueue(new SamplingJob { Terrain = terrain, Key = key, Sample = sample });
@@ -600,24 +600,24 @@ namespace SeaTraffic
                     int x1 = Mathf.Clamp(Mathf.FloorToInt((p.x + cell * 0.5f - t.Area.xMin) / t.Resolution), 0, t.Nx - 1);
                     int z0 = Mathf.Clamp(Mathf.FloorToInt((p.y - cell * 0.5f - t.Area.yMin) / t.Resolution), 0, t.Nz - 1);
                     int z1 = Mathf.Clamp(Mathf.FloorToInt((p.y + cell * 0.5f - t.Area.yMin) / t.Resolution), 0, t.Nz - 1);
-                    bool tl = false;
-                    for (int zz = z0; zz <= z1 && !tl; zz++) for (int xx = x0; xx <= x1; xx++)
-                        if (t.Land[zz * t.Nx + xx]) { tl = true; break; }
+                    bool anyLand = false;
+                    for (int zz = z0; zz <= z1 && !anyLand; zz++) for (int xx = x0; xx <= x1; xx++)
+                        if (t.Land[zz * t.Nx + xx]) { anyLand = true; break; }
                     // A cell is land here when any sample under it is land, and the grid's land is
                     // taken as clearance of zero or less; any disagreement means a rebuild.
-                    if (tl != grid.ClearanceAt(p) <= 0f) return true;
+                    if (anyLand != grid.ClearanceAt(p) <= 0f) return true;
                 }
             return false;
         }
 
         private static void ApplyTile(TileSample t, bool[] land, Vector2 origin, float cell, int w, int h)
         {
-            int ox0 = Mathf.Clamp(Mathf.FloorToInt((t.Area.xMin - origin.x) / cell), 0, w - 1);
-            int ox1 = Mathf.Clamp(Mathf.FloorToInt((t.Area.xMax - origin.x) / cell), 0, w - 1);
+            int gx0 = Mathf.Clamp(Mathf.FloorToInt((t.Area.xMin - origin.x) / cell), 0, w - 1);
+            int gx1 = Mathf.Clamp(Mathf.FloorToInt((t.Area.xMax - origin.x) / cell), 0, w - 1);
             int gz0 = Mathf.Clamp(Mathf.FloorToInt((t.Area.yMin - origin.y) / cell), 0, h - 1);
             int gz1 = Mathf.Clamp(Mathf.FloorToInt((t.Area.yMax - origin.y) / cell), 0, h - 1);
             for (int z = gz0; z <= gz1; z++)
-                for (int x = ox0; x <= ox1; x++)
+                for (int x = gx0; x <= gx1; x++)
                 {
                     var p = origin + new Vector2((x + 0.5f) * cell, (z + 0.5f) * cell);
                     // Cells whose centre falls outside the tile keep whatever was there.
@@ -626,14 +626,14 @@ namespace SeaTraffic
                     int sx1 = Mathf.Clamp(Mathf.FloorToInt((p.x + cell * 0.5f - t.Area.xMin) / t.Resolution), 0, t.Nx - 1);
                     int sz0 = Mathf.Clamp(Mathf.FloorToInt((p.y - cell * 0.5f - t.Area.yMin) / t.Resolution), 0, t.Nz - 1);
                     int sz1 = Mathf.Clamp(Mathf.FloorToInt((p.y + cell * 0.5f - t.Area.yMin) / t.Resolution), 0, t.Nz - 1);
-                    bool topLand = false;
-                    for (int zz = sz0; zz <= sz1 && !topLand; zz++)
+                    bool anyLand = false;
+                    for (int zz = sz0; zz <= sz1 && !anyLand; zz++)
                         for (int xx = sx0; xx <= sx1; xx++)
-                            if (t.Land[zz * t.Nx + xx]) { topLand = true; break; }
+                            if (t.Land[zz * t.Nx + xx]) { anyLand = true; break; }
                     // Unlike Mark, this overwrites both ways: the sampled terrain decides every
                     // cell whose centre lies inside the tile. One land sample in the cell's
                     // footprint makes the whole cell land.
-                    land[z * w + x] = topLand;
+                    land[z * w + x] = anyLand;
                 }
         }
 
