@@ -518,19 +518,19 @@ namespace SeaTraffic
             float safe = half + 8f;
             // Her own motion is taken along the heading she wants, at the larger of target and
             // current speed.
-            var myV = Dir(desired) * Mathf.Max(speed, ship.Speed);
+            var ownVelocity = Dir(desired) * Mathf.Max(speed, ship.Speed);
             bool found = false;
             float urgent = float.MaxValue;
             Vector2 threatPos = default, threatVel = default;
             float threatSafe = 0f;
 
-            void Consider(Vector2 x, Vector2 y, float s)
+            void Consider(Vector2 position, Vector2 velocity, float margin)
             {
-                var rel = x - pos;
+                var rel = position - pos;
                 float dist = rel.magnitude;
                 // Anything more than 1.5 km past its margin is ignored.
-                if (dist > s + 1500) return;
-                var v = y - myV;
+                if (dist > margin + 1500) return;
+                var v = velocity - ownVelocity;
                 float vv = v.sqrMagnitude;
                 // Time of closest approach, held to 0–30 s. A threat more than 30 s away is judged
                 // by where it will be at 30 s. With almost no relative motion she judges it by
@@ -538,13 +538,13 @@ namespace SeaTraffic
                 float t = vv > 0.01f ? Mathf.Clamp(-Vector2.Dot(rel, v) / vv, 0f, 30f) : 0f;
                 // Not a threat unless the closest approach, or where it is now, falls inside the
                 // margin.
-                if ((rel + v * t).magnitude >= s && dist >= s) return;
+                if ((rel + v * t).magnitude >= margin && dist >= margin) return;
                 // Urgency ranks threats. One already inside the margin scores negative, and the
                 // nearer it is the more urgent, so it always outranks one that is only closing. A
                 // closing threat scores its time to closest approach, so the sooner it gets there
                 // the more urgent.
-                float urg = dist < s ? -1f / Mathf.Max(1f, dist) : t;
-                if (urg < urgent) { urgent = urg; found = true; threatPos = x; threatVel = y; threatSafe = s; }
+                float urgency = dist < margin ? -1f / Mathf.Max(1f, dist) : t;
+                if (urgency < urgent) { urgent = urgency; found = true; threatPos = position; threatVel = velocity; threatSafe = margin; }
             }
 
             for (int i = Ship.All.Count - 1; i >= 0; i--) // a destroyed one is still listed until she's reached here
