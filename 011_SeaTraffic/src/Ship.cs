@@ -77,12 +77,12 @@ namespace SeaTraffic
             _body = GetComponent<Rigidbody>();
             _phase = UnityEngine.Random.value * 100f;
             _fireTimer = UnityEngine.Random.Range(4f, 10f);
-            var particlesR = new HashSet<Renderer>(GetComponentsInChildren<ParticleSystemRenderer>(true));
+            var particleRenderers = new HashSet<Renderer>(GetComponentsInChildren<ParticleSystemRenderer>(true));
             foreach (var r in GetComponentsInChildren<Renderer>(true))
             {
                 // Disabled and particle renderers are left alone, so the distance switching never
                 // turns them on.
-                if (!r.enabled || particlesR.Contains(r))
+                if (!r.enabled || particleRenderers.Contains(r))
                     continue;
                 // Renderers that feed the water are never drawn and are kept out of _renderers.
                 if (r.GetComponentInParent<LodInput>(true) != null)
@@ -555,14 +555,14 @@ namespace SeaTraffic
                 if (toCamera > 4000f) _waveTarget = 0f;
                 return;
             }
-            var wq = FlightSceneScript.Instance?.WaterQueryManager;
-            if (wq == null)
+            var waterQueries = FlightSceneScript.Instance?.WaterQueryManager;
+            if (waterQueries == null)
                 return;
             _nextWaveQuery = Time.time + 0.25f;
             _waveQueryPending = true;
             // Sampled at sea level under the ship's position, in the shifted frame.
             var local = new Vector3(Pos.x, SeaMap.SeaLevel, Pos.y) - GameWorld.Instance.FloatingOriginOffset;
-            wq.QueryHeightDisplacement(local, (float h) =>
+            waterQueries.QueryHeightDisplacement(local, (float h) =>
             {
                 // Cleared even when the result is rejected, so a bad sample doesn't block later
                 // queries.
