@@ -43,7 +43,7 @@ namespace SeaTraffic
         {
             // Returns a copy, so callers can change the list without altering the stored plan.
             if (ship.LightPlan != null) return new List<LightPoint>(ship.LightPlan);
-            var S = new LayoutState();   // all mutable state lives here (no allocation)
+            var state = new LayoutState();   // all mutable state lives here (no allocation)
             ShipShape sh = ship.Shape;
             string model = ship.Model ?? "";
             string name = ship.DisplayName ?? "";
@@ -62,7 +62,7 @@ namespace SeaTraffic
             bool flight = role == Role.Carrier;
             // Carriers get a wider scan across the beam to find the deck edges.
             DeckProbe probe = ProbeOf(ship, 18, flight ? 13 : 9);
-            S.points = new List<LightPoint>();
+            state.points = new List<LightPoint>();
 
             float L = sh.Length, B = sh.Beam, stern = sh.SternZ;
             float deckY = probe.Ok ? probe.DeckY : Mathf.Max(1f, sh.DeckY);
@@ -102,28 +102,28 @@ namespace SeaTraffic
             // stern and anchor lights from the deck.
             if (L >= 50f)
             {
-                SL(LightKind.Masthead, hcx, topY + 0.6f, hcz, ref S);                // masthead over the house
+                AddLight(LightKind.Masthead, hcx, topY + 0.6f, hcz, ref state);                // masthead over the house
                 if (!flight)
-                    SL(LightKind.Masthead, 0f, deckY + Mathf.Max(4f, 0.45f * (topY - deckY)), stern + 0.82f * L, ref S); // forward masthead
+                    AddLight(LightKind.Masthead, 0f, deckY + Mathf.Max(4f, 0.45f * (topY - deckY)), stern + 0.82f * L, ref state); // forward masthead
                 // sidelights, no further forward than the bridge front
                 float flankY = deckY + 0.7f * hPerch;
                 float flankZ = Mathf.Min(hiZ - 0.5f, stern + 0.9f * L);
-                SL(LightKind.SidePort, -B * 0.5f - 0.2f, flankY, flankZ, ref S);
-                SL(LightKind.SideStarboard, B * 0.5f + 0.2f, flankY, flankZ, ref S);
-                SL(LightKind.Stern, 0f, deckY + 1.5f, stern - 0.2f, ref S);
+                AddLight(LightKind.SidePort, -B * 0.5f - 0.2f, flankY, flankZ, ref state);
+                AddLight(LightKind.SideStarboard, B * 0.5f + 0.2f, flankY, flankZ, ref state);
+                AddLight(LightKind.Stern, 0f, deckY + 1.5f, stern - 0.2f, ref state);
                 // bow anchor light
-                SL(LightKind.Anchor, 0f, deckY + Mathf.Min(8f, 0.3f * (topY - deckY) + 2f), stern + 0.95f * L, ref S);
+                AddLight(LightKind.Anchor, 0f, deckY + Mathf.Min(8f, 0.3f * (topY - deckY) + 2f), stern + 0.95f * L, ref state);
                 // stern anchor light
-                SL(LightKind.Anchor, 0f, deckY + Mathf.Min(6f, 0.2f * (topY - deckY) + 1.5f), stern + 0.03f * L, ref S);
+                AddLight(LightKind.Anchor, 0f, deckY + Mathf.Min(6f, 0.2f * (topY - deckY) + 1.5f), stern + 0.03f * L, ref state);
             }
             else
             {
                 // small ships: single masthead
-                SL(LightKind.Masthead, hcx, topY + 0.3f, hcz, ref S);
-                SL(LightKind.SidePort, -B * 0.5f - 0.1f, deckY + 0.8f, stern + 0.6f * L, ref S);
-                SL(LightKind.SideStarboard, B * 0.5f + 0.1f, deckY + 0.8f, stern + 0.6f * L, ref S);
-                SL(LightKind.Stern, 0f, deckY + 0.8f, stern - 0.1f, ref S);
-                SL(LightKind.Anchor, hcx, topY + 0.3f, hcz, ref S);
+                AddLight(LightKind.Masthead, hcx, topY + 0.3f, hcz, ref state);
+                AddLight(LightKind.SidePort, -B * 0.5f - 0.1f, deckY + 0.8f, stern + 0.6f * L, ref state);
+                AddLight(LightKind.SideStarboard, B * 0.5f + 0.1f, deckY + 0.8f, stern + 0.6f * L, ref state);
+                AddLight(LightKind.Stern, 0f, deckY + 0.8f, stern - 0.1f, ref state);
+                AddLight(LightKind.Anchor, hcx, topY + 0.3f, hcz, ref state);
             }
 
             // Superstructure lighting
@@ -141,13 +141,13 @@ namespace SeaTraffic
                         // Rows run from 0.3 to 0.85 of the house height; Max(1, …) guards the
                         // divide for a single row.
                         float y = deckY + (0.3f + 0.55f * rr / Mathf.Max(1, accRows - 1)) * hPerch;
-                        SL(LightKind.Accommodation, x, y, hiZ + 0.4f, ref S);
+                        AddLight(LightKind.Accommodation, x, y, hiZ + 0.4f, ref state);
                     }
                 // bridge wings
                 for (int side = -1; side <= 1; side += 2)
                 {
-                    SL(LightKind.Accommodation, hcx + side * (hwHalf + 0.4f), deckY + 0.45f * hPerch, hcz, ref S);
-                    SL(LightKind.Accommodation, hcx + side * (hwHalf + 0.4f), deckY + 0.75f * hPerch, hcz, ref S);
+                    AddLight(LightKind.Accommodation, hcx + side * (hwHalf + 0.4f), deckY + 0.45f * hPerch, hcz, ref state);
+                    AddLight(LightKind.Accommodation, hcx + side * (hwHalf + 0.4f), deckY + 0.75f * hPerch, hcz, ref state);
                 }
             }
             else if (role == Role.Carrier)
@@ -159,19 +159,19 @@ namespace SeaTraffic
                     // apart.
                     float y = hcz + (rr - 1) * Mathf.Max(3f, (probe.HouseMax.y - probe.HouseMin.y) * 0.3f);
                     // Lower x than the island, the side facing the deck.
-                    SL(LightKind.Accommodation, hXMin - 0.3f, deckY + 0.45f * hPerch, y, ref S);
-                    SL(LightKind.Accommodation, hXMin - 0.3f, deckY + 0.7f * hPerch, y, ref S);
+                    AddLight(LightKind.Accommodation, hXMin - 0.3f, deckY + 0.45f * hPerch, y, ref state);
+                    AddLight(LightKind.Accommodation, hXMin - 0.3f, deckY + 0.7f * hPerch, y, ref state);
                 }
-                SL(LightKind.Flood, hXMin - 0.5f, deckY + 0.3f * hPerch, hcz + 0.06f * L, ref S);
-                SL(LightKind.Flood, hXMin - 0.5f, deckY + 0.3f * hPerch, hcz - 0.06f * L, ref S);
+                AddLight(LightKind.Flood, hXMin - 0.5f, deckY + 0.3f * hPerch, hcz + 0.06f * L, ref state);
+                AddLight(LightKind.Flood, hXMin - 0.5f, deckY + 0.3f * hPerch, hcz - 0.06f * L, ref state);
                 // obstruction
-                SL(LightKind.Obstruction, hcx, topY + 0.5f, hcz, ref S);
+                AddLight(LightKind.Obstruction, hcx, topY + 0.5f, hcz, ref state);
             }
             else
             {
                 // Small/warship: two lights on the house front
-                SL(LightKind.Accommodation, hcx - hwHalf * 0.4f, deckY + 0.5f * hPerch, hiZ + 0.3f, ref S);
-                SL(LightKind.Accommodation, hcx + hwHalf * 0.4f, deckY + 0.5f * hPerch, hiZ + 0.3f, ref S);
+                AddLight(LightKind.Accommodation, hcx - hwHalf * 0.4f, deckY + 0.5f * hPerch, hiZ + 0.3f, ref state);
+                AddLight(LightKind.Accommodation, hcx + hwHalf * 0.4f, deckY + 0.5f * hPerch, hiZ + 0.3f, ref state);
             }
 
             // Flight deck edges.
@@ -183,33 +183,33 @@ namespace SeaTraffic
                 {
                     if (float.IsNaN(probe.EdgeLeft[i])) continue;
                     float z = probe.EdgeZ[i];
-                    SL(LightKind.DeckEdge, probe.EdgeLeft[i] + 0.4f, deckY + 0.3f, z, ref S);
-                    SL(LightKind.DeckEdge, probe.EdgeRight[i] - 0.4f, deckY + 0.3f, z, ref S);
+                    AddLight(LightKind.DeckEdge, probe.EdgeLeft[i] + 0.4f, deckY + 0.3f, z, ref state);
+                    AddLight(LightKind.DeckEdge, probe.EdgeRight[i] - 0.4f, deckY + 0.3f, z, ref state);
                     // Centerline lights only on every other station in the aft half.
                     if (i % 2 == 0 && z < stern + 0.5f * L)
-                        SL(LightKind.DeckEdge, (probe.EdgeLeft[i] + probe.EdgeRight[i]) * 0.5f, deckY + 0.2f, z, ref S);
+                        AddLight(LightKind.DeckEdge, (probe.EdgeLeft[i] + probe.EdgeRight[i]) * 0.5f, deckY + 0.2f, z, ref state);
                 }
             }
             else if (role == Role.Cargo || role == Role.Generic)
             {
                 // Floods at 35%, 55% and 75% of the length from the stern, just inside each side.
-                foreach (float az in new float[] { 0.35f, 0.55f, 0.75f })
+                foreach (float fraction in new float[] { 0.35f, 0.55f, 0.75f })
                 {
-                    SL(LightKind.Deck, -B * 0.45f, deckY + 2f, stern + az * L, ref S);
-                    SL(LightKind.Deck, B * 0.45f, deckY + 2f, stern + az * L, ref S);
+                    AddLight(LightKind.Deck, -B * 0.45f, deckY + 2f, stern + fraction * L, ref state);
+                    AddLight(LightKind.Deck, B * 0.45f, deckY + 2f, stern + fraction * L, ref state);
                 }
             }
             else if (role == Role.Small && ship.Docked)
             {
-                SL(LightKind.Deck, 0f, deckY + 1.5f, stern + 0.2f * L, ref S);
+                AddLight(LightKind.Deck, 0f, deckY + 1.5f, stern + 0.2f * L, ref state);
             }
 
-            return S.points;
+            return state.points;
         }
 
-        private static void SL(LightKind kind, float x, float y, float z, ref LayoutState S)
+        private static void AddLight(LightKind kind, float x, float y, float z, ref LayoutState state)
         {
-            S.points.Add(new LightPoint { Local = new Vector3(x, y, z), Kind = kind });
+            state.points.Add(new LightPoint { Local = new Vector3(x, y, z), Kind = kind });
         }
 
         // Game ships: fixed local-space layout from the hull bounds.
