@@ -559,10 +559,10 @@ namespace SeaTraffic
             Vector3 centre = d > view.DrawLimit
                 ? view.Cam - dir * view.DrawLimit
                 : lamp + dir * Mathf.Min(3f, d * 0.3f);
-            float cd = (view.Cam - centre).magnitude;
-            // The half-size in metres comes from the on-screen pixel size at cd, grown with the
+            float camDistance = (view.Cam - centre).magnitude;
+            // The half-size in metres comes from the on-screen pixel size at camDistance, grown with the
             // flash.
-            float half = 0.5f * cd * view.MetresPerPixel * view.Pixels * (1.2f + BeamStartHalfWidth * flash);
+            float half = 0.5f * camDistance * view.MetresPerPixel * view.Pixels * (1.2f + BeamStartHalfWidth * flash);
             _beams.Billboard(centre, view.Right * half, view.Up * half, new Color(LighthouseWhite.r * bright, LighthouseWhite.g * bright, LighthouseWhite.b * bright, 1f));
         }
 
