@@ -427,9 +427,9 @@ namespace SeaTraffic
             Light(lights, LightKind.Deck, -0.30f * beam, freeboard + 2.85f, gantryZ);
             Light(lights, LightKind.Deck, 0.30f * beam, freeboard + 2.85f, gantryZ);
             // 0.10 m ahead of the wheelhouse front, clear of the front windows at +0.02.
-            float houseLeap = houseZ + houseDepth * 0.5f + 0.10f;
-            Light(lights, LightKind.Accommodation, -houseWide * 0.25f, freeboard + 1.5f, houseLeap);
-            Light(lights, LightKind.Accommodation, houseWide * 0.25f, freeboard + 1.5f, houseLeap);
+            float lampZ = houseZ + houseDepth * 0.5f + 0.10f;
+            Light(lights, LightKind.Accommodation, -houseWide * 0.25f, freeboard + 1.5f, lampZ);
+            Light(lights, LightKind.Accommodation, houseWide * 0.25f, freeboard + 1.5f, lampZ);
             shape = new ShipShape { Length = length, Beam = beam,
                 BowZ = length * 0.5f + Mathf.Min(0.06f * length, 8f), SternZ = -length * 0.5f,
                 BottomY = -1.5f, TopY = houseTop + 3.2f };
