@@ -764,7 +764,7 @@ namespace SeaTraffic
             // How dark it is, eased so the lights come on and go out gradually.
             float target = Plugin.LightsInDaytime.Value
                 ? 1f
-                : NightLight.Target(scene.Environment, 0.04f, 0.06f);
+                : NightLight.Target(scene.Environment, NightLight.FadeBefore, NightLight.FadeAfter);
 
             // The first value snaps; after that it eases.
             _night = _night < 0f ? target : NightLight.Ease(_night, target, 3f);
