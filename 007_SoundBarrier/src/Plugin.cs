@@ -297,8 +297,8 @@ namespace SoundBarrier
                     bool isOwn = craft == own;
                     Sample(st, dt, paused);
 
-                    Vector3 com = craft.MainCockpit.transform.position;
-                    float camDist = haveCam ? Vector3.Distance(camPos, com) : 0f;
+                    Vector3 cockpitPos = craft.MainCockpit.transform.position;
+                    float camDist = haveCam ? Vector3.Distance(camPos, cockpitPos) : 0f;
                     if (isOwn) { _own = st; ownDist = camDist; view = GetView(camDist); }
 
                     // Your own craft always counts as in range. Other crafts need
@@ -472,8 +472,8 @@ namespace SoundBarrier
             if (paused) return;
             bool inside = false;
             Vector3 toCamera = camPos - st.Craft.MainCockpit.transform.position;
-            float sd = toCamera.magnitude;
-            if (st.Supersonic && st.Velocity.sqrMagnitude > 1f && sd > 0.1f)
+            float distance = toCamera.magnitude;
+            if (st.Supersonic && st.Velocity.sqrMagnitude > 1f && distance > 0.1f)
             {
                 // This is the camera's distance along the direction opposite the velocity. Only a
                 // camera behind the craft can be inside the cone.
@@ -484,7 +484,7 @@ namespace SoundBarrier
                     // Between 0.98 and 1.0 the craft still counts as supersonic, and the
                     // half-angle is taken as 90°, so any point behind it counts as inside.
                     float halfAngle = st.Mach > 1f ? Mathf.Asin(1f / st.Mach) : (Mathf.PI * 0.5f);
-                    inside = Mathf.Acos(Mathf.Clamp(along / sd, -1f, 1f)) < halfAngle;
+                    inside = Mathf.Acos(Mathf.Clamp(along / distance, -1f, 1f)) < halfAngle;
                 }
             }
 
@@ -496,15 +496,15 @@ namespace SoundBarrier
             {
                 st.LastBoom = Time.time;
                 // Delayed by the sound's travel time only when the craft has just gone supersonic.
-                float delay = st.WasSupersonic ? 0f : Mathf.Min(sd / st.SpeedOfSound, 15f);
+                float delay = st.WasSupersonic ? 0f : Mathf.Min(distance / st.SpeedOfSound, 15f);
                 // near runs from 0 at the craft to 1 at maxDist. At 2500 m with maxDist 5000, near
                 // is 0.5, the volume is Volume × 0.725 and the cutoff is 9250 Hz. Within 150 m the
                 // sound plays at the full 22 kHz band.
-                float near = Mathf.Clamp01(sd / Mathf.Max(maxDist, 1f));
+                float near = Mathf.Clamp01(distance / Mathf.Max(maxDist, 1f));
                 float vol = BoomVolume.Value * Mathf.Lerp(1.0f, 0.45f, near);
-                float cutoff = sd < 150f ? 22000f : Mathf.Lerp(16000f, 2500f, near);
+                float cutoff = distance < 150f ? 22000f : Mathf.Lerp(16000f, 2500f, near);
                 // The direction passed is from the camera towards the craft.
-                _boom.Play3D(vol, cutoff, sd > 0.1f ? -(toCamera / sd) : Vector3.forward, delay);
+                _boom.Play3D(vol, cutoff, distance > 0.1f ? -(toCamera / distance) : Vector3.forward, delay);
             }
             st.WasInside = inside;
             st.WasSupersonic = st.Supersonic;
