@@ -41,11 +41,11 @@ internal static class EnginePatches
         var altitude = craft.AtmosphereSample.SampleAltitude; // game's own asl height, metres
         var state = States.GetOrCreateValue(craft);
 
-        var out_ = Plugin.FlameoutAltitude.Value;
+        var flameoutAltitude = Plugin.FlameoutAltitude.Value;
         // Hysteresis with the defaults: out at 26000 m or higher, relit only below 24000 m. With a
         // margin of 0, anything below 26000 m relights.
-        if (altitude >= out_) state.Out = true;
-        else if (altitude < out_ - Plugin.RelightMargin.Value) state.Out = false;
+        if (altitude >= flameoutAltitude) state.Out = true;
+        else if (altitude < flameoutAltitude - Plugin.RelightMargin.Value) state.Out = false;
         // In between, keep the previous state: re-entering doesn't relight right on the threshold.
 
         return state.Out;
