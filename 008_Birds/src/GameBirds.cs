@@ -320,7 +320,7 @@ internal static class GameBirds
                 if (site == null) continue;
                 // Horizontal distance only. The squared length is compared with the squared range,
                 // so no square root is taken.
-                var d = new Vector2((float)(site.Anchor.x - absolute.x), (float)(site.Anchor.z - absolute.z));
+                var d = new Vector2(site.Anchor.x - absolute.x, site.Anchor.z - absolute.z);
                 if (d.sqrMagnitude > range * range) continue;
 
                 if (now >= site.NextQuery)

@@ -138,8 +138,8 @@ internal sealed class Threats
                 // Only the list entry depends on scatter.
                 LocalThreat = new Threat
                 {
-                    Position = (Vector3)cockpit.TransformPoint(_localCentre) + offset,
-                    Velocity = (Vector3)Local.Velocity,
+                    Position = cockpit.TransformPoint(_localCentre) + offset,
+                    Velocity = Local.Velocity,
                     Radius = _localRadius,
                     IsLocalAircraft = true,
                 };
@@ -253,8 +253,8 @@ internal sealed class Threats
 
             _list.Add(new Threat
             {
-                Position = (Vector3)body.worldCenterOfMass + offset,
-                Velocity = (Vector3)body.linearVelocity,
+                Position = body.worldCenterOfMass + offset,
+                Velocity = body.linearVelocity,
                 Radius = 12f,
             });
         }
