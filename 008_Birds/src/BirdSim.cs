@@ -762,7 +762,7 @@ namespace Birds
                     float dist = Mathf.Max(30f, speed * 3f);
                     // Positions are absolute. Subtracting f.Offset gives the floating coordinates
                     // that physics and rendering use.
-                    if (Physics.Raycast(b.Pos - f.Offset, fwd, out RaycastHit hit, dist, 9441297,
+                    if (Physics.Raycast(b.Pos - f.Offset, fwd, out RaycastHit hit, dist, Habitat.GroundMask,
                             QueryTriggerInteraction.Ignore))
                     {
                         Vector3 n2 = hit.normal;
