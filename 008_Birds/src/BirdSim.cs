@@ -753,7 +753,7 @@ namespace Birds
                     continue;
                 }
                 Bird b = fl.Birds[cursor];
-                b.Ground = Habitat.Ground(b.Pos, BaseBirds, 1500f, out _, out _);
+                b.Ground = Habitat.Ground(b.Pos, 300f, 1500f, out _, out _);
                 // Ahead collision check: three seconds of flight, at least 30 m.
                 float speed = b.Vel.magnitude;
                 if (speed > 0.5f)
