@@ -260,14 +260,14 @@ namespace Birds
                     dir = new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a));
                     dist = f.Filling ? Random.Range(60f, radius * 0.9f) : Random.Range(150f, radius * 0.95f);
                 }
-                Vector3 c2 = new Vector3(f.CameraAbs.x + dir.x * dist, 0f, f.CameraAbs.z + dir.z * dist);
-                HabitatInfo info = Habitat.Probe(c2);
+                Vector3 candidate = new Vector3(f.CameraAbs.x + dir.x * dist, 0f, f.CameraAbs.z + dir.z * dist);
+                HabitatInfo info = Habitat.Probe(candidate);
                 // Each candidate probe also nudges LocalScore, more weakly than NoteProbe.
                 LocalScore = Mathf.Lerp(LocalScore, info.Score, 0.08f);
-                c2.y = info.Ground + aglMax; // initial height above the ground
+                candidate.y = info.Ground + aglMax; // initial height above the ground
 
                 // Never pop into existence close by where the player is looking.
-                if (!f.Filling && (c2 - f.CameraAbs).sqrMagnitude < pop * pop && Visible(ref f, c2 - f.Offset, 150f))
+                if (!f.Filling && (candidate - f.CameraAbs).sqrMagnitude < pop * pop && Visible(ref f, candidate - f.Offset, 150f))
                 {
                     RejectedInView++;
                     continue;
@@ -281,7 +281,7 @@ namespace Birds
                 // weight. Weights 1, 0.5 and 0.05 give about 65%, 32% and 3%.
                 if (Random.value * bestWeight < w)
                 {
-                    best = c2;
+                    best = candidate;
                     bestInfo = info;
                 }
             }
@@ -765,12 +765,12 @@ namespace Birds
                     if (Physics.Raycast(b.Pos - f.Offset, fwd, out RaycastHit hit, dist, Habitat.GroundMask,
                             QueryTriggerInteraction.Ignore))
                     {
-                        Vector3 n2 = hit.normal;
+                        Vector3 normal = hit.normal;
                         // The normal's y is raised to at least 0, plus 0.8, so avoidance always
                         // carries an upward part. Strength falls from 1.3 at contact to 0.3 at the
                         // full ray length.
-                        n2.y = Mathf.Max(n2.y, 0f) + 0.8f;
-                        b.Avoid = n2.normalized * (1.3f - hit.distance / dist);
+                        normal.y = Mathf.Max(normal.y, 0f) + 0.8f;
+                        b.Avoid = normal.normalized * (1.3f - hit.distance / dist);
                         b.AvoidTimer = 1.2f;
                     }
                 }

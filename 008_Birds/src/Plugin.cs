@@ -664,7 +664,7 @@ namespace Birds
             if (_statFrames == 0) return;
 
             var camera = _lastCameraAbs;
-            var wind = _sim.Travel;
+            var travel = _sim.Travel;
             var ahead = 0;
             var nearest = float.MaxValue;
             foreach (var f in _sim.Flocks)
@@ -675,7 +675,7 @@ namespace Birds
                 if (h < nearest) nearest = h;
                 // Counts flocks within 60° of the direction of travel (dot > 0.5), on the
                 // horizontal plane; h > 1 avoids normalising a near-zero vector.
-                if (wind != Vector3.zero && h > 1f && Vector3.Dot(d / h, wind) > 0.5f) ahead++;
+                if (travel != Vector3.zero && h > 1f && Vector3.Dot(d / h, travel) > 0.5f) ahead++;
             }
             var ground = new Vector3(_cameraVel.x, 0f, _cameraVel.z);
             Log.LogInfo($"Birds, last minute: {_statInView / _statFrames:F0} in view on average (peak {_statPeak}; at " +

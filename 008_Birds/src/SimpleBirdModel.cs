@@ -45,7 +45,7 @@ namespace Birds
 
             var body = new Color(0.95f, 0.95f, 0.95f);                 // light body
             var bodyDark = new Color(0.72f, 0.75f, 0.79f);             // wings and tail (soft blue-grey)
-            var head = new Color(0.12f, 0.12f, 0.13f);                 // dark wingtips
+            var wingtip = new Color(0.12f, 0.12f, 0.13f);              // dark wingtips
 
             var beak = new Vector3(0f, 0.005f, 0.24f);
             var tail = new Vector3(0f, 0.008f, -0.15f);
@@ -92,7 +92,7 @@ namespace Birds
                 Tri(rootFront, midBack, rootBack, bodyDark);
                 Tri(midFront, tipFront1, tipFront2, bodyDark);
                 Tri(midFront, tipFront2, midBack, bodyDark);
-                Tri(tipFront1, tipBack, tipFront2, head);
+                Tri(tipFront1, tipBack, tipFront2, wingtip);
             }
 
             var m = new Mesh { name = $"Bird pose {pose}" };
