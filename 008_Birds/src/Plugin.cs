@@ -257,9 +257,8 @@ namespace Birds
             var test = _sim.TestFlock;
             if (test != null && test.Birds.Count > 0)
             {
-                var camera = _lastCameraAbs;
                 rows.Add(("Test Flock", $"{test.Birds.Count} gulls, " +
-                                        $"{Vector3.Distance(test.Centre, camera):F0} m away"));
+                                        $"{Vector3.Distance(test.Centre, _lastCameraAbs):F0} m away"));
             }
             rows.Add(("Around You", _habitat));
             rows.Add(("Model", ModelStatus()));
