@@ -3,10 +3,10 @@ using UnityEngine;
 
 namespace Birds
 {
-    /// <summary>One bird around the globe, at a height over the ground.</summary>
+    /// <summary>One bird, at a height over the ground.</summary>
     internal sealed class Bird
     {
-        public Vector3 Pos;            // metres from the Earth centre
+        public Vector3 Pos;            // absolute position, metres (floating origin added back)
         public Vector3 Vel;            // metres per second
         public Vector3 Accel;          // current steering acceleration
         public float Span;             // this bird's wingspan, metres
@@ -27,7 +27,7 @@ namespace Birds
         public bool Flapping;          // current locomotion mode
         public bool BoutFlap;          // the current bout is a flapping one
         public bool WantGlide;         // it would like to glide
-        public float OrbitR;           // turn around the flock centre
+        public float OrbitR;           // radius it circles the anchor at, metres
         public float OrbitK;           // the bird's own orbit factor
         public float Dir;              // the bird's notion of which way along its trip
         public float PrefAgl;          // height over land it is settled at right now
@@ -57,14 +57,13 @@ namespace Birds
         public Vector3 Anchor;         // centre of wander / loiter
         public Vector3 Heading;        // travel direction while free-flying
         /// <summary>
-        /// This is an angle rather than a distance, because positions are measured from the Earth
-        /// centre.
+        /// A distance in metres, like the positions, which are absolute world coordinates.
         /// </summary>
-        public float OrbitBase;        // base orbit radius, radians
-        public HabitatInfo Habitat;    // leave null for oceans and skies
+        public float OrbitBase;        // base orbit radius, metres
+        public HabitatInfo Habitat;    // the place the flock was made over
         public float Alarm;            // seconds remaining of spooked state
         public Vector3 AlarmAway;      // where the threat was (the opposite direction is where they scatter)
-        public bool Leaving;           // ASAP: head off the globe
+        public bool Leaving;           // coming down to land and fade out
         public bool Departing;
         public float Age;
         public float ModeTimer;
