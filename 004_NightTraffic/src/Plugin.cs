@@ -76,7 +76,7 @@ public class Plugin : BaseUnityPlugin
     private RenderParams _shadowParams;
 
     private readonly Valdaren.Shared.GlowBatch _lights = new("NightTraffic Lights", 10, LightTextures.Glow);
-    private readonly MeshBatch[] _bodies = new MeshBatch[4];
+    private readonly MeshBatch[] _bodies = new MeshBatch[Shapes.KindCount];
     private readonly TrafficSim.BodyOutput _bodyOut = new();
     private StreetLights? _street;
     private List<Vector3>? _gameLampPosts;
@@ -275,7 +275,7 @@ public class Plugin : BaseUnityPlugin
         CountryRoads.SettingChanged += (_, _) => RequestStreetRebuild();
         // The kind is copied into k so each factory lambda captures its own value. A lambda using
         // the loop variable directly would see its final value, 4.
-        for (int kind = 0; kind < 4; kind++)
+        for (int kind = 0; kind < Shapes.KindCount; kind++)
         {
             int k = kind;
             _bodies[kind] = new MeshBatch("NightTraffic Cars " + kind, () => Shapes.Vehicle(k), false, 2450);
@@ -537,7 +537,7 @@ public class Plugin : BaseUnityPlugin
             {
                 return false;
             }
-            _bodies[k].Reserve(Mathf.Max(256, count / (k == 0 ? 1 : 3)));
+            _bodies[k].Reserve(Mathf.Max(256, count / (k == Shapes.KindCar ? 1 : 3)));
             _bodyOut.Buffers[k] = _bodies[k].Buffer;
         }
 

@@ -686,9 +686,9 @@ namespace NightTraffic
                     }
                 }
                 // Out of view, a chunk still draws for shadows within 250 m.
-                bool poleShadowRange = perp < 250f;
+                bool poleShadowRange = perp < PoleShadowDistance;
                 // Real lights are gathered from every lamp within range, in view or not.
-                bool realWanted = realBudget > 0 && perp < 160f;
+                bool realWanted = realBudget > 0 && perp < RealRange;
                 if (!(vis || (f.PoleShadows && poleShadowRange) || realWanted))
                 {
                     continue;

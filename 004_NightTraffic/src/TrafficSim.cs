@@ -14,8 +14,8 @@ namespace NightTraffic
         /// a separate buffer owned by the caller.</summary>
         public sealed class BodyOutput
         {
-            public readonly UnityEngine.ParticleSystem.Particle[][] Buffers = new UnityEngine.ParticleSystem.Particle[4][];
-            public readonly int[] Counts = new int[4];
+            public readonly UnityEngine.ParticleSystem.Particle[][] Buffers = new UnityEngine.ParticleSystem.Particle[Shapes.KindCount][];
+            public readonly int[] Counts = new int[Shapes.KindCount];
             public int ShadowCount;
             public const int MaxShadows = 64;
             public readonly ShadowCaster[] Shadows = new ShadowCaster[MaxShadows];
@@ -122,7 +122,7 @@ namespace NightTraffic
             float shadowSq = view.ShadowDistance * view.ShadowDistance;
             if (drawBodies && !appendBodies)
             {
-                for (int lod = 0; lod < 4; lod++) bodies.Counts[lod] = 0;
+                for (int kind = 0; kind < Shapes.KindCount; kind++) bodies.Counts[kind] = 0;
                 bodies.ShadowCount = 0;
             }
 
@@ -318,10 +318,10 @@ namespace NightTraffic
             float k = Rand();
             // The thresholds give kind 0 77%, kind 1 12%, kind 2 8% and kind 3 3%. Kind also picks
             // the body buffer and shadow mesh slot.
-            if (k < .77f) c.Kind = 0;
-            else if (k < .89f) c.Kind = 1;
-            else if (k < .97f) c.Kind = 2;
-            else c.Kind = 3;
+            if (k < .77f) c.Kind = Shapes.KindCar;
+            else if (k < .89f) c.Kind = Shapes.KindVan;
+            else if (k < .97f) c.Kind = Shapes.KindTruck;
+            else c.Kind = Shapes.KindBus;
             // the offsets place what their slots hold off the body centre for lights and
             // tail lights: each is half the model's extent less a fixed margin, so the
             // lights are set in from the end of the wings on every model rather than
@@ -329,8 +329,8 @@ namespace NightTraffic
             c.HalfLength = Shapes.HalfLength[c.Kind] - .05f;
             switch (c.Kind)
             {
-                case 0: c.Paint = Pick(CarPaints, CarPaintWeights); break;
-                case 3: c.Paint = Pick(BusPaints, BusPaintWeights); break;
+                case Shapes.KindCar: c.Paint = Pick(CarPaints, CarPaintWeights); break;
+                case Shapes.KindBus: c.Paint = Pick(BusPaints, BusPaintWeights); break;
                 default: c.Paint = Pick(WorkPaints, WorkPaintWeights); break;
             }
         }
