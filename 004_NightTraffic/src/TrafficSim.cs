@@ -188,11 +188,11 @@ namespace NightTraffic
                     if (below > 150f) near *= Mathf.Clamp01(1f - (below - 150f) / 650f);
                     if (d < near)
                     {
-                        if (d < near * HeadHeight) continue;
+                        if (d < near * .7f) continue;
                         // Below .7 of near the lights are hidden. Over the last 30% they
                         // smoothstep from 0 to 1: with near 100, d = 85 gives u = .5 and a factor
                         // of .5.
-                        float u = (d - near * HeadHeight) / (near * .3f);
+                        float u = (d - near * .7f) / (near * .3f);
                         near = u * u * (3f - 2f * u);
                     }
                     else near = 1f;
@@ -247,7 +247,7 @@ namespace NightTraffic
                     float f = glow * (1f - toward) * (.5f + .3f * Mathf.Max(-fa, 0f)) * em;
                     var col = Rgb(1f * f, .1f * f, .06f * f);
                     float ax = hx - qx * c.HalfLength, ay = hy - qy * c.HalfLength + TailHeight, az = hz - qz * c.HalfLength;
-                    float tailSize = halo * TailHeight;
+                    float tailSize = halo * .85f;
                     if (lone) { Write(buffer, n++, ax + ipx * HalfSpacing, ay, az + ipz * HalfSpacing, tailSize, col); Write(buffer, n++, ax - ipx * HalfSpacing, ay, az - ipz * HalfSpacing, tailSize, col); }
                     else Write(buffer, n++, ax, ay, az, tailSize, col);
                 }
