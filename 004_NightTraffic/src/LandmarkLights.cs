@@ -286,11 +286,11 @@ namespace NightTraffic
             }
             if (!any) return false;
 
-            var inv = toSite * t.localToWorldMatrix;
-            var lo = inv.MultiplyPoint3x4(new Vector3(box.center.x, box.min.y, box.center.z));
-            var hi = inv.MultiplyPoint3x4(new Vector3(box.center.x, box.max.y, box.center.z));
-            var x = inv.MultiplyVector(new Vector3(box.extents.x, 0, 0));
-            var z = inv.MultiplyVector(new Vector3(0, 0, box.extents.z));
+            var partToSite = toSite * t.localToWorldMatrix;
+            var lo = partToSite.MultiplyPoint3x4(new Vector3(box.center.x, box.min.y, box.center.z));
+            var hi = partToSite.MultiplyPoint3x4(new Vector3(box.center.x, box.max.y, box.center.z));
+            var x = partToSite.MultiplyVector(new Vector3(box.extents.x, 0, 0));
+            var z = partToSite.MultiplyVector(new Vector3(0, 0, box.extents.z));
             // Flattened, the widths measure horizontal extent only, even on a tilted part.
             x.y = 0; z.y = 0;
 

@@ -475,8 +475,8 @@ public class Plugin : BaseUnityPlugin
             {
                 // Light colour is brightness scaled by the night factor and by cloud dimming, so
                 // the dots fade in with dusk and dim above clouds.
-                float cap = Brightness.Value * _night * _cloudDim;
-                _lights.Submit(_lightCount, new Color(cap, cap, cap, 1f));
+                float level = Brightness.Value * _night * _cloudDim;
+                _lights.Submit(_lightCount, new Color(level, level, level, 1f));
             }
             else
             {

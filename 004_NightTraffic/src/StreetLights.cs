@@ -396,11 +396,11 @@ namespace NightTraffic
 
             var sb = new System.Text.StringBuilder();
             sb.Append($"{n} street lights in {_chunks.Length} chunks (");
-            bool first2 = true;
+            bool firstStyle = true;
             foreach (var pair in byStyle)
             {
-                sb.Append(first2 ? "" : ", ").Append($"{pair.Key} {pair.Value}");
-                first2 = false;
+                sb.Append(firstStyle ? "" : ", ").Append($"{pair.Key} {pair.Value}");
+                firstStyle = false;
             }
             sb.Append($"); skipped {skippedRoad} on other roads or junctions, {skippedNear} doubles");
             if (existing != null && existing.Count > 0)
@@ -794,12 +794,12 @@ namespace NightTraffic
                     // The sprite is pulled a little toward the camera and shrunk to match, so it
                     // is not hidden inside the lamp.
                     float px = ld * f.MetresPerPixel;
-                    float cap = Mathf.Max(0.9f, px * f.LightPixels * 1.25f);
-                    float t = Mathf.Min(1f + cap * 0.5f, ld * 0.25f);
-                    cap *= (ld - t) * inv;
+                    float size = Mathf.Max(0.9f, px * f.LightPixels * 1.25f);
+                    float t = Mathf.Min(1f + size * 0.5f, ld * 0.25f);
+                    size *= (ld - t) * inv;
                     glows[gi].position = new UnityEngine.Vector3(
                         p.x + origin.x + lxn * t, p.y + origin.y + lyn * t, p.z + origin.z + lzn * t);
-                    glows[gi].startSize = cap;
+                    glows[gi].startSize = size;
                     glows[gi].startColor = Rgb(color, kk);
                     gi++;
                 }
@@ -938,8 +938,8 @@ namespace NightTraffic
             try
             {
                 var all = new MeshData(3);
-                int subStart = chunk.Start + chunk.Count;
-                for (int i = chunk.Start; i < subStart; i++)
+                int end = chunk.Start + chunk.Count;
+                for (int i = chunk.Start; i < end; i++)
                 {
                     MeshData pole = Template(_style[i]);
                     UnityEngine.Vector3 dir = _lens[i] - _base[i];

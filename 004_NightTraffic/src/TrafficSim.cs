@@ -150,10 +150,10 @@ namespace NightTraffic
                 // position never runs past B.
                 if (c.T > c.Len) c.T = c.Len;
 
-                float w = c.PA.x + c.Dir.x * c.T, wy = c.PA.y + c.Dir.y * c.T, w2 = c.PA.z + c.Dir.z * c.T;
+                float wx = c.PA.x + c.Dir.x * c.T, wy = c.PA.y + c.Dir.y * c.T, wz = c.PA.z + c.Dir.z * c.T;
                 // This is the vector from the car to the camera; lty is how far the camera sits
                 // above the car.
-                float ltx = cx - w, lty = cy - wy, ltz = cz - w2;
+                float ltx = cx - wx, lty = cy - wy, ltz = cz - wz;
                 float d2 = ltx * ltx + lty * lty + ltz * ltz;
                 c.InRange = d2 < reachSq;
                 if (!c.InRange) continue;
@@ -173,7 +173,7 @@ namespace NightTraffic
                 // Bodies are handled before the light distance test, so they can show beyond
                 // MaxDistance when BodyMaxDistance is larger.
                 if (drawBodies && d < bodyFar)
-                    DrawBody(ref c, bodies, view, w, wy, w2, d, lty, tx, ty, tz, bodyFarStart, shadowSq, ref bodyCount);
+                    DrawBody(ref c, bodies, view, wx, wy, wz, d, lty, tx, ty, tz, bodyFarStart, shadowSq, ref bodyCount);
 
                 if (!drawLights || d >= far) continue;
 
@@ -208,9 +208,9 @@ namespace NightTraffic
                 // The sprites move towards the camera by 2 m plus 1.5 halos, capped at 30% of the
                 // distance.
                 float along = Mathf.Min(2f + halo * 1.5f, d * .3f);
-                float hx = w + ox + tx * along;
+                float hx = wx + ox + tx * along;
                 float hy = wy + oy + ty * along;
-                float hz = w2 + oz + tz * along;
+                float hz = wz + oz + tz * along;
 
                 // how far the car faces the camera
                 float fa = c.Dir.x * tx + c.Dir.y * ty + c.Dir.z * tz;

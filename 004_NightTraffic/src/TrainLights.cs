@@ -222,24 +222,24 @@ namespace NightTraffic
 						if (loco == null || !loco.gameObject.activeInHierarchy) continue;
 						real++;
 						Learn(train);
-						var loTr = loco.transform;
-						_realAbs.Add(loTr.position + off);
+						var locoTr = loco.transform;
+						_realAbs.Add(locoTr.position + off);
 						if (!doLights) continue;
-						var lDims = DimsOf(loco, true);
-						var fwd = loTr.forward;
-						float front = lDims.Front + 0.05f;
-						Vector3 head = loTr.TransformPoint(new Vector3(0f, lDims.Base + lDims.Height * 0.8f, front));
-						Vector3 ditchL = loTr.TransformPoint(new Vector3(-lDims.HalfWidth * 0.72f, lDims.Base + Mathf.Min(1.4f, lDims.Height * 0.3f), front));
-						Vector3 ditchR = loTr.TransformPoint(new Vector3(lDims.HalfWidth * 0.72f, lDims.Base + Mathf.Min(1.4f, lDims.Height * 0.3f), front));
+						var locoDims = DimsOf(loco, true);
+						var fwd = locoTr.forward;
+						float front = locoDims.Front + 0.05f;
+						Vector3 head = locoTr.TransformPoint(new Vector3(0f, locoDims.Base + locoDims.Height * 0.8f, front));
+						Vector3 ditchL = locoTr.TransformPoint(new Vector3(-locoDims.HalfWidth * 0.72f, locoDims.Base + Mathf.Min(1.4f, locoDims.Height * 0.3f), front));
+						Vector3 ditchR = locoTr.TransformPoint(new Vector3(locoDims.HalfWidth * 0.72f, locoDims.Base + Mathf.Min(1.4f, locoDims.Height * 0.3f), front));
 						FrontLights(buf, ref n, head, ditchL, ditchR, fwd, f, camPos, camFwd, coneCos, maxD);
 						// With a single car, the last car is the locomotive and is measured as
 						// one.
 						var last = carList[carList.Count - 1];
 						if (last != null && last.gameObject.activeInHierarchy)
 						{
-							var cDims = DimsOf(last, last == loco);
+							var lastDims = DimsOf(last, last == loco);
 							var lastTr = last.transform;
-							Vector3 red = lastTr.TransformPoint(new Vector3(0f, cDims.Base + 1.5f, cDims.Rear - 0.05f));
+							Vector3 red = lastTr.TransformPoint(new Vector3(0f, lastDims.Base + 1.5f, lastDims.Rear - 0.05f));
 							TailLight(buf, ref n, red, -lastTr.forward, train.GetInstanceID(), f, camPos, camFwd, coneCos, maxD);
 						}
 						// A pool of light on the track ahead of a near locomotive.
@@ -250,7 +250,7 @@ namespace NightTraffic
 							// Full strength up to 70% of PoolsDistance, fading to zero at it: with
 							// 1000 m, a train at 850 m gets half.
 							float far = Mathf.Clamp01(1f - (dist - f.PoolsDistance * 0.7f) / (f.PoolsDistance * 0.3f));
-							poolBuf[pools].position = loTr.TransformPoint(new Vector3(0f, lDims.Base + 0.2f, front + 26f));
+							poolBuf[pools].position = locoTr.TransformPoint(new Vector3(0f, locoDims.Base + 0.2f, front + 26f));
 							poolBuf[pools].rotation3D = Euler(fwd);
 							poolBuf[pools].startSize3D = new Vector3(7f, 1f, 46f);
 							poolBuf[pools].startColor = Rgb(new Color(1f, 0.95f, 0.85f), far);
@@ -348,9 +348,9 @@ namespace NightTraffic
 						for (int c = 0; c < h.Cars && wagonBodies < _carBodies.Buffer.Length; c++)
 						{
 							float z = h.S - h.Dir * (_firstGap + c * _carGap);
-							Sample(line, z, out Vector3 cp, out Vector3 ct);
-							Vector3 wp = cp - off + Vector3.up * _carDims.Base;
-							Body(_carBodies.Buffer, ref wagonBodies, wp, ct * h.Dir, fade, CarPaint(h.Seed * 31 + c), camPos);
+							Sample(line, z, out Vector3 carPos, out Vector3 carTangent);
+							Vector3 wp = carPos - off + Vector3.up * _carDims.Base;
+							Body(_carBodies.Buffer, ref wagonBodies, wp, carTangent * h.Dir, fade, CarPaint(h.Seed * 31 + c), camPos);
 						}
 					}
 				}
@@ -359,10 +359,10 @@ namespace NightTraffic
 			BodiesDrawn = bodies;
 			LightsDrawn = n;
 
-			float br = f.Brightness * f.Night;
+			float brightness = f.Brightness * f.Night;
 			if (doLights && n > 0)
 			{
-				_glows.Submit(n, new Color(br, br, br, 1f));
+				_glows.Submit(n, new Color(brightness, brightness, brightness, 1f));
 			}
 			else
 			{
@@ -370,7 +370,7 @@ namespace NightTraffic
 			}
 			if (doPools && pools > 0)
 			{
-				float a = 0.35f * br;
+				float a = 0.35f * brightness;
 				_pools.Submit(pools, new Color(a, a, a, 1f));
 			}
 			else _pools.Hide();
@@ -434,14 +434,14 @@ namespace NightTraffic
 			if (d2 >= maxD * maxD || d2 < 0.25f) return;
 			float d = Mathf.Sqrt(d2);
 			float inv = 1f / d;
-			float vx_ = vx * inv, vy_ = vy * inv, vz_ = vz * inv;
+			float ux = vx * inv, uy = vy * inv, uz = vz * inv;
 			// The vector runs from the lamp to the camera, so it is negated to compare with the
 			// view direction; lamps outside the cone are skipped.
-			if (-(vx_ * fwd.x + vy_ * fwd.y + vz_ * fwd.z) < cosCone) return;
+			if (-(ux * fwd.x + uy * fwd.y + uz * fwd.z) < cosCone) return;
 			// Facing is 1 once the lamp axis is within about 45° of the camera (cos ≥ 0.7) and 0
 			// once it is side-on, then smoothstepped. side is the share still shown from the side
 			// or behind, e.g. 5% for a headlight.
-			float facing = Mathf.Clamp01((axis.x * vx_ + axis.y * vy_ + axis.z * vz_ + 0.05f) / 0.75f);
+			float facing = Mathf.Clamp01((axis.x * ux + axis.y * uy + axis.z * uz + 0.05f) / 0.75f);
 			facing = facing * facing * (3f - 2f * facing);
 			float alpha = k * (side + (1f - side) * facing);
 			float fadeStart = maxD * 0.8f;
@@ -455,7 +455,7 @@ namespace NightTraffic
 			// screen doesn't change. At d = 100 and size 3: pull 2.5, size 2.925.
 			float pull = Mathf.Min(1f + size * 0.5f, d * 0.25f);
 			size *= (d - pull) * inv;
-			buf[n].position = new Vector3(p.x + vx_ * pull, p.y + vy_ * pull, p.z + vz_ * pull);
+			buf[n].position = new Vector3(p.x + ux * pull, p.y + uy * pull, p.z + uz * pull);
 			buf[n].startSize = size;
 			buf[n].startColor = Rgb(colour, alpha);
 			n++;
@@ -518,11 +518,11 @@ namespace NightTraffic
 			const float shift = 0.003f;
 			// With shift 0.003, a body at 1000 m moves 3 m toward the camera and scales by 0.997,
 			// keeping its size on screen.
-			float atZero = d > 1f ? (d - d * shift) / d : 1f;
+			float shrink = d > 1f ? (d - d * shift) / d : 1f;
 			ref var q = ref buf[n];
 			q.position = d > 1f ? pos + (cam - pos) / d * (d * shift) : pos;
 			buf[n].rotation3D = Euler(forward);
-			float s = scale * atZero;
+			float s = scale * shrink;
 			buf[n].startSize3D = new Vector3(s, s, s);
 			buf[n].startColor = paint;
 			n++;
@@ -665,8 +665,8 @@ namespace NightTraffic
 		{
 			var cars = train.TrainCars;
 			if (train.TargetSpeed > 2f && train.TargetSpeed < 60f) _speed = Mathf.Lerp(_speed, train.TargetSpeed, 0.02f);
-			var lo = cars[0];
-			if (lo != null) _locoDims = DimsOf(lo, true);
+			var loco = cars[0];
+			if (loco != null) _locoDims = DimsOf(loco, true);
 			for (int i = 1; i < cars.Count; i++)
 			{
 				var car = cars[i];
