@@ -190,8 +190,7 @@ internal sealed class ExtraRoads : IDisposable {
     _watch = Stopwatch.StartNew();
 
     // Locals are captured so the worker never reads fields the main thread may change meanwhile.
-    var modsList = _sources;
-    var title = "Island roads (" + modsList + ")";
+    var title = "Island roads (" + _sources + ")";
     float trafficScale = scale > 0 ? scale : 1f;
     // Read the streets on a worker thread, with their own metadata (IDs and traffic types).
     _graphTask = Task.Run(() => RoadGraph.FromLines(LinesOf(sources, anchorPos),

@@ -519,8 +519,7 @@ namespace NightTraffic
 			// With shift 0.003, a body at 1000 m moves 3 m toward the camera and scales by 0.997,
 			// keeping its size on screen.
 			float shrink = d > 1f ? (d - d * shift) / d : 1f;
-			ref var q = ref buf[n];
-			q.position = d > 1f ? pos + (cam - pos) / d * (d * shift) : pos;
+			buf[n].position = d > 1f ? pos + (cam - pos) / d * (d * shift) : pos;
 			buf[n].rotation3D = Euler(forward);
 			float s = scale * shrink;
 			buf[n].startSize3D = new Vector3(s, s, s);
