@@ -324,7 +324,7 @@ namespace NightTraffic
             else c.Kind = Shapes.KindBus;
             // the offsets place what their slots hold off the body centre for lights and
             // tail lights: each is half the model's extent less a fixed margin, so the
-            // lights are set in from the end of the wings on every model rather than
+            // lights are set in from the ends of the body on every model rather than
             // short-changing the long ones and running off the short ones
             c.HalfLength = Shapes.HalfLength[c.Kind] - .05f;
             switch (c.Kind)
