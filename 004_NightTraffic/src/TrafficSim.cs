@@ -14,8 +14,8 @@ namespace NightTraffic
         /// a separate buffer owned by the caller.</summary>
         public sealed class BodyOutput
         {
-            public readonly UnityEngine.ParticleSystem.Particle[][] Buffers = new UnityEngine.ParticleSystem.Particle[4][];
-            public readonly int[] Counts = new int[4];
+            public readonly UnityEngine.ParticleSystem.Particle[][] Buffers = new UnityEngine.ParticleSystem.Particle[Shapes.KindCount][];
+            public readonly int[] Counts = new int[Shapes.KindCount];
             public int ShadowCount;
             public const int MaxShadows = 64;
             public readonly ShadowCaster[] Shadows = new ShadowCaster[MaxShadows];
@@ -122,7 +122,7 @@ namespace NightTraffic
             float shadowSq = view.ShadowDistance * view.ShadowDistance;
             if (drawBodies && !appendBodies)
             {
-                for (int lod = 0; lod < 4; lod++) bodies.Counts[lod] = 0;
+                for (int kind = 0; kind < Shapes.KindCount; kind++) bodies.Counts[kind] = 0;
                 bodies.ShadowCount = 0;
             }
 
@@ -150,10 +150,10 @@ namespace NightTraffic
                 // position never runs past B.
                 if (c.T > c.Len) c.T = c.Len;
 
-                float w = c.PA.x + c.Dir.x * c.T, wy = c.PA.y + c.Dir.y * c.T, w2 = c.PA.z + c.Dir.z * c.T;
+                float wx = c.PA.x + c.Dir.x * c.T, wy = c.PA.y + c.Dir.y * c.T, wz = c.PA.z + c.Dir.z * c.T;
                 // This is the vector from the car to the camera; lty is how far the camera sits
                 // above the car.
-                float ltx = cx - w, lty = cy - wy, ltz = cz - w2;
+                float ltx = cx - wx, lty = cy - wy, ltz = cz - wz;
                 float d2 = ltx * ltx + lty * lty + ltz * ltz;
                 c.InRange = d2 < reachSq;
                 if (!c.InRange) continue;
@@ -173,7 +173,7 @@ namespace NightTraffic
                 // Bodies are handled before the light distance test, so they can show beyond
                 // MaxDistance when BodyMaxDistance is larger.
                 if (drawBodies && d < bodyFar)
-                    DrawBody(ref c, bodies, view, w, wy, w2, d, lty, tx, ty, tz, bodyFarStart, shadowSq, ref bodyCount);
+                    DrawBody(ref c, bodies, view, wx, wy, wz, d, lty, tx, ty, tz, bodyFarStart, shadowSq, ref bodyCount);
 
                 if (!drawLights || d >= far) continue;
 
@@ -188,11 +188,11 @@ namespace NightTraffic
                     if (below > 150f) near *= Mathf.Clamp01(1f - (below - 150f) / 650f);
                     if (d < near)
                     {
-                        if (d < near * HeadHeight) continue;
+                        if (d < near * .7f) continue;
                         // Below .7 of near the lights are hidden. Over the last 30% they
                         // smoothstep from 0 to 1: with near 100, d = 85 gives u = .5 and a factor
                         // of .5.
-                        float u = (d - near * HeadHeight) / (near * .3f);
+                        float u = (d - near * .7f) / (near * .3f);
                         near = u * u * (3f - 2f * u);
                     }
                     else near = 1f;
@@ -208,9 +208,9 @@ namespace NightTraffic
                 // The sprites move towards the camera by 2 m plus 1.5 halos, capped at 30% of the
                 // distance.
                 float along = Mathf.Min(2f + halo * 1.5f, d * .3f);
-                float hx = w + ox + tx * along;
+                float hx = wx + ox + tx * along;
                 float hy = wy + oy + ty * along;
-                float hz = w2 + oz + tz * along;
+                float hz = wz + oz + tz * along;
 
                 // how far the car faces the camera
                 float fa = c.Dir.x * tx + c.Dir.y * ty + c.Dir.z * tz;
@@ -247,7 +247,7 @@ namespace NightTraffic
                     float f = glow * (1f - toward) * (.5f + .3f * Mathf.Max(-fa, 0f)) * em;
                     var col = Rgb(1f * f, .1f * f, .06f * f);
                     float ax = hx - qx * c.HalfLength, ay = hy - qy * c.HalfLength + TailHeight, az = hz - qz * c.HalfLength;
-                    float tailSize = halo * TailHeight;
+                    float tailSize = halo * .85f;
                     if (lone) { Write(buffer, n++, ax + ipx * HalfSpacing, ay, az + ipz * HalfSpacing, tailSize, col); Write(buffer, n++, ax - ipx * HalfSpacing, ay, az - ipz * HalfSpacing, tailSize, col); }
                     else Write(buffer, n++, ax, ay, az, tailSize, col);
                 }
@@ -318,19 +318,19 @@ namespace NightTraffic
             float k = Rand();
             // The thresholds give kind 0 77%, kind 1 12%, kind 2 8% and kind 3 3%. Kind also picks
             // the body buffer and shadow mesh slot.
-            if (k < .77f) c.Kind = 0;
-            else if (k < .89f) c.Kind = 1;
-            else if (k < .97f) c.Kind = 2;
-            else c.Kind = 3;
+            if (k < .77f) c.Kind = Shapes.KindCar;
+            else if (k < .89f) c.Kind = Shapes.KindVan;
+            else if (k < .97f) c.Kind = Shapes.KindTruck;
+            else c.Kind = Shapes.KindBus;
             // the offsets place what their slots hold off the body centre for lights and
             // tail lights: each is half the model's extent less a fixed margin, so the
-            // lights are set in from the end of the wings on every model rather than
+            // lights are set in from the ends of the body on every model rather than
             // short-changing the long ones and running off the short ones
             c.HalfLength = Shapes.HalfLength[c.Kind] - .05f;
             switch (c.Kind)
             {
-                case 0: c.Paint = Pick(CarPaints, CarPaintWeights); break;
-                case 3: c.Paint = Pick(BusPaints, BusPaintWeights); break;
+                case Shapes.KindCar: c.Paint = Pick(CarPaints, CarPaintWeights); break;
+                case Shapes.KindBus: c.Paint = Pick(BusPaints, BusPaintWeights); break;
                 default: c.Paint = Pick(WorkPaints, WorkPaintWeights); break;
             }
         }
