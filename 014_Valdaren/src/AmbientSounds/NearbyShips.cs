@@ -294,7 +294,7 @@ internal class NearbyShips
     private static Ship SeaTrafficShip(Component c)
     {
         string name = null, model = null;
-        float shape = 0f;
+        float shapeLength = 0f;
         bool docked = false;
         try
         {
@@ -303,7 +303,7 @@ internal class NearbyShips
             object s = _stShape?.GetValue(c);
             if (s != null && _stLength?.GetValue(s) is float len)
             {
-                shape = len;
+                shapeLength = len;
             }
             docked = _stDocked?.GetValue(c) is bool b && b;
         }
@@ -314,7 +314,7 @@ internal class NearbyShips
 
         // Sea Traffic can leave the model at unit scale and fit it into the hull, in which case the
         // Shape's Length is a flat one metre - so measure the model the ship was built around.
-        float length = shape;
+        float length = shapeLength;
         // A length of 1 m or less, or one that couldn't be read, is replaced by the measured
         // model, or 100 m if there is no mesh.
         if (length <= 1f)

@@ -510,10 +510,10 @@ public class Plugin : BaseUnityPlugin
         var heights = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(300f, 1800f, e.Altitude));
         var ridges = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(15f, 120f, e.Prominence))
             * Low(40f, 300f);   // close to the ground only
-        var storming = Mathf.Max(heights, 0.8f * ridges);   // whichever it is
+        var lift = Mathf.Max(heights, 0.8f * ridges);   // whichever it is
         // With no ridge or height, full wind gives 0.55. Height or a ridge lifts this to 1 and
         // adds up to 0.3 even in calm air, so 1 m/s at 1800 m still gives 0.3.
-        var wind = Mathf.Clamp01(breeze * Mathf.Lerp(HornGain, 1f, storming) + 0.3f * storming);
+        var wind = Mathf.Clamp01(breeze * Mathf.Lerp(HornGain, 1f, lift) + 0.3f * lift);
         var rush = 0f;
         if (_riding)   // the craft's own wind, outside or not
         {
@@ -659,12 +659,12 @@ public class Plugin : BaseUnityPlugin
                 * Mathf.Lerp(1f, 0.35f, frac) * (test ? 1f : Mathf.Lerp(0.7f, 1f, chance));
             var cutoff = Mathf.Lerp(5000f, 1500f, frac);
             // 55% of the time only the first blast (HornFirstBlast) is played.
-            var takeSecond = UnityEngine.Random.value < 0.55f;
-            var length = takeSecond ? HornFirstBlast : clip.length;
+            var firstBlastOnly = UnityEngine.Random.value < 0.55f;
+            var length = firstBlastOnly ? HornFirstBlast : clip.length;
             // As with the gull test, a master volume below 1 is applied here for test plays.
             if (test) gain *= Mathf.Min(MasterVolume.Value, 1f);
             if (_player.PlayOneShot("Ship Horn", clip, 0f, length, gain, cutoff, where, Listener(),
-                test, 0.05f, takeSecond ? 1.5f : 2f))
+                test, 0.05f, firstBlastOnly ? 1.5f : 2f))
                 _lastOneShot = $"Ship horn{(nearHarbor && !test ? " from " + _env.Harbour : "")} at {DateTime.Now:HH:mm:ss}";
         }
         catch (Exception e) { LogOnce("horn", "Ship horn failed: " + e.Message); }
@@ -686,15 +686,15 @@ public class Plugin : BaseUnityPlugin
                 : Mathf.Lerp(1.15f, 0.72f, Mathf.InverseLerp(60f, 330f, ship.Length));
             pitch *= UnityEngine.Random.Range(0.97f, 1.03f);
             // Small boats play a part of the first blast; the rest the first blast or the whole recording.
-            var takeSecond = small || UnityEngine.Random.value < 0.5f;
+            var firstBlastOnly = small || UnityEngine.Random.value < 0.5f;
             // Small boats play 3.5 s up to the whole first blast.
-            var length = small ? UnityEngine.Random.Range(3.5f, HornFirstBlast) : takeSecond ? HornFirstBlast : clip.length;
+            var length = small ? UnityEngine.Random.Range(3.5f, HornFirstBlast) : firstBlastOnly ? HornFirstBlast : clip.length;
             var gain = HornGain * HornVolume.Value * Mathf.Max(1f, MasterVolume.Value)
                 * Mathf.Lerp(0.7f, 1.1f, frac) * Mathf.Lerp(1f, _speedFactor, 0.5f)
                 * UnityEngine.Random.Range(0.85f, 1f);
             // The range handed to the player grows from 60 to 350 with the ship's length.
             var range = Mathf.Lerp(60f, 350f, frac);
-            var attack = small && length < HornFirstBlast ? 0.8f : takeSecond ? 1.5f : 2f;
+            var attack = small && length < HornFirstBlast ? 0.8f : firstBlastOnly ? 1.5f : 2f;
             if (_player.PlayAtShip("Ship Horn (nearby)", clip, 0f, length, gain, pitch, ship.Transform, ship.HornOffset, range,
                 listener, 0.05f, attack))
             {
