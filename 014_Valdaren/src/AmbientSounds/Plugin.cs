@@ -460,7 +460,7 @@ public class Plugin : BaseUnityPlugin
         var oceanWant = Mathf.Max(nearWater, e.WaterFraction > 0.05f ? waterside * 0.6f : 0f) * Low(60f, 350f);
 
         // A quieter swell over the open sea, low down.
-        var seaAmount = openSea * HornGain * Low(20f, RidingDistance);
+        var seaAmount = openSea * 0.55f * Low(20f, 150f);
         var oceanAmount = Mathf.Max(oceanWant, seaAmount);
         // The reason names whichever source gave the larger level.
         Set(Bed.Ocean, oceanAmount * OceanVolume.Value * _speedFactor, oceanAmount <= 0f ? "no shore nearby"
@@ -468,7 +468,7 @@ public class Plugin : BaseUnityPlugin
 
         // City: road density at the camera, from ~1.6x the average, full by ~3.5x, fading out above
         // ~750 m and a little at night.
-        var city = town * Low(RidingDistance, 750f) * Mathf.Lerp(1f, 0.6f, e.Night);
+        var city = town * Low(150f, 750f) * Mathf.Lerp(1f, 0.6f, e.Night);
         Set(Bed.City, city * CityVolume.Value * _speedFactor, $"{e.Urban:0.0}x road density, {e.HeightAboveGround:0} m up");
 
         // Airport: near a runway, fading out above ~260 m.
@@ -496,7 +496,7 @@ public class Plugin : BaseUnityPlugin
         _gullChance = e.OverWater || e.WaterFraction > 0.05f
             ? day * Mathf.Max(harborLift, waterside) * Low(40f, 300f) * (1f - 0.8f * storm) * _speedFactor : 0f;
         _hornChance = Mathf.Max(Near(e.HarbourDistance, 500f, 4000f), Mathf.Max(nearWater * 0.5f, openSea * 0.35f))
-            * Low(RidingDistance, 900f) * _speedFactor;
+            * Low(150f, 900f) * _speedFactor;
     }
 
     // The wind: the game's wind at the camera, lifted on ridges and up high, plus the air rushing
@@ -513,7 +513,7 @@ public class Plugin : BaseUnityPlugin
         var lift = Mathf.Max(heights, 0.8f * ridges);   // whichever it is
         // With no ridge or height, full wind gives 0.55. Height or a ridge lifts this to 1 and
         // adds up to 0.3 even in calm air, so 1 m/s at 1800 m still gives 0.3.
-        var wind = Mathf.Clamp01(breeze * Mathf.Lerp(HornGain, 1f, lift) + 0.3f * lift);
+        var wind = Mathf.Clamp01(breeze * Mathf.Lerp(0.55f, 1f, lift) + 0.3f * lift);
         var rush = 0f;
         if (_riding)   // the craft's own wind, outside or not
         {
@@ -629,7 +629,7 @@ public class Plugin : BaseUnityPlugin
             // Test plays also take a master volume below 1 into account here.
             if (test) gain *= Mathf.Min(MasterVolume.Value, 1f);
             if (_player.PlayOneShot("Seagulls", clip, offset, length, gain, cutoff, where, Listener(),
-                test, GullGain, 1.5f))
+                test, 0.4f, 1.5f))
                 _lastOneShot = $"Seagulls at {DateTime.Now:HH:mm:ss}";
         }
         catch (Exception e) { LogOnce("gulls", "Seagulls failed: " + e.Message); }
