@@ -213,7 +213,7 @@ internal class AmbiencePlayer
     private void ApplyVoice(Voice v)
     {
         // Full muffle leaves 45% of the volume.
-        float cockpit = Mathf.Lerp(1f, 0.45f, _muffle);
+        float cockpit = Mathf.Lerp(1f, Plugin.CockpitGain, _muffle);
         if (v.AtShip)
         {
             float distance = Vector3.Distance(v.Position, _listener);
@@ -229,7 +229,7 @@ internal class AmbiencePlayer
     /// The square root makes muffling bite early: at a muffle of 0.25 the cutoff is already about
     /// 11550 Hz.
     /// </summary>
-    private float CockpitCutoff() { return Mathf.Lerp(22000f, 1100f, Mathf.Pow(_muffle, 0.5f)); }
+    private float CockpitCutoff() { return Mathf.Lerp(22000f, Plugin.CockpitCutoff, Mathf.Pow(_muffle, 0.5f)); }
     /// <summary>
     /// Eases everything toward its targets. Called once a frame on unscaled time, so it does not care
     /// what the time scale is doing.
@@ -242,7 +242,7 @@ internal class AmbiencePlayer
         // The master volume takes 0.4 s for a full swing, and the muffle takes 0.25 s.
         _master = Mathf.MoveTowards(_master, master, dt / 0.4f);
         _muffle = Mathf.MoveTowards(_muffle, muffle, dt / 0.25f);
-        float cockpit = Mathf.Lerp(1f, 0.45f, _muffle);
+        float cockpit = Mathf.Lerp(1f, Plugin.CockpitGain, _muffle);
         float cutoff = CockpitCutoff();
         bool silent = _master <= 0.0005f;
         // Pausing waits until the master has faded out, so sound is never cut off mid-level.

@@ -679,11 +679,11 @@ public class Plugin : BaseUnityPlugin
             if (!_clips.TryGetValue(HornFile, out var clip) || ship.Transform == null) return;
             // Ship length sets loudness and range: from 20 m long (frac 0) to 300 m long (frac 1).
             var frac = Mathf.InverseLerp(20f, 300f, ship.Length);
-            var small = ship.Length < 60f;
+            var small = ship.Length < NearbyShips.SmallBoat;
             // Small boats run from 1.6 at 8 m to 1.3 at 60 m. Bigger ships run from 1.15 at 60 m
             // to 0.72 at 330 m, so the pitch drops as the length crosses 60 m.
-            var pitch = small ? Mathf.Lerp(1.6f, 1.3f, Mathf.InverseLerp(8f, 60f, ship.Length))
-                : Mathf.Lerp(1.15f, 0.72f, Mathf.InverseLerp(60f, 330f, ship.Length));
+            var pitch = small ? Mathf.Lerp(1.6f, 1.3f, Mathf.InverseLerp(8f, NearbyShips.SmallBoat, ship.Length))
+                : Mathf.Lerp(1.15f, 0.72f, Mathf.InverseLerp(NearbyShips.SmallBoat, 330f, ship.Length));
             pitch *= UnityEngine.Random.Range(0.97f, 1.03f);
             // Small boats play a part of the first blast; the rest the first blast or the whole recording.
             var firstBlastOnly = small || UnityEngine.Random.value < 0.5f;
