@@ -13,7 +13,6 @@ using BepInEx.Configuration;
 using Valdaren.Shared;
 using UnityEngine;
 using UnityEngine.Networking;
-using Logf = BepInEx.Logging.ManualLogSource;
 
 namespace AmbientSounds;
 
@@ -49,7 +48,7 @@ public class Plugin : BaseUnityPlugin
     private const string GullFile = "seagull";
     private const string HornFile = "boat_horn";
 
-    internal static Logf Log;
+    internal static BepInEx.Logging.ManualLogSource Log;
 
     internal static ConfigEntry<bool> Enabled;
     internal static ConfigEntry<float> MasterVolume;
