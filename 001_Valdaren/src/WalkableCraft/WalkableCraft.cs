@@ -12,7 +12,7 @@ namespace WalkableCraft
     /// The on-foot camera turns with the craft the player is standing on.
     ///
     /// Each frame the change in the craft's orientation since the last frame
-    /// is taken. With the setting on "always" the whole of it is added to the
+    /// is taken. With the setting on Full the whole of it is added to the
     /// camera; otherwise only its turn about the vertical goes into the
     /// camera's heading, and what is left eases back to level. The heading
     /// part always goes into the camera's own angles; the rest is rotated
@@ -229,7 +229,7 @@ namespace WalkableCraft
             float dt = Mathf.Clamp(Time.unscaledDeltaTime, 0f, 0.1f);
             if (body != null && mode == CameraFollowMode.Full)
             {
-                // Always: keep the whole rotation, pitch and roll together,
+                // Full: keep the whole rotation, pitch and roll together,
                 // so the horizon rolls as the craft rolls.
                 _tilt = Quaternion.Normalize(turn * _tilt);
             }
@@ -258,7 +258,7 @@ namespace WalkableCraft
             // The heading part of what is left goes into the camera's own
             // angles; only the rest stays to be rotated in after the update.
             Quaternion swing;
-            // In Always mode as well, the yaw part is moved into the camera's angles every frame.
+            // In Full mode as well, the yaw part is moved into the camera's angles every frame.
             // After this, _tilt holds only pitch and roll.
             var rest = TwistAboutUp(_tilt, out swing);
             AddYaw(camera, rest);
