@@ -240,7 +240,6 @@ namespace WalkableCraft
                     // The turn about the vertical alone goes into the heading;
                     // adding pitch would point the camera sideways in every
                     // banked turn.
-                    Quaternion _;
                     // The swing is dropped here; only the yaw reaches the camera's angles.
                     AddYaw(camera, TwistAboutUp(turn, out _));
                 }
