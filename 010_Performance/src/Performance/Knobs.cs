@@ -23,11 +23,11 @@ namespace Performance
         public float WeatherParticles = 1f;
         public bool PredictorLite;
 
-        // All defaults: what Vanilla gets.
+        // All defaults: what Off gets.
         public static readonly Knobs Untouched = new Knobs();
 
         /// <summary>
-        /// Every preset except Vanilla and unrecognised values gets a new instance, so callers may
+        /// Every preset except Off and unrecognised values gets a new instance, so callers may
         /// change the result freely.
         /// </summary>
         public static Knobs For(Preset preset)
@@ -75,9 +75,9 @@ namespace Performance
                 case Preset.Custom:
                     return FromConfig();
 
-                default: // Vanilla: the stock toggles, no numbers to push around
+                default: // Off: the stock toggles, no numbers to push around
                     // This is one shared instance. Any change a caller makes to it would also show
-                    // up for every later Vanilla and unknown preset.
+                    // up for every later Off and unknown preset.
                     return Untouched;
             }
         }
