@@ -534,9 +534,8 @@ internal static class Tweaks
 
     private static void RefreshPost()
     {
-        foreach (var p in Object.FindObjectsByType<PostProcessingSettingsScript>(FindObjectsSortMode.None))
+        foreach (var post in Object.FindObjectsByType<PostProcessingSettingsScript>(FindObjectsSortMode.None))
         {
-            var post = p;
             if (post != null)
             {
                 _post = post;
