@@ -139,9 +139,9 @@ namespace Performance
             {
                 if (!Plugin.FixBrokenCrafts.Value || __instance == null || __instance.IsLocal || aircraftScript == null) return;
                 var craftPos = aircraftScript.transform.position;
-                // Negated so NaN or infinity counts as insane; 1e14 is (10,000 km)², compared
-                // against the squared distance.
-                bool insane = !(craftPos.sqrMagnitude < 1e14f);
+                // Negated so NaN or infinity counts as insane; the squared distance is compared
+                // against MaxCraftDistance squared, (10,000 km)².
+                bool insane = !(craftPos.sqrMagnitude < MaxCraftDistance * MaxCraftDistance);
                 int hidden = 0, total = 0;
                 // True includes inactive renderers, so ones enabled later are checked too.
                 foreach (var r in aircraftScript.GetComponentsInChildren<Renderer>(true))
