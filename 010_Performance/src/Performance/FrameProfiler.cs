@@ -452,9 +452,9 @@ internal static class FrameProfiler {
             // Phases under 0.05 ms/frame and steps under 0.03 ms/frame are dropped to keep the
             // line short.
             sb.Append("Phases (ms/frame): ").Append(string.Join(", ", phases.Where(p => p.Value >= 0.05).Select(p => $"{p.Key} {p.Value:F2}"))).Append(". ");
-            var calls = Enumerable.Range(0, _systems).Select(i => (i, ms: WindowTicks[i] * TickMs / _frames)).Where(x => x.ms >= 0.03).OrderByDescending(x => x.ms).Take(30)
+            var steps = Enumerable.Range(0, _systems).Select(i => (i, ms: WindowTicks[i] * TickMs / _frames)).Where(x => x.ms >= 0.03).OrderByDescending(x => x.ms).Take(30)
                 .Select(x => $"{Names[x.i]} {x.ms:F2} (max {MaxTicks[x.i] * TickMs:F1}" + (WindowCalls[x.i] > _frames * 1.5f ? $", x{(float)WindowCalls[x.i] / _frames:F1}/frame, most {MaxCalls[x.i]}" : "") + ")");
-            sb.Append("Steps (ms/frame, worst frame): ").Append(string.Join(", ", calls)).Append(". ");
+            sb.Append("Steps (ms/frame, worst frame): ").Append(string.Join(", ", steps)).Append(". ");
             sb.Append($"Managed allocations at least {_allocated / 1048576.0 / Math.Max(window, 0.001):F1} MB/s ({_allocated / 1024.0 / _frames:F0} KB/frame), " +
                       $"{_collections} collection(s){(_gcFrames > 0 ? $" (frames with one: {_gcFrameTicks * TickMs / _gcFrames:F0} ms avg, worst {_gcFrameMax * TickMs:F0} ms)" : "")}, heap {GC.GetTotalMemory(false) / 1048576} MB.");
             Plugin.Log.LogInfo(sb.ToString());
@@ -586,9 +586,9 @@ internal static class FrameProfiler {
         sb.Append($"terrains {terrains.Length} active");
         if (terrains.Length > 0) {
             // Only the first active terrain's settings are shown.
-            var td = terrains[0];
-            sb.Append($" (first: pixelError {td.heightmapPixelError}, basemap {td.basemapDistance:F0} m, instanced {td.drawInstanced}, shadows {td.shadowCastingMode}, " +
-                      $"trees {td.drawTreesAndFoliage}/{td.treeDistance:F0} m, detail {td.detailObjectDistance:F0} m)");
+            var first = terrains[0];
+            sb.Append($" (first: pixelError {first.heightmapPixelError}, basemap {first.basemapDistance:F0} m, instanced {first.drawInstanced}, shadows {first.shadowCastingMode}, " +
+                      $"trees {first.drawTreesAndFoliage}/{first.treeDistance:F0} m, detail {first.detailObjectDistance:F0} m)");
         }
         // The census cost is reported because this pass lands inside a frame that is being
         // measured.
