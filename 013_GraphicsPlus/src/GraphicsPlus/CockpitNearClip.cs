@@ -42,7 +42,7 @@ internal static class CockpitNearClip
         {
             // The settings go into that plugin's own config file, found through the chainloader by
             // its GUID.
-            if (!BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue("jalteria.sp2.graphicsplus", out BepInEx.PluginInfo info)
+            if (!BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue(Plugin.Guid, out BepInEx.PluginInfo info)
                 || info.Instance == null)
             {
                 return false; // config binding waits on the plugin instance

@@ -520,7 +520,7 @@ namespace GraphicsPlus
 
     // Hands our values back before the game and the Performance mod apply theirs.
     [HarmonyPatch(typeof(PostProcessingSettingsScript), "ApplyPostProcessingSettings")]
-    [HarmonyBefore("jalteria.sp2.performance")]
+    [HarmonyBefore(Plugin.PerformanceGuid)]
     [HarmonyPriority(Priority.High)]
     private static class UndoPatch
     {
@@ -541,7 +541,7 @@ namespace GraphicsPlus
 
     // Pushes our values after the game and the Performance mod have set theirs.
     [HarmonyPatch(typeof(PostProcessingSettingsScript), "ApplyPostProcessingSettings")]
-    [HarmonyAfter("jalteria.sp2.performance")]
+    [HarmonyAfter(Plugin.PerformanceGuid)]
     [HarmonyPriority(Priority.Low)]
     private static class ApplyPatch
     {

@@ -217,7 +217,7 @@ namespace GraphicsPlus
 
         // The floors are raised again after the game and the Performance mod have applied theirs.
         [HarmonyPatch(typeof(ShadowQualitySettings), "ApplyShadowSettings")]
-        [HarmonyAfter("jalteria.sp2.performance")]
+        [HarmonyAfter(Plugin.PerformanceGuid)]
         [HarmonyPriority(Priority.Low)]
         private static class ShadowFloorPatch
         {
@@ -229,7 +229,7 @@ namespace GraphicsPlus
         }
 
         [HarmonyPatch(typeof(GeneralQualitySettings), "ApplyUnityQualitySettings")]
-        [HarmonyAfter("jalteria.sp2.performance")]
+        [HarmonyAfter(Plugin.PerformanceGuid)]
         [HarmonyPriority(Priority.Low)]
         private static class GeneralFloorPatch
         {
