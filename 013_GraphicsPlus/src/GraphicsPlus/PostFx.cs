@@ -474,7 +474,7 @@ namespace GraphicsPlus
       // With no light to follow, the flare keeps its full strength.
       if (sunT == null) { status = "No light found"; return 1f; }
 
-      float belt = _sunLight != null ? _sunLight.intensity : 1f;
+      float intensity = _sunLight != null ? _sunLight.intensity : 1f;
       const float horizonBand = 0.1f;
 
       // Which body the light follows is checked by comparing directions, with
@@ -505,16 +505,16 @@ namespace GraphicsPlus
           : $"Moon: {Plugin.MoonFlares.Value:P0} of {MoonFlareCeiling:P0}";
 
         // Softly fades in as the light rises from its lowest intensity.
-        var moonBelt = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0f, 0.02f, belt));
-        return moonStrength * moonBelt;
+        var moonLevel = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0f, 0.02f, intensity));
+        return moonStrength * moonLevel;
       }
 
       // Fades out as the light's intensity drops towards zero.
       {
         // Full at intensity 0.1 and half at 0.05.
-        float belted = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0f, horizonBand, belt));
-        status = belted >= 0.999f ? "Sun" : $"Sun, fading ({belted:P0})";
-        return belted;
+        float sunLevel = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0f, horizonBand, intensity));
+        status = sunLevel >= 0.999f ? "Sun" : $"Sun, fading ({sunLevel:P0})";
+        return sunLevel;
       }
     }
 
