@@ -176,7 +176,7 @@ namespace BrasaTor
                 // open resets it to false.
                 BrasaTor.Reports.ReportDialogScript.OpenAsCrash = fromCrash;
                 _reportDialog = Game.Instance.UserInterface
-                    .CreateDialog<BrasaTor.Reports.ReportDialogScript>("Mods/BrasaTor/Report");
+                    .CreateDialog<BrasaTor.Reports.ReportDialogScript>(BrasaTor.Reports.ReportDialogScript.LayoutPath);
                 // Cleared on close, so the next call opens a fresh dialog.
                 _reportDialog.Closed += d => _reportDialog = null;
             }
@@ -210,10 +210,10 @@ namespace BrasaTor
                 var data = collection.Task.Result;
                 var form = new BrasaTor.Reports.ReportForm
                 {
-                    Description = "(debug report, not sent)", Mod = data.SuspectedMod ?? "unsure"
+                    Description = "(debug report, not sent)", Mod = data.SuspectedMod ?? BrasaTor.Reports.ReportBuilder.Unsure
                 };
                 // Packed here only so its size can be logged.
-                var packed = BrasaTor.Reports.ReportBuilder.Pack(data, form, 1500000);
+                var packed = BrasaTor.Reports.ReportBuilder.Pack(data, form, BrasaTor.Reports.ReportBuilder.MaxCompressedBytes);
                 // The name has minute resolution, so two debug reports in the same minute
                 // overwrite each other.
                 var path = System.IO.Path.Combine(
@@ -328,10 +328,10 @@ namespace BrasaTor
             {
                 // The panel's own path skips this chain and is built below.
                 if (path != PanelXmlPath)
-                    if (path == "Mods/BrasaTor/Report") { __result = BrasaTor.Reports.ReportDialogScript.BuildLayout(); return false; }
-                    else if (path == "Mods/BrasaTor/CrashNotice") { __result = BrasaTor.Reports.CrashNoticeScript.BuildLayout(); return false; }
-                    else if (path == "Mods/BrasaTor/UpdateNotice") { __result = BrasaTor.Updates.UpdateNoticeScript.BuildLayout(); return false; }
-                    else if (path == "Mods/BrasaTor/BugReportNotice") { __result = BrasaTor.Reports.BugReportNoticeScript.BuildLayout(); return false; }
+                    if (path == BrasaTor.Reports.ReportDialogScript.LayoutPath) { __result = BrasaTor.Reports.ReportDialogScript.BuildLayout(); return false; }
+                    else if (path == BrasaTor.Reports.CrashNoticeScript.LayoutPath) { __result = BrasaTor.Reports.CrashNoticeScript.BuildLayout(); return false; }
+                    else if (path == BrasaTor.Updates.UpdateNoticeScript.LayoutPath) { __result = BrasaTor.Updates.UpdateNoticeScript.BuildLayout(); return false; }
+                    else if (path == BrasaTor.Reports.BugReportNoticeScript.LayoutPath) { __result = BrasaTor.Reports.BugReportNoticeScript.BuildLayout(); return false; }
                     else return true;
                 __result = ValdarenPanelScript.BuildLayout();
                 return false;

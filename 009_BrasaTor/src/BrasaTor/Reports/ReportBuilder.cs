@@ -380,7 +380,7 @@ namespace BrasaTor.Reports
         // Adds a continuation line to the entry in the making, or leaves a marker once it is long enough.
         private static void AddLine(string line, ref LogState c)
         {
-            if (c.entryLines < 80)
+            if (c.entryLines < MaxBlockLines)
             {
                 c.entry.Append('\n').Append(line);
                 c.entryLines++;
@@ -576,7 +576,7 @@ namespace BrasaTor.Reports
             j.Begin('{');
             // Format 1, the same number ToText prints. Optional fields below are left out when
             // null rather than written as null.
-            j.Prop("v").Num(1);
+            j.Prop("v").Num(ReportData.ProtocolVersion);
             j.Prop("source").Str("game");
             j.Prop("client").Str(d.Client ?? "BrasaTor");
             j.Prop("description").Str(form.Description);
@@ -699,7 +699,7 @@ namespace BrasaTor.Reports
         public static string ToText(ReportData d, ReportForm form)
         {
             StringBuilder s = new StringBuilder();
-            s.Append("Valdaren Mods problem report (").Append(d.Client).Append(", report format ").Append(1).Append(")\n\n");
+            s.Append("Valdaren Mods problem report (").Append(d.Client).Append(", report format ").Append(ReportData.ProtocolVersion).Append(")\n\n");
             s.Append("What happened:\n").Append(form.Description).Append("\n\n");
             s.Append("Which mod: ").Append(string.IsNullOrEmpty(form.Mod) ? Unsure : form.Mod).Append("\n\n");
 

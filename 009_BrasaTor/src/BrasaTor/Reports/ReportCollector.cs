@@ -95,7 +95,7 @@ namespace BrasaTor.Reports
             // object is touched.
             var task = Task.Run(() =>
             {
-                LogExtract log = ReportBuilder.ReadLog(logPath, 3000, 1000000, 1500000, crash != null);
+                LogExtract log = ReportBuilder.ReadLog(logPath, ReportBuilder.TailLines, 1000000, 1500000, crash != null);
                 data.Errors = log.Errors;
                 data.Tail = log.Tail;
                 data.TotalLines = log.TotalLines;

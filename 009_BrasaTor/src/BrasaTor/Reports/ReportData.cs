@@ -50,6 +50,6 @@ namespace BrasaTor.Reports
     internal sealed class ReportForm
     {
         public string Description = "";
-        public string Mod = "unsure";
+        public string Mod = ReportBuilder.Unsure;
     }
 }
