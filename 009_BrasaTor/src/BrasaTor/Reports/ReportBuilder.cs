@@ -501,7 +501,7 @@ namespace BrasaTor.Reports
             // The window is the 300 lines before the crash line, or before the end of the log,
             // with no upper bound. Sorting by LastLine ascending makes GuessMod try the block
             // nearest the end first.
-            int from = log.CrashLine > 0 ? log.CrashLine - MaxUniqueBlocks : log.TotalLines - MaxUniqueBlocks;
+            int from = log.CrashLine > 0 ? log.CrashLine - 300 : log.TotalLines - 300;
             return GuessMod(log.Blocks.Where(b => b.LastLine >= from).OrderBy(b => b.LastLine).ToList(), mods);
         }
 
