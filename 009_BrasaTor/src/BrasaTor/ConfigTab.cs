@@ -93,7 +93,7 @@ internal class ConfigTab : MenuTab
         _builder = builder;
         _statusRows.Clear();
         _statusGroup = null;
-        var custom = builder.Parent;
+        var root = builder.Parent;
         if (_status != null || _actions != null)
         {
             builder.Header("Status", false);
@@ -102,10 +102,10 @@ internal class ConfigTab : MenuTab
             if (buttons != null && buttons.Count > 0)
             {
                 // At most three buttons to a row, spread evenly over the rows.
-                var per = (buttons.Count + 2) / 3;        // rows needed
+                var rows = (buttons.Count + 2) / 3;       // rows needed
                 // Rows are filled first, then spread: 4 buttons give 2 rows of 2, and 7 give rows
                 // of 3, 3 and 1.
-                var cols = (buttons.Count + per - 1) / per;
+                var cols = (buttons.Count + rows - 1) / rows;
                 for (int i = 0; i < buttons.Count; i += cols)
                     builder.Buttons(buttons.Skip(i).Take(cols).ToList(), "btn-default");
             }
@@ -120,7 +120,7 @@ internal class ConfigTab : MenuTab
         foreach (var group in groups)
         {
             // Each section starts back at the tab's root, whatever parent earlier steps left set.
-            builder.Parent = custom;
+            builder.Parent = root;
             builder.Header(group.Key, !first);
             first = false;
             foreach (var entry in group)
@@ -130,7 +130,7 @@ internal class ConfigTab : MenuTab
                 catch (Exception e) { Plugin.Log.LogWarning(string.Format("Couldn't show setting {0}: {1}", entry.Definition, e.Message)); }
             }
         }
-        builder.Parent = custom;
+        builder.Parent = root;
     }
 
     /// <summary>Writes the current status rows into this tab's text rows, adding or removing
@@ -145,13 +145,13 @@ internal class ConfigTab : MenuTab
             _statusRows[_statusRows.Count - 1].Widget.Destroy();
             _statusRows.RemoveAt(_statusRows.Count - 1);
         }
-        var custom = _builder.Parent;
+        var previous = _builder.Parent;
         // New rows must be created inside the status group; the previous parent is restored
         // afterwards.
         _builder.Parent = _statusGroup;
         while (_statusRows.Count < rows.Count)
             _statusRows.Add(_builder.Text("", ""));
-        _builder.Parent = custom;
+        _builder.Parent = previous;
         // Only write what changed.
         for (int i = 0; i < rows.Count; i++)
         {
