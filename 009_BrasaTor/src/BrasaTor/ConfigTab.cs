@@ -167,7 +167,7 @@ internal class ConfigTab : MenuTab
     }
 
     private static List<string> Tags(ConfigEntryBase entry)
-        => ((object[])entry.Description?.Tags ?? Array.Empty<object>()).OfType<string>().ToList();
+        => (entry.Description?.Tags ?? Array.Empty<object>()).OfType<string>().ToList();
 
     private static string Tag(List<string> tags, string key)
         => tags.Where(t => t.StartsWith("valdaren:" + key + "=")).Select(t => t.Substring(key.Length + 10)).FirstOrDefault();
