@@ -294,19 +294,19 @@ namespace BrasaTor
                     break;
 
                 case NumericSetting<int> intSetting when intSetting.UseSpinnerUI:
-                    var values_ = new List<string>();
+                    var stepValues = new List<string>();
                     // One entry per step from Min to Max. A Step below 1 counts as 1, so the loop
                     // always advances.
                     for (var v = intSetting.Min; v <= intSetting.Max; v += System.Math.Max(1, intSetting.Step))
                     {
-                        values_.Add(intSetting.GetDisplayValue(v));
+                        stepValues.Add(intSetting.GetDisplayValue(v));
                     }
-                    builder.Spinner(name, description, values_, intSetting.DisplayValue,
+                    builder.Spinner(name, description, stepValues, intSetting.DisplayValue,
                         x =>
                         {
                             // IndexOf takes the first match, so equal display strings resolve to
                             // the earlier value.
-                            var index = values_.IndexOf(x);
+                            var index = stepValues.IndexOf(x);
                             if (index >= 0)
                             {
                                 // Index back to value: Min 2, Step 3, index 2 gives 2 + 2 * 3 = 8.
