@@ -56,7 +56,7 @@ namespace BrasaTor.Reports
             foreach (string raw in lines)
             {
                 string line = raw.Trim();
-                if (line == "Crash!!!" || line.StartsWith("A crash has been intercepted by the crash handler", StringComparison.Ordinal)) return true;
+                if (line == ReportBuilder.CrashStart || line.StartsWith(ReportBuilder.CrashIntercepted, StringComparison.Ordinal)) return true;
             }
             return false;
         }
