@@ -13,7 +13,6 @@ using BepInEx.Configuration;
 using Valdaren.Shared;
 using UnityEngine;
 using UnityEngine.Networking;
-using Logf = BepInEx.Logging.ManualLogSource;
 
 namespace AmbientSounds;
 
@@ -49,7 +48,7 @@ public class Plugin : BaseUnityPlugin
     private const string GullFile = "seagull";
     private const string HornFile = "boat_horn";
 
-    internal static Logf Log;
+    internal static BepInEx.Logging.ManualLogSource Log;
 
     internal static ConfigEntry<bool> Enabled;
     internal static ConfigEntry<float> MasterVolume;
@@ -460,7 +459,7 @@ public class Plugin : BaseUnityPlugin
         var oceanWant = Mathf.Max(nearWater, e.WaterFraction > 0.05f ? waterside * 0.6f : 0f) * Low(60f, 350f);
 
         // A quieter swell over the open sea, low down.
-        var seaAmount = openSea * HornGain * Low(20f, RidingDistance);
+        var seaAmount = openSea * 0.55f * Low(20f, 150f);
         var oceanAmount = Mathf.Max(oceanWant, seaAmount);
         // The reason names whichever source gave the larger level.
         Set(Bed.Ocean, oceanAmount * OceanVolume.Value * _speedFactor, oceanAmount <= 0f ? "no shore nearby"
@@ -468,7 +467,7 @@ public class Plugin : BaseUnityPlugin
 
         // City: road density at the camera, from ~1.6x the average, full by ~3.5x, fading out above
         // ~750 m and a little at night.
-        var city = town * Low(RidingDistance, 750f) * Mathf.Lerp(1f, 0.6f, e.Night);
+        var city = town * Low(150f, 750f) * Mathf.Lerp(1f, 0.6f, e.Night);
         Set(Bed.City, city * CityVolume.Value * _speedFactor, $"{e.Urban:0.0}x road density, {e.HeightAboveGround:0} m up");
 
         // Airport: near a runway, fading out above ~260 m.
@@ -496,7 +495,7 @@ public class Plugin : BaseUnityPlugin
         _gullChance = e.OverWater || e.WaterFraction > 0.05f
             ? day * Mathf.Max(harborLift, waterside) * Low(40f, 300f) * (1f - 0.8f * storm) * _speedFactor : 0f;
         _hornChance = Mathf.Max(Near(e.HarbourDistance, 500f, 4000f), Mathf.Max(nearWater * 0.5f, openSea * 0.35f))
-            * Low(RidingDistance, 900f) * _speedFactor;
+            * Low(150f, 900f) * _speedFactor;
     }
 
     // The wind: the game's wind at the camera, lifted on ridges and up high, plus the air rushing
@@ -510,10 +509,10 @@ public class Plugin : BaseUnityPlugin
         var heights = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(300f, 1800f, e.Altitude));
         var ridges = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(15f, 120f, e.Prominence))
             * Low(40f, 300f);   // close to the ground only
-        var storming = Mathf.Max(heights, 0.8f * ridges);   // whichever it is
+        var lift = Mathf.Max(heights, 0.8f * ridges);   // whichever it is
         // With no ridge or height, full wind gives 0.55. Height or a ridge lifts this to 1 and
         // adds up to 0.3 even in calm air, so 1 m/s at 1800 m still gives 0.3.
-        var wind = Mathf.Clamp01(breeze * Mathf.Lerp(HornGain, 1f, storming) + 0.3f * storming);
+        var wind = Mathf.Clamp01(breeze * Mathf.Lerp(0.55f, 1f, lift) + 0.3f * lift);
         var rush = 0f;
         if (_riding)   // the craft's own wind, outside or not
         {
@@ -629,7 +628,7 @@ public class Plugin : BaseUnityPlugin
             // Test plays also take a master volume below 1 into account here.
             if (test) gain *= Mathf.Min(MasterVolume.Value, 1f);
             if (_player.PlayOneShot("Seagulls", clip, offset, length, gain, cutoff, where, Listener(),
-                test, GullGain, 1.5f))
+                test, 0.4f, 1.5f))
                 _lastOneShot = $"Seagulls at {DateTime.Now:HH:mm:ss}";
         }
         catch (Exception e) { LogOnce("gulls", "Seagulls failed: " + e.Message); }
@@ -659,12 +658,12 @@ public class Plugin : BaseUnityPlugin
                 * Mathf.Lerp(1f, 0.35f, frac) * (test ? 1f : Mathf.Lerp(0.7f, 1f, chance));
             var cutoff = Mathf.Lerp(5000f, 1500f, frac);
             // 55% of the time only the first blast (HornFirstBlast) is played.
-            var takeSecond = UnityEngine.Random.value < 0.55f;
-            var length = takeSecond ? HornFirstBlast : clip.length;
+            var firstBlastOnly = UnityEngine.Random.value < 0.55f;
+            var length = firstBlastOnly ? HornFirstBlast : clip.length;
             // As with the gull test, a master volume below 1 is applied here for test plays.
             if (test) gain *= Mathf.Min(MasterVolume.Value, 1f);
             if (_player.PlayOneShot("Ship Horn", clip, 0f, length, gain, cutoff, where, Listener(),
-                test, 0.05f, takeSecond ? 1.5f : 2f))
+                test, 0.05f, firstBlastOnly ? 1.5f : 2f))
                 _lastOneShot = $"Ship horn{(nearHarbor && !test ? " from " + _env.Harbour : "")} at {DateTime.Now:HH:mm:ss}";
         }
         catch (Exception e) { LogOnce("horn", "Ship horn failed: " + e.Message); }
@@ -679,22 +678,22 @@ public class Plugin : BaseUnityPlugin
             if (!_clips.TryGetValue(HornFile, out var clip) || ship.Transform == null) return;
             // Ship length sets loudness and range: from 20 m long (frac 0) to 300 m long (frac 1).
             var frac = Mathf.InverseLerp(20f, 300f, ship.Length);
-            var small = ship.Length < 60f;
+            var small = ship.Length < NearbyShips.SmallBoat;
             // Small boats run from 1.6 at 8 m to 1.3 at 60 m. Bigger ships run from 1.15 at 60 m
             // to 0.72 at 330 m, so the pitch drops as the length crosses 60 m.
-            var pitch = small ? Mathf.Lerp(1.6f, 1.3f, Mathf.InverseLerp(8f, 60f, ship.Length))
-                : Mathf.Lerp(1.15f, 0.72f, Mathf.InverseLerp(60f, 330f, ship.Length));
+            var pitch = small ? Mathf.Lerp(1.6f, 1.3f, Mathf.InverseLerp(8f, NearbyShips.SmallBoat, ship.Length))
+                : Mathf.Lerp(1.15f, 0.72f, Mathf.InverseLerp(NearbyShips.SmallBoat, 330f, ship.Length));
             pitch *= UnityEngine.Random.Range(0.97f, 1.03f);
             // Small boats play a part of the first blast; the rest the first blast or the whole recording.
-            var takeSecond = small || UnityEngine.Random.value < 0.5f;
+            var firstBlastOnly = small || UnityEngine.Random.value < 0.5f;
             // Small boats play 3.5 s up to the whole first blast.
-            var length = small ? UnityEngine.Random.Range(3.5f, HornFirstBlast) : takeSecond ? HornFirstBlast : clip.length;
+            var length = small ? UnityEngine.Random.Range(3.5f, HornFirstBlast) : firstBlastOnly ? HornFirstBlast : clip.length;
             var gain = HornGain * HornVolume.Value * Mathf.Max(1f, MasterVolume.Value)
                 * Mathf.Lerp(0.7f, 1.1f, frac) * Mathf.Lerp(1f, _speedFactor, 0.5f)
                 * UnityEngine.Random.Range(0.85f, 1f);
             // The range handed to the player grows from 60 to 350 with the ship's length.
             var range = Mathf.Lerp(60f, 350f, frac);
-            var attack = small && length < HornFirstBlast ? 0.8f : takeSecond ? 1.5f : 2f;
+            var attack = small && length < HornFirstBlast ? 0.8f : firstBlastOnly ? 1.5f : 2f;
             if (_player.PlayAtShip("Ship Horn (nearby)", clip, 0f, length, gain, pitch, ship.Transform, ship.HornOffset, range,
                 listener, 0.05f, attack))
             {
