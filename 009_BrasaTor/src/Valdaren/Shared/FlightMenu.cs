@@ -16,7 +16,7 @@ internal static class FlightMenu
     /// <summary>Adds a button to the menu, or returns null when one with that id is already
     /// there. With <paramref name="below"/> set, the button goes right after that sibling.</summary>
     public static ButtonWidget AddButton(Widget menu, string id, string text, string tooltip,
-                                         Action onClick, string color = "#9C86D9", string below = null)
+                                         Action onClick, string color = Lavender, string below = null)
     {
         // Repeated calls with the same id return null instead of stacking duplicates, so callers
         // must not assume a button came back.
