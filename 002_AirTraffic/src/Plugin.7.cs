@@ -235,7 +235,7 @@ namespace AirTraffic
             {
                 // Each lap builds a new circuit from where the last one ended. Touch-and-go holds
                 // only while lap < laps, so the final lap ends in a full-stop landing.
-                ops = new LegFlyer(flyer, new bt { laps = laps, origin = origin, pf = MakePath, pa = this, profile = profile, flight = flight }.NextLap);
+                ops = new LegFlyer(flyer, new TouchAndGoPlanner { laps = laps, origin = origin, makePath = MakePath, plugin = this, profile = profile, flight = flight }.NextLap);
             }
 
             flight.Op = op;

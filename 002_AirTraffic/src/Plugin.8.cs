@@ -4,12 +4,12 @@ namespace AirTraffic
 {
     public partial class Plugin
     {
-        private sealed partial class bt
+        private sealed partial class TouchAndGoPlanner
         {
             internal int laps;
             internal RunwayEnd origin;
-            internal System.Func<Vector3, float, float, float, bool, FlightPath> pf;
-            internal Plugin pa;
+            internal System.Func<Vector3, float, float, float, bool, FlightPath> makePath;
+            internal Plugin plugin;
             internal AircraftProfile profile;
             internal Flight flight;
 
@@ -32,13 +32,13 @@ namespace AirTraffic
                 // touchdown window is free, the last try is used anyway.
                 for (int attempt = 0; attempt < 4; attempt++)
                 {
-                    path = pf(prev.Absolute, prev.Speed, Mathf.Max(runwayLeft, 200f), attempt * 1500f, another);
+                    path = makePath(prev.Absolute, prev.Speed, Mathf.Max(runwayLeft, 200f), attempt * 1500f, another);
                     seconds = PathFlyer.SecondsBetween(path, 0f, path.TouchdownAt, prev.Speed);
                     if (origin.IsFree(now + seconds - 15f, now + seconds + 25f, MaxStoppedOnRunway))
                         break;
                 }
 
-                path.BuildTerrainFloor(pa._runways, profile.TerrainClearance);
+                path.BuildTerrainFloor(plugin._runways, profile.TerrainClearance);
                 // Same window that was checked: 15 s before to 25 s after touchdown.
                 origin.Reserve(now + seconds - 15f, now + seconds + 25f);
                 flight.Laps = legs + 1;
