@@ -224,8 +224,8 @@ internal static class AirLights
             var beacon = clock % BeaconPeriod;
             // Top and bottom beacons alternate half a beat apart: the top burns from 0 to 0.12 s,
             // the bottom from 0.5 to 0.62 s.
-            var bOn = beacon < 0.12f;
-            var tOn = beacon >= 0.5f && beacon < 0.62f;
+            var topBeaconOn = beacon < 0.12f;
+            var bottomBeaconOn = beacon >= 0.5f && beacon < 0.62f;
             var landing = false;
             // A throwing callback leaves the landing light off and the mask at all kinds.
             try { landing = car.Landing != null && car.Landing(); }
@@ -275,11 +275,11 @@ internal static class AirLights
                         intensity = 1f; dayWeight = 0.45f; pixels = 1.5f; size = 1.8f; c = new Color(0.92f, 0.96f, 1f);
                         break;
                     case GlowKind.BeaconTop:
-                        if (!bOn) continue;
+                        if (!topBeaconOn) continue;
                         intensity = 1f; dayWeight = 0f; pixels = 1.3f; size = 1.4f; c = new Color(1, 0.10f, 0.05f);
                         break;
                     case GlowKind.BeaconBottom:
-                        if (!tOn) continue;
+                        if (!bottomBeaconOn) continue;
                         intensity = 1f; dayWeight = 0f; pixels = 1.3f; size = 1.4f; c = new Color(1, 0.10f, 0.05f);
                         break;
                     case GlowKind.Landing:

@@ -146,8 +146,8 @@ namespace AirTraffic
             foreach (var f in _flights)
             {
                 string route = RouteLabel(f, " > ");
-                var alc = f.Light;
-                if (f.Loading || alc == null || alc.Destroyed)
+                var airliner = f.Light;
+                if (f.Loading || airliner == null || airliner.Destroyed)
                 {
                     yield return (route, f.Loading ? "building model" : "gone");
                     continue;
@@ -157,7 +157,7 @@ namespace AirTraffic
                 string waiting = f.GroundOps != null && f.GroundOps.OnGroundOps
                     ? f.GroundOps.Waiting ?? f.GroundOps.GiveUp : null;
                 // Flat distance in km with one decimal: 12345 m shows as "12.3 km".
-                yield return (route, $"{alc.Phase}, {Flat(alc.AbsolutePosition - PlayerPosition) / 1000f:F1} km"
+                yield return (route, $"{airliner.Phase}, {Flat(airliner.AbsolutePosition - PlayerPosition) / 1000f:F1} km"
                     + (waiting != null ? $" ({waiting})" : ""));
             }
         }
