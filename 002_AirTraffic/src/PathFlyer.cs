@@ -691,8 +691,7 @@ internal class PathFlyer : IFlyer
         _groundRefined = true; // one attempt per path
         try
         {
-            float touchdownDist = Path.TouchdownAt;
-            Vector2 td = Path.PositionXZ(touchdownDist);
+            Vector2 td = Path.PositionXZ(Path.TouchdownAt);
             // Cast from well above the mapped surface; the physics scene is offset by the floating origin.
             Vector3 origin = new Vector3(td.x, Path.GroundEndY + 500f, td.y) - GameWorld.Instance.FloatingOriginOffset;
             int count = Physics.RaycastNonAlloc(origin, Vector3.down, RayHits, 1000f, ~0, QueryTriggerInteraction.Ignore);
