@@ -136,7 +136,7 @@ namespace AirTraffic
         public float Heading;         // nose direction, degrees
         public float FitHalfSpan;     // widest wing half-span of anything that fits; 0 = not checked
         public ParkedAircraft.Spot Spot;
-        public object Occupant;       // an AirTraffic.Ticket, or one of the game's planes
+        public object Occupant;       // the Plugin.Flight holding the stand, or null
         public string Label;          // what to call it
     }
 }

@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace AirTraffic
 {
-    /// One routing job handed to a background thread: build a route for a ticket, and ask whether
+    /// One routing job handed to a background thread: build a route for a flight, and ask whether
     /// other aircraft already obstruct it.
     internal sealed class TaxiRequest
     {
