@@ -151,7 +151,7 @@ internal static class ModelCache
     {
         // Example: "Big/Jet.xml" loses ".xml", its slash becomes "_" and it ends up as
         // "c-Big_Jet". Names are cut to 60 characters.
-        var name = (Bundled.Is(craft) ? craft.Substring("bundled:".Length) : craft);
+        var name = (Bundled.Is(craft) ? craft.Substring(Bundled.Prefix.Length) : craft);
         if (name.EndsWith(".xml", StringComparison.OrdinalIgnoreCase)) name = name[..^4];
         name = Regex.Replace(name, @"[^A-Za-z0-9 ._()\-]", "_").Trim();
         if (name.Length > 60) name = name[..60];

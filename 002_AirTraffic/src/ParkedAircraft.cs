@@ -388,17 +388,17 @@ namespace AirTraffic
                         foreach (VehicleListData.VehicleInfo v in list.vehicles)
                         {
                             if (v?.prefab == null) continue;
-                            string id = "world:" + v.prefab.name.ToLowerInvariant();
+                            string id = WorldModels.Prefix + v.prefab.name.ToLowerInvariant();
                             // Blimps and balloons aren't parked as aircraft.
                             if (!WorldModels.IsKnown(id) || id == "world:blimp" || id == "world:hot air balloon") continue;
                             info.Aircraft = true;
                             if (!info.Models.Contains(id)) info.Models.Add(id);
                         }
                     }
-                    else if (WorldModels.IsKnown("world:" + p.name.ToLowerInvariant()))
+                    else if (WorldModels.IsKnown(WorldModels.Prefix + p.name.ToLowerInvariant()))
                     {
                         info.Aircraft = true;
-                        info.Models.Add("world:" + p.name.ToLowerInvariant());
+                        info.Models.Add(WorldModels.Prefix + p.name.ToLowerInvariant());
                     }
                     // A prefab named like an aircraft but with no known model falls back to a
                     // helicopter, Hercules or Cessna by its name.
@@ -406,7 +406,7 @@ namespace AirTraffic
                     {
                         info.Aircraft = true;
                         string n = p.name.ToLowerInvariant();
-                        info.Models.Add("world:" + (n.Contains("heli") ? "heli" : n.Contains("hercules") ? "hercules" : "cessna"));
+                        info.Models.Add(WorldModels.Prefix + (n.Contains("heli") ? "heli" : n.Contains("hercules") ? "hercules" : "cessna"));
                     }
                 }
             }
@@ -428,7 +428,7 @@ namespace AirTraffic
 
             // Instantiated objects carry "(Clone)" in their name; it is stripped to find the
             // model.
-            string model = "world:" + Regex.Replace(vehicle.name, @"\(Clone\)", "").Trim().ToLowerInvariant();
+            string model = WorldModels.Prefix + Regex.Replace(vehicle.name, @"\(Clone\)", "").Trim().ToLowerInvariant();
             if (!WorldModels.IsKnown(model)) return;
 
             int seed = Hash(target.name) ^ (index * 104729) ^ PlaceHash(target.position);

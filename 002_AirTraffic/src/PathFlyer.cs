@@ -212,7 +212,7 @@ internal class PathFlyer : IFlyer
 
                 if (blocked == null && waitingToStart && RunwayReservation.Blocks(Path.Origin) && !RunwayReservation.DepartureMayGo(Path.Origin))
                 {
-                    blocked = "the runway is kept clear for a player";
+                    blocked = RunwayReservation.KeptClearWhat;
                     weHeldIt = true;
                     RunwayReservation.NoteHeld(Path.Origin, this);
                 }
@@ -343,7 +343,7 @@ internal class PathFlyer : IFlyer
                 if (RunwayReservation.Blocks(strip) && toTouchdown < Mathf.Max(4000f, Path.TouchdownAt - Path.FinalStart))
                 {
                     RunwayReservation.NoteSent(strip, this); // let whoever holds the window fly instead
-                    GoAround("the runway is kept clear for a player");
+                    GoAround(RunwayReservation.KeptClearWhat);
                     _nextKeepClear = Time.time + 3f; // let this new circuit start before checking again
                 }
                 return;
@@ -458,9 +458,8 @@ internal class PathFlyer : IFlyer
             float secondsAway = SecondsBetween(next, 0f, next.TouchdownAt, Speed);
             destination.Reserve(Time.time + secondsAway - 25f, Time.time + secondsAway + 45f);
         }
-        // The reservation reason is matched by its exact text, so wording changes must be made in
-        // both places.
-        string cause = what == "the runway is kept clear for a player" ? what : what + " on the runway";
+        // The reservation reason is matched by its exact text, RunwayReservation.KeptClearWhat.
+        string cause = what == RunwayReservation.KeptClearWhat ? what : what + " on the runway";
         Plugin.Log.LogInfo(giveUp
             ? $"Going around at {destination?.Label ?? "the runway"} again ({cause}): giving up and flying away."
             : $"Going around at {destination?.Label ?? "the runway"}: {cause}.");

@@ -53,7 +53,7 @@ namespace AirTraffic
             MidRouteMinDistanceKm = Config.Bind("Traffic", "MidRouteMinDistanceKm", 5f, new ConfigDescription(
                 "Mid-route airliners never appear closer than this to you, and in front of the camera "
                 + "only beyond twice this (at least 10 km), so they don't pop in before your eyes.", new AcceptableValueRange<float>(2f, 15f), "valdaren:label=Mid-Route Min Distance", "valdaren:unit= km", "valdaren:step=0.5"));
-            Crafts = Config.Bind("Traffic", "Crafts", "Boeing737.xml", 
+            Crafts = Config.Bind("Traffic", "Crafts", DefaultCrafts, 
                 "Your own airliner craft files (relative to your Crafts folder, with .xml), separated by |. "
                 + "The first ones found are used, each baked once into a plain model (not a craft). "
                 + "If none is in your Crafts folder, the airliner that comes with the mod is used, "
