@@ -436,11 +436,11 @@ namespace AirTraffic
         private static bool ArrivalSlot(RunwayEnd r, float at)
         {
             // The arrival needs the runway from 25 s before to 45 s after its due time.
-            if (r.IsFree(at - 25f, at + 45f, MaxStoppedOnRunway)) return true;
+            if (r.IsFree(at - 25f, at + 45f, 20f)) return true;
             // A runway without a reservation window has no other way to fit an arrival.
             if (!RunwayReservation.HasWindow(r)) return false;
             if (!RunwayReservation.ArrivalConflicts(r, at))
-                return Schedule.SlotsFree(r.Slots, Time.time, at - 25f, at + 45f, MaxStoppedOnRunway);
+                return Schedule.SlotsFree(r.Slots, Time.time, at - 25f, at + 45f, 20f);
 
             // A conflicting arrival is sequenced instead: up to 20 slots 15 s apart after the
             // reservation's sequence point, each needing an extra 110 s before it. A sequence
@@ -449,7 +449,7 @@ namespace AirTraffic
             float slot = RunwayReservation.SequenceAfter(r);
             for (int i = 0; i < 20; i++, slot += 15f)
             {
-                if (r.IsFree(slot - 25f - 110f, slot + 45f, MaxStoppedOnRunway)) return true;
+                if (r.IsFree(slot - 25f - 110f, slot + 45f, 20f)) return true;
             }
             return false;
         }
@@ -475,8 +475,8 @@ namespace AirTraffic
             if (departure)
             {
                 var origins = _runways.Where(r => Flat(r.Threshold - player) < radius && r.UsableBy(profile) &&
-                    r.IsFree(now, now + rollTime, MaxStoppedOnRunway) && !GroundActive(r.Airport) &&
-                    RunwayClearForNewTraffic(r, profile, UnknownGroundSafeHeight)).ToList();
+                    r.IsFree(now, now + rollTime, 20f) && !GroundActive(r.Airport) &&
+                    RunwayClearForNewTraffic(r, profile, 2500f)).ToList();
                 if (origins.Count == 0)
                 {
                     _status = $"No runway within {RadiusKm.Value:F0} km is free for a departure yet.";
@@ -509,7 +509,7 @@ namespace AirTraffic
                 RunwayEnd runway = runways[UnityEngine.Random.Range(0, runways.Count)];
                 Spawn(craft, ArrivalStart(runway, profile), runway.Heading, profile.ApproachSpeed, null, runway, 0f, null, type, profile);
                 // The runway is reserved only when the arrival's window needed no sequencing.
-                if (runway.IsFree(now + arrivalTime - 25f, now + arrivalTime + 45f, MaxStoppedOnRunway) ||
+                if (runway.IsFree(now + arrivalTime - 25f, now + arrivalTime + 45f, 20f) ||
                     !RunwayReservation.ArrivalConflicts(runway, now + arrivalTime))
                     runway.Reserve(now + arrivalTime - 25f, now + arrivalTime + 45f);
             }
@@ -583,7 +583,7 @@ namespace AirTraffic
                         float toTouchdown = PathFlyer.SecondsBetween(path, distance, path.TouchdownAt, speed);
                         // The destination must be free around the computed touchdown time; the
                         // same window is reserved once the plane is spawned.
-                        if (!destination.IsFree(now + toTouchdown - 25f, now + toTouchdown + 45f, MaxStoppedOnRunway)) continue;
+                        if (!destination.IsFree(now + toTouchdown - 25f, now + toTouchdown + 45f, 20f)) continue;
 
                         // Out of view, and heading toward the player, is better.
                         Vector2 towardPlayer = new Vector2(player.x - at.x, player.z - at.z).normalized;
@@ -751,9 +751,9 @@ namespace AirTraffic
 
             var all = Enumerable.Range(lowest, Mathf.Max(0, highest - lowest + 1)).ToList();
             var direction = all.Where(l => (l % 2 == 1) == odd).ToList();
-            // A level within AheadTerrainClearance of an altitude already flown by an overflight
+            // A level within 150 m of an altitude already flown by an overflight
             // counts as taken.
-            var free = direction.Where(l => !used.Any(u => Mathf.Abs(u - l * 1000f * FeetToMetres) < AheadTerrainClearance)).ToList();
+            var free = direction.Where(l => !used.Any(u => Mathf.Abs(u - l * 1000f * FeetToMetres) < 150f)).ToList();
             // Falls back to any level in the right direction, then to any level at all.
             var choice = free.Count > 0 ? free : direction.Count > 0 ? direction : all;
             // A range containing no whole thousand feet gives the lower altitude as is.

@@ -167,7 +167,7 @@ namespace AirTraffic
             }
             if (op == "tour")
             {
-                waypoints = TourPoints(origin.Threshold, OverflightSpacing, 16000, Random.Range(2, 4));
+                waypoints = TourPoints(origin.Threshold, 3000f, 16000, Random.Range(2, 4));
                 var loop = _runways.Where(r => r.Airport != origin.Airport && Flat(r.Threshold - origin.Threshold) < 25000
                     && r.UsableBy(profile) && !RunwayReservation.Blocks(r)).ToList();
                 var home = _runways.Where(r => r.Airport == origin.Airport && r.UsableBy(profile) && !RunwayReservation.Blocks(r)).ToList();
@@ -184,14 +184,14 @@ namespace AirTraffic
             var laps = Random.Range(2, 5);
             var touchAndGo = op == "circuits" && laps > 1 && origin.Length >= 700f;
 
-            var surface = GroundHeight(origin.Threshold + origin.Forward * 40f, null, SpawnTerrainClearance, 1500f);
+            var surface = GroundHeight(origin.Threshold + origin.Forward * 40f, null, 300f, 1500f);
             var start = RunwayStart(origin, gear);
             if (surface.HasValue) start.y = surface.Value + gear;
             // Seconds to reach rotate speed from a standstill, plus 12 s. For example, 30 m/s at 2
             // m/s² gives 27 s of runway reservation.
             var holdAhead = profile.RotateSpeed / profile.TakeoffAcceleration + 12f;
-            var runwayFree = origin.IsFree(time, time + holdAhead, MaxStoppedOnRunway)
-                && !Occupied(start, Mathf.Max(MaxStoppedOnRunway, template.Length)) && RunwayClearForNewTraffic(origin, profile, 800f);
+            var runwayFree = origin.IsFree(time, time + holdAhead, 20f)
+                && !Occupied(start, Mathf.Max(20f, template.Length)) && RunwayClearForNewTraffic(origin, profile, 800f);
             // A blocked runway forces an airborne start. If no airborne spot is then found, the
             // plan fails rather than rolling onto that runway.
             var airborne = Random.value < airShare || !runwayFree;
@@ -200,7 +200,7 @@ namespace AirTraffic
             {
                 if (op == "circuits")
                 {
-                    return FlightPath.Circuit(origin, startRef, gear, profile, startSpeed, available, rightHand, extend, andGo, SpawnTerrainClearance, 1100f);
+                    return FlightPath.Circuit(origin, startRef, gear, profile, startSpeed, available, rightHand, extend, andGo, 300f, 1100f);
                 }
                 if (op == "tour")
                 {
@@ -215,7 +215,7 @@ namespace AirTraffic
             float joinAlong = 0;
             if (airborne)
             {
-                joinAlong = AirborneStart(path, player, UnknownGroundSafeHeight, 6000);
+                joinAlong = AirborneStart(path, player, 2500f, 6000);
                 if (joinAlong < 0)
                 {
                     if (!runwayFree) { _status = "No clear spot for a light aircraft right now."; return false; }
@@ -260,7 +260,7 @@ namespace AirTraffic
         {
             // Ground-start paths are joined no earlier than 600 m past rotation. The window ends
             // 1500 m before the final or touchdown, whichever is nearer.
-            var from = path.OnGroundAtStart ? path.RotateAt + 600f : SpawnTerrainClearance;
+            var from = path.OnGroundAtStart ? path.RotateAt + 600f : 300f;
             var to = Mathf.Min(path.FinalStart, path.TouchdownAt) - 1500f;
             if (to <= from) return -1;
 
@@ -355,8 +355,8 @@ namespace AirTraffic
             var waypoints = new List<Vector2>();
             if (!tour)
             {
-                var candidates = _pads.Where(p => p != origin && Flat(p.Position - origin.Position) > OverflightSpacing
-                    && Flat(p.Position - origin.Position) < 40000 && !PlayerNear(p.Position, SpawnTerrainClearance, SpawnTerrainClearance) && !RunwayReservation.NearKeptClear(p.Position, KeepClearPad)
+                var candidates = _pads.Where(p => p != origin && Flat(p.Position - origin.Position) > 3000f
+                    && Flat(p.Position - origin.Position) < 40000 && !PlayerNear(p.Position, 300f, 300f) && !RunwayReservation.NearKeptClear(p.Position, KeepClearPad)
                     && PadClear(p, template)).ToList();
                 // With no reachable free pad, the flight becomes a tour back to its own pad.
                 if (candidates.Count == 0) tour = true;
@@ -386,7 +386,7 @@ namespace AirTraffic
             // A pad with no ground found forces an airborne start, so surface.Value below is only
             // read when a surface exists.
             var airborne = Random.value < airShare || surface == null
-                || !origin.IsFree(time, time + 40, MaxStoppedOnRunway) || !PadClear(origin, template) || PlayerNear(origin.Position, AheadTerrainClearance, 100);
+                || !origin.IsFree(time, time + 40, 20f) || !PadClear(origin, template) || PlayerNear(origin.Position, 150f, 100);
             var joinAlong = 0f;
             if (airborne)
             {
@@ -405,7 +405,7 @@ namespace AirTraffic
             // Travel time assumes 75% of cruise speed, at least 10 m/s, plus 25 s for a pad start.
             // For example, 12 km at 50 m/s gives 320 s, plus 25 s.
             var secondsToArrive = (path.Length - joinAlong) / Mathf.Max(10, speed * 0.75f) + (airborne ? 0 : 25);
-            destination.Reserve(time + secondsToArrive - MaxStoppedOnRunway, time + secondsToArrive + 60);
+            destination.Reserve(time + secondsToArrive - 20f, time + secondsToArrive + 60);
 
             flight.ToPad = destination;
             flight.Op = tour ? "tour" : "transfer";
@@ -489,7 +489,7 @@ namespace AirTraffic
             // Only the three nearest free pads between 1.5 and 25 km are considered, and one of
             // them is chosen at random.
             var candidates = (_pads ?? new List<Helipad>()).Where(p => p != blocked && Flat(p.Position - here) > 1500
-                && Flat(p.Position - here) < 25000 && !PlayerNear(p.Position, SpawnTerrainClearance, SpawnTerrainClearance) && !RunwayReservation.NearKeptClear(p.Position, KeepClearPad)
+                && Flat(p.Position - here) < 25000 && !PlayerNear(p.Position, 300f, 300f) && !RunwayReservation.NearKeptClear(p.Position, KeepClearPad)
                 && PadClear(p, template)).OrderBy(p => Flat(p.Position - here)).Take(3).ToList();
 
             Helipad destination;
@@ -526,7 +526,7 @@ namespace AirTraffic
             path.CruiseY = path.GroundStartY = cruiseY;
             path.GroundEndY = destination.Position.y;
             var secondsToArrive = path.Length / Mathf.Max(10, speed * 0.75f);
-            destination.Reserve(Time.time + secondsToArrive - MaxStoppedOnRunway, Time.time + secondsToArrive + 60);
+            destination.Reserve(Time.time + secondsToArrive - 20f, Time.time + secondsToArrive + 60);
             Verbose($"Helicopter {Describe(flight)}: {blocked?.Label ?? "its pad"} is occupied (you or a vehicle are on it), {reason}.");
             // Later diverts measure from this new pad.
             flight.ToPad = destination;

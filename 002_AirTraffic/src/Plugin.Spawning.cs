@@ -66,13 +66,13 @@ namespace AirTraffic
             return new Vector3(start.x, r.Threshold.y + gear, start.z);
         }
 
-        /// Whether the path clears the terrain from s up to OverflightSpacing ahead, checked every 1.5 km. Where
+        /// Whether the path clears the terrain from s up to 3 km ahead, checked every 1.5 km. Where
         /// the ground height isn't known, only the spawn point is checked, against a safe height.
         private bool ClearOfTerrain(FlightPath path, float s)
         {
-            // Samples at 0, 1.5, 3 km and so on up to OverflightSpacing. The spawn point (d = 0)
+            // Samples at 0, 1.5 and 3 km. The spawn point (d = 0)
             // uses the spawn clearance and later samples use the ahead clearance.
-            for (var d = 0f; d <= OverflightSpacing; d += 1500f)
+            for (var d = 0f; d <= 3000f; d += 1500f)
             {
                 // Samples past touchdown are clamped to it, so they repeat the touchdown point.
                 var along = Mathf.Min(s + d, path.TouchdownAt);

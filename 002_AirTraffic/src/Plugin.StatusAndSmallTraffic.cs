@@ -94,9 +94,9 @@ namespace AirTraffic
                 // highest cruise is the airliner cruise altitude alone.
                 float highest = Mathf.Max(CruiseAltitude.Value,
                     OverflightCount.Value > 0 ? Mathf.Max(OverflightMinAltitude.Value, OverflightMaxAltitude.Value) : 0f);
-                // Contrails need the onset altitude minus AheadTerrainClearance to be below the
+                // Contrails need the onset altitude minus 150 m to be below the
                 // highest cruise. Otherwise this explanation replaces the count.
-                if (ContrailOnset.Value - AheadTerrainClearance >= highest)
+                if (ContrailOnset.Value - 150f >= highest)
                     yield return ("Contrails: the onset altitude is above every cruise altitude, so no airliner gets high enough.", "");
                 else if (OverflightCount.Value == 0 && ContrailOnset.Value > 4000f && Contrails.Active == 0)
                     yield return ("Contrails: with no overflights, few airliners here climb above the onset altitude.", "");
@@ -409,7 +409,7 @@ namespace AirTraffic
             if (heliCount < HeliCount.Value && Time.time >= _nextHeli)
             {
                 bool ok = TrySpawnHeli(fill ? 0.7f : 0.3f);
-                _nextHeli = Time.time + (ok ? (fill ? 2f : UnityEngine.Random.Range(8f, MaxStoppedOnRunway)) : 5f);
+                _nextHeli = Time.time + (ok ? (fill ? 2f : UnityEngine.Random.Range(8f, 20f)) : 5f);
             }
             // The fill window ends early once both counts are met, so later top-ups go back to the
             // slow rate.

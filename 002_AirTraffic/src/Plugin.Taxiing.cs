@@ -44,8 +44,8 @@ namespace AirTraffic
                     return false;
                 }
                 // Refuses to spawn where the camera sees the stand closer than
-                // UnknownGroundSafeHeight.
-                if (InCameraView(position, out float dist) && dist < UnknownGroundSafeHeight) return false;
+                // 2500 m.
+                if (InCameraView(position, out float dist) && dist < 2500f) return false;
                 // settle the stand on the local ground
                 float? groundHeight = GroundHeight(position, null, 30f, 80f);
                 // Without a ground hit the stand's stored height stays.
@@ -113,10 +113,10 @@ namespace AirTraffic
             // profile.
             if (_activeRunway.TryGetValue(net.Airport, out var current) && Time.time < current.Item2 && usable.Contains(current.Item1))
                 return current.Item1;
-            // The random bonus, up to SpawnTerrainClearance, is added to the length. Ends whose
+            // The random bonus, up to 300 m, is added to the length. Ends whose
             // lengths differ by less than that can come out either way, while a much longer end
             // always wins.
-            RunwayEnd chosen = usable.OrderByDescending(e => e.Length + UnityEngine.Random.value * SpawnTerrainClearance).First();
+            RunwayEnd chosen = usable.OrderByDescending(e => e.Length + UnityEngine.Random.value * 300f).First();
             // The pick is cached per airport for 900 s.
             _activeRunway[net.Airport] = (chosen, Time.time + 900f);
             return chosen;
@@ -296,7 +296,7 @@ namespace AirTraffic
                                                           Mathf.Max(GaMinAltitude.Value, GaMaxAltitude.Value));
                 path = destination == origin
                     ? FlightPath.Circuit(origin, startRef, gear, profile, 0f, origin.Length, RightHandPattern(origin), 0f, false,
-                                         SpawnTerrainClearance, 1100f)
+                                         300f, 1100f)
                     : FlightPath.Departure(origin, destination, startRef, gear, profile, cruise);
                 path.BuildTerrainFloor(_runways, profile.TerrainClearance);
             }
@@ -336,7 +336,7 @@ namespace AirTraffic
             // speed plus 15 s. Rotate speed 70 at acceleration 2 gives 40 + 35 + 15 = 90 s. The
             // 0.5 floor stops a zero or tiny acceleration from blowing the time up.
             if (departure) seconds = 40f + profile.RotateSpeed / Mathf.Max(0.5f, profile.TakeoffAcceleration) + 15f;
-            if (!r.IsFree(now, now + seconds, MaxStoppedOnRunway)) return false;
+            if (!r.IsFree(now, now + seconds, 20f)) return false;
             if (RunwayGuard.ArrivalOnFinal(null, r, departure ? 6000f : 8000f)) return false;
             // When the far end isn't known, at most 1500 m of runway is checked.
             float length = r.FarEndKnown ? r.Length : Mathf.Min(r.Length, 1500f);
@@ -488,7 +488,7 @@ namespace AirTraffic
             if (reason == null) return;
             // Aircraft in view close by are kept, unless stopped on a runway for longer than
             // MaxStoppedOnRunway.
-            if (InCameraView(position, out float distance) && distance < OverflightSpacing)
+            if (InCameraView(position, out float distance) && distance < 3000f)
             {
                 if (onRunway == null) return;
                 // A GaveUpAt of zero or more is used as the moment the aircraft gave up.

@@ -34,7 +34,7 @@ namespace AirTraffic
                 {
                     path = makePath(prev.Absolute, prev.Speed, Mathf.Max(runwayLeft, 200f), attempt * 1500f, another);
                     seconds = PathFlyer.SecondsBetween(path, 0f, path.TouchdownAt, prev.Speed);
-                    if (origin.IsFree(now + seconds - 15f, now + seconds + 25f, MaxStoppedOnRunway))
+                    if (origin.IsFree(now + seconds - 15f, now + seconds + 25f, 20f))
                         break;
                 }
 

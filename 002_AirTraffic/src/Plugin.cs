@@ -446,7 +446,7 @@ namespace AirTraffic
                 Vector3 a = other.AbsolutePosition;
                 // Airliners 20 m or more above or below the stand, such as ones overhead, don't
                 // block it.
-                if (Mathf.Abs(a.y - st.Ground.y) >= MaxStoppedOnRunway) continue;
+                if (Mathf.Abs(a.y - st.Ground.y) >= 20f) continue;
                 // Blocks when another airliner is within the half-span plus 12 m on the ground
                 // plane.
                 if (Flat(a - st.Ground) < halfSpan + 12f) return false;
@@ -465,7 +465,7 @@ namespace AirTraffic
                 bool gone = f.GroundOps.DepartureRunway != null || !f.GroundOps.OnGroundOps;
                 // Half the aircraft length plus 40 m, or 60 m without a template. A 40 m airliner
                 // must be over 60 m from its stand.
-                float reach = (f.Template != null ? f.Template.Length * 0.5f : MaxStoppedOnRunway) + 40f;
+                float reach = (f.Template != null ? f.Template.Length * 0.5f : 20f) + 40f;
                 if (!gone || Flat(f.Light.AbsolutePosition - st.Ground) <= reach) continue;
                 ReleaseStand(f);
             }
