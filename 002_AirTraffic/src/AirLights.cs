@@ -303,7 +303,7 @@ internal static class AirLights
                     // The burner flame flickers and keeps a day glow.
                     case GlowKind.Burner:
                         // Perlin noise flickers the burner between about 0.75 and 1.0.
-                        intensity = 1f * (0.75f + CabinHalo * Mathf.PerlinNoise(clock * 9f, car.Phase));
+                        intensity = 1f * (0.75f + 0.25f * Mathf.PerlinNoise(clock * 9f, car.Phase));
                         dayWeight = 0.45f; pixels = 1.4f; size = pt.Size;
                         c = new Color(1f, 0.55f, 0.15f);
                         break;
@@ -318,7 +318,7 @@ internal static class AirLights
                     case GlowKind.BalloonGlow:
                         intensity = 0.45f * beaconGain * (0.8f + 0.2f * Mathf.PerlinNoise(clock * 7f, car.Phase + 3f));
                         dayWeight = 0f; pixels = 1f; size = pt.Size;
-                        c = new Color(1f, DayPixels, CabinHalo);
+                        c = new Color(1f, 0.6f, 0.25f);
                         windowLike = true;
                         windowMax = EnvelopeRange;
                         break;
@@ -383,7 +383,7 @@ internal static class AirLights
                         // or more.
                         combined *= Smooth(0.2f, 0.85f, off);
                         // The beam grows toward the nose-on view.
-                        pixels *= DayPixels + DayPixels * Mathf.Clamp01(off);
+                        pixels *= 0.6f + 0.6f * Mathf.Clamp01(off);
                         break;
                     case GlowKind.Cabin:
                     case GlowKind.Cockpit:
@@ -445,7 +445,7 @@ internal static class AirLights
                         worldSize = Mathf.Max(size * night, dist * pixelsPerUnit * pixStrong);
                         // Lift is capped at 30% of the distance so a near light never lands behind
                         // the camera.
-                        var lift = Mathf.Min(0.5f + worldSize * DayPixels, dist * 0.3f);
+                        var lift = Mathf.Min(0.5f + worldSize * 0.6f, dist * 0.3f);
                         spot = world + dir * lift;
                         dist -= lift;
                         worldSize *= dist / (dist + lift);
