@@ -456,7 +456,7 @@ namespace AirTraffic
             float peak = GroundStartY + GearHeight;
             // Sampled every 250 m from rotation to the final, so a peak between samples can be
             // missed.
-            for (float s = RotateAt; s <= FinalStart; s += FlareLength)
+            for (float s = RotateAt; s <= FinalStart; s += 250f)
                 peak = Mathf.Max(peak, HeightAt(s));
             return _peak = peak;
         }
