@@ -94,9 +94,9 @@ namespace AirTraffic
                 // highest cruise is the airliner cruise altitude alone.
                 float highest = Mathf.Max(CruiseAltitude.Value,
                     OverflightCount.Value > 0 ? Mathf.Max(OverflightMinAltitude.Value, OverflightMaxAltitude.Value) : 0f);
-                // Contrails need the onset altitude minus AheadTerrainClearance to be below the
+                // Contrails need the onset altitude minus 150 m to be below the
                 // highest cruise. Otherwise this explanation replaces the count.
-                if (ContrailOnset.Value - AheadTerrainClearance >= highest)
+                if (ContrailOnset.Value - 150f >= highest)
                     yield return ("Contrails: the onset altitude is above every cruise altitude, so no airliner gets high enough.", "");
                 else if (OverflightCount.Value == 0 && ContrailOnset.Value > 4000f && Contrails.Active == 0)
                     yield return ("Contrails: with no overflights, few airliners here climb above the onset altitude.", "");
@@ -146,8 +146,8 @@ namespace AirTraffic
             foreach (var f in _flights)
             {
                 string route = RouteLabel(f, " > ");
-                var alc = f.Light;
-                if (f.Loading || alc == null || alc.Destroyed)
+                var airliner = f.Light;
+                if (f.Loading || airliner == null || airliner.Destroyed)
                 {
                     yield return (route, f.Loading ? "building model" : "gone");
                     continue;
@@ -157,7 +157,7 @@ namespace AirTraffic
                 string waiting = f.GroundOps != null && f.GroundOps.OnGroundOps
                     ? f.GroundOps.Waiting ?? f.GroundOps.GiveUp : null;
                 // Flat distance in km with one decimal: 12345 m shows as "12.3 km".
-                yield return (route, $"{alc.Phase}, {Flat(alc.AbsolutePosition - PlayerPosition) / 1000f:F1} km"
+                yield return (route, $"{airliner.Phase}, {Flat(airliner.AbsolutePosition - PlayerPosition) / 1000f:F1} km"
                     + (waiting != null ? $" ({waiting})" : ""));
             }
         }
@@ -409,7 +409,7 @@ namespace AirTraffic
             if (heliCount < HeliCount.Value && Time.time >= _nextHeli)
             {
                 bool ok = TrySpawnHeli(fill ? 0.7f : 0.3f);
-                _nextHeli = Time.time + (ok ? (fill ? 2f : UnityEngine.Random.Range(8f, MaxStoppedOnRunway)) : 5f);
+                _nextHeli = Time.time + (ok ? (fill ? 2f : UnityEngine.Random.Range(8f, 20f)) : 5f);
             }
             // The fill window ends early once both counts are met, so later top-ups go back to the
             // slow rate.
