@@ -802,8 +802,8 @@ namespace NightTraffic
                 var uu = ax / hw; var vv = az / hd;
                 var c = part.Centre;
 
-                // Edge masts about every 40 m along each side, stepped outward until the ground settles.
-                foreach (var (lo, hi, outward) in new[]
+                // Edge masts about every 40 m along each side, stepped inward until the ground settles.
+                foreach (var (lo, hi, inward) in new[]
                 {
                     (c - ax - az, c + ax - az, vv),
                     (c + ax - az, c + ax + az, -uu),
@@ -820,10 +820,10 @@ namespace NightTraffic
                     var count = Mathf.Max(1, Mathf.RoundToInt(along / 40f));
                     for (int k = 0; k < count; k++)
                     {
-                        var f = Vector3.Lerp(lo, hi, (k + 0.5f) / count) + outward * 4f;
+                        var f = Vector3.Lerp(lo, hi, (k + 0.5f) / count) + inward * 4f;
                         int tries = 0;
                         float g = 0f;
-                        while (tries < 5 && !Settles(f, out g)) { f += outward * 8f; tries++; }
+                        while (tries < 5 && !Settles(f, out g)) { f += inward * 8f; tries++; }
                         // Five positions tried without settling: counted as unusable.
                         if (tries == 5) { unusable++; continue; } // nothing settles
                         f.y = g;
