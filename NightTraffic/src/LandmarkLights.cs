@@ -839,11 +839,11 @@ namespace NightTraffic
                 var key = Hash(site.Def.Name + "/" + part.Name);
                 // Bits 0-5 and 6-11 shift the grid by 0..20 m on each axis. The grid starts 30 m
                 // in from the slab's edges and stops 30 m before the far edge.
-                var margin = ((key & 63) / 63f) * 20f;
-                var offset = (((key >> 6) & 63) / 63f) * 20f;
+                var shiftX = ((key & 63) / 63f) * 20f;
+                var shiftZ = (((key >> 6) & 63) / 63f) * 20f;
                 // Example: half-width 100 m with no shift gives rows at -70, -5 and 60.
-                for (float px = -hw + 30f + margin; px <= hw - 30f; px += 65f)
-                    for (float pz = -hd + 30f + offset; pz <= hd - 30f; pz += 65f)
+                for (float px = -hw + 30f + shiftX; px <= hw - 30f; px += 65f)
+                    for (float pz = -hd + 30f + shiftZ; pz <= hd - 30f; pz += 65f)
                     {
                         var f = c + uu * px + vv * pz;
                         if (!Settles(f, out var g)) { unusable++; continue; }
@@ -940,13 +940,13 @@ namespace NightTraffic
             if (_sites.Count == 0 || (!night && !red)) { Hide(); return; }
             if (!_res.Glows.Ensure()) { Hide(); return; }
 
-            var active = 0;
-            foreach (var s in _sites) active += s.Lamps.Count;
+            var lampCount = 0;
+            foreach (var s in _sites) lampCount += s.Lamps.Count;
             // Reserved for every lamp, plus 64 spare.
-            _res.Glows.Reserve(active + 64);
+            _res.Glows.Reserve(lampCount + 64);
             var pools = night && f.PoolsDistance > 0f && _res.Pools.Ensure();
             // Pool slots are capped at 2048, plus 64 spare.
-            if (pools) _res.Pools.Reserve(Mathf.Min(active, 2048) + 64);
+            if (pools) _res.Pools.Reserve(Mathf.Min(lampCount, 2048) + 64);
             var wash = night && _wash.Ensure();
             if (wash) { var w = 0; foreach (var s in _sites) w += s.Washes.Count; _wash.Reserve(w + 16); }
             var poles = night && f.PolesDistance > 0f && _res.EnsureMaterials();
@@ -961,7 +961,7 @@ namespace NightTraffic
             // Draw distances: obstruction lights reach farthest, windows least.
             var far = Mathf.Min(f.MaxDistance, cam.farClipPlane * 0.98f);
             // Obstruction lights reach at least 30 km, but never past the far clip plane.
-            var poleFar = Mathf.Min(Mathf.Max(f.MaxDistance, 30000f), cam.farClipPlane * 0.98f);
+            var obstructionFar = Mathf.Min(Mathf.Max(f.MaxDistance, 30000f), cam.farClipPlane * 0.98f);
             // Windows are drawn to 6 km at most.
             var windowFar = Mathf.Min(6000f, far);
             var poolReach = f.PoolsDistance;
@@ -975,7 +975,7 @@ namespace NightTraffic
             // phase runs 0..1 every 1.5 s. For the first 40% (0.6 s) strength is the square root
             // of a sine arch, peaking at 0.3 s; for the remaining 0.9 s it is dark. Phase 0.1
             // gives sqrt(sin(PI/4)), about 0.84.
-            var streak = phase < 0.4f ? Mathf.Sqrt(Mathf.Sin(phase / 0.4f * Mathf.PI)) : 0f;
+            var pulse = phase < 0.4f ? Mathf.Sqrt(Mathf.Sin(phase / 0.4f * Mathf.PI)) : 0f;
 
             Site spotSite = null;
             Part spotPart = null;
@@ -990,7 +990,7 @@ namespace NightTraffic
                 var m = t.localToWorldMatrix;
                 // Distance to the site's sphere surface. It is negative when the camera is inside.
                 var gap = (m.MultiplyPoint3x4(s.Centre) - camPos).magnitude - s.Radius;
-                if (gap > poleFar) continue;
+                if (gap > obstructionFar) continue;
 
                 if (poles && s.FloodsPlaced && s.Poles.Count > 0 && gap < f.PolesDistance)
                 {
@@ -998,10 +998,10 @@ namespace NightTraffic
                     if (s.PoleMesh == null && !s.PoleMeshFailed) BuildPoleMesh(s);
                     if (s.PoleMesh != null)
                     {
-                        var sb = s.PoleMesh.bounds;
+                        var meshBounds = s.PoleMesh.bounds;
                         // A cube as wide as the mesh's diagonal, scaled by the root, so the whole
                         // mesh falls within the bounds however the site is turned.
-                        var bounds = new Bounds(m.MultiplyPoint3x4(sb.center), Vector3.one * (sb.size.magnitude * Mathf.Max(1f, t.lossyScale.x)));
+                        var bounds = new Bounds(m.MultiplyPoint3x4(meshBounds.center), Vector3.one * (meshBounds.size.magnitude * Mathf.Max(1f, t.lossyScale.x)));
                         _res.DrawChunk(s.PoleMesh, s.PoleSodium, s.PoleLed, m, bounds, cam, false);
                     }
                 }
@@ -1014,19 +1014,19 @@ namespace NightTraffic
                     // Obstruction lights follow the red setting; all the others show only at
                     // night.
                     if (obst ? !red : !night) continue;
-                    var maxDist = obst ? poleFar
+                    var maxDist = obst ? obstructionFar
                         : l.Kind == LampKind.Window ? windowFar : far;
 
                     var p = m.MultiplyPoint3x4(l.P);
-                    var add = camPos - p;
-                    var d2 = add.sqrMagnitude;
+                    var toCam = camPos - p;
+                    var d2 = toCam.sqrMagnitude;
                     // Lamps within 0.5 m of the camera are skipped (0.25 is 0.5 squared).
                     if (d2 >= maxDist * maxDist || d2 < 0.25f) continue;
                     var d = Mathf.Sqrt(d2);
                     var inv = 1f / d;
-                    var tx = add.x * inv;
-                    var ty = add.y * inv;
-                    var tz = add.z * inv;
+                    var tx = toCam.x * inv;
+                    var ty = toCam.y * inv;
+                    var tz = toCam.z * inv;
                     // t points from the lamp to the camera, so its negated dot with forward is the
                     // cosine of the lamp's angle off the view axis.
                     var dot = -(tx * camFwd.x + ty * camFwd.y + tz * camFwd.z);
@@ -1084,7 +1084,7 @@ namespace NightTraffic
                     var minSize = l.Kind == LampKind.Obstruction ? 1.6f
                         : l.Kind == LampKind.Flood ? 1.3f
                         : l.Kind == LampKind.Door ? 0.8f : 1.1f;
-                    if (l.Kind == LampKind.Obstruction && l.Flash) strength *= streak;
+                    if (l.Kind == LampKind.Obstruction && l.Flash) strength *= pulse;
                     if (l.Kind == LampKind.Door) strength *= 0.85f;
                     if (l.Kind == LampKind.Window) strength *= 0.55f;
                     if (strength <= 0.01f) continue;
@@ -1114,8 +1114,8 @@ namespace NightTraffic
                         var camRay = camPos - p;
                         var dd = camRay.magnitude;
                         if (dd > far || dd < 1f) continue;
-                        var washed = m.MultiplyVector(w.N);
-                        var facing = Vector3.Dot(washed.normalized, camRay / dd);
+                        var normal = m.MultiplyVector(w.N);
+                        var facing = Vector3.Dot(normal.normalized, camRay / dd);
                         // The view cone is widened by the glow's size over its distance, so a
                         // large glow at the screen edge still shows.
                         if (facing < 0.1f || Vector3.Dot(-camRay / dd, camFwd) < coneCos - w.Size / dd) continue;
@@ -1358,7 +1358,7 @@ namespace NightTraffic
             public readonly List<Part> Parts = new List<Part>();
             public readonly List<Lamp> Lamps = new List<Lamp>();
             public readonly List<Wash> Washes = new List<Wash>();
-            public readonly List<(Vector3 worldFoot, Vector3 outward, float height, bool led)> Poles = new List<(Vector3, Vector3, float, bool)>();
+            public readonly List<(Vector3 foot, Vector3 outward, float height, bool led)> Poles = new List<(Vector3, Vector3, float, bool)>();
             public readonly List<(Part, Vector3, Vector3)> Spots = new List<(Part, Vector3, Vector3)>(); // part, spot, aim
             public Mesh PoleMesh;
             public bool PoleMeshFailed, PoleSodium, PoleLed;
