@@ -168,8 +168,8 @@ internal sealed class ExtraRoads : IDisposable {
             // Towns go from the provider's local space to offsets from the anchor; an origin at
             // (1000,0,0) with the anchor at (400,0,0) turns (5,0,0) into (605,0,0). The w
             // component passes through unchanged.
-            var world = origin.TransformPoint(new Vector3(v.x, v.y, v.z)) - anchorPos;
-            towns.Add(new Vector4(world.x, world.y, world.z, v.w));
+            var fromAnchor = origin.TransformPoint(new Vector3(v.x, v.y, v.z)) - anchorPos;
+            towns.Add(new Vector4(fromAnchor.x, fromAnchor.y, fromAnchor.z, v.w));
           }
         // The busiest provider sets the scale for the whole island, and a provider without
         // TrafficScale counts as 1.

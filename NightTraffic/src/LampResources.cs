@@ -118,9 +118,9 @@ namespace NightTraffic
             // glow runs from 1.5 at brightness 0 to 4 at brightness 1. At night 1 and brightness
             // .5, sodium becomes (1,.58,.2)*2.75 = (2.75,1.6,.55), above 1. At night 0 both covers
             // are the plain (.62,.63,.6).
-            Color lit = new Color(.62f, .63f, .6f); float glow = 1.5f + 2.5f * brightness;
-            SurfaceMaterials.SetColor(_lensSodium, Color.Lerp(lit, new Color(1f, .58f, .2f) * glow, night));
-            SurfaceMaterials.SetColor(_lensLed, Color.Lerp(lit, new Color(.8f, .88f, 1f) * glow, night));
+            Color plain = new Color(.62f, .63f, .6f); float glow = 1.5f + 2.5f * brightness;
+            SurfaceMaterials.SetColor(_lensSodium, Color.Lerp(plain, new Color(1f, .58f, .2f) * glow, night));
+            SurfaceMaterials.SetColor(_lensLed, Color.Lerp(plain, new Color(.8f, .88f, 1f) * glow, night));
         }
 
         // ---------------------------------------------------------- real lights
