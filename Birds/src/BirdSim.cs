@@ -139,14 +139,14 @@ namespace Birds
                     Flock fl = Flocks[i];
                     // Flock-level culling: nearby flocks tick every frame, distant ones every
                     // 2nd or 3rd with an accumulated dt, instead of one global rate.
-                    float dist = FlatDistanceSq(fl.Centre, f.CameraAbs);
+                    float distSqr = FlatDistanceSq(fl.Centre, f.CameraAbs);
                     if (hasLocal)
                     {
-                        dist = Mathf.Min(dist, FlatDistanceSq(fl.Centre, local));
+                        distSqr = Mathf.Min(distSqr, FlatDistanceSq(fl.Centre, local));
                     }
                     // Flat distance squared to the camera or the local threat, whichever is
                     // nearer. Beyond 1000 m a flock ticks every 3rd frame, beyond 500 m every 2nd.
-                    int every = dist > 1000f * 1000f ? 3 : (dist > 500f * 500f ? 2 : 1);
+                    int every = distSqr > 1000f * 1000f ? 3 : (distSqr > 500f * 500f ? 2 : 1);
                     fl.PendingDt += f.Dt;
                     // Adding Serial staggers flocks in the same tier, so distant flocks do not all
                     // tick on the same frame.

@@ -662,13 +662,13 @@ namespace Birds
             // Guards the averages below against dividing by zero.
             if (_statFrames == 0) return;
 
-            var camera = _lastCameraAbs;
+            var camAbs = _lastCameraAbs;
             var travel = _sim.Travel;
             var ahead = 0;
             var nearest = float.MaxValue;
             foreach (var f in _sim.Flocks)
             {
-                var d = f.Centre - camera;
+                var d = f.Centre - camAbs;
                 d.y = 0f;
                 var h = d.magnitude;
                 if (h < nearest) nearest = h;
@@ -676,13 +676,13 @@ namespace Birds
                 // horizontal plane; h > 1 avoids normalising a near-zero vector.
                 if (travel != Vector3.zero && h > 1f && Vector3.Dot(d / h, travel) > 0.5f) ahead++;
             }
-            var ground = new Vector3(_cameraVel.x, 0f, _cameraVel.z);
+            var groundVelocity = new Vector3(_cameraVel.x, 0f, _cameraVel.z);
             Log.LogInfo($"Birds, last minute: {_statInView / _statFrames:F0} in view on average (peak {_statPeak}; at " +
                         $"least one in view {100f * _statAnyFrames / _statFrames:F0}% of the time; " +
                         $"{_statBig / _statFrames:F0} big enough to spot easily). Now " +
                         $"{_sim.BirdCount} birds in {_sim.Flocks.Count} flocks ({ahead} ahead" +
                         (nearest < float.MaxValue ? $", nearest {nearest:F0} m" : "") + $"), target {_sim.Target:F0}; camera " +
-                        $"{_lastCameraAbs.y - _cameraGround:F0} m above the ground at {ground.magnitude:F0} m/s, " +
+                        $"{_lastCameraAbs.y - _cameraGround:F0} m above the ground at {groundVelocity.magnitude:F0} m/s, " +
                         $"over {_habitat}; {_ms:F2} ms/frame.");
             ResetStats();
         }
@@ -698,11 +698,11 @@ namespace Birds
         // Dawn and dusk turn the light warm
         static Color LightColour(float day, float hour)
         {
-            var night = Color.Lerp(new Color(0.22f, 0.23f, 0.28f), Color.white, day);
+            var baseLight = Color.Lerp(new Color(0.22f, 0.23f, 0.28f), Color.white, day);
             // Warmth peaks at half daylight and is zero at full day or full night. It tints by at
             // most 60%, e.g. at day 0.5 the colour is the halfway grey times a 60% orange tint.
             var warm = Mathf.Clamp01(1f - Mathf.Abs(day - 0.5f) * 2f);
-            return Color.Lerp(night, night * new Color(1f, 0.82f, 0.68f), warm * 0.6f);
+            return Color.Lerp(baseLight, baseLight * new Color(1f, 0.82f, 0.68f), warm * 0.6f);
         }
 
         void EnsureDrawers(Camera camera)
