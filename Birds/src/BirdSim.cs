@@ -414,7 +414,7 @@ namespace Birds
                     float ang = Random.Range(0f, Mathf.PI * 2f);
                     // Gulls start on their own radius. Other species share the base ring, with
                     // half the disc scatter.
-                    float r = (sp.Id == SpeciesId.Gull ? bird.OrbitR : flock.OrbitBase) * 1f;
+                    float r = sp.Id == SpeciesId.Gull ? bird.OrbitR : flock.OrbitBase;
                     startPos = flock.Anchor + new Vector3(Mathf.Cos(ang), 0f, Mathf.Sin(ang)) * r
                                             + new Vector3(off.x, 0f, off.y) * 0.5f;
                 }
