@@ -31,7 +31,7 @@ internal struct HabitatInfo
 internal static class Habitat
 {
     /// <summary>Terrain + Water + layer 0 + Road + layer 23.</summary>
-    public const int GroundMask = (1 << 23) | (1 << 20) | (1 << 4) | (1 << 0) | (1 << 12);
+    public const int GroundMask = (1 << 23) | (1 << TerrainLayer) | (1 << WaterLayer) | (1 << 0) | (1 << RoadLayer);
     private const int TerrainLayer = 20;
     private const int WaterLayer = 4;
     private const int RoadLayer = 12;
