@@ -200,7 +200,7 @@ namespace SeaTraffic
             Vector3 fwd = cam.transform.forward;
             // This is the half-angle of the frustum's diagonal. For a 60° vertical FOV at 16:9,
             // tan 30° × √(1 + 3.16) ≈ 1.18, giving atan ≈ 0.87 rad.
-            float camRadius = Mathf.Atan(Mathf.Tan(cam.fieldOfView * Mathf.Deg2Rad * 0.5f) *
+            float viewHalfAngle = Mathf.Atan(Mathf.Tan(cam.fieldOfView * Mathf.Deg2Rad * 0.5f) *
                                          Mathf.Sqrt(1f + cam.aspect * cam.aspect));   // half-angle of the view cone
             // CosCone widens that half-angle by 8% plus 0.03 rad, capped at 1.55 rad so the cone
             // stays under 90° and its cosine stays positive. MetresPerPixel is the size of one
@@ -208,7 +208,7 @@ namespace SeaTraffic
             var view = new View
             {
                 Cam = camPos, Fwd = fwd,
-                CosCone = Mathf.Cos(Mathf.Min(camRadius * 1.08f + 0.03f, 1.55f)),
+                CosCone = Mathf.Cos(Mathf.Min(viewHalfAngle * 1.08f + 0.03f, 1.55f)),
                 MetresPerPixel = 2f * Mathf.Tan(cam.fieldOfView * 0.5f * Mathf.Deg2Rad) / Mathf.Max(1, cam.pixelHeight),
                 DrawLimit = cam.farClipPlane * 0.9f,
                 Pixels = Plugin.LightSize.Value, MaxDistance = Plugin.LightDistanceKm.Value * 1000f,
@@ -264,12 +264,12 @@ namespace SeaTraffic
                 else
                 {
                     // dt is floored so a zero frame time cannot divide by zero.
-                    float m = (here - s.LastPosition).magnitude / dt;   // a floating-origin shift reads as a jump
+                    float reading = (here - s.LastPosition).magnitude / dt;   // a floating-origin shift reads as a jump
                     s.LastPosition = here;
                     // Readings over 200 keep the previous speed. LastPosition is still moved, so
                     // the next frame measures from the new place. Otherwise the speed moves 5% of
                     // the way to the reading each frame.
-                    s.Speed = m > 200f ? s.Speed : Mathf.Lerp(s.Speed, m, 0.05f);
+                    s.Speed = reading > 200f ? s.Speed : Mathf.Lerp(s.Speed, reading, 0.05f);
                     speed = s.Speed;
                 }
 
@@ -389,11 +389,11 @@ namespace SeaTraffic
                 if (centreDist > area.LightRadius + 100f)
                 {
                     // An area wholly outside the view cone, widened by the area's own angular radius, is skipped.
-                    float inSky = Mathf.Acos(view.CosCone) + Mathf.Asin(Mathf.Clamp01((area.LightRadius + 100) / centreDist));
+                    float halfAngle = Mathf.Acos(view.CosCone) + Mathf.Asin(Mathf.Clamp01((area.LightRadius + 100) / centreDist));
                     // The cone's half-angle is widened by the area's angular radius, asin((R +
                     // 100) / d). Once the sum reaches π the area is everywhere in view and the
                     // test is skipped.
-                    if (inSky < Mathf.PI && Vector3.Dot(toCentre, view.Fwd) < Mathf.Cos(inSky) * centreDist) continue;
+                    if (halfAngle < Mathf.PI && Vector3.Dot(toCentre, view.Fwd) < Mathf.Cos(halfAngle) * centreDist) continue;
                 }
                 for (int i = 0; i < lights.Count; i++)
                 {
@@ -446,7 +446,7 @@ namespace SeaTraffic
         // which brightens the shafts; fog alone shortens them. Both ease rather than snap.
         static void UpdateBeamLook(FlightSceneScript scene, float night)
         {
-            float fog = 0f, overlay = 0f;
+            float fog = 0f, haze = 0f;
             try
             {
                 if (scene.Environment is IEnvironment env)
@@ -457,7 +457,7 @@ namespace SeaTraffic
                     float storm = Mathf.Max(Mathf.InverseLerp(0f, -0.6f, weatherValue),
                                             Mathf.InverseLerp(1f, 2f, weatherValue));
 
-                    overlay = Mathf.Max(new[] { fog, 0.75f * overcast, 0.8f * storm });
+                    haze = Mathf.Max(new[] { fog, 0.75f * overcast, 0.8f * storm });
                 }
             }
             catch (Exception) { }            // the environment can lag the flight scene; the haze then eases to rest
@@ -466,7 +466,7 @@ namespace SeaTraffic
             float rate = Time.unscaledDeltaTime / 4f;        // a full swing takes four seconds
             // The first value is taken as it is; after that the haze eases on unscaled time, so it
             // keeps moving while game time is slowed or paused. _fog starts at 0 and always eases.
-            _haze = _haze < 0f ? overlay : Mathf.MoveTowards(_haze, overlay, rate);
+            _haze = _haze < 0f ? haze : Mathf.MoveTowards(_haze, haze, rate);
             // Fog eases on the same rate rather than snapping, so neither the particles nor the shafts step.
             _fog = Mathf.MoveTowards(_fog, fog, rate);
             // Haze scales the shafts from 0.3 in clear air to 1 at full haze.
@@ -526,11 +526,11 @@ namespace SeaTraffic
             for (int b = 0; b < 2; b++)
             {
                 float az = azimuth + b * 180f;
-                float deg = az * Mathf.Deg2Rad, lobe = BeamTilt * Mathf.Deg2Rad;
+                float bearing = az * Mathf.Deg2Rad, tilt = BeamTilt * Mathf.Deg2Rad;
                 // BeamTilt is negative, so axis.y is negative and the beam descends towards the
                 // sea. The bearing is measured from +z towards +x, the same way as the Atan2(x, z)
                 // used for the camera.
-                var axis = new Vector3(Mathf.Sin(deg) * Mathf.Cos(lobe), Mathf.Sin(lobe), Mathf.Cos(deg) * Mathf.Cos(lobe));
+                var axis = new Vector3(Mathf.Sin(bearing) * Mathf.Cos(tilt), Mathf.Sin(tilt), Mathf.Cos(bearing) * Mathf.Cos(tilt));
 
                 // The beam ends where the land along its bearing stops it, or where it meets the sea.
                 float reach = Mathf.Min(_beamLength, ReachAt(light, lamp, az, now));
@@ -699,8 +699,8 @@ namespace SeaTraffic
             _reachBudget--;
 
             float degrees = (i + 0.5f) * 2f;
-            float deg = degrees * Mathf.Deg2Rad, lobe = BeamTilt * Mathf.Deg2Rad;
-            var axis = new Vector3(Mathf.Sin(deg) * Mathf.Cos(lobe), Mathf.Sin(lobe), Mathf.Cos(deg) * Mathf.Cos(lobe));
+            float bearing = degrees * Mathf.Deg2Rad, tilt = BeamTilt * Mathf.Deg2Rad;
+            var axis = new Vector3(Mathf.Sin(bearing) * Mathf.Cos(tilt), Mathf.Sin(tilt), Mathf.Cos(bearing) * Mathf.Cos(tilt));
             float reach;
             try { reach = Shore.Reach(lamp, axis, BeamReach, 12f); }
             catch (Exception e) { Errors.Report("beam-reach", "Couldn't trace a lighthouse beam", e, LogLevel.Warning); reach = BeamReach; }
