@@ -501,11 +501,11 @@ namespace SeaTraffic
             // 10°.
             sweep = Mathf.Min(sweep, 180f - sweep);
             float elevCam = Mathf.Asin(Mathf.Clamp(dir.y, -1f, 1f)) * Mathf.Rad2Deg - BeamTilt;
-            // The Gaussian widths 3° and 8° are the values of FlashWidth and FlashHeight. With the
-            // camera 3° off the sweep the first factor is e^-0.5 ≈ 0.61. The 0.15 floor keeps some
-            // flare for a camera well above or below the beam.
-            float flash = Mathf.Exp(-0.5f * sweep * sweep / (3f * 3f)) *
-                          Mathf.Max(0.15f, Mathf.Exp(-0.5f * elevCam * elevCam / (8f * 8f)));
+            // The Gaussian widths are FlashWidth (3°) and FlashHeight (8°). With the camera 3° off
+            // the sweep the first factor is e^-0.5 ≈ 0.61. The 0.15 floor keeps some flare for a
+            // camera well above or below the beam.
+            float flash = Mathf.Exp(-0.5f * sweep * sweep / (FlashWidth * FlashWidth)) *
+                          Mathf.Max(0.15f, Mathf.Exp(-0.5f * elevCam * elevCam / (FlashHeight * FlashHeight)));
 
             if (-Vector3.Dot(dir, view.Fwd) >= view.CosCone)
             {
