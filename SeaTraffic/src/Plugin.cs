@@ -548,7 +548,7 @@ namespace SeaTraffic
                 default:
                     // Only when the cargo models include "Cargo" (a substring match), scaled ships
                     // add 250 m per size step over 1. At scale 4 that is 1500 + 750 = 2250 m.
-                    return ShoreClearance.Value + 250f * Mathf.Max(0f, CargoShipScale.Value - 1f) * (CargoModels.Value.Contains("Cargo") ? 1f : 0f);
+                    return ShoreClearance.Value + 250f * Mathf.Max(0f, CargoShipScale.Value - 1f) * (CargoModels.Value.Contains(ShipFactory.CargoModel) ? 1f : 0f);
             }
         }
 
@@ -580,10 +580,10 @@ namespace SeaTraffic
 
             // Attack squadrons fall back to the built-in patrol boat if none
             // of their models exist.
-            if (okLeaders.Count == 0 && kind == FleetKind.AttackSquadron && ShipFactory.Ready("PatrolBoat", out _))
+            if (okLeaders.Count == 0 && kind == FleetKind.AttackSquadron && ShipFactory.Ready(ShipFactory.PatrolModel, out _))
             {
-                okLeaders.Add("PatrolBoat");
-                okFollowers.Add("PatrolBoat");
+                okLeaders.Add(ShipFactory.PatrolModel);
+                okFollowers.Add(ShipFactory.PatrolModel);
             }
 
             if (okLeaders.Count == 0)

@@ -563,14 +563,14 @@ internal static class ShipSounds
                 case FleetKind.AttackSquadron: return Hull.AttackBoat;
                 case FleetKind.CarrierGroup:
                     if (IsCarrier(m)) return Hull.Carrier;
-                    if (m == "PatrolBoat") return Hull.AttackBoat;
+                    if (m == ShipFactory.PatrolModel) return Hull.AttackBoat;
                     return Hull.Destroyer;
             }
         }
-        if (m == "Cargo") return Hull.Cargo;
-        if (m == "Tug") return Hull.Tug;
-        if (m == "Yacht") return Hull.Yacht;
-        if (m == "PatrolBoat") return Hull.AttackBoat;
+        if (m == ShipFactory.CargoModel) return Hull.Cargo;
+        if (m == ShipFactory.TugModel) return Hull.Tug;
+        if (m == ShipFactory.YachtModel) return Hull.Yacht;
+        if (m == ShipFactory.PatrolModel) return Hull.AttackBoat;
         if (IsCarrier(m)) return Hull.Carrier;
         if (m.IndexOf("Destroyer", System.StringComparison.OrdinalIgnoreCase) >= 0
             || m.IndexOf("Sub", System.StringComparison.OrdinalIgnoreCase) >= 0) return Hull.Destroyer;

@@ -129,15 +129,15 @@ namespace SeaTraffic
         }
 
         private static readonly SafeField<AircraftCarrierScript, ParticleSystem[]> CarrierSystems =
-            new SafeField<AircraftCarrierScript, ParticleSystem[]>("_wakeParticleSystems", "Wakes copied from the game's carrier");
+            new SafeField<AircraftCarrierScript, ParticleSystem[]>("_wakeParticleSystems", CarrierFeature);
         private static readonly SafeField<AircraftCarrierScript, float[]> CarrierRates =
-            new SafeField<AircraftCarrierScript, float[]>("_wakeParticleEmissionRates", "Wakes copied from the game's carrier");
+            new SafeField<AircraftCarrierScript, float[]>("_wakeParticleEmissionRates", CarrierFeature);
         private static readonly SafeField<AircraftCarrierScript, AnimatedWavesLodInput> CarrierWave =
             new SafeField<AircraftCarrierScript, AnimatedWavesLodInput>("_wakeWave", "Wakes copied from the game's carrier (the wave)");
         private static readonly SafeField<AircraftCarrierScript, float> CarrierSpeed =
             new SafeField<AircraftCarrierScript, float>("_speed", "Wakes copied from the game's carrier (its design speed)");
         private static readonly SafeField<DestroyerScript, ParticleSystem> DestroyerTrail =
-            new SafeField<DestroyerScript, ParticleSystem>("_waterTrail", "Wakes of the game's destroyers");
+            new SafeField<DestroyerScript, ParticleSystem>("_waterTrail", DestroyerFeature);
         private static readonly SafeField<DestroyerScript, float> DestroyerSpeed =
             new SafeField<DestroyerScript, float>("_topSpeed", "Wakes of the game's destroyers (design speed)");
 
