@@ -562,7 +562,7 @@ namespace SeaTraffic
             float camDistance = (view.Cam - centre).magnitude;
             // The half-size in metres comes from the on-screen pixel size at camDistance, grown with the
             // flash.
-            float half = 0.5f * camDistance * view.MetresPerPixel * view.Pixels * (1.2f + BeamStartHalfWidth * flash);
+            float half = 0.5f * camDistance * view.MetresPerPixel * view.Pixels * (1.2f + 0.8f * flash);
             _beams.Billboard(centre, view.Right * half, view.Up * half, new Color(LighthouseWhite.r * bright, LighthouseWhite.g * bright, LighthouseWhite.b * bright, 1f));
         }
 

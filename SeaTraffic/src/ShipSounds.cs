@@ -659,7 +659,7 @@ internal static class ShipSounds
                 else
                 {
                     p.Pitch = namePitch * movementPitch;
-                    p.Gain = nameGain * Mathf.Lerp(CockpitGain, 1f, Mathf.Clamp01(speedFraction));
+                    p.Gain = nameGain * Mathf.Lerp(0.45f, 1f, Mathf.Clamp01(speedFraction));
                     p.Range = nameRange;
                 }
                 break;
@@ -745,7 +745,7 @@ internal static class ShipSounds
             // 300 m or longer.
             float size = Mathf.InverseLerp(5f, 300f, length);
             float roar = Mathf.Lerp(6f, 25f, size);
-            float wash = Mathf.Pow(Mathf.Clamp01(speed / roar), DopplerMax);
+            float wash = Mathf.Pow(Mathf.Clamp01(speed / roar), 1.2f);
             p.WashGain = 0.65f * wash * Mathf.Lerp(0.6f, 1.1f, size);
             p.WashPitch = Mathf.Lerp(1.2f, 0.75f, Mathf.InverseLerp(5f, 400f, length))
                 * Mathf.Lerp(0.9f, 1.05f, wash);

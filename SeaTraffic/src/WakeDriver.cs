@@ -297,7 +297,7 @@ namespace SeaTraffic
                     driver._waveGain = Mathf.Clamp01(waveHeight / reference);
                     // A wave speed of 1.5 or below, including the default -1, falls back to the
                     // design speed.
-                    driver._waveSpeed = waveSpeed > CarrierWaveHeight ? waveSpeed : driver._designSpeed;
+                    driver._waveSpeed = waveSpeed > 1.5f ? waveSpeed : driver._designSpeed;
                     foreach (var wv in waves)
                     {
                         // The weight starts at 0 so no bow wave shows before the first Update.
