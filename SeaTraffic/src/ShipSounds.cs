@@ -431,13 +431,13 @@ internal static class ShipSounds
         // early.
         if (Voices.Count >= MaxVessels * 2 || _parent == null) return null;
 
-        var v2 = new Voice();
-        v2.Root = new GameObject("SeaTrafficShipSound" + Voices.Count);
-        v2.Root.transform.SetParent(_parent, false);
-        v2.Engine = MakeSource(v2.Root.transform, "Engine", 150);
-        v2.Wash = MakeSource(v2.Root.transform, "BowWave", 170);
-        Voices.Add(v2);
-        return v2;
+        var voice = new Voice();
+        voice.Root = new GameObject("SeaTrafficShipSound" + Voices.Count);
+        voice.Root.transform.SetParent(_parent, false);
+        voice.Engine = MakeSource(voice.Root.transform, "Engine", 150);
+        voice.Wash = MakeSource(voice.Root.transform, "BowWave", 170);
+        Voices.Add(voice);
+        return voice;
     }
 
     private static Source MakeSource(Transform parent, string name, int priority)
@@ -685,15 +685,15 @@ internal static class ShipSounds
                     // Small boats share one outboard recording; the hull's
                     // size sets its pitch and the kind of boat its level.
                     float hullPitch = Mathf.Lerp(1.15f, 0.78f, size);
-                    float namePitch;
+                    float nameGain;
                     switch (hull)
                     {
-                        case Hull.Tug: namePitch = 0.75f; break;
-                        case Hull.Fishing: namePitch = 0.65f; break;
-                        case Hull.Speedboat: namePitch = 0.7f; break;
-                        case Hull.Sailboat: namePitch = 0.4f; break;
-                        case Hull.AttackBoat: namePitch = 0.9f; break;
-                        default: namePitch = 0.6f; break;
+                        case Hull.Tug: nameGain = 0.75f; break;
+                        case Hull.Fishing: nameGain = 0.65f; break;
+                        case Hull.Speedboat: nameGain = 0.7f; break;
+                        case Hull.Sailboat: nameGain = 0.4f; break;
+                        case Hull.AttackBoat: nameGain = 0.9f; break;
+                        default: nameGain = 0.6f; break;
                     }
                     p.Clip = ClipOutboard;
                     p.Ref = Mathf.Lerp(15f, 40f, size);
@@ -712,7 +712,7 @@ internal static class ShipSounds
                         // As with large hulls, the pitch range 0.72–1.12 stops rising at cruise
                         // speed.
                         p.Pitch = hullPitch * Mathf.Lerp(0.72f, 1.12f, speedFraction);
-                        p.Gain = namePitch * Mathf.Lerp(0.35f, 1f, Mathf.Clamp01(speedFraction));
+                        p.Gain = nameGain * Mathf.Lerp(0.35f, 1f, Mathf.Clamp01(speedFraction));
                         // Planing boats lift and their revs build as speed
                         // passes the hull's drag hump.
                         if (hull == Hull.Speedboat)
@@ -727,7 +727,7 @@ internal static class ShipSounds
                     }
                     else
                     {
-                        p.Pitch = hullPitch * 0.70f; p.Gain = namePitch * 0.2f;
+                        p.Pitch = hullPitch * 0.70f; p.Gain = nameGain * 0.2f;
                         p.Range = 250f;
                     }
                 }
