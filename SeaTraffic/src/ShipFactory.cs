@@ -145,10 +145,10 @@ static class ShipFactory
 
         // The wake is described from the unstripped instance, so Describe still sees every
         // component the model was loaded with.
-        var blueprint = new ModelTemplate { Instance = instance, Wake = WakeDriver.Describe(instance) };
+        var template = new ModelTemplate { Instance = instance, Wake = WakeDriver.Describe(instance) };
         Strip(instance, model);
-        Templates[model] = blueprint;
-        return blueprint;
+        Templates[model] = template;
+        return template;
     }
 
     private sealed class ModelTemplate
@@ -582,12 +582,12 @@ static class ShipFactory
             {
                 var renderer = li.GetData<WaveHarmonic.Crest.RendererLodInputData>()?.Renderer;
                 var mat = renderer != null ? renderer.sharedMaterial : null;
-                var grid = li is WaveHarmonic.Crest.AnimatedWavesLodInput lod
+                var heights = li is WaveHarmonic.Crest.AnimatedWavesLodInput lod
                     ? $", max vertical {lod.MaximumDisplacementVertical:0.##} m, reference height {WakeDriver.ReferenceHeight(lod):0.##} m"
                     : "";
-                var drive = mat != null && mat.HasProperty("_Crest_Strength") ? $", strength {mat.GetFloat("_Crest_Strength"):0.##}" : "";
+                var strength = mat != null && mat.HasProperty("_Crest_Strength") ? $", strength {mat.GetFloat("_Crest_Strength"):0.##}" : "";
                 Plugin.Detail($"Wake input {li.GetType().Name} on '{li.name}': weight {li.Weight:0.##}, "
-                    + $"shader {(mat != null ? mat.shader.name : "none")}{drive}{grid}");
+                    + $"shader {(mat != null ? mat.shader.name : "none")}{strength}{heights}");
             }
         }
         catch (Exception e) { Plugin.Detail($"Couldn't list the wake inputs: {e.Message}"); }

@@ -156,10 +156,10 @@ namespace SeaTraffic
             // The height is the largest of 1.5, the input's vertical displacement and the
             // magnitude of its material's strength.
             height = Mathf.Max(height, input.MaximumDisplacementVertical);
-            var strength = input.GetData<RendererLodInputData>()?.Renderer?.sharedMaterial;
-            if (strength != null && strength.HasProperty("_Crest_Strength"))
+            var material = input.GetData<RendererLodInputData>()?.Renderer?.sharedMaterial;
+            if (material != null && material.HasProperty("_Crest_Strength"))
             {
-                height = Mathf.Max(height, Mathf.Abs(strength.GetFloat("_Crest_Strength")));
+                height = Mathf.Max(height, Mathf.Abs(material.GetFloat("_Crest_Strength")));
             }
             return height;
         }
