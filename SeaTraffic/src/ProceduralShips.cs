@@ -189,16 +189,16 @@ namespace SeaTraffic
             Part(main.transform, "Mainsail", mainSail, sail, Vector3.zero, Vector3.one, collider: false);
 
             // Jib, tacked at the bow.
-            float hb = length * 0.5f - 0.2f, hbase = freeboard + Sheer(1f, length) + 0.2f;
+            float tackZ = length * 0.5f - 0.2f, tackY = freeboard + Sheer(1f, length) + 0.2f;
             var jib = new GameObject("Jib");
             jib.transform.SetParent(root.transform, false);
-            jib.transform.localPosition = new Vector3(0f, hbase, hb);
+            jib.transform.localPosition = new Vector3(0f, tackY, tackZ);
             // The corners are in the jib's local space, so the pivot position is subtracted from
             // boat heights and z. The head lands 0.15 m ahead of the mast at 82% of the mast
             // height.
             var jibSail = TwoSided($"Jib {length:F0}", Vector3.zero,
-                new Vector3(0f, freeboard + mastHeight * 0.82f - hbase, mastForward - hb + 0.15f),
-                new Vector3(0f, 0.5f, (mastForward - hb) * 1.08f));
+                new Vector3(0f, freeboard + mastHeight * 0.82f - tackY, mastForward - tackZ + 0.15f),
+                new Vector3(0f, 0.5f, (mastForward - tackZ) * 1.08f));
             Part(jib.transform, "Jib Sail", jibSail, sail, Vector3.zero, Vector3.one, collider: false);
 
             // Init takes both pivots, so it comes after the main and the jib are built.
@@ -945,7 +945,7 @@ namespace SeaTraffic
             float holdEnd = length / 2f - 18f;
             // Columns are at a 2.52 m pitch (2.44 m containers with 0.08 m gaps), at least 2 of
             // them. A beam of 29 gives floor(27.5 / 2.52) = 10.
-            int rows = Mathf.Max(2, Mathf.FloorToInt((beam - 1.5f) / 2.52f));
+            int columns = Mathf.Max(2, Mathf.FloorToInt((beam - 1.5f) / 2.52f));
             var batches = ContainerColours.Select(_ => (new List<Vector3>(), new List<int>())).ToArray();
             float stackTop = 9f;
             // Bays are at a 13.1 m pitch. The first centre is 6.1 m past holdStart, so its edge
@@ -954,7 +954,7 @@ namespace SeaTraffic
                 float u = (z + length / 2f) / length;
                 // Beyond 72% of the length, two columns are dropped per further 5%, leaving at
                 // least 2. At u 0.8 a 10-column hold drops to 6.
-                int across = u > 0.72f ? Mathf.Max(2, rows - 2 * Mathf.CeilToInt((u - 0.72f) * 20f)) : rows;
+                int across = u > 0.72f ? Mathf.Max(2, columns - 2 * Mathf.CeilToInt((u - 0.72f) * 20f)) : columns;
                 for (int column = 0; column < across; column++) {
                     float x = (column - (across - 1) / 2f) * 2.52f;
                     // The 7% is drawn for each column, so single stacks go empty. The other stacks
@@ -990,7 +990,7 @@ namespace SeaTraffic
             if (stackTop > 9.5f) {
                 var box = containers.AddComponent<BoxCollider>();
                 box.center = new Vector3(0f, (9f + stackTop) / 2f, (holdStart + holdEnd) / 2f);
-                box.size = new Vector3(rows * 2.52f, stackTop - 9f, holdEnd - holdStart);
+                box.size = new Vector3(columns * 2.52f, stackTop - 9f, holdEnd - holdStart);
             }
 
             shape = new ShipShape { Length = length * scale, Beam = beam * scale,
