@@ -508,10 +508,10 @@ namespace SeaTraffic
             else if (Kind == FleetKind.Cargo) mood = "bound for " + (Destination?.Name ?? "port");
             else mood = "patrolling";
 
-            string n = Kind == FleetKind.Cargo ? "" : strength + " ships, ";
+            string strengthText = Kind == FleetKind.Cargo ? "" : strength + " ships, ";
 
             // 1.944 converts m/s to knots.
-            return n + mood + ", " + (leader.Speed * 1.944f).ToString("F0") + " kn, " + km.ToString("F1") + " km";
+            return strengthText + mood + ", " + (leader.Speed * 1.944f).ToString("F0") + " kn, " + km.ToString("F1") + " km";
         }
     }
 

@@ -175,22 +175,22 @@ internal sealed partial class NavGrid
                 var cx = px + dx;
                 var cy = py + dy;
                 Vector2 centre;
-                float cell;
+                float cellClearance;
                 // Cells beyond the grid count as clear, so a point near the edge can be moved off
                 // the grid.
                 if (cx < 0 || cy < 0 || cx >= W || cy >= H)
                 {
                     centre = Origin + new Vector2((cx + 0.5f) * Cell, (cy + 0.5f) * Cell);
-                    cell = 1e7f;
+                    cellClearance = 1e7f;
                 }
                 else
                 {
                     var i = cy * W + cx;
                     centre = CellCentre(i);
-                    cell = _clearance[i];
+                    cellClearance = _clearance[i];
                 }
 
-                if (cell < clearance) continue;
+                if (cellClearance < clearance) continue;
                 var d = (centre - p).sqrMagnitude;
                 // Within one ring the closest centre wins; on a tie the first one scanned is kept.
                 if (d >= best) continue;

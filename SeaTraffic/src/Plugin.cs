@@ -649,8 +649,8 @@ namespace SeaTraffic
             var pool = far.Count > 0 ? far : reachable;
             // Distance is scaled by a random 0.5–1.5, which favours nearer ports without fixing
             // the order. The pick is then uniform among the four best.
-            var roomy = pool.OrderBy(p => Vector2.Distance(p.Anchorage.Value, from) * UnityEngine.Random.Range(0.5f, 1.5f)).Take(4).ToList();
-            return roomy[UnityEngine.Random.Range(0, roomy.Count)];
+            var best = pool.OrderBy(p => Vector2.Distance(p.Anchorage.Value, from) * UnityEngine.Random.Range(0.5f, 1.5f)).Take(4).ToList();
+            return best[UnityEngine.Random.Range(0, best.Count)];
         }
 
         Vector2 AnchorSpot(NavGrid grid, Port port, float clearance, Fleet self)
