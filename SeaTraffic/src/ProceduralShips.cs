@@ -388,8 +388,9 @@ namespace SeaTraffic
             Box(root.transform, "Wheelhouse Roof", white,
                 new Vector3(0f, freeboard + 2.16f, houseZ), new Vector3(houseWide * 1.1f, 0.12f, houseDepth * 1.08f), collider: false);
 
-            // houseTop is the roof top (2.16 plus half of 0.12). The mast stands on it and reaches
-            // houseTop + 3.2, the shape's TopY, with the obstruction light 0.05 m below the tip.
+            // houseTop is the roof top, rounded to 2.2 (2.16 plus half of 0.12 is 2.22). The mast
+            // stands on it and reaches houseTop + 3.2, the shape's TopY, with the obstruction light
+            // 0.05 m below the tip.
             float houseTop = freeboard + 2.2f;
             float mastZ = houseZ - 0.02f * length;
             Box(root.transform, "Mast", orange,
@@ -940,7 +941,7 @@ namespace SeaTraffic
                 new Vector3(beam * 0.3f, 3f, 6f), true);
 
             // Container bays between the accommodation and the forecastle,
-            // narrowing where the bow does; 7% of the rows stay empty.
+            // narrowing where the bow does; 7% of the stacks stay empty.
             float holdStart = houseFront + 2f;
             float holdEnd = length / 2f - 18f;
             // Columns are at a 2.52 m pitch (2.44 m containers with 0.08 m gaps), at least 2 of
@@ -1028,7 +1029,7 @@ namespace SeaTraffic
             Part(root.transform, "Launcher R", Cube, darkGrey,
                 new Vector3(1.6f, 4.3f, -11f), new Vector3(1.1f, 1.1f, 6f), launcherTilt, true);
 
-            // BowZ 23.5 is half of 42 plus the rake min(0.06 * 42, 8) = 2.52.
+            // BowZ 23.5 is about half of 42 plus the rake min(0.06 * 42, 8) = 2.52.
             shape = new ShipShape { Length = 42f, Beam = 7.6f, BowZ = 23.5f, SternZ = -21f,
                 BottomY = -2.2f, TopY = 14.2f };
             return root;
@@ -1065,7 +1066,7 @@ namespace SeaTraffic
             Box(root.transform, "Towing Bitt", dark,
                 new Vector3(0f, 3.1999998f, -10f), new Vector3(1.4f, 1.2f, 1f), collider: false);
 
-            // BowZ is 16 + 1.92. TopY 12 is the top of the mast, 10.2 + 1.8.
+            // BowZ is about 16 + 1.92. TopY 12 is the top of the mast, 10.2 + 1.8.
             shape = new ShipShape { Length = 32f, Beam = 10f, BowZ = 17.9f, SternZ = -16f,
                 BottomY = -3.5f, TopY = 12f };
             return root;
