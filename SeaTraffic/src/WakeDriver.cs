@@ -129,15 +129,15 @@ namespace SeaTraffic
         }
 
         private static readonly SafeField<AircraftCarrierScript, ParticleSystem[]> CarrierSystems =
-            new SafeField<AircraftCarrierScript, ParticleSystem[]>("_wakeParticleSystems", "Wakes copied from the game's carrier");
+            new SafeField<AircraftCarrierScript, ParticleSystem[]>("_wakeParticleSystems", CarrierFeature);
         private static readonly SafeField<AircraftCarrierScript, float[]> CarrierRates =
-            new SafeField<AircraftCarrierScript, float[]>("_wakeParticleEmissionRates", "Wakes copied from the game's carrier");
+            new SafeField<AircraftCarrierScript, float[]>("_wakeParticleEmissionRates", CarrierFeature);
         private static readonly SafeField<AircraftCarrierScript, AnimatedWavesLodInput> CarrierWave =
             new SafeField<AircraftCarrierScript, AnimatedWavesLodInput>("_wakeWave", "Wakes copied from the game's carrier (the wave)");
         private static readonly SafeField<AircraftCarrierScript, float> CarrierSpeed =
             new SafeField<AircraftCarrierScript, float>("_speed", "Wakes copied from the game's carrier (its design speed)");
         private static readonly SafeField<DestroyerScript, ParticleSystem> DestroyerTrail =
-            new SafeField<DestroyerScript, ParticleSystem>("_waterTrail", "Wakes of the game's destroyers");
+            new SafeField<DestroyerScript, ParticleSystem>("_waterTrail", DestroyerFeature);
         private static readonly SafeField<DestroyerScript, float> DestroyerSpeed =
             new SafeField<DestroyerScript, float>("_topSpeed", "Wakes of the game's destroyers (design speed)");
 
@@ -156,10 +156,10 @@ namespace SeaTraffic
             // The height is the largest of 1.5, the input's vertical displacement and the
             // magnitude of its material's strength.
             height = Mathf.Max(height, input.MaximumDisplacementVertical);
-            var strength = input.GetData<RendererLodInputData>()?.Renderer?.sharedMaterial;
-            if (strength != null && strength.HasProperty("_Crest_Strength"))
+            var material = input.GetData<RendererLodInputData>()?.Renderer?.sharedMaterial;
+            if (material != null && material.HasProperty("_Crest_Strength"))
             {
-                height = Mathf.Max(height, Mathf.Abs(strength.GetFloat("_Crest_Strength")));
+                height = Mathf.Max(height, Mathf.Abs(material.GetFloat("_Crest_Strength")));
             }
             return height;
         }
@@ -297,7 +297,7 @@ namespace SeaTraffic
                     driver._waveGain = Mathf.Clamp01(waveHeight / reference);
                     // A wave speed of 1.5 or below, including the default -1, falls back to the
                     // design speed.
-                    driver._waveSpeed = waveSpeed > CarrierWaveHeight ? waveSpeed : driver._designSpeed;
+                    driver._waveSpeed = waveSpeed > 1.5f ? waveSpeed : driver._designSpeed;
                     foreach (var wv in waves)
                     {
                         // The weight starts at 0 so no bow wave shows before the first Update.
