@@ -259,8 +259,7 @@ namespace WalkableCraft
             Quaternion swing;
             // In Full mode as well, the yaw part is moved into the camera's angles every frame.
             // After this, _tilt holds only pitch and roll.
-            var rest = TwistAboutUp(_tilt, out swing);
-            AddYaw(camera, rest);
+            AddYaw(camera, TwistAboutUp(_tilt, out swing));
             _tilt = swing;
             // Reset leaves this alone, so it is the largest since the class was first used.
             _maxTilt = Mathf.Max(_maxTilt, TiltAngle);
