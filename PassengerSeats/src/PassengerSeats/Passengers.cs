@@ -1407,11 +1407,11 @@ namespace PassengerSeats
                     // The avatar's position is used if there is one, otherwise the player's frame
                     // position. More than MaxSeatDistance (30 m) from the seat and the message is
                     // dropped.
-                    var reported = SeatDistance(figure != null ? figure.transform.position : player.FramePosition, Vector3.up, seat);
+                    var distance = SeatDistance(figure != null ? figure.transform.position : player.FramePosition, Vector3.up, seat);
 
-                    if (reported > MaxSeatDistance)
+                    if (distance > MaxSeatDistance)
                     {
-                        Plugin.Verbose($"[Net] Ignored seat message for player {playerId}: {reported:F0} m from the seat.");
+                        Plugin.Verbose($"[Net] Ignored seat message for player {playerId}: {distance:F0} m from the seat.");
                         return;
                     }
 
