@@ -360,13 +360,13 @@ namespace SoundBarrier
             {
                 if (st.HasLastPosition)
                 {
-                    Vector3 step = (abs - st.LastAbsPosition) / dt;
+                    Vector3 frameVelocity = (abs - st.LastAbsPosition) / dt;
                     // A jump faster than 2500 m/s between frames is treated as a discontinuity and
                     // resets the estimate rather than being smoothed in. The smoothing factor 1 -
                     // e^(-8·dt) does not depend on frame rate; at 60 fps it is about 0.125 per
                     // frame.
-                    if (step.sqrMagnitude > 2500f * 2500f) st.DiffVelocity = Vector3.zero;
-                    else st.DiffVelocity = Vector3.Lerp(st.DiffVelocity, step, 1f - Mathf.Exp(-dt * 8f));
+                    if (frameVelocity.sqrMagnitude > 2500f * 2500f) st.DiffVelocity = Vector3.zero;
+                    else st.DiffVelocity = Vector3.Lerp(st.DiffVelocity, frameVelocity, 1f - Mathf.Exp(-dt * 8f));
                 }
                 st.LastAbsPosition = abs;
                 st.HasLastPosition = true;
