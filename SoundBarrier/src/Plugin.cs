@@ -95,7 +95,7 @@ namespace SoundBarrier
 
         enum View { Cockpit, Chase, External }
 
-        /// <summary>Removes a legacy key from the .cfg file (user renamed a section or moved a setting).</summary>
+        /// <summary>Removes a legacy key from the .cfg file (left behind where this mod renamed or moved a setting).</summary>
         void DropOldKey(string section, string key)
         {
             try
