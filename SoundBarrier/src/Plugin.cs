@@ -528,7 +528,7 @@ namespace SoundBarrier
             // crossing disarms it even when the boom is off, the view is external or the cooldown
             // is still running. So one pass through Mach 1 never plays two booms.
             if (_own.Mach < ThumpRearmMach) { _thumpArmed = true; return; }
-            if (!_thumpArmed || _own.Mach < 1f) return;
+            if (!_thumpArmed || _own.Mach < SupersonicEnter) return;
             _thumpArmed = false;
             if (!BoomEnabled.Value || view == View.External || Time.time - _lastThump <= ThumpCooldown) return;
             _lastThump = Time.time;
