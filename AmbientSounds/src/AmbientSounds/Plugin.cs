@@ -516,11 +516,11 @@ public class Plugin : BaseUnityPlugin
         var rush = 0f;
         if (_riding)   // the craft's own wind, outside or not
         {
-            var muffle = 1f - (CockpitMuffle.Value ? _muffle : 0f);   // the canopy thins it in cockpit view
+            var open = 1f - (CockpitMuffle.Value ? _muffle : 0f);   // the canopy thins it in cockpit view
             // The rushing air starts at 12 m/s and is full by 110 m/s. Its level runs from 0.85
-            // fully outside to 0.3 fully in the cockpit, because `muffle` here is how open the
+            // fully outside to 0.3 fully in the cockpit, because `open` here is how open the
             // view is.
-            rush = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(12f, 110f, _airspeed)) * Mathf.Lerp(0.3f, 0.85f, muffle);
+            rush = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(12f, 110f, _airspeed)) * Mathf.Lerp(0.3f, 0.85f, open);
         }
 
         // The louder of wind and rush, plus 30% of the quieter one. For example, 0.6 and 0.4 give
