@@ -490,10 +490,10 @@ public class Plugin : BaseUnityPlugin
         UpdateWind(e);
 
         // Seagulls and ship horns: by the coast, the harbours and the sea. The one-shot scheduling is below.
-        var harborLift = Mathf.Max(nearWater, openSea * 0.15f);
+        var seaLift = Mathf.Max(nearWater, openSea * 0.15f);
         // No gulls unless you're over water or more than 5% of the surroundings is water.
         _gullChance = e.OverWater || e.WaterFraction > 0.05f
-            ? day * Mathf.Max(harborLift, waterside) * Low(40f, 300f) * (1f - 0.8f * storm) * _speedFactor : 0f;
+            ? day * Mathf.Max(seaLift, waterside) * Low(40f, 300f) * (1f - 0.8f * storm) * _speedFactor : 0f;
         _hornChance = Mathf.Max(Near(e.HarbourDistance, 500f, 4000f), Mathf.Max(nearWater * 0.5f, openSea * 0.35f))
             * Low(150f, 900f) * _speedFactor;
     }
