@@ -206,9 +206,9 @@ internal class AmbiencePlayer
     }
     private static float Envelope(Voice v)
     {
-        float a = v.FadeIn > 0f ? Mathf.Clamp01(v.Elapsed / v.FadeIn) : 1f;
-        float b = v.FadeOut > 0f ? Mathf.Clamp01((v.Length - v.Elapsed) / v.FadeOut) : 1f;
-        return Mathf.Min(a, b);
+        float fadeIn = v.FadeIn > 0f ? Mathf.Clamp01(v.Elapsed / v.FadeIn) : 1f;
+        float fadeOut = v.FadeOut > 0f ? Mathf.Clamp01((v.Length - v.Elapsed) / v.FadeOut) : 1f;
+        return Mathf.Min(fadeIn, fadeOut);
     }
     private void ApplyVoice(Voice v)
     {
