@@ -24,7 +24,7 @@ internal class NearbyShips
     private float _globalCooldownUntil;
     private int _pass;
 
-    // The Sea Traffic mod's ships, read through its public API (the DLL itself is not referenced at
+    // The Sea Traffic mod's ships, read by reflection (the DLL itself is not referenced at
     // build time - it lands in whatever the pilot has installed). Looked up from CollectSeaTraffic,
     // and retried until it turns up.
     internal class Ship
