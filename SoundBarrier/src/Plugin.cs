@@ -95,7 +95,7 @@ namespace SoundBarrier
 
         enum View { Cockpit, Chase, External }
 
-        /// <summary>Removes a legacy key from the .cfg file (user renamed a section or moved a setting).</summary>
+        /// <summary>Removes a legacy key from the .cfg file (left behind where this mod renamed or moved a setting).</summary>
         void DropOldKey(string section, string key)
         {
             try
@@ -360,13 +360,13 @@ namespace SoundBarrier
             {
                 if (st.HasLastPosition)
                 {
-                    Vector3 step = (abs - st.LastAbsPosition) / dt;
+                    Vector3 frameVelocity = (abs - st.LastAbsPosition) / dt;
                     // A jump faster than 2500 m/s between frames is treated as a discontinuity and
                     // resets the estimate rather than being smoothed in. The smoothing factor 1 -
                     // e^(-8·dt) does not depend on frame rate; at 60 fps it is about 0.125 per
                     // frame.
-                    if (step.sqrMagnitude > 2500f * 2500f) st.DiffVelocity = Vector3.zero;
-                    else st.DiffVelocity = Vector3.Lerp(st.DiffVelocity, step, 1f - Mathf.Exp(-dt * 8f));
+                    if (frameVelocity.sqrMagnitude > 2500f * 2500f) st.DiffVelocity = Vector3.zero;
+                    else st.DiffVelocity = Vector3.Lerp(st.DiffVelocity, frameVelocity, 1f - Mathf.Exp(-dt * 8f));
                 }
                 st.LastAbsPosition = abs;
                 st.HasLastPosition = true;
@@ -528,7 +528,7 @@ namespace SoundBarrier
             // crossing disarms it even when the boom is off, the view is external or the cooldown
             // is still running. So one pass through Mach 1 never plays two booms.
             if (_own.Mach < ThumpRearmMach) { _thumpArmed = true; return; }
-            if (!_thumpArmed || _own.Mach < 1f) return;
+            if (!_thumpArmed || _own.Mach < SupersonicEnter) return;
             _thumpArmed = false;
             if (!BoomEnabled.Value || view == View.External || Time.time - _lastThump <= ThumpCooldown) return;
             _lastThump = Time.time;
