@@ -5,17 +5,17 @@ using BepInEx.Logging;
 namespace Valdaren.Shared
 {
     /// <summary>
-    /// One shared log source for the whole plugin family, plus the family's
-    /// once-and-then-stay-quiet logging helpers.
+    /// The plugin's log source, plus the family's once-and-then-stay-quiet
+    /// logging helpers. Each plugin compiles its own copy of this class.
     /// </summary>
     internal static class SharedLog
     {
         private static ManualLogSource _source;
 
         /// <summary>
-        /// The one log source every plugin in the family writes to, created
-        /// on first use and named after the assembly. It can also be set, so
-        /// a plugin may hand in a source of its own.
+        /// The log source this plugin writes to, created on first use and
+        /// named after the assembly. It can also be set, so a plugin may
+        /// hand in a source of its own.
         /// </summary>
         public static ManualLogSource Source
         {
