@@ -339,15 +339,15 @@ internal static class FrameProfiler {
 
         public static string Describe(int frames) {
             if (!Started || frames == 0 || Labels.Count == 0) return null;
-            var per = new Dictionary<string, (long T, int C)>();
+            var byLabel = new Dictionary<string, (long T, int C)>();
             for (var i = 0; i < _ticks.Length; i++) {
                 if (_calls[i] == 0) continue;
-                per.TryGetValue(Labels[i], out var p);
-                per[Labels[i]] = (p.T + _ticks[i], p.C + _calls[i]);
+                byLabel.TryGetValue(Labels[i], out var p);
+                byLabel[Labels[i]] = (p.T + _ticks[i], p.C + _calls[i]);
             }
-            var total = per.Values.Sum(v => v.T) * TickMs / frames;
+            var total = byLabel.Values.Sum(v => v.T) * TickMs / frames;
             // Only the 40 costliest labels are listed.
-            var top = per.OrderByDescending(p => p.Value.T).Take(40)
+            var top = byLabel.OrderByDescending(p => p.Value.T).Take(40)
                 .Select(p => $"{p.Key} {p.Value.T * TickMs / frames:F3} (x{(float)p.Value.C / frames:0.#})");
             return $"Frame profile, game scripts (ms/frame, calls/frame; {total:F2} ms in all, ~{(float)_totalCalls / frames:F0} timed calls/frame " +
                    $"add ~{_totalCalls * 0.0003 / frames:F2} ms of timing overhead): {string.Join(", ", top)}.";
