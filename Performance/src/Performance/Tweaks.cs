@@ -449,12 +449,12 @@ internal static class Tweaks
             var quality = original;
             if (k.Clouds == CloudDetail.Flat)
                 quality = qualities.Qualities?.FirstOrDefault(q => q != null && q.name == "Low") ?? original;
-            var cloud = Object.Instantiate(quality);
-            cloud.name = original.name;
+            var clone = Object.Instantiate(quality);
+            clone.name = original.name;
             // DontSave keeps the clone out of scene saving and out of unused-asset unloading, so
             // it lives until DestroyCloudClone removes it.
-            cloud.hideFlags = HideFlags.DontSave;
-            var clouds = cloud.volumetricCloudsOverride;
+            clone.hideFlags = HideFlags.DontSave;
+            var clouds = clone.volumetricCloudsOverride;
             if (clouds != null)
             {
                 switch (k.Clouds)
@@ -477,20 +477,20 @@ internal static class Tweaks
                         // Flat 2D clouds instead of volumetric ones.
                         clouds.volumetricClouds = false;
                         clouds.dualLayer = false;
-                        if (cloud.flatCloudsOverride != null) cloud.flatCloudsOverride.flatClouds = true;
+                        if (clone.flatCloudsOverride != null) clone.flatCloudsOverride.flatClouds = true;
                         break;
                 }
             }
-            if (k.Clouds >= CloudDetail.Reduced && cloud.auroraOverride != null)
-                cloud.auroraOverride.aurora = false;
-            if (k.CheapFog && cloud.fogOverride != null)
-                cloud.fogOverride.volumetrics = false;
+            if (k.Clouds >= CloudDetail.Reduced && clone.auroraOverride != null)
+                clone.auroraOverride.aurora = false;
+            if (k.CheapFog && clone.fogOverride != null)
+                clone.fogOverride.volumetrics = false;
             // The new clone is installed before the previous one is destroyed, so defaultQuality
             // never points at a destroyed object. DestroyCloudClone clears both tracking fields,
             // which is why they are filled only after it.
-            qualities.defaultQuality = cloud;
+            qualities.defaultQuality = clone;
             DestroyCloudClone();
-            _cloudClone = cloud;
+            _cloudClone = clone;
             _cloudCloneSource = original;
         }
     }
