@@ -80,7 +80,7 @@ namespace Performance
 
         #endregion
 
-        #region Probe flags
+        #region Patches, broken cameras and crafts
 
         public static void Patch(Harmony h)
         {
@@ -378,7 +378,7 @@ namespace Performance
 
         #endregion
 
-        #region High sea patterns
+        #region Water checks at altitude
 
         // A part's water query is skipped when its collider clears the sea level by the configured
         // margin; active Crest wave inputs can raise the sea further, so their largest vertical
