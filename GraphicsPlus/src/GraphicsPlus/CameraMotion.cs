@@ -232,8 +232,8 @@ internal static class CameraMotion
         }
 
         /// <summary>
-        /// An exception here is caught and logged once per kind and site, so it never propagates
-        /// into URP's update.
+        /// An exception here is caught and logged once per session under one key, so it never
+        /// propagates into URP's update.
         /// </summary>
         private static void Postfix(object __instance, UniversalCameraData cameraData)
         {
