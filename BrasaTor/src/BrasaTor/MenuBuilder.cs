@@ -85,7 +85,7 @@ namespace BrasaTor
         }
 
         /// <summary>
-        /// Read-only text with a label, for version rows.
+        /// Read-only text with a label, for status rows and notes.
         /// </summary>
         public TextControl Text(string label, string value)
         {

@@ -12,7 +12,7 @@ namespace BrasaTor
     /// </summary>
     internal abstract class MenuTab
     {
-        /// <summary>The tree's nav name, and the header in the tab's page.</summary>
+        /// <summary>The text on the tab's button, and the name the panel remembers the last tab by.</summary>
         public abstract string Name { get; }
 
         /// <summary>

@@ -36,8 +36,8 @@ namespace BrasaTor
         private static BrasaTor.Reports.ReportDialogScript _reportDialog;
         private static Jundroo.Juicy.Widgets.ButtonWidget _menuButton;
 
-        // The report, crash-report and update settings are tagged "valdaren:hidden", so they
-        // show in the menu's hidden settings rather than only in the BepInEx config.
+        // The report, crash-report and update settings are tagged "valdaren:hidden", so the menu
+        // leaves them out; they are edited in the BepInEx config file.
         private static ConfigEntry<string> _reportUrl;
         private static ConfigEntry<bool> _debugReportOnStart;
         private static ConfigEntry<bool> _offerCrashReports;
