@@ -215,11 +215,11 @@ namespace BrasaTor
         static void AddSetting(MenuBuilder builder, Setting setting, System.Action save)
         {
             // Any apply type but Immediate gets the " *" mark.
-            bool RequiresRestart = setting.ApplyType != SettingApplyType.Immediate;
+            bool appliesLater = setting.ApplyType != SettingApplyType.Immediate;
             bool singlePlayerOnly = SinglePlayerGuard.IsSinglePlayerOnly(setting);
 
             var name = setting.DisplayName + (singlePlayerOnly ? " (single player only)" : "") +
-                       (RequiresRestart ? " *" : "");
+                       (appliesLater ? " *" : "");
 
             var description = setting.Description ?? "";
             if (setting.ApplyType == SettingApplyType.FlightDesignerReset)
