@@ -281,12 +281,12 @@ namespace BrasaTor
             // another rebind or throws finds this row already finished.
             var row = _rebinding;
             var done = _rebindingDone;
-            var finish = _rebindingDescribe;
+            var describe = _rebindingDescribe;
             _rebinding = null;
             StopListening();
             Run(() => done(chosen));
             // Shown even if the callback threw, because Run swallows the exception.
-            row.ValueText.Text = finish != null ? finish(chosen) : chosen.ToString();
+            row.ValueText.Text = describe != null ? describe(chosen) : chosen.ToString();
         }
 
         public void CancelRebind()
