@@ -290,12 +290,12 @@ namespace BrasaTor.Reports
             var gameWorld = GameWorld.Instance;
             if (locations == null || gameWorld == null) return null;
             // Without a craft, the main camera's position is used.
-            Transform aircraft = scene.LocalPlayer?.Aircraft != null ? scene.LocalPlayer.Aircraft.transform : Camera.main?.transform;
-            if (aircraft == null) return null;
+            Transform craftOrCamera = scene.LocalPlayer?.Aircraft != null ? scene.LocalPlayer.Aircraft.transform : Camera.main?.transform;
+            if (craftOrCamera == null) return null;
 
             // Adding the floating-origin offset gives a world position that is compared with the
             // locations' positions.
-            Vector3 position = aircraft.position + gameWorld.FloatingOriginOffset;
+            Vector3 position = craftOrCamera.position + gameWorld.FloatingOriginOffset;
             StartLocationData nearest = null;
             float best = float.MaxValue;
             foreach (StartLocationData location in locations)
