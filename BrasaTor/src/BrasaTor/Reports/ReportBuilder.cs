@@ -519,9 +519,9 @@ namespace BrasaTor.Reports
             scrubber.LearnUserFolders(data.Tail);
             scrubber.LearnPlayers(data.Errors);
             scrubber.LearnPlayers(data.Tail);
-            foreach (string path in data.Settings.Values)
+            foreach (string contents in data.Settings.Values)
             {
-                scrubber.LearnUserFolders(path);
+                scrubber.LearnUserFolders(contents);
             }
             data.Errors = scrubber.Scrub(data.Errors);
             data.Tail = scrubber.Scrub(data.Tail);
