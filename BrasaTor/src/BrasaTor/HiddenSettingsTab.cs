@@ -319,13 +319,12 @@ namespace BrasaTor
                     break;
 
                 case NumericSetting<int> intSetting:
-                    var sliderSetting = intSetting;
                     // The slider is set to whole numbers, and both its display and the stored
                     // value use the rounded int.
                     builder.Slider(name, description,
-                        sliderSetting.Min, sliderSetting.Max, 0, sliderSetting.Value,
-                        x => sliderSetting.GetDisplayValue(Mathf.RoundToInt(x)),
-                        x => { sliderSetting.Value = Mathf.RoundToInt(x); },
+                        intSetting.Min, intSetting.Max, 0, intSetting.Value,
+                        x => intSetting.GetDisplayValue(Mathf.RoundToInt(x)),
+                        x => { intSetting.Value = Mathf.RoundToInt(x); },
                         x =>
                         {
                             setting.CommitChanges();
