@@ -52,8 +52,7 @@ namespace BrasaTor.Reports
             if (string.IsNullOrEmpty(text)) return false;
             // Trim also strips the '\r' of CRLF lines, so the exact comparison works with either
             // line ending.
-            string[] lines = text.Split('\n');
-            foreach (string raw in lines)
+            foreach (string raw in text.Split('\n'))
             {
                 string line = raw.Trim();
                 if (line == ReportBuilder.CrashStart || line.StartsWith(ReportBuilder.CrashIntercepted, StringComparison.Ordinal)) return true;

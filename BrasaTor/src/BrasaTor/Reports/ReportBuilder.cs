@@ -771,8 +771,7 @@ namespace BrasaTor.Reports
             List<string> pages = new List<string>();
             StringBuilder cur = new StringBuilder();
             int lines = 0;
-            string[] all = (text ?? "").Split('\n');
-            foreach (string part in all)
+            foreach (string part in (text ?? "").Split('\n'))
             {
                 string rest = part;
                 // A line longer than maxChars is cut into full pages of its own. For a
