@@ -215,11 +215,11 @@ namespace BrasaTor
         static void AddSetting(MenuBuilder builder, Setting setting, System.Action save)
         {
             // Any apply type but Immediate gets the " *" mark.
-            bool RequiresRestart = setting.ApplyType != SettingApplyType.Immediate;
+            bool appliesLater = setting.ApplyType != SettingApplyType.Immediate;
             bool singlePlayerOnly = SinglePlayerGuard.IsSinglePlayerOnly(setting);
 
             var name = setting.DisplayName + (singlePlayerOnly ? " (single player only)" : "") +
-                       (RequiresRestart ? " *" : "");
+                       (appliesLater ? " *" : "");
 
             var description = setting.Description ?? "";
             if (setting.ApplyType == SettingApplyType.FlightDesignerReset)
@@ -319,13 +319,12 @@ namespace BrasaTor
                     break;
 
                 case NumericSetting<int> intSetting:
-                    var sliderSetting = intSetting;
                     // The slider is set to whole numbers, and both its display and the stored
                     // value use the rounded int.
                     builder.Slider(name, description,
-                        sliderSetting.Min, sliderSetting.Max, 0, sliderSetting.Value,
-                        x => sliderSetting.GetDisplayValue(Mathf.RoundToInt(x)),
-                        x => { sliderSetting.Value = Mathf.RoundToInt(x); },
+                        intSetting.Min, intSetting.Max, 0, intSetting.Value,
+                        x => intSetting.GetDisplayValue(Mathf.RoundToInt(x)),
+                        x => { intSetting.Value = Mathf.RoundToInt(x); },
                         x =>
                         {
                             setting.CommitChanges();

@@ -519,9 +519,9 @@ namespace BrasaTor.Reports
             scrubber.LearnUserFolders(data.Tail);
             scrubber.LearnPlayers(data.Errors);
             scrubber.LearnPlayers(data.Tail);
-            foreach (string path in data.Settings.Values)
+            foreach (string contents in data.Settings.Values)
             {
-                scrubber.LearnUserFolders(path);
+                scrubber.LearnUserFolders(contents);
             }
             data.Errors = scrubber.Scrub(data.Errors);
             data.Tail = scrubber.Scrub(data.Tail);
@@ -771,8 +771,7 @@ namespace BrasaTor.Reports
             List<string> pages = new List<string>();
             StringBuilder cur = new StringBuilder();
             int lines = 0;
-            string[] all = (text ?? "").Split('\n');
-            foreach (string part in all)
+            foreach (string part in (text ?? "").Split('\n'))
             {
                 string rest = part;
                 // A line longer than maxChars is cut into full pages of its own. For a
