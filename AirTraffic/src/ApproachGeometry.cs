@@ -449,7 +449,7 @@ namespace AirTraffic
                         break;
                     default:                           // taking off
                         // A departure holds the strip from 1 s ago until 30 s from now.
-                        eta = now; start = now - 1f; end = now + MinSpeed; hard = true;
+                        eta = now; start = now - 1f; end = now + 30f; hard = true;
                         break;
                 }
                 w.Eta = Mathf.Min(w.Eta, eta);

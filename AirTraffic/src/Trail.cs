@@ -228,7 +228,7 @@ namespace AirTraffic
             // Speed is floored at 30 m/s.
             float speed = Mathf.Max(flyer.Speed, 30f);
             float now = Time.time;
-            int N = Mathf.Min(Capacity - 2, Mathf.CeilToInt(Plugin.ContrailLifetime.Value * FadeIn / Interval));
+            int N = Mathf.Min(Capacity - 2, Mathf.CeilToInt(Plugin.ContrailLifetime.Value * 1.2f / Interval));
 
             // Bounds are computed once at the end; the finally clears the flag even on a throw,
             // otherwise every later Push would skip its bounds update.
@@ -372,7 +372,7 @@ namespace AirTraffic
                 {
                     float age = _points[j].Age;
                     float endFade = Mathf.Clamp01(age / lifetime);
-                    float sink = FadeIn * Mathf.Min(age, 60f) + 0.25f * Mathf.Max(0f, age - 60f);
+                    float sink = 1.2f * Mathf.Min(age, 60f) + 0.25f * Mathf.Max(0f, age - 60f);
                     Vector3 abs = _points[j].Abs + wind * age;
                     abs.y -= sink;
                     _points[j].Frame = abs - origin;
@@ -390,7 +390,7 @@ namespace AirTraffic
                     // Fades out between 55 and 85 km, drops up to 30 % with distance, and fades in
                     // over the first 15 to 165 m from the camera.
                     alpha *= (1f - Smooth(FadeDistance, MaxDistance, distance)) * (1f - 0.3f * distance / MaxDistance)
-                        * Mathf.Clamp01((distance - 15f) / FormationBand);
+                        * Mathf.Clamp01((distance - 15f) / 150f);
 
                     // Nothing is narrower than MinPixels on screen; what has to be widened to reach it is faded instead.
                     float minimum = half * 0.5f;
@@ -687,7 +687,7 @@ namespace AirTraffic
 
                 float weather = env.WeatherValue;
                 if (Plugin.ContrailWeather.Value)
-                    s.LifeScale = weather <= 0f ? 0.6f : Mathf.Lerp(0.6f, FadeIn, Mathf.Clamp01(weather));
+                    s.LifeScale = weather <= 0f ? 0.6f : Mathf.Lerp(0.6f, 1.2f, Mathf.Clamp01(weather));
 
                 // Bad weather dims the trails.
                 if (weather < 0f) s.Visibility = Mathf.Lerp(0.1f, 1f, Mathf.Clamp01(1f + weather));
