@@ -375,8 +375,8 @@ namespace AirTraffic
         /// New overwrites GlideGradient, Climb and Descent from the profile; Transit and Track keep
         /// these defaults.
         /// </summary>
-        public float Climb = 0.08f;     // climb gradient
-        public float Descent = 0.05f;   // descent gradient before the final
+        public float Climb = ClimbGradient;     // climb gradient
+        public float Descent = DescentGradient;   // descent gradient before the final
 
         public float HeightAt(float s)
         {
