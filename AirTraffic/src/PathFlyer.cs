@@ -285,8 +285,8 @@ internal class PathFlyer : IFlyer
                 float sweep = Mathf.Max(Path.StopAlong(dest), 300f);
                 // The sweep starts 300 m before the threshold at runway ground level. Its length
                 // covers those 300 m, the stopping distance (at least 300 m) and 60 m beyond.
-                Vector3 arc = dest.Threshold - dest.Forward * 300f;
-                Vector3 pos = new Vector3(arc.x, Path.GroundEndY, arc.z);
+                Vector3 sweepStart = dest.Threshold - dest.Forward * 300f;
+                Vector3 pos = new Vector3(sweepStart.x, Path.GroundEndY, sweepStart.z);
                 string blocked = RunwayGuard.Blocked(this, isOwn, pos, dest.Heading, sweep + 360f, halfWidth, Path.GroundEndY, out _);
                 if (blocked != null)
                 {
@@ -363,15 +363,15 @@ internal class PathFlyer : IFlyer
                     continue;
                 }
                 float secondsAway = SecondsBetween(candidate, 0f, candidate.TouchdownAt, Speed);
-                float landsAt2 = Time.time + secondsAway;
+                float candidateLandsAt = Time.time + secondsAway;
                 // The check covers 25 s before to 45 s after touchdown, plus 110 s more ahead, and
                 // the landing must come after the player's slot. Only the 70 s window itself is
                 // booked.
-                if (landsAt2 >= sequenceAfter && strip.IsFree(landsAt2 - 25f - 110f, landsAt2 + 45f, spacing: 20f))
+                if (candidateLandsAt >= sequenceAfter && strip.IsFree(candidateLandsAt - 25f - 110f, candidateLandsAt + 45f, spacing: 20f))
                 {
                     candidate.BuildTerrainFloor(RunwayGuard.Runways, climbClear);
                     Replan(candidate);
-                    strip.Reserve(landsAt2 - 25f, landsAt2 + 45f);
+                    strip.Reserve(candidateLandsAt - 25f, candidateLandsAt + 45f);
                     RunwayReservation.NoteSequenced(strip, this);
                     Plugin.Verbose($"Sequenced after a player's arrival at {strip.Label}: lands in {secondsAway:F0} s instead of {landsAt - Time.time:F0} s.");
                     return;
