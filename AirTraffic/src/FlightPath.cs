@@ -388,10 +388,10 @@ namespace AirTraffic
                 return CruiseY; // a transit: held at altitude all the way, no slope at either end
             }
             // The aircraft's reference point sits GearHeight above the ground at each end.
-            float fieldGearY = GroundStartY + GearHeight;
-            float airGearY = GroundEndY + GearHeight;
+            float startGearY = GroundStartY + GearHeight;
+            float endGearY = GroundEndY + GearHeight;
             // From touchdown on, the aircraft is on the ground at the destination's height.
-            if (s >= TouchdownAt) return airGearY;
+            if (s >= TouchdownAt) return endGearY;
             float flare = Flare;
             // The cubic gives 1 with slope 1 at t = 1, matching the glideslope in height and
             // gradient. At t = 0 it gives 0 with slope 0.2, a sink of a fifth of the glide
@@ -400,21 +400,21 @@ namespace AirTraffic
             if (s >= FinalStart)
             {
                 float toTd = TouchdownAt - s;
-                if (toTd >= flare) return airGearY + toTd * GlideGradient;   // glideslope down to the flare point
+                if (toTd >= flare) return endGearY + toTd * GlideGradient;   // glideslope down to the flare point
                 float t = toTd / flare;                                      // 1 at the flare point -> 0 at touchdown
                 // Cubic from the glideslope at the flare point down to a gentle sink at touchdown.
-                return airGearY + flare * GlideGradient * (-0.8f * t * t * t + 1.6f * t * t + 0.2f * t);
+                return endGearY + flare * GlideGradient * (-0.8f * t * t * t + 1.6f * t * t + 0.2f * t);
             }
             // Descent line: it meets the glideslope exactly at FinalStart and rises backwards at
             // Descent; 5 km before the final at 0.05 it is 250 m higher.
-            float down = airGearY + (TouchdownAt - FinalStart) * GlideGradient + (FinalStart - s) * Descent;
+            float down = endGearY + (TouchdownAt - FinalStart) * GlideGradient + (FinalStart - s) * Descent;
             // Only a take-off or a climb from ClimbFromY is limited from below by a climb curve.
             // An arrival holds CruiseY until the descent line comes under it.
             bool climbing = OnGroundAtStart || !float.IsNaN(ClimbFromY);
             // On the ground until RotateAt, then a climb eased over 400 m; a climb from ClimbFromY
             // eases over 300 m from the path start.
             float up = OnGroundAtStart
-                ? (s <= RotateAt ? fieldGearY : fieldGearY + Smooth(s - RotateAt, 400f) * Climb)
+                ? (s <= RotateAt ? startGearY : startGearY + Smooth(s - RotateAt, 400f) * Climb)
                 : (!float.IsNaN(ClimbFromY) ? ClimbFromY + Smooth(s, 300f) * Climb : GroundStartY + GearHeight);
             // The lowest of climb, cruise and descent wins, so a short path may never reach
             // CruiseY.
@@ -511,22 +511,22 @@ namespace AirTraffic
             float gearHeight, AircraftProfile profile = null, float cruiseY = float.NaN)
         {
             var path = New(profile, gearHeight, onGround: true);
-            var profile2 = path.Profile;
+            var prof = path.Profile;
             path.Destination = destination;
             path.Origin = origin;
             path.GroundStartY = startRef.y - gearHeight;
             path.GroundEndY = destination.Threshold.y;
-            float cruise = float.IsNaN(cruiseY) ? profile2.CruiseAltitude : cruiseY;
+            float cruise = float.IsNaN(cruiseY) ? prof.CruiseAltitude : cruiseY;
             // Cruise is at least MinCruiseAboveField above both the origin and the destination.
             path.CruiseY = Mathf.Max(cruise,
-                path.GroundStartY + profile2.MinCruiseAboveField,
-                destination.Threshold.y + profile2.MinCruiseAboveField);
+                path.GroundStartY + prof.MinCruiseAboveField,
+                destination.Threshold.y + prof.MinCruiseAboveField);
             // The whole runway length counts as available, wherever startRef lies along it.
             path.PlanTakeoff(origin.Length, 0f);
             var p = new Vector2(startRef.x, startRef.z);
             // The roll runs straight along origin.Heading from startRef for the take-off roll plus
             // climb-out before the first turn.
-            var ahead = p + Dir(origin.Heading) * (path.RotateAt + profile2.ClimbOutDistance);
+            var ahead = p + Dir(origin.Heading) * (path.RotateAt + prof.ClimbOutDistance);
             path.AddLine(p, ahead);
             path.AddLeg(ahead, origin.Heading, destination);
             return path;
@@ -539,24 +539,24 @@ namespace AirTraffic
             Vector3 startRef, float gearHeight, AircraftProfile profile, float cruiseY)
         {
             var path = New(profile, gearHeight, onGround: true);
-            var profile2 = path.Profile;
+            var prof = path.Profile;
             path.Destination = destination;
             path.Origin = origin;
             path.GroundStartY = startRef.y - gearHeight;
             path.GroundEndY = destination.Threshold.y;
             path.CruiseY = Mathf.Max(cruiseY,
-                path.GroundStartY + profile2.MinCruiseAboveField,
-                destination.Threshold.y + profile2.MinCruiseAboveField);
+                path.GroundStartY + prof.MinCruiseAboveField,
+                destination.Threshold.y + prof.MinCruiseAboveField);
             path.PlanTakeoff(origin.Length, 0f);
             var p = new Vector2(startRef.x, startRef.z);
-            var ahead = p + Dir(origin.Heading) * (path.RotateAt + profile2.ClimbOutDistance);
+            var ahead = p + Dir(origin.Heading) * (path.RotateAt + prof.ClimbOutDistance);
             path.AddLine(p, ahead);
             p = ahead;
             float h = origin.Heading;
             // Uses the cruise speed's turn radius.
-            float r = profile2.TurnRadius(profile2.CruiseSpeed);
+            float r = prof.TurnRadius(prof.CruiseSpeed);
             var join = new Vector2(destination.Threshold.x, destination.Threshold.z)
-                     - Dir(destination.Heading) * profile2.FinalLength;
+                     - Dir(destination.Heading) * prof.FinalLength;
             for (int i = 0; i < waypoints.Count; i++)
             {
                 var wp = waypoints[i];
@@ -705,7 +705,7 @@ namespace AirTraffic
             float heading, float gearHeight, AircraftProfile profile, float groundEndY, float patternAbove)
         {
             var path = New(profile, gearHeight, onGround: false);
-            var glide = path.Profile;
+            var prof = path.Profile;
             path.Destination = destination;
             path.GroundStartY = fromRef.y - gearHeight;
             path.GroundEndY = groundEndY;
@@ -720,8 +720,8 @@ namespace AirTraffic
             // Straight ahead until past max(runway length, 400) by half a climb-out, never less
             // than a full climb-out, with along measured on the runway axis. Runway 2000, along
             // 300 and climb-out 1500 give max(1500, 2450) = 2450 m.
-            float length = Mathf.Max(glide.ClimbOutDistance,
-                Mathf.Max(destination.Length, 400f) - along + glide.ClimbOutDistance * 0.5f); // climb straight till past the runway
+            float length = Mathf.Max(prof.ClimbOutDistance,
+                Mathf.Max(destination.Length, 400f) - along + prof.ClimbOutDistance * 0.5f); // climb straight till past the runway
             var ahead = p + Dir(heading) * length;
             path.AddLine(p, ahead);
             path.AddLeg(ahead, heading, destination);
@@ -744,14 +744,14 @@ namespace AirTraffic
             path.CruiseY = Mathf.Max(fromRef.y, destination.Threshold.y + gearHeight + prof.FinalLength * path.GlideGradient + 150f);
             path.RotateAt = 0f;
             var p = new Vector2(fromRef.x, fromRef.z);
-            var acted = p;
+            var turnFrom = p;
             // Straights of 1 m or less are skipped, and the turn then starts at fromRef.
             if (straight > 1f)
             {
-                acted = p + Dir(heading) * straight;
-                path.AddLine(p, acted);
+                turnFrom = p + Dir(heading) * straight;
+                path.AddLine(p, turnFrom);
             }
-            path.AddLeg(acted, heading, destination);
+            path.AddLeg(turnFrom, heading, destination);
             return path;
         }
 
