@@ -105,9 +105,9 @@ namespace AirTraffic
             }
             points.Sort((a, b) => a.x.CompareTo(b.x));
 
-            Vector3 avg = Vector3.zero;
-            foreach (var p in points) avg += p;
-            var c = avg / points.Count;
+            Vector3 sum = Vector3.zero;
+            foreach (var p in points) sum += p;
+            var c = sum / points.Count;
             // The x comes from the bounding-box middle, not the engine average, so the offsets
             // stay measured from the box centreline.
             layout.Centre = new Vector3(cx, c.y, c.z) - origin;

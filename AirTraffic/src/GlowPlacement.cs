@@ -236,9 +236,9 @@ internal sealed class LightLayout
         var L = shape.MinX.x; var R = shape.MaxX.x;
         var cx = (L + R) * 0.5f;
         var halfSpan = Mathf.Max(1f, (R - L) * 0.5f);
-        // Despite the name, this is the full fore/aft length, floored at 2 m. The fractions below
+        // The full fore/aft length, floored at 2 m. The fractions below
         // are taken of it.
-        var halfLen = Mathf.Max(2f, shape.MaxZ.z - shape.MinZ.z);
+        var length = Mathf.Max(2f, shape.MaxZ.z - shape.MinZ.z);
         // Spine interval at the centre station; a fixed 1.5m either way when there's none.
         if (!shape.Spine(centre.z, cx, out var spineTop, out var spineBottom))
         { spineTop = centre.y + 1.5f; spineBottom = centre.y - 1.5f; }
@@ -278,9 +278,9 @@ internal sealed class LightLayout
             else if (green && frac > pos) { pos = frac; navGreen = p; hasNavGreen = true; }
             else if (white && -frac > tNeg) { tNeg = -frac; strobePort = p; hasStrobePort = true; }
             else if (white && frac > tPos) { tPos = frac; strobeStbd = p; hasStrobeStbd = true; }
-            else if (white && Mathf.Abs(frac) < 0.15f && p.z < shape.MinZ.z + 0.2f * halfLen && p.z < tailMin)
+            else if (white && Mathf.Abs(frac) < 0.15f && p.z < shape.MinZ.z + 0.2f * length && p.z < tailMin)
             { tailMin = p.z; tail = p; hasTail = true; }
-            else if (red && Mathf.Abs(frac) < 0.15f && p.z > shape.MinZ.z + 0.15f * halfLen)
+            else if (red && Mathf.Abs(frac) < 0.15f && p.z > shape.MinZ.z + 0.15f * length)
             {
                 // Red points near the centreline - top and bottom anti-collision beacons, split by
                 // height against the centre, the one nearest the centre station winning.
@@ -315,7 +315,7 @@ internal sealed class LightLayout
         Add(beaconBottom, GlowKind.BeaconBottom, hasBeaconBottom);
 
         // Landing lights: low on the hull ahead of the centre, to either side of the centreline.
-        var noseZ = Mathf.Min(centre.z + 0.08f * halfLen, shape.MaxZ.z - 1f);
+        var noseZ = Mathf.Min(centre.z + 0.08f * length, shape.MaxZ.z - 1f);
         // The landing lights go 35% of the way up from the spine bottom to the centre. With a
         // bottom of -2 and a centre of 0, that gives -1.3.
         var llY = Mathf.Lerp(spineBottom, centre.y, 0.35f);
@@ -327,7 +327,7 @@ internal sealed class LightLayout
 
         // Cockpit windows: a pair of lit panes just behind the hull's front edge, either side of
         // the spine.
-        var cokZ = shape.MaxZ.z - Mathf.Clamp(0.1f * halfLen, 1.5f, 5f);
+        var cokZ = shape.MaxZ.z - Mathf.Clamp(0.1f * length, 1.5f, 5f);
         // The cockpit station is 10% of the length back from the front, clamped to 1.5–5 m. A 40 m
         // hull gives 4 m.
         if (shape.Spine(cokZ, cx, out var cokTop, out var cokBottom))
@@ -368,7 +368,7 @@ internal sealed class LightLayout
                 var n = w.Position - axis;
                 // Dropping z makes the direction radial around the lengthwise axis.
                 n.z = 0f;
-                var rim = w.Normal;
+                var outward = w.Normal;
                 // Within 0.1 m of the axis the radial direction is unreliable, so the given normal
                 // is kept as is.
                 if (n.sqrMagnitude > 0.01f)
@@ -376,21 +376,21 @@ internal sealed class LightLayout
                     n.Normalize();
                     // A near-zero given normal is replaced by the radial one. Otherwise it is
                     // flipped if it points inward.
-                    if (rim.sqrMagnitude < 0.5f) rim = n;
-                    else if (Vector3.Dot(rim, n) < 0f) rim = -rim;
+                    if (outward.sqrMagnitude < 0.5f) outward = n;
+                    else if (Vector3.Dot(outward, n) < 0f) outward = -outward;
                 }
                 // Side-facing windows not from a label are pulled onto the hull's actual side at
                 // their own height, when that side is close by.
-                if (!w.FromLabel && Mathf.Abs(rim.x) > 0.7f &&
+                if (!w.FromLabel && Mathf.Abs(outward.x) > 0.7f &&
                     shape.SideAt(w.Position.z, w.Position.y, out var siL, out var siR))
                 {
                     // The window is placed 2 cm outside the hull side.
-                    var x = rim.x > 0 ? siR + 0.02f : siL - 0.02f;
+                    var x = outward.x > 0 ? siR + 0.02f : siL - 0.02f;
                     // The move happens only within 0.5 m. It is stored back into the caller's
                     // list, so the panes and the point lights both see it.
                     if (Mathf.Abs(x - w.Position.x) < 0.5f) { w.Position.x = x; windows[i] = w; }
                 }
-                normals.Add(rim.sqrMagnitude < 0.5f ? Vector3.zero : rim);
+                normals.Add(outward.sqrMagnitude < 0.5f ? Vector3.zero : outward);
             }
 
             // If the panes fail, this is logged once and the cabin point lights are still built.
