@@ -350,11 +350,11 @@ namespace AirTraffic
 
             int vertices = 0, indices = 0, drawn = 0;
 
-            foreach (var flyer in Trails)
+            foreach (var trail in Trails)
             {
-                if (flyer.Count == 0 && !flyer.Producing) continue;
-                Vector3 lo = (flyer.Count > 0 ? flyer.Min : flyer.Flyer.Absolute) - origin - Vector3.one * margin;
-                Vector3 hi = (flyer.Count > 0 ? flyer.Max : flyer.Flyer.Absolute) - origin + Vector3.one * margin;
+                if (trail.Count == 0 && !trail.Producing) continue;
+                Vector3 lo = (trail.Count > 0 ? trail.Min : trail.Flyer.Absolute) - origin - Vector3.one * margin;
+                Vector3 hi = (trail.Count > 0 ? trail.Max : trail.Flyer.Absolute) - origin + Vector3.one * margin;
                 if (!InView(lo, hi)) continue;
 
                 // Nearest point of the grown box to the camera; the separation is 0 when the
@@ -363,7 +363,7 @@ namespace AirTraffic
                 float separation = (nearest - camPos).magnitude;
                 if (separation > MaxDistance) continue;
 
-                int n = Gather(flyer, now, lifetime, separation);
+                int n = Gather(trail, now, lifetime, separation);
                 if (n < 2) continue;
 
                 // Drift, sink, width and fade of every point.
@@ -440,7 +440,7 @@ namespace AirTraffic
                 // Same for the oldest point, so the tail fades out rather than being cut off.
                 _points[n - 1].Alpha = 0f;
 
-                EngineLayout engines = flyer.Engines;
+                EngineLayout engines = trail.Engines;
                 int count = engines.Offsets.Length;
                 // Worst case is every point on every engine, two vertices and six indices each.
                 EnsureCapacity(vertices + n * count * 2, indices + n * count * 6);
@@ -450,8 +450,8 @@ namespace AirTraffic
                     float offset = engines.Offsets[e];
                     // With age each engine's trail moves onto the vortex at its side.
                     float primaryOffset = Mathf.Sign(offset) * engines.VortexHalf;
-                    bool tip = engines.Secondary[e];
-                    bool hasDetail = !tip && HasSecondaryOnSide(engines, offset);
+                    bool secondary = engines.Secondary[e];
+                    bool hasDetail = !secondary && HasSecondaryOnSide(engines, offset);
                     int previous = -1;
                     for (int j = 0; j < n; j++)
                     {
@@ -461,9 +461,9 @@ namespace AirTraffic
 
                         float detail = Smooth(9.8f, 19.6f, age);
                         float alpha = _points[j].Alpha;
-                        if (tip)
+                        if (secondary)
                         {
-                            // Wingtip ribbons fade out between 9.8 and 19.6 s of age and are not
+                            // Secondary (inner) ribbons fade out between 9.8 and 19.6 s of age and are not
                             // drawn past that. The main ribbon on the same side brightens up to
                             // 1.6 times to carry on.
                             if (detail >= 1f) { previous = -1; continue; }
