@@ -327,9 +327,9 @@ internal static class AirLights
 
                 // Day glow needs the day-strobe option, except for burners, which always keep it.
                 if (!day && pt.Kind != GlowKind.Burner) dayWeight = 0f;
-                var intensity2 = intensity * night;
-                var dayWeight2 = dayWeight * dayK;
-                if (intensity2 + dayWeight2 <= 0.001f) continue;
+                var nightGlow = intensity * night;
+                var dayGlow = dayWeight * dayK;
+                if (nightGlow + dayGlow <= 0.001f) continue;
 
                 var world = t.TransformPoint(pt.Local);
                 var toLight = camPos - world;
@@ -348,20 +348,20 @@ internal static class AirLights
                     // linear dimming of up to 45% is applied on top. At 1500 of 3000, w = 1·(1 −
                     // 0.225) = 0.775.
                     var w = Smooth(windowMax, windowMax * 0.66f, dist) * (1f - 0.45f * dist / windowMax);
-                    intensity2 *= w;
+                    nightGlow *= w;
                 }
                 else if (pt.Kind == GlowKind.Burner)
                 {
-                    intensity2 *= RangeFade(dist, maxLightUnits);
-                    dayWeight2 *= RangeFade(dist, BurnerDayRange);
+                    nightGlow *= RangeFade(dist, maxLightUnits);
+                    dayGlow *= RangeFade(dist, BurnerDayRange);
                 }
                 else
                 {
-                    intensity2 *= RangeFade(dist, maxLightUnits);
+                    nightGlow *= RangeFade(dist, maxLightUnits);
                     // Day glow wears thin well before the night cut.
-                    dayWeight2 *= RangeFade(dist, dayMax) * Smooth(DayNear, DayFull, dist);
+                    dayGlow *= RangeFade(dist, dayMax) * Smooth(DayNear, DayFull, dist);
                 }
-                float combined = intensity2 + dayWeight2;
+                float combined = nightGlow + dayGlow;
                 if (combined <= 0.002f) continue;
                 // Bands and beams light only the aircraft side they look out of.
                 switch (pt.Kind)
@@ -396,10 +396,10 @@ internal static class AirLights
                 if (combined <= 0.002f) continue;
 
                 bool routed = split && (pt.Kind == GlowKind.Cabin || pt.Kind == GlowKind.Cockpit);
-                var overflow = routed ? windows.Length : points.Length;
+                var bufferSize = routed ? windows.Length : points.Length;
                 var i = routed ? nw : n;
                 // Points past the buffer's end are dropped for this frame.
-                if ((routed ? nw : n) >= overflow) continue;
+                if ((routed ? nw : n) >= bufferSize) continue;
 
                 float worldSize;
                 Vector3 spot;
