@@ -242,8 +242,8 @@ namespace AirTraffic
                 if (joint != null) UnityEngine.Object.DestroyImmediate(joint);
             foreach (var collider in model.GetComponentsInChildren<Collider>(true))
                 if (collider != null) UnityEngine.Object.DestroyImmediate(collider);
-            foreach (var body2 in model.GetComponentsInChildren<Rigidbody>(true))
-                if (body2 != null) UnityEngine.Object.DestroyImmediate(body2);
+            foreach (var rb in model.GetComponentsInChildren<Rigidbody>(true))
+                if (rb != null) UnityEngine.Object.DestroyImmediate(rb);
             foreach (var behaviour in model.GetComponentsInChildren<Behaviour>(true))
                 if (behaviour != null && behaviour.GetType().Name == "AudioSource") UnityEngine.Object.DestroyImmediate(behaviour);
             foreach (var light in model.GetComponentsInChildren<Light>(true))
@@ -590,16 +590,16 @@ namespace AirTraffic
             if (name == "hot air balloon")
             {
                 var balloon = new LightLayout { HasBurner = true };
-                var span = b.size.y;
+                var height = b.size.y;
                 var radius = Mathf.Max(b.extents.x, b.extents.z);
                 // The burner sits a little above the lowest point; six glows ring the envelope below its top.
-                var burner = new Vector3(b.center.x, minY + Mathf.Clamp(0.13f * span, 2f, 4f), b.center.z);
+                var burner = new Vector3(b.center.x, minY + Mathf.Clamp(0.13f * height, 2f, 4f), b.center.z);
                 // Every point has the pivot taken off, so it lines up with the visual once it is
                 // offset by the pivot.
                 balloon.Points.Add(new GlowPoint { Local = burner - pivot, Kind = GlowKind.Burner, Size = 1.2f });
                 // The glow ring sits 42% of the height below the top, at 60 degree steps and nine
                 // tenths of the radius out.
-                var equator = b.max.y - 0.42f * span;
+                var equator = b.max.y - 0.42f * height;
                 for (int i = 0; i < 6; i++)
                 {
                     var a = i * 60f * Mathf.Deg2Rad;
@@ -651,13 +651,13 @@ namespace AirTraffic
             {
                 var z = start - length * 0.045f * i;
                 // Where no fuselage is found at a position, that pair of windows is skipped.
-                if (!shape.Spine(z, cx, out float top, out float centre)) continue;
-                var height = Mathf.Max(0.5f, top - centre);
+                if (!shape.Spine(z, cx, out float top, out float bottom)) continue;
+                var height = Mathf.Max(0.5f, top - bottom);
                 var half = shape.HalfWidth(z, cx, Mathf.Max(0.9f, height * 0.7f));
                 // A width under 0.4 m is taken to be a miss, and a share of the fuselage height is
                 // used instead.
                 if (half < 0.4f) half = height * 0.45f;
-                var y = Mathf.Lerp(centre, top, 0.58f);
+                var y = Mathf.Lerp(bottom, top, 0.58f);
                 foreach (var s in new[] { -1f, 1f })
                     list.Add(new CabinWindow { Position = new Vector3(cx + s * half * 0.97f, y, z), Normal = new Vector3(s, 0, 0), Size = 0.28f });
             }
