@@ -371,7 +371,6 @@ namespace AirTraffic
             {
                 if (name == "private")
                 {
-                    var toRoot = root.transform.worldToLocalMatrix;
                     // An engine is any measured renderer whose own name, or whose parent's name,
                     // contains "engine".
                     var engines = renderers
