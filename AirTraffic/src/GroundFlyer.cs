@@ -197,7 +197,7 @@ namespace AirTraffic
                 case Stage.Parked:
                     _speed = 0f;
                     // Power falls from full to zero in 10 s.
-                    _power = Mathf.MoveTowards(_power, 0f, dt / MaxWaitForPlan);
+                    _power = Mathf.MoveTowards(_power, 0f, dt / 10f);
                     // After giving up, it never leaves this stage on its own.
                     if (GiveUp == null && Time.time >= ParkedUntil)
                     {
@@ -205,7 +205,7 @@ namespace AirTraffic
                         try { departing = StandTimeUp != null && StandTimeUp(this); }
                         catch (Exception e) { Plugin.LogOnce("ground-stand", $"Couldn't plan a departure from a stand: {e}"); }
                         if (departing) { _stage = Stage.Starting; _timer = 0f; Waiting = "starting engines"; }
-                        else ParkedUntil = Time.time + UnityEngine.Random.Range(MaxBlocked, 180f); // nothing wants it - check again later
+                        else ParkedUntil = Time.time + UnityEngine.Random.Range(60f, 180f); // nothing wants it - check again later
                     }
                     return true;
                 case Stage.Starting:
@@ -354,7 +354,7 @@ namespace AirTraffic
                 // Before a pushback first moves, the look covers the whole leg, half the length
                 // and 10 m more. The tug then never starts toward something it would meet later in
                 // the leg.
-                if (backing && !_pushChecked) look = Mathf.Max(look, leg.Length + HalfLength + MaxWaitForPlan);
+                if (backing && !_pushChecked) look = Mathf.Max(look, leg.Length + HalfLength + 10f);
                 _blockAt = GroundGuard.Check(this, leg, _s, look, out _blockWhat);
                 _blockS = _s;
                 if (backing && !_pushChecked)
