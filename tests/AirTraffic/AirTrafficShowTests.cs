@@ -144,9 +144,11 @@ namespace Tests.AirTraffic
             using var game = Start(null, null, "AirTraffic", "Maywar", "ClassicIslands.Core");
             game.Do(OnlyMenuAirliners);
             // Four kilometres north of Maywar Airport, where a departure may appear on a stand out of sight.
-            // One aircraft on the ground at a time: the click's, or the part's own if it came first (the click is then refused).
-            game.Do(Config + "\"Ground Traffic\" Enabled true", Config + "\"Ground Traffic\" MaxTaxiing 1",
-                "scene flight", "time 23:00", "craft Plane at 73300 900 -36000 heading 180 speed 0");
+            game.Do(Config + "\"Ground Traffic\" Enabled true", "scene flight", "time 23:00", "craft Plane at 73300 900 -36000 heading 180 speed 0");
+            // The part's own ground spawner is held off, so the click's airliner is the only one: its model is built on
+            // another thread, and on a busy machine the spawner's next try (8 to 16 s of game time) could come first.
+            object part = Chainloader.PluginInfos[Guid].Instance;
+            part.GetType().GetField("_nextGroundSpawn", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(part, float.MaxValue);
             Assert.True(game.RunUntil(() => game.Log.Any(l => l.Contains("Ground traffic at Maywar Airport: ")), 60));
             // One click: the departure is queued at once and shows at its stand once its model is built, however long that takes.
             game.Do("click Spawn Taxiing Departure");
