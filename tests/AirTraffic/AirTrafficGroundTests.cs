@@ -234,7 +234,8 @@ namespace Tests.AirTraffic
             using var game = Maywar();
             game.Do(Nothing);
             // Four kilometres north of the airport: its stands are out of the player's way and too far to see one appear.
-            // One aircraft on the ground at a time: the click's, or the part's own if it came first (the click is then refused).
+            // One aircraft taxiing at a time (one parked at a stand doesn't count, so the part's own may still appear there;
+            // each flight's phases are tracked on their own).
             game.Do($"config {Guid} \"Ground Traffic\" Enabled true", $"config {Guid} \"Ground Traffic\" MaxTaxiing 1",
                 $"config {Guid} Traffic BizjetShare 0", $"config {Guid} Traffic TurbopropShare 0",
                 "scene flight", "craft Plane at 73300 900 -36000 heading 180 speed 0");
