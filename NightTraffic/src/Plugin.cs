@@ -578,8 +578,9 @@ public class Plugin : BaseUnityPlugin
 
     private bool EnsureShadowMaterial()
     {
-        // Material creation is tried once per plugin life. After a failure it is not retried.
-        if (_shadowMaterial != null)
+        // Material creation is tried once per plugin life. After a failure it is not retried, and
+        // a material kept from that try is not used.
+        if (_shadowMaterial != null && !_shadowMaterialFailed)
         {
             return true;
         }

@@ -6,6 +6,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using Assets.Scripts.Environment.Roads;
 using BepInEx.Bootstrap;
@@ -244,6 +245,30 @@ namespace Tests.NightTraffic
             Assert.InRange(Tint("NightTraffic Lights").r, 0.1f, 1f);
             game.Do("run 3");
             Assert.Equal(2f, Tint("NightTraffic Lights").r, 3);
+        }
+
+        [Fact]
+        public void Without_a_shadow_pass_in_the_lit_shaders_day_cars_are_drawn_and_cast_no_shadows()
+        {
+            // The stand-in's lit shaders lose their ShadowCaster pass for this test alone.
+            var declared = (IDictionary)typeof(Shader).GetField("Declared", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var passes = declared.Values.Cast<ITuple>().Select(d => (string[])d[1])
+                .Where(p => p.Contains("ShadowCaster")).ToList();
+            passes.ForEach(p => p[((IList)p).IndexOf("ShadowCaster")] = "None");
+            try
+            {
+                using var game = new TestGame(parts: Parts);
+                game.Do("scene flight", OverTownByDay, "run 5");
+                Ready(game);
+                game.Do("run 1");
+                Assert.Contains("[Warning:Night Traffic] No shader with a shadow pass found; day cars won't cast shadows.", game.Log);
+                Assert.Empty(Drawn("NightTraffic Vehicle"));
+                Assert.True(System("NightTraffic Cars 0").particleCount > 100);
+            }
+            finally
+            {
+                passes.ForEach(p => p[((IList)p).IndexOf("None")] = "ShadowCaster");
+            }
         }
 
         [Fact]
